@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.Data.SqlClient;
 using System.IO;
-using MelneFen.BasicServerWCFService;
 
 
 namespace MelneFen

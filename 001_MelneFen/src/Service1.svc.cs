@@ -9,7 +9,6 @@ using System.Data.SqlClient;
 using System.Net.Http;
 using System.Web.Script.Serialization; // JavaScriptSerializer
 using System.Runtime.Serialization.Json; // DataContractJsonSerializer
-using EncDec;
 
 
 namespace MelneFen

@@ -67,8 +67,8 @@ namespace MelneFen
         /// missing or not valid XML, or when HostName, portnumber or FilePath is absent. On failure
         /// the out values keep whatever was read before it.
         /// </summary>
-        public static bool ReadConfig(out string SettingsDir, out string HostName, out int PortNumber, out string FilePath, out string JalridorURL,
-            out Dictionary<string, UpdateSQLServer> UpdateServers, out string updVRBVersion)
+        public static bool ReadConfig(ref string SettingsDir, ref string HostName, ref int PortNumber, ref string FilePath, ref string JalridorURL,
+            ref Dictionary<string, UpdateSQLServer> UpdateServers, ref string updVRBVersion)
         {
             bool writeback = false;
             SettingsDir = "";

@@ -1,9 +1,8 @@
 using System;
 using System.Text;
 using System.Security.Cryptography;
-using EncDec;
 
-namespace MelneFenConfig
+namespace MelneFen
 {
     public class CSSL
     {

@@ -2,7 +2,7 @@ namespace MelneFen.wsActualizacoes {
 
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("svcutil", "6.0.0.0")]
-    public interface ActualizacoesSoapChannel : Actualizacoes, System.ServiceModel.IClientChannel {
+    public interface ActualizacoesSoapChannel : ActualizacoesSoap, System.ServiceModel.IClientChannel {
     }
     
     /// <remarks/>
@@ -21,21 +21,16 @@ namespace MelneFen.wsActualizacoes {
         System.Data.DataSet ListaAplicacoes2(string i, int p);
         
         [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
-        [return: System.ServiceModel.MessageParameterAttribute(Name="result", Namespace="")]
+        [return: System.ServiceModel.MessageParameterAttribute(Name="result")]
         System.Data.DataTable GetDVersions(int pp, string adpackage);
         
         [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
-        [return: System.ServiceModel.MessageParameterAttribute(Name="result", Namespace="")]
+        [return: System.ServiceModel.MessageParameterAttribute(Name="result")]
         System.Data.DataTable GetServiceVersions(int pp, string sname);
         
         [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
-        [return: System.ServiceModel.MessageParameterAttribute(Name="result", Namespace="")]
+        [return: System.ServiceModel.MessageParameterAttribute(Name="result")]
         string GetFileDateTime(int pp, string FileName);
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    public interface ActualizacoesSoap : Actualizacoes {
     }
     
     /// <remarks/>
