@@ -1,0 +1,1 @@
+-- The company database (Dalnefen...): the tables and views the code uses, in T-SQL.
