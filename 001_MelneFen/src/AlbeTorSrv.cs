@@ -9,5 +9,70 @@ namespace MelneFen
         {
             return MainMod.assembly.GetName().Version.ToString();
         }
+
+        public string CheckLancaMovPro(string sqlServer, string dbName, string uid, string pwd, string utilizador, string cliente)
+        {
+            return new AlbeTor_ToSQLServer().CheckLancaMovPro(sqlServer, dbName, uid, pwd, utilizador, cliente);
+        }
+
+        public string CheckPassword(string sqlServer, string dbName, string uid, string pwd, string uidvalid, string pwdvalid, string keyp)
+        {
+            return new AlbeTor_ToSQLServer().CheckPassword(sqlServer, dbName, uid, pwd, uidvalid, pwdvalid, keyp);
+        }
+
+        public string GetListaEstadoCli(string sqlServer, string dbName, string uid, string pwd, string utilizador)
+        {
+            return new AlbeTor_ToSQLServer().GetListaEstadoCli(sqlServer, dbName, uid, pwd, utilizador);
+        }
+
+        public string GetListaCliDocsAbertos(string sqlServer, string dbName, string uid, string pwd, string utilizador)
+        {
+            return new AlbeTor_ToSQLServer().GetListaCliDocsAbertos(sqlServer, dbName, uid, pwd, utilizador);
+        }
+
+        public string AlteraQuantObsMovPro(string sqlServer, string dbName, string uid, string pwd, int numRegisto, string Quant, bool Incrementa, string Obs, string Utilizador)
+        {
+            return new AlbeTor_ToSQLServer().AlteraQuantObsMovPro(sqlServer, dbName, uid, pwd, numRegisto, Quant, Incrementa, Obs, Utilizador);
+        }
+
+        public string PodeAlterarLinha(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Terceiro, string NumRegAltera)
+        {
+            return new AlbeTor_ToSQLServer().PodeAlterarLinha(sqlServer, dbName, uid, pwd, Utilizador, Terceiro, NumRegAltera);
+        }
+
+        public string DeleteLinhaMovPro(string sqlServer, string dbName, string uid, string pwd, string listaNumRegisto, string Utilizador, string Terceiro)
+        {
+            return new AlbeTor_ToSQLServer().DeleteLinhaMovPro(sqlServer, dbName, uid, pwd, listaNumRegisto, Utilizador, Terceiro);
+        }
+
+        public string CalculaLinha_Totais(string sqlServer, string dbName, string uid, string pwd, string nr, string quantsimula)
+        {
+            return new AlbeTor_ToSQLServer().CalculaLinha_Totais(sqlServer, dbName, uid, pwd, nr, quantsimula);
+        }
+
+        public string SimulaDocAlteraQuant(string sqlServer, string dbName, string uid, string pwd, string listasimula)
+        {
+            return new AlbeTor_ToSQLServer().SimulaDocAlteraQuant(sqlServer, dbName, uid, pwd, listasimula);
+        }
+
+        public string MudaDescMesa(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Cliente, string NovaDesc)
+        {
+            return new AlbeTor_ToSQLServer().MudaDescMesa(sqlServer, dbName, uid, pwd, Utilizador, Cliente, NovaDesc);
+        }
+
+        public string MudaMesa(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Cliente, string NovoCliente)
+        {
+            return new AlbeTor_ToSQLServer().MudaMesa(sqlServer, dbName, uid, pwd, Utilizador, Cliente, NovoCliente);
+        }
+
+        public string SetPin(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Pin)
+        {
+            return new AlbeTor_ToSQLServer().SetPin(sqlServer, dbName, uid, pwd, Utilizador, Pin);
+        }
+
+        public string DocToPrinter(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string MachineName, string Printer, string Tipo, string Numero, string Ano)
+        {
+            return new AlbeTor_ToSQLServer().DocToPrinter(sqlServer, dbName, uid, pwd, Utilizador, MachineName, Printer, Tipo, Numero, Ano);
+        }
     }
 }

@@ -319,7 +319,7 @@ namespace MelneFen
                 sb1.AppendLine("From v_DocAbertoMovPro ");
                 sb1.AppendLine("Where v_DocAbertoMovPro.CliFor='C' and v_DocAbertoMovPro.Terceiro=Clientes.Codigo),'') as UtilDocAberto, ");
                 sb1.AppendLine("IsNull((Select COUNT(NumRegisto) from Clientes_reservas With (NoLock) ");
-                sb1.AppendLine("where CHARINDEX(Convert(varchar (4000), Cliente) , Clientes.Codigo + ';') > 0 ");
+                sb1.AppendLine("where CHARINDEX(Clientes.Codigo + ';', Convert(varchar (4000), Cliente)) > 0 ");
                 sb1.AppendLine("and Data=@Data and Hora>=@HoraIni and Hora<=@HoraFim),0) as ContaReservas, ");
                 sb1.AppendLine("IsNull((Select Count(DocConf.NumRegisto) ");
                 sb1.AppendLine("from MovProduto as MovPro With (NoLock) ");

@@ -185,11 +185,11 @@ namespace MelneFen
                     // line as 1.
                     if (Incrementa)
                     {
-                        QuantNova = (ListLinha[0].QuantNormal) + MainMod.drDecimal(Quant);
+                        QuantNova = (ListLinha[0].QuantNormal) + MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Quant));
                     }
                     else
                     {
-                        QuantNova = (ListLinha[0].QuantNormal) - MainMod.drDecimal(Quant);
+                        QuantNova = (ListLinha[0].QuantNormal) - MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Quant));
                         if (QuantNova <= 0)
                         {
                             QuantNova = 1;
@@ -240,6 +240,7 @@ namespace MelneFen
                 // The incoming quantity uses a dot, and it is converted to the server culture's
                 // separator before it is parsed for the new quantity.
                 Quant = Quant.Replace(".", sdsFormat);
+                ListLinha[0].ObsLinha = Obs;
 
 
                 //atualizar os valores dos impostos

@@ -10,5 +10,44 @@ namespace MelneFen
     {
         [OperationContract]
         string ServiceVersion();
+
+        [OperationContract]
+        string CheckLancaMovPro(string sqlServer, string dbName, string uid, string pwd, string utilizador, string cliente);
+
+        [OperationContract]
+        string CheckPassword(string sqlServer, string dbName, string uid, string pwd, string uidvalid, string pwdvalid, string keyp);
+
+        [OperationContract]
+        string GetListaEstadoCli(string sqlServer, string dbName, string uid, string pwd, string utilizador);
+
+        [OperationContract]
+        string GetListaCliDocsAbertos(string sqlServer, string dbName, string uid, string pwd, string utilizador);
+
+        [OperationContract]
+        string AlteraQuantObsMovPro(string sqlServer, string dbName, string uid, string pwd, int numRegisto, string Quant, bool Incrementa, string Obs, string Utilizador);
+
+        [OperationContract]
+        string PodeAlterarLinha(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Terceiro, string NumRegAltera);
+
+        [OperationContract]
+        string DeleteLinhaMovPro(string sqlServer, string dbName, string uid, string pwd, string listaNumRegisto, string Utilizador, string Terceiro);
+
+        [OperationContract]
+        string CalculaLinha_Totais(string sqlServer, string dbName, string uid, string pwd, string nr, string quantsimula);
+
+        [OperationContract]
+        string SimulaDocAlteraQuant(string sqlServer, string dbName, string uid, string pwd, string listasimula);
+
+        [OperationContract]
+        string MudaDescMesa(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Cliente, string NovaDesc);
+
+        [OperationContract]
+        string MudaMesa(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Cliente, string NovoCliente);
+
+        [OperationContract]
+        string SetPin(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string Pin);
+
+        [OperationContract]
+        string DocToPrinter(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string MachineName, string Printer, string Tipo, string Numero, string Ano);
     }
 }

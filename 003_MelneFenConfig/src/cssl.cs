@@ -62,6 +62,15 @@ namespace MelneFen
             return f_assStr;
         }
 
+        /// <summary>
+        /// A password as Utilizador.Password keeps it, deciphered with the key keyp: the same
+        /// cipher as MainMod.EncryptData / DecryptData. Text that is not such a cipher gives "".
+        /// </summary>
+        public string Decrypt(string passBD, string keyp)
+        {
+            return MainMod.DecryptData(passBD, keyp);
+        }
+
         #endregion
     }
 }
