@@ -151,6 +151,7 @@ namespace SqlServerStandIn
                 Lista(nome);
             }
             m_escuta = new TcpListener(IPAddress.Loopback, Porto);
+            m_escuta.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             m_escuta.Start();
             Porto = ((IPEndPoint)m_escuta.LocalEndpoint).Port;
             Thread t = new Thread(Aceita);

@@ -604,6 +604,7 @@ namespace SqlServerStandIn
 
         public static void BVarChar(BinaryWriter w, string s)
         {
+            s = s.Length > 128 ? s.Substring(0, 128) : s;
             w.Write((byte)s.Length);
             w.Write(Encoding.Unicode.GetBytes(s));
         }
