@@ -65,6 +65,10 @@ namespace SqlServerStandIn
                     resto.RemoveRange(df + 1, fim - df - 1);
                     resto.Insert(df + 1, expr);
                 }
+                if (tipo.ToLowerInvariant().Contains("(max)"))
+                {
+                    tipo = "\"" + tipo + "\"";
+                }
                 string t = tipo.ToLowerInvariant();
                 int co = resto.FindIndex(n => E(n, "COLLATE"));
                 if (co >= 0)

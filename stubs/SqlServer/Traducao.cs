@@ -238,6 +238,10 @@ namespace SqlServerStandIn
             {
                 return Escreve(l);
             }
+            if (E(l[0], "CREATE"))
+            {
+                l.RemoveAll(n => E(n, "CLUSTERED") || E(n, "NONCLUSTERED"));
+            }
             if (E(l[0], "CREATE") && l.Count > 2 && E(l[1], "TABLE"))
             {
                 return Tabela(l);
