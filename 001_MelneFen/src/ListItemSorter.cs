@@ -30,22 +30,22 @@ namespace MelneFen
             // lower case to match.
             if (lvw.ListViewColumns[mcolname.ToLower()].colType == ColumnType.colDateTime)
             {
-                // Values are read by each item's Index, so both items must belong to this list
-                // view.
-                DateTime dt1 = MainMod.drDateTime(lvw.getColumnValue(i1.Index, mcolname, false));
-                DateTime dt2 = MainMod.drDateTime(lvw.getColumnValue(i2.Index, mcolname, false));
+                // Values are read from each item itself: while the list view sorts, an item's Index
+                // is not its place in the list.
+                DateTime dt1 = MainMod.drDateTime(lvw.getColumnValue(i1, mcolname, false));
+                DateTime dt2 = MainMod.drDateTime(lvw.getColumnValue(i2, mcolname, false));
                 retval = DateTime.Compare(dt1, dt2);
             }
             else if (lvw.ListViewColumns[mcolname.ToLower()].colType == ColumnType.colValor)
             {
-                decimal dc1 = MainMod.drDecimal(lvw.getColumnValue(i1.Index, mcolname, false));
-                decimal dc2 = MainMod.drDecimal(lvw.getColumnValue(i2.Index, mcolname, false));
+                decimal dc1 = MainMod.drDecimal(lvw.getColumnValue(i1, mcolname, false));
+                decimal dc2 = MainMod.drDecimal(lvw.getColumnValue(i2, mcolname, false));
                 retval = decimal.Compare(dc1, dc2);
             }
             else
             {
-                string s1 = lvw.getColumnValue(i1.Index, mcolname, true).ToString();
-                string s2 = lvw.getColumnValue(i2.Index, mcolname, true).ToString();
+                string s1 = lvw.getColumnValue(i1, mcolname, true).ToString();
+                string s2 = lvw.getColumnValue(i2, mcolname, true).ToString();
                 // This compares using the current culture and is case-sensitive, not ordinal.
                 retval = string.Compare(s1, s2);
             }
