@@ -16,11 +16,10 @@ namespace MelneFen
     }
 
     /// <summary>
-    /// A column of an eListView: its name, its place among the list view's columns and its kind.
+    /// A column of an eListView: its place among the list view's columns and its kind.
     /// </summary>
     public class eListViewColuna
     {
-        public string Nome;
         public int Indice;
         public ColumnType colType;
     }
@@ -42,7 +41,7 @@ namespace MelneFen
         public void AdicionaColuna(string nome, string titulo, int largura, ColumnType tipo)
         {
             ColumnHeader ch = Columns.Add(nome, titulo, largura);
-            ListViewColumns[nome.ToLower()] = new eListViewColuna { Nome = nome, Indice = ch.Index, colType = tipo };
+            ListViewColumns[nome.ToLower()] = new eListViewColuna { Indice = ch.Index, colType = tipo };
         }
 
         /// <summary>
