@@ -9,5 +9,15 @@ namespace MelneFen
         {
             return MainMod.assembly.GetName().Version.ToString();
         }
+
+        public string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador)
+        {
+            return new AlbeTor_ToSQLite().GetPainelPedidosCliente(sqlServer, dbName, uid, pwd, Zona, utilizador);
+        }
+
+        public string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador)
+        {
+            return new AlbeTor_ToSQLite().GetPainelPedidosCozinha(sqlServer, dbName, uid, pwd, Zona, paraentrega, utilizador);
+        }
     }
 }

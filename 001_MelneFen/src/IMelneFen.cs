@@ -10,5 +10,11 @@ namespace MelneFen
     {
         [OperationContract]
         string ServiceVersion();
+
+        [OperationContract]
+        string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador);
+
+        [OperationContract]
+        string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador);
     }
 }

@@ -456,11 +456,10 @@ namespace MelneFen
                     msgSel.AppendLine(" inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
                     msgSel.AppendLine(" inner Join UtilConfGeral on UtilConfGeral.Utilizador=@utilizador");
                     msgSel.AppendLine(" inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
-                    // ClientesDiv is a list of client codes, each ending in '£'. Adding the
-                    // terminator to the code prevents a match on a longer code. For example, "12£"
-                    // does not match inside "112£"... only where the list starts with or follows
-                    // another '£'.
-                    msgSel.AppendLine(" Where CHARINDEX(HistoricoCopa.Cliente+'£',UtilConfGeral.ClientesDiv)>0 ");
+                    // ClientesDiv is a list of client codes, each ending in '£'. The code is framed
+                    // by '£' on both sides and the list gets a leading '£', so only whole codes
+                    // match: "£12£" is not found in "£112£".
+                    msgSel.AppendLine(" Where CHARINDEX('£'+HistoricoCopa.Cliente+'£','£'+UtilConfGeral.ClientesDiv)>0 ");
                     msgSel.AppendLine(" and Anulacao='N' and isnull(Entregue,'')<>'S' and isnull(Disponivel,'')='S' and PodeImprimir='S' ");
                     // In this branch Zona is not used at all. The selection comes only from the
                     // user's client list.
