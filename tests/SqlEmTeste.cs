@@ -61,9 +61,15 @@ namespace MelneFen.Tests
             }
         }
 
+        /// <summary>
+        /// An open connection to db. Enlist=false: after a SOAP call Mono's WCF client leaves a
+        /// System.Transactions transaction on the calling thread, which SqlClient would try to join.
+        /// </summary>
         public SqlConnection Abre(string db)
         {
-            SqlConnection c = new SqlConnection(MainMod.ConnStrManual(Servidor, db, Login, Password));
+            SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(MainMod.ConnStrManual(Servidor, db, Login, Password));
+            csb.Enlist = false;
+            SqlConnection c = new SqlConnection(csb.ConnectionString);
             c.Open();
             return c;
         }

@@ -28,6 +28,7 @@ namespace SqlServerStandIn
             Ficheiro = ficheiro;
             SQLiteConnectionStringBuilder csb = new SQLiteConnectionStringBuilder();
             csb.DataSource = ficheiro;
+            csb.Enlist = false;     // never join a System.Transactions transaction of the calling thread
             Con = new SQLiteConnection(csb.ToString());
             Con.Flags |= SQLiteConnectionFlags.NoVerifyTypeAffinity | SQLiteConnectionFlags.NoVerifyTextAffinity;
             Con.Open();
