@@ -443,7 +443,7 @@ namespace SqlServerStandIn
                         Done(0x0010 | mais, 0xC1, r.Linhas.Count);
                         continue;
                     }
-                    string verbo = Regex.Match(instrucoes[i], @"^\s*(\w+)").Groups[1].Value.ToLowerInvariant();
+                    string verbo = Regex.Match(instrucoes[i], @"^(?:\s|--[^\n]*|/\*.*?\*/)*(\w+)", RegexOptions.Singleline).Groups[1].Value.ToLowerInvariant();
                     int cmd = verbo == "insert" || verbo == "replace" ? 0xC3 : verbo == "delete" ? 0xC4 : verbo == "update" ? 0xC5 : 0;
                     Done((cmd != 0 ? 0x0010 : 0) | mais, cmd, cmd != 0 ? r.Alteradas : 0);
                 }
