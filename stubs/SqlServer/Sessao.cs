@@ -81,18 +81,19 @@ namespace SqlServerStandIn
                     Envia();
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
-            }
-            catch (SocketException)
-            {
-            }
-            catch (ObjectDisposedException)
-            {
+                // the client went away (or sent what this stand-in cannot read): the session ends
             }
             finally
             {
-                Termina(false);
+                try
+                {
+                    Termina(false);
+                }
+                catch (Exception)
+                {
+                }
                 m_cliente.Close();
             }
         }
@@ -545,26 +546,28 @@ namespace SqlServerStandIn
             }
             lock (b)
             {
-                string erro = null;
                 try
                 {
                     if (!b.Con.AutoCommit)
                     {
                         b.Corre(confirma ? "COMMIT" : "ROLLBACK", null);
                     }
+                    return null;
                 }
                 catch (Exception e)
                 {
-                    erro = e.Message;
                     if (!b.Con.AutoCommit)
                     {
                         b.Corre("ROLLBACK", null);
                     }
+                    return e.Message;
                 }
-                b.Dono = null;
-                m_trans = null;
-                Monitor.PulseAll(b);
-                return erro;
+                finally
+                {
+                    b.Dono = null;
+                    m_trans = null;
+                    Monitor.PulseAll(b);
+                }
             }
         }
 
