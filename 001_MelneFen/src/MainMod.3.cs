@@ -188,6 +188,8 @@ namespace MelneFen
             csb.InitialCatalog = db;
             csb.UserID = uid;
             csb.Password = pwd;
+            // The code runs its own SqlTransactions; none joins an ambient System.Transactions one.
+            csb.Enlist = false;
             return csb.ConnectionString;
         }
 
