@@ -4,8 +4,6 @@
 // each group: prefixes and table hints, functions, Top n, '+' and comparisons.
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
-using System.Globalization;
 using System.Text;
 
 namespace SqlServerStandIn
