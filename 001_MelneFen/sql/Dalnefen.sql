@@ -109,7 +109,11 @@ GO
 -- Suppliers.
 CREATE TABLE Fornece (
     Codigo varchar(10) NULL, Impostos varchar(50) NULL, ArreIvaLin smallint NULL, DecIvaLin smallint NULL,
-    ArreIvaGeral smallint NULL, DecIvaGeral smallint NULL
+    ArreIvaGeral smallint NULL, DecIvaGeral smallint NULL,
+    ArreValor smallint NULL, ArreIva smallint NULL, ArreDesc smallint NULL, ArreMerLin smallint NULL,
+    ArreDescLin smallint NULL, ArreMerGeral smallint NULL, ArreDescGeral smallint NULL, ArreTotalGeral smallint NULL,
+    DecValor smallint NULL, DecIva smallint NULL, DecDesc smallint NULL, DecMerLin smallint NULL,
+    DecDescLin smallint NULL, DecMerGeral smallint NULL, DecDescGeral smallint NULL, DecTotalGeral smallint NULL
 )
 GO
 -- Kitchen and bar order tickets.
@@ -551,4 +555,46 @@ GO
 CREATE VIEW v_TabPostal AS
 SELECT TabPostal.Codigo, TabPostal.Descricao
 FROM TabPostal
+GO
+
+-- Order pad (issue 4): the rules MainMod reads that the code names no table for.
+-- VerTabDescontos: the discount rule in force for a product, third party and document type
+-- ('' = any) on a date and time; TpDesconto '' or 'P' lets quantity discounts apply.
+CREATE TABLE TabDescontos (
+    NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nome varchar(50) NOT NULL DEFAULT '',
+    TpDesconto varchar(1) NOT NULL DEFAULT '',
+    Produto varchar(15) NOT NULL DEFAULT '',
+    Terceiro varchar(10) NOT NULL DEFAULT '',
+    TipoMov varchar(3) NOT NULL DEFAULT '',
+    DataIni varchar(10) NOT NULL DEFAULT '',
+    DataFim varchar(10) NOT NULL DEFAULT '9999-12-31',
+    HoraIni varchar(5) NOT NULL DEFAULT '00:00',
+    HoraFim varchar(5) NOT NULL DEFAULT '23:59',
+    DescontoPer money NOT NULL DEFAULT 0,
+    DescRegraTot money NOT NULL DEFAULT 0,
+    DescAcumulado money NOT NULL DEFAULT 0,
+    DescPromocao money NOT NULL DEFAULT 0,
+    Imprime varchar(100) NOT NULL DEFAULT ''
+)
+GO
+-- DescontosProQuant: the three discounts of a product from a quantity on, for one third party or
+-- for all ('').
+CREATE TABLE TabDescontosQuant (
+    NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Produto varchar(15) NOT NULL,
+    Terceiro varchar(10) NOT NULL DEFAULT '',
+    QuantMinima money NOT NULL DEFAULT 0,
+    Desconto1 money NOT NULL DEFAULT 0,
+    Desconto2 money NOT NULL DEFAULT 0,
+    Desconto3 money NOT NULL DEFAULT 0
+)
+GO
+-- ProducaoFAC: the recipe a sold product is produced from, per unit of the product.
+CREATE TABLE ProducaoFAC (
+    NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Produto varchar(15) NOT NULL,
+    Componente varchar(15) NOT NULL,
+    Quantidade decimal(18,3) NOT NULL DEFAULT 0
+)
 GO
