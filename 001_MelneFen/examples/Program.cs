@@ -18,8 +18,11 @@ namespace MelneFen.Exemplos
                 case "listitemsorter":
                     Application.Run(new ExemploListItemSorter());
                     return 0;
+                case "pagamentos":
+                    Application.Run(new ExemploPagamentos(args[1], args[2], args[3], args[4]));
+                    return 0;
             }
-            Console.WriteLine("Uso: mono Exemplos.exe ListItemSorter");
+            Console.WriteLine("Uso: mono Exemplos.exe ListItemSorter | Pagamentos SERVIDOR BASE LOGIN PASSWORD");
             return 1;
         }
     }

@@ -91,14 +91,32 @@ CREATE TABLE DadosTransporte (
     Descarga_Pais varchar(2) NULL, Saft_Afecta varchar(1) NULL
 )
 GO
--- Electronic payment settings; copied whole to the pads. Its columns come with the payment helpers.
+-- Electronic payment settings (cEPagamentos.Init reads the row of a Codigo); copied whole to the pads.
+-- Timeouts are in seconds, TempoMsgVermelha in milliseconds.
 CREATE TABLE ECU4_EPagamentos_Configura (
-    NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY
+    NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Codigo varchar(10) NULL,
+    SIBS_Endpoint varchar(255) NULL, SIBS_Token varchar(2000) NULL, SIBS_ClientID varchar(100) NULL,
+    SIBS_TerminalID int NULL, SIBS_PaymentTimeoutSecs int NULL,
+    IFTP_MBWayKey varchar(50) NULL, IFTP_BackOfficeKey varchar(50) NULL, IFTP_Endpoint_MBW varchar(255) NULL,
+    IFTP_Endpoint_DEV varchar(255) NULL, IFTP_Endpoint_GetPayments varchar(255) NULL, IFTP_PaymentTimeoutSecs int NULL,
+    TempoMsgVermelha int NULL
 )
 GO
+-- The electronic payments, refunds (TipoReg '1') and cancellations (TipoReg '2') sent to the gateways.
 CREATE TABLE ECU4_EPagamentos_Transactions (
     TransactionID varchar(50) NULL, Tipo varchar(3) NULL, Numero varchar(8) NULL, Ano varchar(4) NULL,
-    TransactionTipo varchar(10) NULL, STransactionTimeStamp varchar(50) NULL, EstadoElsif varchar(50) NULL
+    TransactionTipo varchar(10) NULL, STransactionTimeStamp varchar(50) NULL, EstadoElsif varchar(50) NULL,
+    TipoReg varchar(1) NULL, DataHora datetime NULL, Valor money NULL, Entidade varchar(10) NULL, Referencia varchar(20) NULL,
+    LastStatus varchar(50) NULL, DataValidade varchar(30) NULL, Devolucao smallint NULL, TransactionIDOrig varchar(50) NULL,
+    MerchantTransactionID varchar(50) NULL, Telemovel varchar(20) NULL, Email varchar(100) NULL, Cancelado smallint NULL,
+    Devolvida smallint NULL DEFAULT 0
+)
+GO
+-- The bodies sent to (Sentido 'E') and received from ('R') the payment gateways.
+CREATE TABLE ECU4_EPagamentos_Transactions_Debug (
+    NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    TransactionID varchar(50) NULL, Sentido varchar(1) NULL, DataHora datetime NULL, Corpo text NULL
 )
 GO
 CREATE TABLE ECU4_SIBSGateway_Transactions (
