@@ -9,5 +9,15 @@ namespace MelneFen
         {
             return MainMod.assembly.GetName().Version.ToString();
         }
+
+        public string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize, int mvNum)
+        {
+            return new AlbeTor_ToSQLite().GetTabelas(sqlServer, dbName, uid, pwd, ListaTabelas, Pars, ftSize, mvNum);
+        }
+
+        public string SQLToSQLite(string i_pp, string i_ser, string i_db, string i_l, string i_p, string imgSize, string ftSize, string usaFichasCli)
+        {
+            return new AlbeTor_ToSQLite().SQLToSQLite(i_pp, i_ser, i_db, i_l, i_p, imgSize, ftSize, usaFichasCli);
+        }
     }
 }

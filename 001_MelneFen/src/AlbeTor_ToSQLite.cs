@@ -213,7 +213,6 @@ namespace MelneFen
                             cmdSQLite.Dispose();
                             connSQL.Close();
                             connSQL.Dispose();
-                            connSQLite_.Close();
                             connSQLite_.Dispose();
                             return Result;
                         }
@@ -221,15 +220,14 @@ namespace MelneFen
                     else if (tab == "movcliente")
                     {
                         // CopiaMovCliente closes and disposes both connections itself when it
-                        // fails. The cleanup below therefore runs again on objects that are
-                        // already closed.
+                        // fails. The cleanup below therefore only disposes them again (Close
+                        // on a disposed SQLite connection throws).
                         Result = CopiaMovCliente(connSQL, connSQLite_, cliente, tipo, numero, data);
                         if (Result.Trim() != "")
                         {
                             cmdSQLite.Dispose();
                             connSQL.Close();
                             connSQL.Dispose();
-                            connSQLite_.Close();
                             connSQLite_.Dispose();
                             return Result;
                         }
@@ -438,8 +436,8 @@ namespace MelneFen
             sqlIn.Append("@Contribuinte, @Tipo, @TipoDesc, ");
             sqlIn.Append("@Data, @Tipo, @Numero, @Vendedor, ");
             sqlIn.Append("@VendedorDesc, ");
-            sqlIn.Append("@Tabiva1, @Tabiva2, @Tabiva3, @Tabiva4, @Tabiva5, @Tabiva6, ");
-            sqlIn.Append("@Tabiva1MotivoIse, @Tabiva2MotivoIse, @Tabiva3MotivoIse, @Tabiva4MotivoIse, @Tabiva5MotivoIse, @Tabiva6MotivoIse, ");
+            sqlIn.Append("@TabIva1, @TabIva2, @TabIva3, @TabIva4, @TabIva5, @TabIva6, ");
+            sqlIn.Append("@TabIva1MotivoIse, @TabIva2MotivoIse, @TabIva3MotivoIse, @TabIva4MotivoIse, @TabIva5MotivoIse, @TabIva6MotivoIse, ");
             sqlIn.Append("@TaxIva1, @TaxIva2, @TaxIva3, @TaxIva4, @TaxIva5, @TaxIva6, ");
             sqlIn.Append("@Valor1, @Valor2, @Valor3, @Valor4, @Valor5, @Valor6, ");
             sqlIn.Append("@ValIva1, @ValIva2, @ValIva3, @ValIva4, @ValIva5, @ValIva6, ");

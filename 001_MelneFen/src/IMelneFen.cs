@@ -10,5 +10,11 @@ namespace MelneFen
     {
         [OperationContract]
         string ServiceVersion();
+
+        [OperationContract]
+        string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize, int mvNum);
+
+        [OperationContract]
+        string SQLToSQLite(string i_pp, string i_ser, string i_db, string i_l, string i_p, string imgSize, string ftSize, string usaFichasCli);
     }
 }
