@@ -10,6 +10,16 @@ namespace MelneFen
             return MainMod.assembly.GetName().Version.ToString();
         }
 
+        public string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador)
+        {
+            return new AlbeTor_ToSQLite().GetPainelPedidosCliente(sqlServer, dbName, uid, pwd, Zona, utilizador);
+        }
+
+        public string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador)
+        {
+            return new AlbeTor_ToSQLite().GetPainelPedidosCozinha(sqlServer, dbName, uid, pwd, Zona, paraentrega, utilizador);
+        }
+
         public string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize, int mvNum)
         {
             return new AlbeTor_ToSQLite().GetTabelas(sqlServer, dbName, uid, pwd, ListaTabelas, Pars, ftSize, mvNum);

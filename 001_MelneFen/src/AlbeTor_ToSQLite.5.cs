@@ -15,7 +15,13 @@ namespace MelneFen
         /// </summary>
         private string CriaDBVebaTransf(string db, string uid, ref string filecreated, SqlConnection connSQL)
         {
-            string FileDBName = String.Format(@"{0}\{1}_{2}_{3}.db3", MainMod.GetServerBasePath(), db, uid, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
+            string baseServerFolder = MainMod.GetServerBasePath();
+            string FileDBName = String.Format(@"{0}\{1}_{2}_{3}.db3", baseServerFolder, db, uid, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
+            // db e uid vêm do pedido: o ficheiro tem de ficar na pasta base.
+            if (!FicheiroNaPasta(baseServerFolder, FileDBName))
+            {
+                return "exp_Invalid database file name";
+            }
             if (System.IO.File.Exists(FileDBName))
             {
                 MainMod.Espera(1000);

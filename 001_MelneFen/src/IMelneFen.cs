@@ -12,6 +12,12 @@ namespace MelneFen
         string ServiceVersion();
 
         [OperationContract]
+        string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador);
+
+        [OperationContract]
+        string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador);
+
+        [OperationContract]
         string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize, int mvNum);
 
         [OperationContract]
