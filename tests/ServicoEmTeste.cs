@@ -61,6 +61,12 @@ namespace MelneFen.Tests
         {
             try { m_fabrica.Abort(); } catch { }
             m_servico.Para();
+            // A run of the update check that is under way restarts its timer: stop it for good.
+            System.Timers.Timer tmr = (System.Timers.Timer)typeof(AlbeTorWinSrv.AlbeTorWinService).GetField("tmrUpdate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m_servico);
+            if (tmr != null)
+            {
+                tmr.Dispose();
+            }
             try { Directory.Delete(Pasta, true); } catch { }
         }
     }

@@ -133,13 +133,13 @@ namespace AlbeTorWinSrv
             string FileName = "SetupMelneFen-Silent.exe";
             string serverURL = string.Format("pda/Android/MelneFen/{0}", FileName);
             //Pasta Local das Actualizações
-            string LocalPath = string.Format("{0}\\ServiceUpdate", mSettingsDir);
+            string LocalPath = Path.Combine(mSettingsDir, "ServiceUpdate");
             if (!Directory.Exists(LocalPath))
             {
                 Directory.CreateDirectory(LocalPath);
             }
             //Nome do Ficheiro Local
-            string LocalFile = string.Format("{0}\\{1}", LocalPath, FileName);
+            string LocalFile = Path.Combine(LocalPath, FileName);
             //Versão do Serviço no Servidor de Actualizações
             string servUploadDt = "";
             try
