@@ -429,6 +429,7 @@ namespace AlbeTorWinSrv
                     }
                     //Parar Servico
                     Stop();
+                    return;
                 }
 
             }
