@@ -74,5 +74,15 @@ namespace MelneFen
         {
             return new AlbeTor_ToSQLServer().DocToPrinter(sqlServer, dbName, uid, pwd, Utilizador, MachineName, Printer, Tipo, Numero, Ano);
         }
+
+        public string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador)
+        {
+            return new AlbeTor_ToSQLite().GetPainelPedidosCliente(sqlServer, dbName, uid, pwd, Zona, utilizador);
+        }
+
+        public string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador)
+        {
+            return new AlbeTor_ToSQLite().GetPainelPedidosCozinha(sqlServer, dbName, uid, pwd, Zona, paraentrega, utilizador);
+        }
     }
 }

@@ -49,5 +49,11 @@ namespace MelneFen
 
         [OperationContract]
         string DocToPrinter(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string MachineName, string Printer, string Tipo, string Numero, string Ano);
+
+        [OperationContract]
+        string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador);
+
+        [OperationContract]
+        string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador);
     }
 }
