@@ -23,6 +23,12 @@ CREATE TABLE AtribuiIvaCaixa (
     TabIva varchar(2) NULL, Incidencia money NULL, Montante money NULL, ValorIRS money NULL
 )
 GO
+-- The RSA key that signs the documents (Base64 parameters); the newest Versao signs.
+CREATE TABLE ChaveAssinatura (
+    Versao int NULL, Modulus varchar(1000) NULL, Exponent varchar(1000) NULL, P varchar(1000) NULL, Q varchar(1000) NULL,
+    DP varchar(1000) NULL, DQ varchar(1000) NULL, InverseQ varchar(1000) NULL, D varchar(1000) NULL
+)
+GO
 CREATE TABLE Clientes (
     NumRegisto int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Codigo varchar(10) NULL, Descricao varchar(90) NULL, DescricaoOutra varchar(100) NULL, Deferencia varchar(10) NULL,
@@ -503,7 +509,8 @@ GO
 CREATE TABLE TabTipoMov (
     Codigo varchar(3) NULL, Descricao varchar(30) NULL, Modulo varchar(2) NULL, TipoMovClassifica varchar(5) NULL,
     GuiaTransp smallint NULL, AutoFacturacao smallint NULL, SAFT_DocResumo smallint NULL,
-    AfectaCli varchar(2) NULL, AfectaCaixa varchar(2) NULL, AfectaBan varchar(2) NULL, AfectaStk varchar(2) NULL
+    AfectaCli varchar(2) NULL, AfectaCaixa varchar(2) NULL, AfectaBan varchar(2) NULL, AfectaStk varchar(2) NULL,
+    PedeSujeitoPassivo smallint NULL, UltimoNumero int NULL, AnoUltimoNumero varchar(4) NULL
 )
 GO
 -- AT validation code of each series and year.

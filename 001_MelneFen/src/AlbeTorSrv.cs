@@ -84,5 +84,35 @@ namespace MelneFen
         {
             return new AlbeTor_ToSQLite().GetPainelPedidosCozinha(sqlServer, dbName, uid, pwd, Zona, paraentrega, utilizador);
         }
+
+        public string PodeEliminarLinha(string sqlServer, string dbName, string uid, string pwd, string id)
+        {
+            return new AlbeTor_ToSQLServer().PodeEliminarLinha(sqlServer, dbName, uid, pwd, id);
+        }
+
+        public string EntregaPedidosProntos(string sqlServer, string dbName, string uid, string pwd, string listapedidos)
+        {
+            return new AlbeTor_ToSQLServer().EntregaPedidosProntos(sqlServer, dbName, uid, pwd, listapedidos);
+        }
+
+        public string CheckPedidosProntos(string sqlServer, string dbName, string uid, string pwd, string utilizador)
+        {
+            return new AlbeTor_ToSQLServer().CheckPedidosProntos(sqlServer, dbName, uid, pwd, utilizador);
+        }
+
+        public string PedidosCozinhaPronto(string sqlServer, string dbName, string uid, string pwd, string numeropedido, string datapedido, string disponivel, string nrhistcopa, string zonaconfig)
+        {
+            return new AlbeTor_ToSQLServer().PedidosCozinhaPronto(sqlServer, dbName, uid, pwd, numeropedido, datapedido, disponivel, nrhistcopa, zonaconfig);
+        }
+
+        public string FechaDocCli(string sqlServer, string dbName, string uid, string pwd, string keyp, string TipoMov, string Utilizador, string Cliente, string CliFecha, string CliFechaDesc, string CliFechaMorada, string CliFechaLocal, string CliFechaCodPostal, string CliFechaDefere, string CliFechaContrib, string LocalCarga, string LocalDescarga, string CliFechaPais, string CliPagaComo, string Entregou, string Observacoes, string ListaNumRegFechar, string iSujeitoPassivo)
+        {
+            return new AlbeTor_ToSQLServer().FechaDocCli(sqlServer, dbName, uid, pwd, keyp, TipoMov, Utilizador, Cliente, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, LocalCarga, LocalDescarga, CliFechaPais, CliPagaComo, Entregou, Observacoes, ListaNumRegFechar, iSujeitoPassivo);
+        }
+
+        public string FechaDocCli2(string sqlServer, string dbName, string uid, string pwd, string keyp, string TipoMov, string Utilizador, string Cliente, string CliFecha, string CliFechaDesc, string CliFechaMorada, string CliFechaLocal, string CliFechaCodPostal, string CliFechaDefere, string CliFechaContrib, string LocalCarga, string LocalDescarga, string CliFechaPais, string CliPagaComo, string Entregou, string Observacoes, string ListaNumRegQuantFechar, string iSujeitoPassivo, string iSetRGPD, string iRGPD_Value, string iMbWayTlm)
+        {
+            return new AlbeTor_ToSQLServer().FechaDocCli2(sqlServer, dbName, uid, pwd, keyp, TipoMov, Utilizador, Cliente, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, LocalCarga, LocalDescarga, CliFechaPais, CliPagaComo, Entregou, Observacoes, ListaNumRegQuantFechar, iSujeitoPassivo, iSetRGPD, iRGPD_Value, iMbWayTlm);
+        }
     }
 }

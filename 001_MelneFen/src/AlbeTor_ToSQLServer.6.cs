@@ -452,7 +452,7 @@ namespace MelneFen
                         int NumRegNovo = MeteNoMovPro(CmdNovo, DrMov["Codigo"].ToString(), DrMov["Descricao"].ToString(), TipoMov, "", DestPeriodo, DestAno,
                             MainMod.drDecimal(DrMov["preco"]), MainMod.drDecimal(DrMov["QuantNormal"]), DrMov["IvaTabela"].ToString(),
                             MainMod.drDecimal(DrMov["IvaTaxa"]), MainMod.drDecimal(DrMov["ValorIva"]),
-                            MainMod.drDecimal(DrMov["DescontoPer1"]), MainMod.drDecimal(DrMov["DescontoPer2"]), MainMod.drDecimal(DrMov["DescontoPer2"]),
+                            MainMod.drDecimal(DrMov["DescontoPer1"]), MainMod.drDecimal(DrMov["DescontoPer2"]), MainMod.drDecimal(DrMov["DescontoPer3"]),
                             MainMod.drDecimal(DrMov["DescontoPerGeral"]), MainMod.drDecimal(DrMov["ValDescontoGeral"]),
                             MainMod.drDecimal(DrMov["ValDesconto1"]), MainMod.drDecimal(DrMov["ValDesconto2"]), MainMod.drDecimal(DrMov["ValDesconto3"]),
                             MainMod.drDecimal(DrMov["TotalDesconto"]), MainMod.drDecimal(DrMov["ValDespesa"]), MainMod.drDecimal(DrMov["DespesaPer"]),
@@ -735,7 +735,7 @@ namespace MelneFen
                     CmdTotals.ExecuteNonQuery();
                     CmdTotals.CommandText = "Update ImpostosMovProduto Set Tipo=@Tipo, Numero=@Numero, Ano=@Ano Where Identifica = (Select Identifica from MovProduto With (NoLock) Where MovProduto.NumRegisto=@NumRegisto)";
                     CmdTotals.ExecuteNonQuery();
-                    CmdTotals.CommandText = "Update MovProdutoOutrosDados Set Tipo=@Tipo, Numero=@Numero, Ano=@Ano Where Identifica = (Select Identifica from MovProduto With (NoLock) Where MovProduto.NumRegisto=@NumRegisto)";
+                    CmdTotals.CommandText = "Update MovProdutoOutrosDados Set Tipo=@Tipo, Numero=@Numero, Ano=@Ano Where IdentificaMP = (Select Identifica from MovProduto With (NoLock) Where MovProduto.NumRegisto=@NumRegisto)";
                     CmdTotals.ExecuteNonQuery();
                 }
 

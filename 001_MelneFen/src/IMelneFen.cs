@@ -55,5 +55,23 @@ namespace MelneFen
 
         [OperationContract]
         string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador);
+
+        [OperationContract]
+        string PodeEliminarLinha(string sqlServer, string dbName, string uid, string pwd, string id);
+
+        [OperationContract]
+        string EntregaPedidosProntos(string sqlServer, string dbName, string uid, string pwd, string listapedidos);
+
+        [OperationContract]
+        string CheckPedidosProntos(string sqlServer, string dbName, string uid, string pwd, string utilizador);
+
+        [OperationContract]
+        string PedidosCozinhaPronto(string sqlServer, string dbName, string uid, string pwd, string numeropedido, string datapedido, string disponivel, string nrhistcopa, string zonaconfig);
+
+        [OperationContract]
+        string FechaDocCli(string sqlServer, string dbName, string uid, string pwd, string keyp, string TipoMov, string Utilizador, string Cliente, string CliFecha, string CliFechaDesc, string CliFechaMorada, string CliFechaLocal, string CliFechaCodPostal, string CliFechaDefere, string CliFechaContrib, string LocalCarga, string LocalDescarga, string CliFechaPais, string CliPagaComo, string Entregou, string Observacoes, string ListaNumRegFechar, string iSujeitoPassivo);
+
+        [OperationContract]
+        string FechaDocCli2(string sqlServer, string dbName, string uid, string pwd, string keyp, string TipoMov, string Utilizador, string Cliente, string CliFecha, string CliFechaDesc, string CliFechaMorada, string CliFechaLocal, string CliFechaCodPostal, string CliFechaDefere, string CliFechaContrib, string LocalCarga, string LocalDescarga, string CliFechaPais, string CliPagaComo, string Entregou, string Observacoes, string ListaNumRegQuantFechar, string iSujeitoPassivo, string iSetRGPD, string iRGPD_Value, string iMbWayTlm);
     }
 }
