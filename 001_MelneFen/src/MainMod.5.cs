@@ -224,7 +224,7 @@ namespace MelneFen
             if (total > limite)
             {
                 msgErro = string.Format("O total da fatura simplificada não pode passar de {0}{1}.\r\nEmita uma fatura.",
-                    FDNum1(limite, 2), sujeitoPassivo == 1 ? " para um sujeito passivo de IVA" : "");
+                    limite.ToString("N2"), sujeitoPassivo == 1 ? " para um sujeito passivo de IVA" : "");
                 return false;
             }
             return true;
