@@ -513,8 +513,8 @@ namespace MelneFen
                 }
 
 
-                // Runs on Conn, outside the transaction, so it does not see the uncommitted
-                // changes made above.
+                // Runs on Conn, outside the transaction; it reads with NoLock, so it sees the lines
+                // as retyped above.
                 if (!MainMod.VerLancamentosNegDoc(Conn, TipoMov, "", "C", CliFecha, true, ref MsgErro))
                 {
                     Conn.Close(); Conn.Dispose();
