@@ -12,12 +12,6 @@ namespace MelneFen
         string ServiceVersion();
 
         [OperationContract]
-        string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador);
-
-        [OperationContract]
-        string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador);
-
-        [OperationContract]
         string CheckLancaMovPro(string sqlServer, string dbName, string uid, string pwd, string utilizador, string cliente);
 
         [OperationContract]
@@ -57,9 +51,33 @@ namespace MelneFen
         string DocToPrinter(string sqlServer, string dbName, string uid, string pwd, string Utilizador, string MachineName, string Printer, string Tipo, string Numero, string Ano);
 
         [OperationContract]
+        string GetPainelPedidosCliente(string sqlServer, string dbName, string uid, string pwd, string Zona, string utilizador);
+
+        [OperationContract]
+        string GetPainelPedidosCozinha(string sqlServer, string dbName, string uid, string pwd, string Zona, bool paraentrega, string utilizador);
+
+        [OperationContract]
         string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize, int mvNum);
 
         [OperationContract]
         string SQLToSQLite(string i_pp, string i_ser, string i_db, string i_l, string i_p, string imgSize, string ftSize, string usaFichasCli);
+
+        [OperationContract]
+        string PodeEliminarLinha(string sqlServer, string dbName, string uid, string pwd, string id);
+
+        [OperationContract]
+        string EntregaPedidosProntos(string sqlServer, string dbName, string uid, string pwd, string listapedidos);
+
+        [OperationContract]
+        string CheckPedidosProntos(string sqlServer, string dbName, string uid, string pwd, string utilizador);
+
+        [OperationContract]
+        string PedidosCozinhaPronto(string sqlServer, string dbName, string uid, string pwd, string numeropedido, string datapedido, string disponivel, string nrhistcopa, string zonaconfig);
+
+        [OperationContract]
+        string FechaDocCli(string sqlServer, string dbName, string uid, string pwd, string keyp, string TipoMov, string Utilizador, string Cliente, string CliFecha, string CliFechaDesc, string CliFechaMorada, string CliFechaLocal, string CliFechaCodPostal, string CliFechaDefere, string CliFechaContrib, string LocalCarga, string LocalDescarga, string CliFechaPais, string CliPagaComo, string Entregou, string Observacoes, string ListaNumRegFechar, string iSujeitoPassivo);
+
+        [OperationContract]
+        string FechaDocCli2(string sqlServer, string dbName, string uid, string pwd, string keyp, string TipoMov, string Utilizador, string Cliente, string CliFecha, string CliFechaDesc, string CliFechaMorada, string CliFechaLocal, string CliFechaCodPostal, string CliFechaDefere, string CliFechaContrib, string LocalCarga, string LocalDescarga, string CliFechaPais, string CliPagaComo, string Entregou, string Observacoes, string ListaNumRegQuantFechar, string iSujeitoPassivo, string iSetRGPD, string iRGPD_Value, string iMbWayTlm);
     }
 }
