@@ -40,12 +40,20 @@ namespace MelneFen.Tests
             Directory.CreateDirectory(Pasta);
             ServiceConfig.SaveConfigura("127.0.0.1", Porto, Pasta, urlActualizacoes, servidores, "");
             m_servico.Inicia();
+            m_fabrica = Fabrica(Porto);
+            Cliente = m_fabrica.CreateChannel();
+        }
+
+        /// <summary>
+        /// A client factory of the endpoint that a service on this port hosts.
+        /// </summary>
+        public static ChannelFactory<IMelneFen> Fabrica(int porto)
+        {
             BasicHttpBinding binding = new BasicHttpBinding();
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.Namespace = "http://pt.jalridor.dalnefen/melnefen";
-            m_fabrica = new ChannelFactory<IMelneFen>(binding, new EndpointAddress(string.Format("http://127.0.0.1:{0}/MelneFen", Porto)));
-            Cliente = m_fabrica.CreateChannel();
+            return new ChannelFactory<IMelneFen>(binding, new EndpointAddress(string.Format("http://127.0.0.1:{0}/MelneFen", porto)));
         }
 
         public static int PortoLivre()
