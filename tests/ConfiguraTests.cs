@@ -151,6 +151,40 @@ namespace MelneFen.Tests
         }
 
         [Fact]
+        public void ServidorDeActualizacoesETestadoEGravadoCifrado()
+        {
+            frmConfigura f = Abre();
+            ListView lista = Campo<ListView>(f, "lvwUpdServers");
+            frmConfiguraIns ins = new frmConfiguraIns(lista, "N", "PT", true);
+            Campo<TextBox>(ins, "txtSQLServer").Text = SqlEmTeste.Instancia.Servidor;
+            Campo<TextBox>(ins, "txtLogin").Text = SqlEmTeste.Login;
+            Campo<TextBox>(ins, "txtPassword").Text = "errada";
+            Assert.StartsWith("Não foi possível estabelecer a ligação ao servidor indicado!", Mensagem(() => Clica(ins, "butOk_Click")));
+            Assert.Equal(0, lista.Items.Count);
+
+            Campo<TextBox>(ins, "txtPassword").Text = SqlEmTeste.Password;
+            Assert.Equal("", Mensagem(() => Clica(ins, "butOk_Click")));
+            Assert.Equal(1, lista.Items.Count);
+            Assert.NotEqual(SqlEmTeste.Password, lista.Items[0].SubItems[3].Text);
+
+            // The same server again is refused.
+            ins = new frmConfiguraIns(lista, "N", "PT", true);
+            Campo<TextBox>(ins, "txtSQLServer").Text = SqlEmTeste.Instancia.Servidor.ToUpper();
+            Campo<TextBox>(ins, "txtLogin").Text = SqlEmTeste.Login;
+            Campo<TextBox>(ins, "txtPassword").Text = SqlEmTeste.Password;
+            Assert.Equal("Já existe uma configuração para este servidor!", Mensagem(() => Clica(ins, "butOk_Click")));
+
+            Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
+            f.Close();
+            string dir = "", host = "", path = "", url = "", versao = "";
+            int porto = 0;
+            Dictionary<string, UpdateSQLServer> lidos = null;
+            ServiceConfig.ReadConfig(ref dir, ref host, ref porto, ref path, ref url, ref lidos, ref versao);
+            UpdateSQLServer lido = lidos[SqlEmTeste.Instancia.Servidor.ToLower()];
+            Assert.Equal(SqlEmTeste.Password, MainMod.DecryptData(lido.Pwd, MainMod.P.ToString()));
+        }
+
+        [Fact]
         public void IniciarEPararSeguemOEstadoDoServico()
         {
             frmConfigura f = Abre();
