@@ -51,7 +51,7 @@ namespace MelneFen.Tests
             t.Interval = 100;
             t.Tick += delegate
             {
-                foreach (Form f in Application.OpenForms)
+                foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
                 {
                     if (f.GetType().Name == "MessageBoxForm")
                     {
@@ -106,33 +106,62 @@ namespace MelneFen.Tests
             }, 15);
         }
 
-        private static frmConfigura Abre()
+        /// <summary>
+        /// Opens the window on a thread of its own, as the program does, and runs corpo there; the
+        /// window is closed at the end and its service poll stopped (it is not disposed with the
+        /// window, and would otherwise start or stop the service of a later test).
+        /// </summary>
+        private static void NaJanela(Action<frmConfigura> corpo)
         {
-            frmConfigura f = new frmConfigura();
-            f.Show();
-            Application.DoEvents();
-            return f;
+            Exception erro = null;
+            System.Threading.Thread t = new System.Threading.Thread(delegate ()
+            {
+                frmConfigura f = new frmConfigura();
+                try
+                {
+                    f.Show();
+                    Application.DoEvents();
+                    corpo(f);
+                }
+                catch (Exception ex)
+                {
+                    erro = ex;
+                }
+                Campo<Timer>(f, "tmrRefreshService").Stop();
+                if (!f.IsDisposed)
+                {
+                    f.Close();
+                }
+            });
+            t.SetApartmentState(System.Threading.ApartmentState.STA);
+            t.Start();
+            t.Join();
+            if (erro != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(erro).Throw();
+            }
         }
 
         [Fact]
         public void GravarEscreveAsDefinicoes()
         {
-            frmConfigura f = Abre();
-            Assert.Equal(m_porto.ToString(), Campo<TextBox>(f, "txtPortNumber").Text);
-            Campo<TextBox>(f, "txtHostName").Text = "localhost";
-            Campo<TextBox>(f, "txtPortNumber").Text = "8123";
-            Campo<TextBox>(f, "txtJalridorURL").Text = "http://localhost:9/upd";
-            Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
-            f.Close();
+            NaJanela(delegate (frmConfigura f)
+            {
+                Assert.Equal(m_porto.ToString(), Campo<TextBox>(f, "txtPortNumber").Text);
+                Campo<TextBox>(f, "txtHostName").Text = "localhost";
+                Campo<TextBox>(f, "txtPortNumber").Text = "8123";
+                Campo<TextBox>(f, "txtJalridorURL").Text = "http://localhost:9/upd";
+                Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
 
-            string dir = "", host = "", path = "", url = "", versao = "";
-            int porto = 0;
-            Dictionary<string, UpdateSQLServer> lidos = null;
-            Assert.True(ServiceConfig.ReadConfig(ref dir, ref host, ref porto, ref path, ref url, ref lidos, ref versao));
-            Assert.Equal("localhost", host);
-            Assert.Equal(8123, porto);
-            Assert.Equal(m_pasta, path);
-            Assert.Equal("http://localhost:9/upd/", url);
+                string dir = "", host = "", path = "", url = "", versao = "";
+                int porto = 0;
+                Dictionary<string, UpdateSQLServer> lidos = null;
+                Assert.True(ServiceConfig.ReadConfig(ref dir, ref host, ref porto, ref path, ref url, ref lidos, ref versao));
+                Assert.Equal("localhost", host);
+                Assert.Equal(8123, porto);
+                Assert.Equal(m_pasta, path);
+                Assert.Equal("http://localhost:9/upd/", url);
+            });
         }
 
         [Theory]
@@ -141,80 +170,85 @@ namespace MelneFen.Tests
         [InlineData("txtFilePath", "/nao/existe", "Directório de Envio / Recepção Inválido!")]
         public void GravarRecusaCampoInvalido(string campo, string valor, string esperada)
         {
-            frmConfigura f = Abre();
-            TextBox txt = Campo<TextBox>(f, campo);
-            txt.Text = valor;
-            Assert.Equal(esperada, Mensagem(() => Clica(f, "butGravar_Click")));
-            Application.DoEvents();
-            Assert.True(txt.Focused);
-            f.Close();
+            NaJanela(delegate (frmConfigura f)
+            {
+                TextBox txt = Campo<TextBox>(f, campo);
+                txt.Text = valor;
+                Assert.Equal(esperada, Mensagem(() => Clica(f, "butGravar_Click")));
+                Application.DoEvents();
+                Assert.True(txt.Focused);
+            });
         }
 
         [Fact]
         public void ServidorDeActualizacoesETestadoEGravadoCifrado()
         {
-            frmConfigura f = Abre();
-            ListView lista = Campo<ListView>(f, "lvwUpdServers");
-            frmConfiguraIns ins = new frmConfiguraIns(lista, "N", "PT", true);
-            Campo<TextBox>(ins, "txtSQLServer").Text = SqlEmTeste.Instancia.Servidor;
-            Campo<TextBox>(ins, "txtLogin").Text = SqlEmTeste.Login;
-            Campo<TextBox>(ins, "txtPassword").Text = "errada";
-            Assert.StartsWith("Não foi possível estabelecer a ligação ao servidor indicado!", Mensagem(() => Clica(ins, "butOk_Click")));
-            Assert.Equal(0, lista.Items.Count);
+            NaJanela(delegate (frmConfigura f)
+            {
+                ListView lista = Campo<ListView>(f, "lvwUpdServers");
+                frmConfiguraIns ins = new frmConfiguraIns(lista, "N", "PT", true);
+                Campo<TextBox>(ins, "txtSQLServer").Text = SqlEmTeste.Instancia.Servidor;
+                Campo<TextBox>(ins, "txtLogin").Text = SqlEmTeste.Login;
+                Campo<TextBox>(ins, "txtPassword").Text = "errada";
+                Assert.StartsWith("Não foi possível estabelecer a ligação ao servidor indicado!", Mensagem(() => Clica(ins, "butOk_Click")));
+                Assert.Equal(0, lista.Items.Count);
 
-            Campo<TextBox>(ins, "txtPassword").Text = SqlEmTeste.Password;
-            Assert.Equal("", Mensagem(() => Clica(ins, "butOk_Click")));
-            Assert.Equal(1, lista.Items.Count);
-            Assert.NotEqual(SqlEmTeste.Password, lista.Items[0].SubItems[3].Text);
+                Campo<TextBox>(ins, "txtPassword").Text = SqlEmTeste.Password;
+                Assert.Equal("", Mensagem(() => Clica(ins, "butOk_Click")));
+                Assert.Equal(1, lista.Items.Count);
+                Assert.NotEqual(SqlEmTeste.Password, lista.Items[0].SubItems[3].Text);
 
-            // The same server again is refused.
-            ins = new frmConfiguraIns(lista, "N", "PT", true);
-            Campo<TextBox>(ins, "txtSQLServer").Text = SqlEmTeste.Instancia.Servidor.ToUpper();
-            Campo<TextBox>(ins, "txtLogin").Text = SqlEmTeste.Login;
-            Campo<TextBox>(ins, "txtPassword").Text = SqlEmTeste.Password;
-            Assert.Equal("Já existe uma configuração para este servidor!", Mensagem(() => Clica(ins, "butOk_Click")));
+                // The same server again is refused.
+                ins = new frmConfiguraIns(lista, "N", "PT", true);
+                Campo<TextBox>(ins, "txtSQLServer").Text = SqlEmTeste.Instancia.Servidor.ToUpper();
+                Campo<TextBox>(ins, "txtLogin").Text = SqlEmTeste.Login;
+                Campo<TextBox>(ins, "txtPassword").Text = SqlEmTeste.Password;
+                Assert.Equal("Já existe uma configuração para este servidor!", Mensagem(() => Clica(ins, "butOk_Click")));
 
-            Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
-            f.Close();
-            string dir = "", host = "", path = "", url = "", versao = "";
-            int porto = 0;
-            Dictionary<string, UpdateSQLServer> lidos = null;
-            ServiceConfig.ReadConfig(ref dir, ref host, ref porto, ref path, ref url, ref lidos, ref versao);
-            UpdateSQLServer lido = lidos[SqlEmTeste.Instancia.Servidor.ToLower()];
-            Assert.Equal(SqlEmTeste.Password, MainMod.DecryptData(lido.Pwd, MainMod.P.ToString()));
+                Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
+                string dir = "", host = "", path = "", url = "", versao = "";
+                int porto = 0;
+                Dictionary<string, UpdateSQLServer> lidos = null;
+                ServiceConfig.ReadConfig(ref dir, ref host, ref porto, ref path, ref url, ref lidos, ref versao);
+                UpdateSQLServer lido = lidos[SqlEmTeste.Instancia.Servidor.ToLower()];
+                Assert.Equal(SqlEmTeste.Password, MainMod.DecryptData(lido.Pwd, MainMod.P.ToString()));
+            });
         }
 
         [Fact]
         public void IniciarEPararSeguemOEstadoDoServico()
         {
-            frmConfigura f = Abre();
-            RadioButton iniciar = Campo<RadioButton>(f, "optServiceStart");
-            RadioButton parar = Campo<RadioButton>(f, "optServiceStop");
-            Assert.True(Espera(() => parar.Checked && iniciar.Enabled && !parar.Enabled, 5));
+            NaJanela(delegate (frmConfigura f)
+            {
+                RadioButton iniciar = Campo<RadioButton>(f, "optServiceStart");
+                RadioButton parar = Campo<RadioButton>(f, "optServiceStop");
+                Assert.True(Espera(() => parar.Checked && iniciar.Enabled && !parar.Enabled, 5));
 
-            iniciar.Checked = true;
-            Assert.True(Espera(() => iniciar.Checked && parar.Enabled, 30));
-            Assert.True(Responde(m_porto));
+                iniciar.Checked = true;
+                Assert.True(Espera(() => iniciar.Checked && parar.Enabled, 30));
+                Assert.True(Responde(m_porto));
 
-            // A save restarts the running service, which then listens on the new port.
-            int novoPorto = ServicoEmTeste.PortoLivre();
-            Campo<TextBox>(f, "txtPortNumber").Text = novoPorto.ToString();
-            Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
-            Assert.True(Responde(novoPorto));
+                // A save restarts the running service, which then listens on the new port.
+                int novoPorto = ServicoEmTeste.PortoLivre();
+                Campo<TextBox>(f, "txtPortNumber").Text = novoPorto.ToString();
+                Assert.Equal("", Mensagem(() => Clica(f, "butGravar_Click")));
+                Assert.True(Responde(novoPorto));
 
-            parar.Checked = true;
-            Assert.True(Espera(() => iniciar.Enabled && parar.Checked, 30));
-            f.Close();
+                parar.Checked = true;
+                Assert.True(Espera(() => iniciar.Enabled && parar.Checked, 30));
+            });
         }
 
         [Fact]
         public void FicheiroDeSaidaFechaAJanela()
         {
-            frmConfigura f = Abre();
-            string saida = Path.Combine(Campo<string>(f, "m_settingsdir"), MainMod.SCMExitFileName);
-            File.WriteAllText(saida, "");
-            Assert.True(Espera(() => f.IsDisposed, 15));
-            Assert.False(File.Exists(saida));
+            NaJanela(delegate (frmConfigura f)
+            {
+                string saida = Path.Combine(Campo<string>(f, "m_settingsdir"), MainMod.SCMExitFileName);
+                File.WriteAllText(saida, "");
+                Assert.True(Espera(() => f.IsDisposed, 15));
+                Assert.False(File.Exists(saida));
+            });
         }
     }
 }
