@@ -53,7 +53,11 @@ namespace MelneFen.Tests
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.Namespace = "http://pt.jalridor.dalnefen/melnefen";
-            return new ChannelFactory<IMelneFen>(binding, new EndpointAddress(string.Format("http://127.0.0.1:{0}/MelneFen", porto)));
+            // A new connection for each call: Mono's client may reuse a kept-alive connection that
+            // the service's listener has already closed (ReceiveFailure).
+            System.ServiceModel.Channels.CustomBinding semKeepAlive = new System.ServiceModel.Channels.CustomBinding(binding);
+            semKeepAlive.Elements.Find<System.ServiceModel.Channels.HttpTransportBindingElement>().KeepAliveEnabled = false;
+            return new ChannelFactory<IMelneFen>(semKeepAlive, new EndpointAddress(string.Format("http://127.0.0.1:{0}/MelneFen", porto)));
         }
 
         public static int PortoLivre()
