@@ -95,15 +95,25 @@ namespace MelneFen.Tests
         {
             return Espera(delegate
             {
+                ChannelFactory<IMelneFen> fabrica = ServicoEmTeste.Fabrica(porto);
+                fabrica.Endpoint.Binding.SendTimeout = TimeSpan.FromSeconds(5);
                 try
                 {
-                    return ServicoEmTeste.Fabrica(porto).CreateChannel().ServiceVersion() == new AlbeTorSrv().ServiceVersion();
+                    return fabrica.CreateChannel().ServiceVersion() == new AlbeTorSrv().ServiceVersion();
                 }
                 catch (CommunicationException)
                 {
                     return false;
                 }
-            }, 15);
+                catch (TimeoutException)
+                {
+                    return false;
+                }
+                finally
+                {
+                    fabrica.Abort();
+                }
+            }, 30);
         }
 
         /// <summary>
