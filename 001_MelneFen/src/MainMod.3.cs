@@ -206,11 +206,22 @@ namespace MelneFen
         /// </summary>
         public static string GetServerBasePath()
         {
-            string settingsDir = "", hostName = "", filePath = "", url = "", updVRBVersion = "";
+            string filePath, url;
+            LeDefinicoes(out filePath, out url);
+            return filePath.TrimEnd('\\', '/');
+        }
+
+        /// <summary>
+        /// The settings' FilePath and update URL (both empty when the settings can't be read).
+        /// </summary>
+        private static void LeDefinicoes(out string filePath, out string url)
+        {
+            filePath = "";
+            url = "";
+            string settingsDir = "", hostName = "", updVRBVersion = "";
             int port = 0;
             Dictionary<string, UpdateSQLServer> servers = null;
             ServiceConfig.ReadConfig(ref settingsDir, ref hostName, ref port, ref filePath, ref url, ref servers, ref updVRBVersion);
-            return filePath.TrimEnd('\\', '/');
         }
 
         /// <summary>
@@ -233,10 +244,8 @@ namespace MelneFen
         /// </summary>
         public static wsActualizacoes.ActualizacoesSoapClient BuildWsJalridorActualizacoesClient()
         {
-            string settingsDir = "", hostName = "", filePath = "", url = "", updVRBVersion = "";
-            int port = 0;
-            Dictionary<string, UpdateSQLServer> servers = null;
-            ServiceConfig.ReadConfig(ref settingsDir, ref hostName, ref port, ref filePath, ref url, ref servers, ref updVRBVersion);
+            string filePath, url;
+            LeDefinicoes(out filePath, out url);
             BasicHttpBinding binding = new BasicHttpBinding(url.StartsWith("https", StringComparison.OrdinalIgnoreCase) ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             binding.MaxReceivedMessageSize = int.MaxValue;
             return new wsActualizacoes.ActualizacoesSoapClient(binding, new EndpointAddress(string.Format("{0}Actualizacoes.asmx", url)));
