@@ -46,6 +46,7 @@ namespace MelneFen.Tests
             sql.Executa(db, "Insert Into UtilConfGeral (Utilizador, ClientesDiv) Values ('01', @Lista)", "@Lista", "M01£M02£");
             sql.Executa(db, "Insert Into TabSituacao (Codigo, Descricao, Movimenta) Values ('1', 'Activo', 1)");
             sql.Executa(db, "Insert Into Clientes (Codigo, Descricao, Situacao, Diversos) Values ('M01', 'Mesa 1', '1', '1')");
+            sql.Executa(db, "Insert Into Clientes (Codigo, Descricao, Situacao, Diversos) Values ('M02', 'Mesa 2', '1', '1')");
             sql.Executa(db, "Insert Into Produtos (Codigo, Descricao, TipoProduto) Values ('P1', 'Café', 'N')");
             sql.Executa(db, "Insert Into TabGrupoPro (Codigo, Descricao) Values ('G1', 'Bebidas')");
             sql.Executa(db, "Insert Into TabPais (Codigo, Descricao) Values ('PT', 'Portugal')");
@@ -63,6 +64,7 @@ namespace MelneFen.Tests
                     Assert.Equal("M02", Valor(c, "Select Cliente From UtilConfGeralCliDiv Where Ordem=1"));
                     Assert.Equal(120, Imagem(c, "Select FotoHi From UtilConfGeral").Width);
                     Assert.Equal("Mesa 1", Valor(c, "Select Descricao From Clientes Where Codigo='M01'"));
+                    Assert.Equal("1,2", Valor(c, "Select group_concat(Ordem) From (Select Ordem From Clientes Order By Ordem)"));
                     // A product without a photo gets a drawn button with its description.
                     Assert.Equal(0L, Valor(c, "Select PoeCaption From Produtos Where Codigo='P1'"));
                     Assert.Equal(120, Imagem(c, "Select LvwImgHi From Produtos Where Codigo='P1'").Height);

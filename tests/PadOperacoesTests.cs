@@ -116,12 +116,13 @@ namespace MelneFen.Tests
         #region Login e PIN
 
         [Theory]
-        [InlineData("ana", "segredo", "ok")]
-        [InlineData("ana", "Segredo", "exp_Password Inválida!")]
-        [InlineData("rui", "segredo", "exp_Utilizador Inexistente!")]
-        public void CheckPasswordDecifraAPasswordDoUtilizador(string login, string password, string esperado)
+        [InlineData("ana", "segredo", Chave, "ok")]
+        [InlineData("ana", "Segredo", Chave, "exp_Password Inválida!")]
+        [InlineData("ana", "", "qualquer", "exp_Password Inválida!")]
+        [InlineData("rui", "segredo", Chave, "exp_Utilizador Inexistente!")]
+        public void CheckPasswordDecifraAPasswordDoUtilizador(string login, string password, string chave, string esperado)
         {
-            Assert.Equal(esperado, m_pad.CheckPassword(S, m_db, L, P, login, password, Chave));
+            Assert.Equal(esperado, m_pad.CheckPassword(S, m_db, L, P, login, password, chave));
         }
 
         [Fact]
@@ -142,11 +143,13 @@ namespace MelneFen.Tests
         {
             DateTime agora = Convert.ToDateTime(Valor("Select getDate()"));
             Exec("Insert Into Rest_TempDescCli (Utilizador, Cliente, DescMesa) Values ('01', 'M01', 'Jantar')");
-            Exec("Insert Into Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) Values ('M01;M02;', @Data, @Hora, 'Grupo', '912', 8)",
+            // Table 01 (not in the list) and the reserved XM01 end codes of the list; neither counts.
+            Exec("Insert Into Clientes (Codigo, Descricao, DescricaoOutra, Diversos, FormulaIva) Values ('01', 'Mesa 01', '', '1', 0)");
+            Exec("Insert Into Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) Values ('XM01;M02;', @Data, @Hora, 'Grupo', '912', 8)",
                 "@Data", agora.ToString("yyyy-MM-dd"), "@Hora", agora.AddMinutes(2).ToString("HH:mm"));
             Talao("M02", Linha("M02", 10, 1));
 
-            Assert.Equal("M01;Jantar;MLR;<@>M02;Esplanada;MORC;<@>", m_pad.GetListaEstadoCli(S, m_db, L, P, "01"));
+            Assert.Equal("M01;Jantar;ML;<@>M02;Esplanada;MORC;<@>", m_pad.GetListaEstadoCli(S, m_db, L, P, "01"));
         }
 
         [Fact]

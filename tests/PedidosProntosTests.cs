@@ -14,12 +14,14 @@ namespace MelneFen.Tests
 
         /// <summary>
         /// User 01 serves table M1; order 12 of 2024-03-05 has a kitchen (COZ) ticket, a bar (BAR)
-        /// ticket and a cancelled one; table M2, not the user's, has a ready ticket.
+        /// ticket and a cancelled one; table M2, not the user's, has a ready ticket. User 02 serves
+        /// table XM2, whose code ends in M2.
         /// </summary>
         private string Cozinha()
         {
             string db = m_sql.NovaBase();
             m_sql.Executa(db, "Insert Into UtilConfGeral (Utilizador, ClientesDiv) Values ('01', 'M1£')");
+            m_sql.Executa(db, "Insert Into UtilConfGeral (Utilizador, ClientesDiv) Values ('02', 'XM2£')");
             m_sql.Executa(db, "Insert Into Produtos (Codigo, Zona) Values ('P1', 'COZ')");
             m_sql.Executa(db, "Insert Into Produtos (Codigo, Zona) Values ('P2', 'BAR')");
             m_sql.Executa(db, "Insert Into MovProduto (Codigo, Identifica, IdentificaProPrinc) Values ('P1', 'L1', '')");
@@ -51,6 +53,7 @@ namespace MelneFen.Tests
             {
                 Assert.Equal("", s.Cliente.PodeEliminarLinha(srv, db, l, p, "L1"));
                 Assert.Equal("0", s.Cliente.CheckPedidosProntos(srv, db, l, p, "01"));
+                Assert.Equal("0", s.Cliente.CheckPedidosProntos(srv, db, l, p, "02"));
 
                 Assert.Equal("", s.Cliente.PedidosCozinhaPronto(srv, db, l, p, "", "", "S", "1", ""));
                 Assert.Equal("S", Campo(db, "Disponivel", 1));

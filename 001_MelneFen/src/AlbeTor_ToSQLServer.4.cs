@@ -236,7 +236,7 @@ namespace MelneFen
                     passBD = rd["Password"].ToString();
                     CSSL cssl = new CSSL();
                     string auxDec = cssl.Decrypt(passBD, keyp);
-                    controlaAux1 = auxDec.Equals(pwdvalid);
+                    controlaAux1 = auxDec != null && auxDec.Equals(pwdvalid);
                 }
                 rd.Close();
                 rd.Dispose();
@@ -319,7 +319,7 @@ namespace MelneFen
                 sb1.AppendLine("From v_DocAbertoMovPro ");
                 sb1.AppendLine("Where v_DocAbertoMovPro.CliFor='C' and v_DocAbertoMovPro.Terceiro=Clientes.Codigo),'') as UtilDocAberto, ");
                 sb1.AppendLine("IsNull((Select COUNT(NumRegisto) from Clientes_reservas With (NoLock) ");
-                sb1.AppendLine("where CHARINDEX(Clientes.Codigo + ';', Convert(varchar (4000), Cliente)) > 0 ");
+                sb1.AppendLine("where CHARINDEX(';' + Clientes.Codigo + ';', ';' + Convert(varchar (4000), Cliente)) > 0 ");
                 sb1.AppendLine("and Data=@Data and Hora>=@HoraIni and Hora<=@HoraFim),0) as ContaReservas, ");
                 sb1.AppendLine("IsNull((Select Count(DocConf.NumRegisto) ");
                 sb1.AppendLine("from MovProduto as MovPro With (NoLock) ");
@@ -331,8 +331,8 @@ namespace MelneFen
                 sb1.AppendLine("Left Outer Join Rest_TempDescCli on Rest_TempDescCli.Utilizador=@Utilizador ");
                 sb1.AppendLine("and Rest_TempDescCli.Cliente = Clientes.Codigo ");
                 sb1.AppendLine("Where Clientes.Diversos='1'  ");
-                sb1.AppendLine("and CharIndex(Clientes.Codigo + '£', @ListaCliDiv) > 0 ");
-                sb1.AppendLine("Order by CharIndex(Clientes.Codigo + '£', @ListaCliDiv) ");
+                sb1.AppendLine("and CharIndex('£' + Clientes.Codigo + '£', '£' + @ListaCliDiv) > 0 ");
+                sb1.AppendLine("Order by CharIndex('£' + Clientes.Codigo + '£', '£' + @ListaCliDiv) ");
 
                 comm1.CommandText = sb1.ToString();
                 comm1.Parameters.Clear();

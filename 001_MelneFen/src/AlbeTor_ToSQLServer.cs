@@ -148,10 +148,9 @@ namespace MelneFen
             StringBuilder sb = new StringBuilder();
             sb.Append("Select count(HistoricoCopa.NumRegisto) from HistoricoCopa ");
             sb.Append(" inner Join UtilConfGeral on UtilConfGeral.Utilizador=@utilizador");
-            // ClientesDiv is read as a list of client codes each followed by '£'; appending the
-            // terminator stops a code from matching as a prefix of a longer one, e.g. "12£" is not
-            // found in "123£".
-            sb.Append(" Where CHARINDEX(HistoricoCopa.Cliente+'£',UtilConfGeral.ClientesDiv)>0 ");
+            // ClientesDiv is a list of client codes, each followed by '£'; the code is framed by '£' on
+            // both sides and the list gets a leading '£', so "7£" is not found in "17£".
+            sb.Append(" Where CHARINDEX('£'+HistoricoCopa.Cliente+'£','£'+UtilConfGeral.ClientesDiv)>0 ");
             sb.Append(" and HistoricoCopa.Anulacao='N' and HistoricoCopa.Disponivel='S' and HistoricoCopa.Entregue <>'S' ");
             comm.CommandText = sb.ToString();
             try

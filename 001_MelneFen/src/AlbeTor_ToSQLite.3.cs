@@ -706,7 +706,7 @@ namespace MelneFen
                 SQLc.Append("DecDescGeral, DecIvaGeral, DecTotalGeral, CliVendedor, Vendedores, PagaComo, ClienteIRS, Telemovel, DocVencDiasControlo, ");
                 SQLc.Append("DocVencRecebeAviso, DocVencBloqueiaFacturas, DocVencBloqueiaDevolucoes, DocVencVPronto_NA, DocVencRecebimentos, ");
                 SQLc.Append("DocVencUtilizador, FormulaIVA, Impostos, DescricaoOutra, Policia, Rua, Distrito, Pais, DescontoPP, DataCriacao, ");
-                SQLc.Append("DescontoFinanceiroPerc, TaxaAgravamento, DescontoTabelado, DataNascimento, DocVencBloqueiaGuias, SujeitoPassivo, RGPD ");
+                SQLc.Append("DescontoFinanceiroPerc, TaxaAgravamento, DescontoTabelado, DataNascimento, DocVencBloqueiaGuias, SujeitoPassivo, Ordem, RGPD ");
                 SQLc.Append(") Values (");
                 SQLc.Append("@Codigo, @Descricao, @Situacao, @Grupo, @Familia, @Diversos, @Subfamilia, @Deferencia, @Morada, @Local, @CodPost, @CodPostDesc, ");
                 SQLc.Append("@Contribuinte, @Telefone, @Fax, @PrecoStock, @Vendedor, @LimiteCredito, @CondPag, @Desconto1, @Desconto2, @Desconto3, ");
@@ -715,7 +715,7 @@ namespace MelneFen
                 SQLc.Append("@DecDescGeral, @DecIvaGeral, @DecTotalGeral, @CliVendedor, @Vendedores, @PagaComo, @ClienteIRS, @Telemovel, @DocVencDiasControlo, ");
                 SQLc.Append("@DocVencRecebeAviso, @DocVencBloqueiaFacturas, @DocVencBloqueiaDevolucoes, @DocVencVPronto_NA, @DocVencRecebimentos, ");
                 SQLc.Append("@DocVencUtilizador, @FormulaIVA, @Impostos, @DescricaoOutra, @Policia, @Rua, @Distrito, @Pais, @DescontoPP, @DataCriacao, ");
-                SQLc.Append("@DescontoFinanceiroPerc, @TaxaAgravamento, @DescontoTabelado, @DataNascimento, @DocVencBloqueiaGuias, @SujeitoPassivo, @RGPD ");
+                SQLc.Append("@DescontoFinanceiroPerc, @TaxaAgravamento, @DescontoTabelado, @DataNascimento, @DocVencBloqueiaGuias, @SujeitoPassivo, @Ordem, @RGPD ");
                 SQLc.Append(")");
 
                 insertCommand.CommandText = SQLc.ToString();

@@ -279,23 +279,7 @@ namespace MelneFen
         /// </summary>
         public static string DecryptData(string cipher, string chave)
         {
-            try
-            {
-                byte[] entrada = Convert.FromBase64String(cipher);
-                using (Aes aes = Aes.Create())
-                {
-                    aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(chave));
-                    byte[] iv = new byte[16];
-                    Array.Copy(entrada, iv, 16);
-                    aes.IV = iv;
-                    byte[] dados = aes.CreateDecryptor().TransformFinalBlock(entrada, 16, entrada.Length - 16);
-                    return Encoding.UTF8.GetString(dados);
-                }
-            }
-            catch
-            {
-                return "";
-            }
+            return new CSSL().Decrypt(cipher, chave) ?? "";
         }
 
         #endregion

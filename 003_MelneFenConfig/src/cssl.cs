@@ -64,11 +64,28 @@ namespace MelneFen
 
         /// <summary>
         /// A password as Utilizador.Password keeps it, deciphered with the key keyp: the same
-        /// cipher as MainMod.EncryptData / DecryptData. Text that is not such a cipher gives "".
+        /// cipher as MainMod.EncryptData. Text that the key can't decipher gives null, which
+        /// matches no password.
         /// </summary>
         public string Decrypt(string passBD, string keyp)
         {
-            return MainMod.DecryptData(passBD, keyp);
+            try
+            {
+                byte[] entrada = Convert.FromBase64String(passBD);
+                using (Aes aes = Aes.Create())
+                {
+                    aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(keyp));
+                    byte[] iv = new byte[16];
+                    Array.Copy(entrada, iv, 16);
+                    aes.IV = iv;
+                    byte[] dados = aes.CreateDecryptor().TransformFinalBlock(entrada, 16, entrada.Length - 16);
+                    return Encoding.UTF8.GetString(dados);
+                }
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         #endregion
