@@ -63,6 +63,41 @@ namespace MelneFen.Tests
         }
 
         [Fact]
+        public void IfthenPayCancelarDepoisDeTelemovelRecusadoFechaODialogo()
+        {
+            cIFTP_Payment f = new cIFTP_Payment();
+            f.ShowPagamento(m_ep, 20);
+            f.Controls.Find("txtTelemovel", true)[0].Text = "";
+            bool recusado = false, fechou = false;
+            Timer t = new Timer();
+            t.Interval = 100;
+            t.Tick += delegate
+            {
+                foreach (Form m in new System.Collections.ArrayList(Application.OpenForms))
+                {
+                    if (m.GetType().Name == "MessageBoxForm")
+                    {
+                        recusado = true;
+                        m.Close();
+                        return;
+                    }
+                }
+                if (recusado)
+                {
+                    t.Stop();
+                    ((Button)f.Controls.Find("butCancelar", true)[0]).PerformClick();
+                    fechou = f.DialogResult == DialogResult.Cancel;
+                    f.Close();
+                }
+            };
+            t.Start();
+            Paga(f, f.butContinuar_MBWAY);
+
+            Assert.True(recusado);
+            Assert.True(fechou);
+        }
+
+        [Fact]
         public void CancelamentoMBRefNaoEEnviadoDuasVezes()
         {
             cSIBSGateway_Payment pagamento = new cSIBSGateway_Payment();

@@ -325,6 +325,7 @@ namespace MelneFen
             {
                 MessageBox.Show("Tem que introduzir um número de telemóvel válido com MB WAY Configurado!", "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 txtTelemovel.Focus();
+                m_iniciou_pagamento = false;
             }
             else
             {
