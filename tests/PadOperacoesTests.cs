@@ -143,7 +143,7 @@ namespace MelneFen.Tests
         {
             DateTime agora = Convert.ToDateTime(Valor("Select getDate()"));
             Exec("Insert Into Rest_TempDescCli (Utilizador, Cliente, DescMesa) Values ('01', 'M01', 'Jantar')");
-            // Table 01 (not in the list) and the reserved XM01 end codes of the list; neither counts.
+            // Table 01 is not in the list but ends its M01, and the reserved XM01 ends in M01; neither counts.
             Exec("Insert Into Clientes (Codigo, Descricao, DescricaoOutra, Diversos, FormulaIva) Values ('01', 'Mesa 01', '', '1', 0)");
             Exec("Insert Into Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) Values ('XM01;M02;', @Data, @Hora, 'Grupo', '912', 8)",
                 "@Data", agora.ToString("yyyy-MM-dd"), "@Hora", agora.AddMinutes(2).ToString("HH:mm"));
