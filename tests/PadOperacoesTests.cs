@@ -99,6 +99,14 @@ namespace MelneFen.Tests
                 "from MovProduto Where NumRegisto=@Nr", "@Ja", jaImprimiu, "@Disp", disponivel, "@Nr", nr);
         }
 
+        /// <summary>
+        /// The line's row of the product tax T1 (ProdutosImpostos holds the rule).
+        /// </summary>
+        private void Imposto(int nr, decimal valorUnitario)
+        {
+            Exec("Insert Into ImpostosMovProduto (Tipo, Produto, Identifica, CodigoImposto, ValorUnitario) Values ('FS', 'P1', @Id, 'T1', @V)", "@Id", Identifica(nr), "@V", valorUnitario);
+        }
+
         private static decimal[] Numeros(string resposta, int quantos)
         {
             Assert.False(resposta.StartsWith("exp_"), resposta);
@@ -159,8 +167,10 @@ namespace MelneFen.Tests
             Linha("M01", 10, 1);
             Exec("Insert Into Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) Values ('M05;', @Data, @Hora, 'Aniversario', '912', 4)",
                 "@Data", hora.ToString("yyyy-MM-dd"), "@Hora", hora.ToString("HH:mm"));
+            Exec("Insert Into Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) Values ('M01;', @Data, @Hora, 'Jantar', '913', 2)",
+                "@Data", hora.ToString("yyyy-MM-dd"), "@Hora", hora.ToString("HH:mm"));
 
-            Assert.Equal(string.Format("Cli:M01#<@>Cli:M05#Dat:{0}#Hor:{1}#Des:Aniversario#Con:912#Num:4#<@>", hora.ToString("yyyy-MM-dd"), hora.ToString("HH:mm")),
+            Assert.Equal(string.Format("Cli:M01#Dat:{0}#Hor:{1}#Des:Jantar#Con:913#Num:2#<@>Cli:M05#Dat:{0}#Hor:{1}#Des:Aniversario#Con:912#Num:4#<@>", hora.ToString("yyyy-MM-dd"), hora.ToString("HH:mm")),
                 m_pad.GetListaCliDocsAbertos(S, m_db, L, P, "01"));
         }
 
@@ -290,6 +300,12 @@ namespace MelneFen.Tests
             int nr = Linha("M01", 10, 2);
 
             Assert.Equal(new decimal[] { 3, 10, 36.90m }, Numeros(m_pad.CalculaLinha_Totais(S, m_db, L, P, nr.ToString(), "3"), 3));
+
+            // A tax not computed at price zero leaves no VAT behind either.
+            Exec("Insert Into ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA, CalculaPrecoZero) Values ('P1', 'T1', 0.5, 1, 0)");
+            int gratis = Linha("M01", 0, 1);
+            Imposto(gratis, 0.5m);
+            Assert.Equal(new decimal[] { 3, 0, 0 }, Numeros(m_pad.CalculaLinha_Totais(S, m_db, L, P, gratis.ToString(), "3"), 3));
         }
 
         [Fact]
@@ -300,6 +316,14 @@ namespace MelneFen.Tests
 
             string resposta = m_pad.SimulaDocAlteraQuant(S, m_db, L, P, string.Format("N{0}:3;N{1}:2;", l1, l2));
             Assert.Equal(string.Format("li:{0}:36.9;li:{1}:12.3;totdoc:49.2;", l1, l2), Regex.Replace(resposta, "(\\.\\d*?)0*;", "$1;").Replace(".;", ";"));
+
+            // VAT formula 1 keeps the taxes that take no VAT in the document total.
+            Exec("Update Clientes Set FormulaIva=1 Where Codigo='M01'");
+            Exec("Insert Into ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA, CalculaPrecoZero) Values ('P1', 'T1', 0.5, 0, 1)");
+            Imposto(l1, 0.5m);
+            Imposto(l2, 0.5m);
+            resposta = m_pad.SimulaDocAlteraQuant(S, m_db, L, P, string.Format("N{0}:3;N{1}:2;", l1, l2));
+            Assert.Equal(string.Format("li:{0}:38.4;li:{1}:13.3;totdoc:51.7;", l1, l2), Regex.Replace(resposta, "(\\.\\d*?)0*;", "$1;").Replace(".;", ";"));
         }
 
         [Theory]

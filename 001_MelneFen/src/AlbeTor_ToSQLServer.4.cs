@@ -61,7 +61,7 @@ namespace MelneFen
             SqlDataReader rd1 = comm.ExecuteReader();
             while (rd1.Read())
             {
-                if (TerceiroImpostos.IndexOf(rd1["Codigo"].ToString()) > 0)
+                if (TerceiroImpostos.IndexOf(rd1["Codigo"].ToString()) >= 0)
                 {
                     ProdutosImpostos pi = new ProdutosImpostos();
                     pi.Codigo = rd1["Codigo"].ToString();
@@ -174,6 +174,7 @@ namespace MelneFen
                 if (p.ValorResulSujeitoIva == 1)
                 {
                     IvaImposto = ValorImposto * (IvaTaxa / 100);
+                    ValIva += IvaImposto;
                     ValImpostosSujIva += ValorImposto;
                 }
                 else
@@ -204,11 +205,16 @@ namespace MelneFen
 
             comm.CommandText = "Select IsNull(Count(NumRegisto),0) as Contagem from MovProduto Where Fechado='N' and CliFor='C' and Terceiro=@Cliente ";
             comm.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = (object)cliente ?? DBNull.Value;
-            result = comm.ExecuteScalar().ToString();
-
-            comm.Dispose();
-            conn.Close();
-            conn.Dispose();
+            try
+            {
+                result = comm.ExecuteScalar().ToString();
+            }
+            finally
+            {
+                comm.Dispose();
+                conn.Close();
+                conn.Dispose();
+            }
 
             return result;
         }
@@ -396,6 +402,8 @@ namespace MelneFen
             catch (Exception ex)
             {
                 result = string.Format("{0}", "exp_" + ex.Message);
+                conn.Close();
+                conn.Dispose();
                 return result;
             }
 
@@ -423,118 +431,123 @@ namespace MelneFen
             comm.CommandText = "Select distinct Terceiro from MovProduto With (NoLock) Where Fechado='N' and CliFor='C' and AfectaStk='S+' ";
 
             List<MainMod.CliDocAbertoReservas> cdaData = new List<MainMod.CliDocAbertoReservas>();
-            SqlDataReader rd = comm.ExecuteReader();
-            while (rd.Read())
+            try
             {
-                cdaData.Add(new MainMod.CliDocAbertoReservas(rd["Terceiro"].ToString()));
-            }
-            rd.Close();
-            rd.Dispose();
-
-            //Le controlo de horas das reservas
-            int Reserva_CtrlHora = 0;            
-            comm.Parameters.Clear();
-            comm.CommandText = "Select Reserva_CtrlHora from UtilConfGeral Where Utilizador=@Utilizador";
-            comm.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-
-            SqlDataReader rd1 = comm.ExecuteReader();
-            if (rd1.Read())
-            {
-                Reserva_CtrlHora = MainMod.drint(rd1["Reserva_CtrlHora"]);
-            }
-            rd1.Close();
-            rd1.Dispose();
-
-            TimeSpan addhorasMinutos = new TimeSpan(0, Reserva_CtrlHora, 0);
-
-            //hora data
-            string horaEActual;
-
-            StringBuilder sb;
-            SqlDataReader rd2;
-            int int1, int2;
-            string[] lista;
-            MainMod.Reservas res;
-
-            //Preenche com Clientes com reserva
-            //Data actual
-            DateTime dataActual = DateTime.Now;
-            dataActual = dataActual.Add(addhorasMinutos);
-            //hora actual
-            horaEActual = dataActual.ToString("HH:mm");
-            comm.Parameters.Clear();
-            SqlParameter pt2 = comm.Parameters.Add("@Data", SqlDbType.VarChar, 10);
-            dataActual = DateTime.Now;
-            pt2.Value = dataActual.ToString("yyyy-MM-dd");
-            SqlParameter pt3 = comm.Parameters.Add("@Hora", SqlDbType.VarChar, 5);
-            dataActual = DateTime.Now;
-            pt3.Value = dataActual.ToString("HH:mm");
-            sb = new StringBuilder();
-            sb.Append("Select Cliente, Data, Hora, Descricao, Contacto, NumPessoas ");
-            sb.Append("from Clientes_Reservas ");
-            sb.Append("Where Data=@Data ");
-            sb.Append("and Hora >=@Hora ");
-
-            comm.CommandText = sb.ToString();
-
-            rd2 = comm.ExecuteReader();
-            while (rd2.Read())
-            {
-                if (rd2["hora"].ToString().CompareTo(horaEActual) > 0)
+                SqlDataReader rd = comm.ExecuteReader();
+                while (rd.Read())
                 {
-                    //reserva fora do controlo
+                    cdaData.Add(new MainMod.CliDocAbertoReservas(rd["Terceiro"].ToString()));
                 }
-                else
-                {
-                    //clientes na reserva
-                    lista = rd2["Cliente"].ToString().Split(";".ToCharArray());
-                    //percorer lista de clientes e verifica de existe nas cdas para inserir a reserva
-                    for (int1 = 0; int1 < lista.Length; int1++)
-                    {
-                        //se branco continua
-                        if (lista[int1].Trim() == "")
-                        {
-                            continue;
-                        }
+                rd.Close();
+                rd.Dispose();
 
-                        //percorer a cda
-                        int2 = 0;
-                        for (int2 = 0; int2 < cdaData.Count; int2++)
+                //Le controlo de horas das reservas
+                int Reserva_CtrlHora = 0;            
+                comm.Parameters.Clear();
+                comm.CommandText = "Select Reserva_CtrlHora from UtilConfGeral Where Utilizador=@Utilizador";
+                comm.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+
+                SqlDataReader rd1 = comm.ExecuteReader();
+                if (rd1.Read())
+                {
+                    Reserva_CtrlHora = MainMod.drint(rd1["Reserva_CtrlHora"]);
+                }
+                rd1.Close();
+                rd1.Dispose();
+
+                TimeSpan addhorasMinutos = new TimeSpan(0, Reserva_CtrlHora, 0);
+
+                //hora data
+                string horaEActual;
+
+                StringBuilder sb;
+                SqlDataReader rd2;
+                int int1, int2;
+                string[] lista;
+                MainMod.Reservas res;
+
+                //Preenche com Clientes com reserva
+                //Data actual
+                DateTime dataActual = DateTime.Now;
+                dataActual = dataActual.Add(addhorasMinutos);
+                //hora actual
+                horaEActual = dataActual.ToString("HH:mm");
+                comm.Parameters.Clear();
+                SqlParameter pt2 = comm.Parameters.Add("@Data", SqlDbType.VarChar, 10);
+                dataActual = DateTime.Now;
+                pt2.Value = dataActual.ToString("yyyy-MM-dd");
+                SqlParameter pt3 = comm.Parameters.Add("@Hora", SqlDbType.VarChar, 5);
+                dataActual = DateTime.Now;
+                pt3.Value = dataActual.ToString("HH:mm");
+                sb = new StringBuilder();
+                sb.Append("Select Cliente, Data, Hora, Descricao, Contacto, NumPessoas ");
+                sb.Append("from Clientes_Reservas ");
+                sb.Append("Where Data=@Data ");
+                sb.Append("and Hora >=@Hora ");
+
+                comm.CommandText = sb.ToString();
+
+                rd2 = comm.ExecuteReader();
+                while (rd2.Read())
+                {
+                    if (rd2["hora"].ToString().CompareTo(horaEActual) > 0)
+                    {
+                        //reserva fora do controlo
+                    }
+                    else
+                    {
+                        //clientes na reserva
+                        lista = rd2["Cliente"].ToString().Split(";".ToCharArray());
+                        //percorer lista de clientes e verifica de existe nas cdas para inserir a reserva
+                        for (int1 = 0; int1 < lista.Length; int1++)
                         {
-                            if (cdaData[int2].Cliente == lista[int1])
+                            //se branco continua
+                            if (lista[int1].Trim() == "")
                             {
-                                break;
+                                continue;
+                            }
+
+                            //percorer a cda
+                            int2 = 0;
+                            for (int2 = 0; int2 < cdaData.Count; int2++)
+                            {
+                                if (cdaData[int2].Cliente == lista[int1])
+                                {
+                                    break;
+                                }
+                            }
+
+                            res = new MainMod.Reservas();
+                            res.Data = rd2["Data"].ToString();
+                            res.Hora = rd2["Hora"].ToString();
+                            res.Descricao = rd2["Descricao"].ToString();
+                            res.Contacto = rd2["Contacto"].ToString();
+                            res.NumPessoas = MainMod.drint(rd2["NumPessoas"]);
+
+                            if (int2 < cdaData.Count)
+                            {
+                                //cliente já existe
+                                cdaData[int2].Res.Add(res);
+                            }
+                            else
+                            {
+                                //cliente não existe. inserir cliente na cda e inserir reserva
+                                cdaData.Add(new MainMod.CliDocAbertoReservas(lista[int1], res));
                             }
                         }
 
-                        res = new MainMod.Reservas();
-                        res.Data = rd2["Data"].ToString();
-                        res.Hora = rd2["Hora"].ToString();
-                        res.Descricao = rd2["Descricao"].ToString();
-                        res.Contacto = rd2["Contacto"].ToString();
-                        res.NumPessoas = MainMod.drint(rd2["NumPessoas"]);
-
-                        if (int2 < cdaData.Count)
-                        {
-                            //cliente já existe
-                            
-                        }
-                        else
-                        {
-                            //cliente não existe. inserir cliente na cda e inserir reserva
-                            cdaData.Add(new MainMod.CliDocAbertoReservas(lista[int1], res));
-                        }
                     }
-
                 }
+                rd2.Close();
+                rd2.Dispose();
             }
-            rd2.Close();
-            rd2.Dispose();
+            finally
+            {
+                comm.Dispose();
 
-            comm.Dispose();
-
-            conn.Close();
-            conn.Dispose();
+                conn.Close();
+                conn.Dispose();
+            }
 
             StringBuilder sbResult = new StringBuilder();
 
@@ -702,6 +715,7 @@ namespace MelneFen
                     if (resultValLinha.Preco == 0)
                     {
                         impostos.ValorImposto = 0;
+                        impostos.ValorIva = 0;
                     }
                 }
                 impostos.ValorImposto = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, impostos.ValorImposto, MainMod.TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, false);

@@ -43,6 +43,8 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
+                ConnRead.Close();
+                ConnRead.Dispose();
                 return string.Format("exp_{0}", Resposta);
             }
 
@@ -55,6 +57,11 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
+                ConnRead.Close();
+                ConnRead.Dispose();
+
+                ConnReadStock.Close();
+                ConnReadStock.Dispose();
 
                 return string.Format("exp_{0}", Resposta);
             }
@@ -384,6 +391,8 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
+                ConnTrans.Close();
+                ConnTrans.Dispose();
 
                 return string.Format("exp_{0}", Resposta);
             }

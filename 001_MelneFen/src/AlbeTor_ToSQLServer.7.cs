@@ -74,39 +74,48 @@ namespace MelneFen
             // without this it could be read as 25 or fail.
             quantsimula = quantsimula.Replace(".", _sepDecimal);
 
-            // The line list is passed as "N<number>;", the same token CharIndex matching expects
-            // in the SQL, e.g. numreg 42 gives "N42;".
-            List<ValoresDaLinha> vl = CarregaValoresDaLinha(cnn, cnn, null, "N" + numreg.ToString() + ";", casasdecimaisQtd, casasdecimaisPrc);
-
-            StringBuilder sb = new StringBuilder();
-            if (vl.Count > 0)
+            try
             {
-                // The simulated quantity replaces the stored one before recalculation, so price
-                // and totals reflect the new quantity, not the saved line.
-                vl[0].QuantNormal = MainMod.drDecimal(quantsimula);
-                ValoresDaLinha vlr = CalculaValoresLinha(cnn, vl[0], casasdecimaisPrc, casasdecimaisQtd);
-                decimal val = vlr.ValorTotal;
+                // The line list is passed as "N<number>;", the same token CharIndex matching expects
+                // in the SQL, e.g. numreg 42 gives "N42;".
+                List<ValoresDaLinha> vl = CarregaValoresDaLinha(cnn, cnn, null, "N" + numreg.ToString() + ";", casasdecimaisQtd, casasdecimaisPrc);
 
-                // Line total as shown to the client: net value plus each extra tax and its VAT,
-                // minus withholding. E.g. 100 + 5 tax + 1.15 tax VAT - 10 IRS = 96.15.
-                for (int i = 0; i < vlr.ImpostosMovProduto.Count; i++)
+                StringBuilder sb = new StringBuilder();
+                if (vl.Count > 0)
                 {
-                    val = val + vlr.ImpostosMovProduto[i].ValorImposto;
-                    val = val + vlr.ImpostosMovProduto[i].ValorIva;
-                }
-                val = val - vlr.IrsValor;
+                    // The simulated quantity replaces the stored one before recalculation, so price
+                    // and totals reflect the new quantity, not the saved line.
+                    vl[0].QuantNormal = MainMod.drDecimal(quantsimula);
+                    ValoresDaLinha vlr = CalculaValoresLinha(cnn, vl[0], casasdecimaisPrc, casasdecimaisQtd);
+                    decimal val = vlr.ValorTotal;
 
-                // Values go back with '.' separators regardless of server culture, mirroring the
-                // input format.
-                sb.AppendFormat("{0};", MainMod.AlteraSepValorParaPonto(vlr.QuantNormal.ToString("G")));
-                sb.AppendFormat("{0};", MainMod.AlteraSepValorParaPonto(vlr.Preco.ToString("G")));
-                sb.AppendFormat("{0};", MainMod.AlteraSepValorParaPonto(val.ToString("G")));
+                    // Line total as shown to the client: net value plus each extra tax and its VAT,
+                    // minus withholding. E.g. 100 + 5 tax + 1.15 tax VAT - 10 IRS = 96.15.
+                    for (int i = 0; i < vlr.ImpostosMovProduto.Count; i++)
+                    {
+                        val = val + vlr.ImpostosMovProduto[i].ValorImposto;
+                        val = val + vlr.ImpostosMovProduto[i].ValorIva;
+                    }
+                    val = val - vlr.IrsValor;
+
+                    // Values go back with '.' separators regardless of server culture, mirroring the
+                    // input format.
+                    sb.AppendFormat("{0};", MainMod.AlteraSepValorParaPonto(vlr.QuantNormal.ToString("G")));
+                    sb.AppendFormat("{0};", MainMod.AlteraSepValorParaPonto(vlr.Preco.ToString("G")));
+                    sb.AppendFormat("{0};", MainMod.AlteraSepValorParaPonto(val.ToString("G")));
+                }
+                else
+                {
+                    sb.AppendFormat("exp_{0}", "Linha não encontrada ou já encerrada!");
+                }
+                return (sb.ToString());
             }
-            else
+            finally
             {
-                sb.AppendFormat("exp_{0}", "Linha não encontrada ou já encerrada!");
+                cmd.Dispose();
+                cnn.Close();
+                cnn.Dispose();
             }
-            return (sb.ToString());
         }
 
         /// <summary>
@@ -271,13 +280,13 @@ namespace MelneFen
                     ltotiva[i].Valor = MainMod.Arredonda_Valores(cnn1, "C", terceiro, ltotiva[i].Valor, MainMod.TipoArredondamento.Valor_IVA, nrCasasDecPrc);
                 }
                 // Formula 1 recomputes VAT per rate from the grouped totals instead of summing
-                // line VAT, so line totals are rebuilt from scratch.
+                // line VAT, so the net, discount and VAT totals are rebuilt from scratch; taxes
+                // that take no VAT stay as summed above.
                 if (formulaIva == 1)
                 {
                     totliq = 0;
                     totdesc = 0;
                     totiva = 0;
-                    totimpostos = 0;
                     foreach (MainMod.TotaisIva dti in ltotiva)
                     {
                         MainMod.TotaisIva ti = dti;
