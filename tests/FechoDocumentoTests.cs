@@ -62,9 +62,9 @@ namespace MelneFen.Tests
             return Convert.ToInt32(m_sql.Escalar(db, sql));
         }
 
-        private static string Fecha(IMelneFen cliente, string db)
+        private static string Fecha(IMelneFen cliente, string db, string cliFecha = "")
         {
-            return cliente.FechaDocCli(SqlEmTeste.Instancia.Servidor, db, SqlEmTeste.Login, SqlEmTeste.Password, "chave-pad", "FS1", "01", "M1", "",
+            return cliente.FechaDocCli(SqlEmTeste.Instancia.Servidor, db, SqlEmTeste.Login, SqlEmTeste.Password, "chave-pad", "FS1", "01", "M1", cliFecha,
                 "", "", "", "", "", "", "", "", "PT", "", "0", "Sem<@rn>cebola", "", "0");
         }
 
@@ -122,10 +122,11 @@ namespace MelneFen.Tests
         [InlineData("zero", "exp_Total Documento Igual a Zero!")]
         [InlineData("data", "exp_Data inválida")]
         [InlineData("classificacao", "exp_Documentos sem classificação para SAF-T PT")]
+        [InlineData("limite", "exp_O total da fatura simplificada não pode passar de 100")]
         public void FechaDocCliRecusaSemTocarNasLinhas(string caso, string esperado)
         {
             RSAParameters chave;
-            string db = Empresa(caso == "zero" ? 0m : 10m, out chave);
+            string db = Empresa(caso == "zero" ? 0m : caso == "limite" ? 50m : 10m, out chave);
             if (caso == "data")
             {
                 // A document already dated in the future: today's date would break the order.
@@ -135,15 +136,52 @@ namespace MelneFen.Tests
             {
                 m_sql.Executa(db, "Update TabTipoMov Set TipoMovClassifica=''");
             }
+            if (caso == "limite")
+            {
+                // 149,50 closed to C2, a VAT taxable person: its simplified invoice stops at 100,00.
+                m_sql.Executa(db, "Update TabTipoMov Set PedeSujeitoPassivo=1");
+                m_sql.Executa(db, "Insert Into Clientes (Codigo, Descricao, Contribuinte, Diversos, FormulaIva, CondPag, PagaComo, SujeitoPassivo) Values ('C2', 'Cliente 2', '123456789', '0', 0, 0, 'N', 1)");
+            }
             string ret;
             using (ServicoEmTeste s = new ServicoEmTeste())
             {
-                ret = Fecha(s.Cliente, db);
+                ret = Fecha(s.Cliente, db, caso == "limite" ? "C2" : "");
             }
             Assert.StartsWith(esperado, ret);
             Assert.Equal(2, Conta(db, "Select Count(*) from MovProduto Where Fechado='N' and Tipo='TAL' and Terceiro='M1'"));
             Assert.Equal(0, Conta(db, "Select Count(*) from MovCliente Where Numero='8'"));
             Assert.Equal(7, Conta(db, "Select UltimoNumero from TabTipoMov Where Codigo='FS1'"));
+        }
+
+        /// <summary>
+        /// The user's guide series: the open lines are copied to the closing customer C2, whose
+        /// Impostos "IEC;ISB" apply both taxes of each product (0,50 and 0,20 a unit, outside VAT);
+        /// the document's tax summary has one row per code.
+        /// </summary>
+        [Fact]
+        public void FechaDocCliEmGuiaCopiaAsLinhasParaOClienteDoFecho()
+        {
+            RSAParameters chave;
+            string db = Empresa(10m, out chave);
+            m_sql.Executa(db, "Update UtilConfGeral Set GuiaTransp='FS1'");
+            m_sql.Executa(db, "Insert Into Clientes (Codigo, Descricao, Contribuinte, Diversos, FormulaIva, CondPag, PagaComo, Impostos, DecIvaLin, DecIvaGeral) Values ('C2', 'Cliente 2', '123456789', '0', 0, 0, 'N', 'IEC;ISB', 2, 2)");
+            foreach (string produto in new[] { "P1", "P2" })
+            {
+                m_sql.Executa(db, "Insert Into ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA) Values (@P, 'IEC', 0.5, 0)", "@P", produto);
+                m_sql.Executa(db, "Insert Into ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA) Values (@P, 'ISB', 0.2, 0)", "@P", produto);
+            }
+            string ret;
+            using (ServicoEmTeste s = new ServicoEmTeste())
+            {
+                ret = Fecha(s.Cliente, db, "C2");
+            }
+            Assert.Equal(string.Format("FS1;8;{0}", DateTime.Now.ToString("yyyy-MM-dd")), ret);
+            Assert.Equal(32.00m, (decimal)m_sql.Escalar(db, "Select TotalDoc from MovCliente Where Tipo='FS1' and Numero='8' and Codigo='C2'"));
+            Assert.Equal(2, Conta(db, "Select Count(*) from MovProduto Where Fechado='S' and Numero='8' and Terceiro='C2'"));
+            Assert.Equal(2, Conta(db, "Select Count(*) from MovProduto Where Fechado='N' and Tipo='TAL' and Terceiro='M1'"));
+            Assert.Equal(2, Conta(db, "Select Count(*) from ImpostosMovTerceiro Where Tipo='FS1' and Numero='8'"));
+            Assert.Equal(1.50m, (decimal)m_sql.Escalar(db, "Select Imposto from ImpostosMovTerceiro Where Numero='8' and CodigoImposto='IEC'"));
+            Assert.Equal(0.60m, (decimal)m_sql.Escalar(db, "Select Imposto from ImpostosMovTerceiro Where Numero='8' and CodigoImposto='ISB'"));
         }
 
         [Fact]

@@ -341,8 +341,9 @@ namespace MelneFen
             cmd.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
 
             // Only rows marked Processa='S' for this document are summed. NoLock reads them
-            // without waiting for locks held by other transactions.
-            cmd.CommandText = "Select * from ImpostosMovProduto With (NoLock) Where Processa='S' and Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
+            // without waiting for locks held by other transactions. They come ordered by tax code,
+            // so all rows of one code arrive together.
+            cmd.CommandText = "Select * from ImpostosMovProduto With (NoLock) Where Processa='S' and Tipo=@Tipo and Numero=@Numero and Ano=@Ano Order By CodigoImposto";
 
             #region Inicializa Variaveis
             // There are 20 tax-code slots per document and 6 VAT-table columns per code, matching
@@ -386,8 +387,8 @@ namespace MelneFen
                     Elem = 0;
                 }
                 // A new slot opens only when the tax code differs, ignoring case, from the code in
-                // the current slot. Rows with the same code are merged only when they arrive one
-                // after another. For example, rows A/X, A/Y, B/X fill slot 0 with code A and rates
+                // the current slot; the ordering by code brings rows of the same code one after
+                // another. For example, rows A/X, A/Y, B/X fill slot 0 with code A and rates
                 // X and Y, and slot 1 with code B and rate X.
                 if (CodigoImposto[Elem].ToUpper() != dr["CodigoImposto"].ToString().ToUpper())
                 {

@@ -243,8 +243,9 @@ namespace MelneFen
             while (dr1.Read())
             {
                 // A rule applies when its code appears inside the third party's Impostos text.
-                // This is a substring search, not a split into separate codes.
-                if (impos.IndexOf(dr1["Codigo"].ToString()) >0)
+                // This is a substring search, not a split into separate codes; a code at the
+                // very start of the text counts too.
+                if (impos.IndexOf(dr1["Codigo"].ToString()) >= 0)
                 {
                     pi = new ProdutosImpostos();
                     pi.Codigo = dr1["Codigo"].ToString();

@@ -49,8 +49,9 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
-                // CodRetorno is still empty at this point, so a failed open returns only "exp_".
-                return string.Format("exp_{0}", CodRetorno);
+                // The first connection may be open when the second one fails.
+                Trans.Close();
+                return string.Format("exp_{0}", ex.Message);
             }
 
             // Ver se Serie com Utilizador/Sujeito Passivo de IVA preenchido
@@ -445,7 +446,8 @@ namespace MelneFen
                     {
                         SqlCommand CmdNovo = new SqlCommand();
                         // Each new line is written through Trans inside the transaction, while
-                        // DrMov stays open on Conn. That is why two connections are needed.
+                        // DrMov stays open on Conn. That is why two connections are needed. The
+                        // copies belong to the closing customer, whose lines the totals below read.
                         CmdNovo.Connection = Trans;
                         CmdNovo.Transaction = CtrlTrans;
                         string Identifica = Guid.NewGuid().ToString();
@@ -458,7 +460,7 @@ namespace MelneFen
                             MainMod.drDecimal(DrMov["TotalDesconto"]), MainMod.drDecimal(DrMov["ValDespesa"]), MainMod.drDecimal(DrMov["DespesaPer"]),
                             DrMov["PVPAplicado"].ToString(), MainMod.drDecimal(DrMov["PrecoAplicado"]), MainMod.drDecimal(DrMov["PMCusto"]),
                             MainMod.drDecimal(DrMov["UPCompra"]), MainMod.drDecimal(DrMov["UPCusto"]), MainMod.drDecimal(DrMov["Portes"]),
-                            DrMov["Terceiro"].ToString(), DrMov["CliFor"].ToString(), DrMov["Unidade"].ToString(), DrMov["Vendedor"].ToString(),
+                            CliFecha, DrMov["CliFor"].ToString(), DrMov["Unidade"].ToString(), DrMov["Vendedor"].ToString(),
                             AfectaCli, "", AfectaStk, AfectaCaixa, Modulo,
                             DrMov["TipoGuia"].ToString(), DrMov["NumGuia"].ToString(), DrMov["DataGuia"].ToString(), DrMov["ObsLinha"].ToString(),
                             DrMov["Fechado"].ToString(), DrMov["ProdDiversos"].ToString(), DrMov["Localizacao"].ToString(), DrMov["Cambio"].ToString(),
@@ -830,7 +832,7 @@ namespace MelneFen
                 if (ApSujeitoPassivo)
                 {
                     // Ver se pode gravar na série
-                    if (!MainMod.CheckLimitesFS(Conn, TipoMov, Cliente, TotlTxiva[0].Tabela,
+                    if (!MainMod.CheckLimitesFS(Conn, TipoMov, CliFecha, TotlTxiva[0].Tabela,
                         TotlTxiva[1].Tabela, TotlTxiva[2].Tabela, TotlTxiva[3].Tabela, TotlTxiva[4].Tabela,
                         TotlTxiva[5].Tabela, TotalR, ref iLimiteRestMes, ref MsgErro))
                     {
