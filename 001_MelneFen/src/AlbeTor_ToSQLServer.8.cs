@@ -33,6 +33,8 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
+                con.Close();
+                con2.Close();
                 result = string.Format("exp_{0}", ex.Message);
                 return result;
             }
@@ -58,8 +60,12 @@ namespace MelneFen
             // The year passed in is the first four characters of the server date.
             if (!MainMod.ValidaTipoClassifica(con, TipoMov, MainMod.GetServerData(con2, false).Substring(0, 4), ref msgErro, ref AnoContabilidadeAtual))
             {
+                con.Close();
+                con.Dispose();
                 con2.Close();
                 con2.Dispose();
+                con3.Close();
+                con3.Dispose();
                 result = string.Format("exp_{0}", msgErro);
                 return result;
             }
@@ -67,8 +73,12 @@ namespace MelneFen
             // cannot be closed here.
             if (AnoContabilidadeAtual.Equals("") || AnoContabilidadeAtual.Equals("@@@"))
             {
+                con.Close();
+                con.Dispose();
                 con2.Close();
                 con2.Dispose();
+                con3.Close();
+                con3.Dispose();
                 result = "exp_Documentos sem classificação para SAF-T PT não podem ser encerrados pelo Verb@ Pad.\r\nEncerre o documento no Verb@.";
                 return result;
             }
@@ -619,6 +629,20 @@ namespace MelneFen
                     }
                 }
                 cmdDuplica.Dispose();
+                // None of the requested lines is open with a quantity to close, so nothing is
+                // closed: an empty list would otherwise take every open line of the client.
+                if (listaNumReg.Length == 0)
+                {
+                    sqlTransaction.Rollback();
+                    con.Close();
+                    con.Dispose();
+                    con2.Close();
+                    con2.Dispose();
+                    con3.Close();
+                    con3.Dispose();
+                    result = string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
+                    return result;
+                }
                 SqlCommand cmdUpdate = new SqlCommand();
                 cmdUpdate.Connection = con;
                 cmdUpdate.Transaction = sqlTransaction;
@@ -627,9 +651,8 @@ namespace MelneFen
                 cmdUpdate.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
                 cmdUpdate.Parameters.Add("@TipoOld", SqlDbType.VarChar, 3).Value = TipoAnt;
                 cmdUpdate.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
-                // When listaNumReg is empty, this parameter and the CharIndex filter are both left
-                // out. The update then retypes every open line of this client that has the
-                // previous type.
+                // listaNumReg is never empty here (an empty one is refused above), so this
+                // parameter and the CharIndex filter always restrict the update to its lines.
                 if (listaNumReg.Length != 0) cmdUpdate.Parameters.Add("@ListaNumReg", SqlDbType.VarChar, 8000).Value = listaNumReg.ToString();
                 StringBuilder sqlUpdate = new StringBuilder();
                 // The open lines are retyped to the new movement type and moved from Cliente to
@@ -867,6 +890,8 @@ namespace MelneFen
                     con2.Dispose();
                     con.Close();
                     con.Dispose();
+                    con3.Close();
+                    con3.Dispose();
                     result = string.Format("exp_Documento com mais do que seis taxas de IVA!\r\nPara poder encerrar tem que separar os produtos por vários documentos!");
                     return result;
                 }
@@ -885,9 +910,9 @@ namespace MelneFen
                             // gives 123.00 / 1.23 = 100.00 net and 23.00 VAT.
                             decimal valorComIva = totaisIva[j].Incidencia + totaisIva[j].Valor;
                             totaisIva[j].Incidencia = valorComIva / (totaisIva[j].Taxa / 100m + 1m);
-                            totaisIva[j].Incidencia = MainMod.Arredonda_Valores(con2, "C", Cliente, totaisIva[j].Incidencia, MainMod.TipoArredondamento.Valor_Iliquido, casaDec, false);
+                            totaisIva[j].Incidencia = MainMod.Arredonda_Valores(con2, "C", CliFecha, totaisIva[j].Incidencia, MainMod.TipoArredondamento.Valor_Iliquido, casaDec, false);
                             totaisIva[j].Valor = valorComIva - totaisIva[j].Incidencia;
-                            totaisIva[j].Valor = MainMod.Arredonda_Valores(con2, "C", Cliente, totaisIva[j].Valor, MainMod.TipoArredondamento.Valor_IVA, casaDec, false);
+                            totaisIva[j].Valor = MainMod.Arredonda_Valores(con2, "C", CliFecha, totaisIva[j].Valor, MainMod.TipoArredondamento.Valor_IVA, casaDec, false);
                         }
                         else
                         {
@@ -928,7 +953,7 @@ namespace MelneFen
                 {
                     // The six table codes are passed by position. This relies on the padding at
                     // 758.
-                    if (!MainMod.CheckLimitesFS(con2, TipoMov, Cliente, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, totaisIva[4].Tabela, totaisIva[5].Tabela, totalDocumento, ref sujeitoPassivo, ref msgErro))
+                    if (!MainMod.CheckLimitesFS(con2, TipoMov, CliFecha, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, totaisIva[4].Tabela, totaisIva[5].Tabela, totalDocumento, ref sujeitoPassivo, ref msgErro))
                     {
                         sqlTransaction.Rollback();
                         con.Close();
@@ -1050,7 +1075,7 @@ namespace MelneFen
                         }
                     }
                     if (!hashOk)
-                        throw new Exception("exp_Não foi possível fechar o documento\r\nPor favor tente novamente ou contate o fornecedor do software");
+                        throw new Exception("Não foi possível fechar o documento\r\nPor favor tente novamente ou contate o fornecedor do software");
                 }
                 // The counter is advanced only once the document is fully written. Any earlier
                 // failure rolls back and leaves the number unused.
