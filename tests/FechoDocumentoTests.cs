@@ -116,6 +116,12 @@ namespace MelneFen.Tests
             Assert.Equal(2, Conta(db, "Select Count(*) from MovProduto Where Fechado='S' and Tipo='FS1' and Numero='8'"));
             Assert.Equal(29.90m, (decimal)m_sql.Escalar(db, "Select ValorTotal from MovCaixa Where Tipo='FS1' and Numero='8'"));
             Assert.Equal(0, Conta(db, "Select tmp from lockfaccli"));
+            // Checking the closed document again keeps its stored QR code and succeeds.
+            using (SqlConnection c = m_sql.Abre(db))
+            {
+                string msg = "";
+                Assert.True(MainMod.QRCode_Check("FS1", "8", m_ano, c, null, false, ref msg), msg);
+            }
         }
 
         [Theory]

@@ -66,6 +66,9 @@ namespace MelneFen.Tests
                 Assert.Equal("S", Campo(db, "Entregue", 1));
                 Assert.Equal("N", Campo(db, "Entregue", 2));
                 Assert.Equal("0", s.Cliente.CheckPedidosProntos(srv, db, l, p, "01"));
+
+                // A database without the kitchen tables makes the query fail: an error, not "".
+                Assert.StartsWith("exp_", s.Cliente.PodeEliminarLinha(srv, "master", l, p, "L1"));
             }
         }
 

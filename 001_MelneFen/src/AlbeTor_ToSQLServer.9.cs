@@ -49,6 +49,7 @@ namespace MelneFen
             }
             catch (Exception Ex)
             {
+                myConnect.Dispose();
                 return String.Format("exp_{0}", Ex.Message);
             }
 
@@ -97,7 +98,7 @@ namespace MelneFen
                 Cmd.AppendLine("Inner Join HistoricoCopa With (NoLock) on HistoricoCopa.IdentificaMovPro = MovProduto.Identifica");
                 Cmd.AppendLine("where MovProduto.Terceiro=@Cliente ");
                 Cmd.AppendLine("and MovProduto.CliFor='C' ");
-                Cmd.AppendLine("and MovProduto.numero='' ");
+                Cmd.AppendLine("and IsNull(MovProduto.numero,'')='' ");
                 Cmd.AppendLine("and MovProduto.utilizador=@Utilizador");
                 Cmd.AppendLine("and MovProduto.fechado<>'S' ");
                 Cmd.AppendLine(" and SelecFecha=1");
@@ -133,6 +134,7 @@ namespace MelneFen
             }
             catch (Exception Ex)
             {
+                myConnect.Dispose();
                 return String.Format("exp_{0}", Ex.Message);
             }
 
@@ -178,6 +180,7 @@ namespace MelneFen
             }
             catch (Exception Ex)
             {
+                myConnect.Dispose();
                 return String.Format("exp_{0}", Ex.Message);
             }
 
@@ -225,6 +228,7 @@ namespace MelneFen
             }
             catch (Exception Ex)
             {
+                myConnect.Dispose();
                 return String.Format("exp_{0}", Ex.Message);
             }
 
@@ -446,7 +450,7 @@ namespace MelneFen
             Cmd.AppendLine("IsNull(ImpostosMovProduto.CodigoImposto,'') as CodigoImposto, ImpostosMovProduto.ValorUnitario, ImpostosMovProduto.Factor1, ");
             Cmd.AppendLine("ImpostosMovProduto.Factor2, ImpostosMovProduto.Factor3, ProdutosImpostos.Incid_Iliquido, ProdutosImpostos.Incid_Desconto, ");
             Cmd.AppendLine("ProdutosImpostos.ValorResulSujeitoIVA, ProdutosImpostos.CalculaPrecoZero, ");
-            Cmd.AppendLine("ImpostosMovProduto.Incidencia, ImpostosMovProduto.Imposto, ImpostosMovProduto.ValorIva, ImpostosMovProduto.TabIva as TabIvaImpostosMovPro, ");
+            Cmd.AppendLine("ImpostosMovProduto.Incidencia, ImpostosMovProduto.Imposto, ImpostosMovProduto.ValorIva as ValorIvaImpostosMovPro, ImpostosMovProduto.TabIva as TabIvaImpostosMovPro, ");
             Cmd.AppendLine("v_ProdutosCtrlExistencia.CtrlExistencia, MovProduto.Localizacao, MovProduto.Ref0, MovProduto.Ref1, MovProduto.RefDtValidade, MovProduto.Promocao ");
 
             Cmd.AppendLine("From MovProduto With (NoLock) ");
@@ -540,10 +544,9 @@ namespace MelneFen
                     linImp.Incidencia = MainMod.drDecimal(DrGeral["Incidencia"]);
                     linImp.ValorImposto = MainMod.drDecimal(DrGeral["Imposto"]);
                     linImp.TabIva = DrGeral["TabIvaImpostosMovPro"].ToString();
-                    // ValorIva here is read by column name. The reader resolves it to the first
-                    // matching column, so the value comes from MovProduto.ValorIva rather than
-                    // from ImpostosMovProduto.ValorIva.
-                    linImp.ValorIva = MainMod.drDecimal(DrGeral["ValorIva"]);
+                    // The tax's own VAT is read through its alias, since "ValorIva" alone would
+                    // resolve to the first matching column, MovProduto.ValorIva.
+                    linImp.ValorIva = MainMod.drDecimal(DrGeral["ValorIvaImpostosMovPro"]);
                     linImp.ValorResulSujeitoIva = MainMod.drint(DrGeral["ValorResulSujeitoIVA"]);
                     linImp.Incid_Iliqido = MainMod.drint(DrGeral["Incid_Iliquido"]);
                     linImp.Incid_Desconto = MainMod.drint(DrGeral["Incid_Desconto"]);

@@ -42,15 +42,9 @@ namespace MelneFen
             try
             {
                 string sd = "";
-                try
-                {
-                    // ExecuteScalar gives null when no row matches, and the ToString call then
-                    // throws; the empty catch keeps sd as "", which is treated the same as "N".
-                    sd = comm.ExecuteScalar().ToString();
-                }
-                catch (Exception)
-                {
-                }
+                // ExecuteScalar gives null when no row matches, and Convert.ToString turns it into
+                // "", which is treated the same as "N"; a failing query goes to the catch below.
+                sd = Convert.ToString(comm.ExecuteScalar());
                 if (sd == null) sd = "N";
                 // The comparison is case sensitive, so only an exact "S" gives "1".
                 if (sd.Equals("S"))

@@ -198,12 +198,12 @@ namespace MelneFen
             }
             else
             {
-                // A cancelled document ("A") with an existing code rewrites that same code, so its
-                // log copy receives it too. Any other state keeps the stored code untouched.
+                // The stored code stands. A cancelled document ("A") rewrites that same code, so
+                // its log copy receives it too. Any other state keeps the stored code untouched.
+                QRC = QRCodeExist;
                 if (Estado.Equals("A"))
                 {
                     swUpd = true;
-                    QRC = QRCodeExist;
                 }
             }
 
@@ -231,6 +231,7 @@ namespace MelneFen
                 result = false;
             }
 
+            Qy.Dispose();
             return result;
         }
     }
