@@ -79,6 +79,9 @@ namespace MelneFen
                 }
                 catch (Exception Ex)
                 {
+                    selectCommand.Dispose();
+                    cn.Close();
+                    cn.Dispose();
                     return string.Format("exp_{0}", Ex.Message);
                 }
 
@@ -1053,7 +1056,9 @@ namespace MelneFen
 
                             if (img != null)
                             {
-                                img = (Image)MainMod.ScaleImage(img, iImgSize, iImgSize);
+                                Image foto = img;
+                                img = (Image)MainMod.ScaleImage(foto, iImgSize, iImgSize);
+                                foto.Dispose();
                                 insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
                                 insertCommand.Parameters["@PoeCaption"].Value = 1;
                             }
@@ -1063,8 +1068,13 @@ namespace MelneFen
                                 insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
                                 insertCommand.Parameters["@PoeCaption"].Value = 0;
                             }
+                            fnt.Dispose();
                             insertCommand.Parameters["@LvwImg"].Value = MainMod.ImageToDB(img);
-                            insertCommand.Parameters["@LvwImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(img, 1.5f, 1f));
+                            using (Image imgHi = MainMod.ImageBrightAndContrast(img, 1.5f, 1f))
+                            {
+                                insertCommand.Parameters["@LvwImgHi"].Value = MainMod.ImageToDB(imgHi);
+                            }
+                            img.Dispose();
 
                             insertCommand.ExecuteNonQuery();
                         }

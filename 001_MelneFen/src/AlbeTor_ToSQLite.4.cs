@@ -49,10 +49,18 @@ namespace MelneFen
             string sqliteconstring = string.Format("Data Source={0};", FileDBName);
 
             // This creates an empty file so the connection below opens an existing database
-            // instead of depending on the provider's create-on-open behaviour. If it throws,
-            // nothing has been opened yet and the exception leaves the method without an exp_
-            // text.
-            SQLiteConnection.CreateFile(FileDBName);
+            // instead of depending on the provider's create-on-open behaviour. A request that
+            // created the same name after the check above makes it fail, and that is the same
+            // name clash. Any other failure leaves the method without an exp_ text.
+            try
+            {
+                File.Open(FileDBName, FileMode.CreateNew).Close();
+            }
+            catch (IOException) when (File.Exists(FileDBName))
+            {
+                MainMod.Espera(1000);
+                return "exp_exists";
+            }
 
             SQLiteConnection currentConnSqlite = new SQLiteConnection(sqliteconstring);
             

@@ -63,7 +63,16 @@ namespace MelneFen
 
             try
             {
-                SQLiteConnection.CreateFile(FileDBName);
+                try
+                {
+                    // CreateNew: um pedido que criou o mesmo nome depois do teste acima é o mesmo conflito.
+                    System.IO.File.Open(FileDBName, System.IO.FileMode.CreateNew).Close();
+                }
+                catch (System.IO.IOException) when (System.IO.File.Exists(FileDBName))
+                {
+                    MainMod.Espera(1000);
+                    return "exp_exists";
+                }
                 using (SQLiteConnection currentConnSqlite = new SQLiteConnection(sqliteconstring))
                 {
                     currentConnSqlite.Open();

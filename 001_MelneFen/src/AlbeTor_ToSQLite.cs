@@ -72,6 +72,9 @@ namespace MelneFen
                 }
                 catch (Exception ex)
                 {
+                    cmdSQL.Dispose();
+                    connSQL.Close();
+                    connSQL.Dispose();
                     return "exp_" + ex.Message;
                 }
                 SQLiteCommand cmdSQLite = new SQLiteCommand();

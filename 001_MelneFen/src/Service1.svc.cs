@@ -46,7 +46,17 @@ namespace MelneFen
             // this file, so it must point to the file actually created below.
             filecreated = ficheiro;
             string connString = string.Format("Data Source={0};", ficheiro);
-            SQLiteConnection.CreateFile(ficheiro);
+            try
+            {
+                // CreateNew fails when another request created the same name after the check
+                // above, which is the same name clash.
+                File.Open(ficheiro, FileMode.CreateNew).Close();
+            }
+            catch (IOException) when (File.Exists(ficheiro))
+            {
+                MainMod.Espera(1000);
+                return "exp_exists";
+            }
             SQLiteConnection connackup = new SQLiteConnection(connString);
             connackup.Open();
             SQLiteCommand servcommandbck = new SQLiteCommand(connackup);
@@ -173,6 +183,9 @@ namespace MelneFen
                 }
                 catch (Exception e)
                 {
+                    servcommand.Dispose();
+                    conn.Close();
+                    conn.Dispose();
                     ret = string.Format("exp_{0}", e.Message);
                     break;
                 }
@@ -383,6 +396,8 @@ namespace MelneFen
             }
             catch (Exception e)
             {
+                conn.Close();
+                conn.Dispose();
                 return string.Format("exp_{0}", e.Message);
             }
 
@@ -410,6 +425,11 @@ namespace MelneFen
                 }
                 catch (Exception e)
                 {
+                    servcommand.Dispose();
+                    conn.Close();
+                    conn.Dispose();
+                    connupd.Close();
+                    connupd.Dispose();
                     ret = string.Format("exp_{0}", e.Message);
                     break;
                 }
@@ -430,6 +450,8 @@ namespace MelneFen
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
+                    connupd.Close();
+                    connupd.Dispose();
                     return string.Format("exp_{0}", e.Message);
                 }
 

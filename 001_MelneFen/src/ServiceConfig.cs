@@ -42,7 +42,7 @@ namespace MelneFen
                 foreach (DirectoryInfo dirn in withdirn)
                 {
                     DirectoryInfo di = dirn;
-                    if (di.Name.ToLower() == "MelneFen")
+                    if (di.Name.ToLower() == "melnefen")
                     {
                         cdir = di;
                     }
@@ -234,7 +234,13 @@ namespace MelneFen
             }
             n2 = root.AppendChild(doc.CreateElement("updVRBVersion")); //updVRBVersion
             n2.InnerText = updVRBVersion;
-            doc.Save(string.Format("{0}\\MelneFenConfig.xml", GetSettingsDir()));
+            string pasta = GetSettingsDir();
+            // An empty folder would put the file in the root of the drive.
+            if (pasta.Trim().Length == 0)
+            {
+                throw new DirectoryNotFoundException("Não foi possível encontrar nem criar a pasta das definições");
+            }
+            doc.Save(string.Format("{0}\\MelneFenConfig.xml", pasta));
         }
     }
 }
