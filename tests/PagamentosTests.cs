@@ -98,6 +98,21 @@ namespace MelneFen.Tests
         }
 
         [Fact]
+        public void IfthenPayPedidoRecusadoNaoFicaAAguardarPagamento()
+        {
+            // IfthenPay refuses the request of a key it does not know (Estado "999").
+            m_ep.MBWayKey_IFTP = "MBW-9999";
+            cIFTP_Payment f = new cIFTP_Payment();
+            f.ShowPagamento(m_ep, 20);
+            Paga(f, f.butContinuar_MBWAY);
+
+            Assert.Equal(0, f.Retorno);
+            string log = f.Controls.Find("txtLog", true)[0].Text;
+            Assert.Contains("Chave MB WAY inválida", log);
+            Assert.DoesNotContain("Aguardando pagamento", log);
+        }
+
+        [Fact]
         public void CancelamentoMBRefNaoEEnviadoDuasVezes()
         {
             cSIBSGateway_Payment pagamento = new cSIBSGateway_Payment();
@@ -118,16 +133,33 @@ namespace MelneFen.Tests
             Assert.Equal(1, MainMod.drint(Escalar("Select Count(*) From ECU4_EPagamentos_Transactions Where TipoReg='2' and Cancelado=1 and TransactionIDOrig=@Id", pagamento.TransactionID)));
         }
 
-        [Fact]
-        public void DevolucaoIfthenPayFicaRegistada()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DevolucaoIfthenPayFicaRegistada(bool documentoNoPagamento)
         {
             m_iftp.PedidoRecebido += id => m_iftp.MarcaPago(id);
             cIFTP_Payment pagamento = new cIFTP_Payment();
-            pagamento.ShowPagamento(m_ep, 20);
+            if (documentoNoPagamento)
+            {
+                pagamento.ShowPagamento(m_ep, 20, "FT", "9", "2024");
+            }
+            else
+            {
+                pagamento.ShowPagamento(m_ep, 20);
+            }
             Paga(pagamento, pagamento.butContinuar_MBWAY);
             Assert.Equal(1, pagamento.Retorno);
-            // The closed document takes the payment, as FechaDocCli2 does.
-            SqlEmTeste.Instancia.Executa(m_db, "Update ECU4_EPagamentos_Transactions Set Tipo='FT', Numero='9', Ano='2024' Where TransactionID=@Id", "@Id", pagamento.TransactionID);
+            if (documentoNoPagamento)
+            {
+                // The payment is logged with the document it was given.
+                Assert.Equal(1, MainMod.drint(Escalar("Select Count(*) From ECU4_EPagamentos_Transactions Where TipoReg='0' and Tipo='FT' and Numero='9' and Ano='2024' and TransactionID=@Id", pagamento.TransactionID)));
+            }
+            else
+            {
+                // The closed document takes the payment, as FechaDocCli2 does.
+                SqlEmTeste.Instancia.Executa(m_db, "Update ECU4_EPagamentos_Transactions Set Tipo='FT', Numero='9', Ano='2024' Where TransactionID=@Id", "@Id", pagamento.TransactionID);
+            }
 
             cIFTP_Payment f = new cIFTP_Payment();
             f.ShowPagamento(m_ep, 20, "FT", "9", "2024", true);

@@ -256,6 +256,9 @@ namespace MelneFen
             m_tipo_ori = tipo_ori;
             m_numero_ori = numero_ori;
             m_ano_ori = ano_ori;
+            m_tipo = tipo_ori;
+            m_numero = numero_ori;
+            m_ano = ano_ori;
             m_valor = valor;
 
             // Maximum seconds the poll loop waits for approval.
@@ -385,6 +388,7 @@ namespace MelneFen
                         m_retorno = 0;
                         m_iniciou_pagamento = false;
                         DialogResult = DialogResult.OK;
+                        return;
                     }
 
                     DateTime timeSendRequest = DateTime.Now;
@@ -688,7 +692,10 @@ namespace MelneFen
 
                                 finally
                                 {
+                                    if (result != null && result.Status == TaskStatus.RanToCompletion) result.Result.Dispose();
                                     if (result != null) result.Dispose();
+                                    message.Dispose();
+                                    aClient.Dispose();
                                 }
                             }
                         }

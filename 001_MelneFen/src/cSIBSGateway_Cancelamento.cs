@@ -256,6 +256,9 @@ namespace MelneFen
 						myConn.Close ();
 					}
 					myConn.Dispose ();
+					System.Windows.Forms.MessageBox.Show (string.Format ("Documento sem Transação ({0}{1}/{2})",m_tipo,m_ano,m_numero),"Atenção",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Hand);
+					DialogResult = System.Windows.Forms.DialogResult.Cancel;
+					return;
 				}
 
 				// Only the exact text "Success" blocks the cancellation. An empty status,
@@ -270,15 +273,21 @@ namespace MelneFen
 				lblValor.Text = valor.ToString (MainMod.FormatValoresDecimais (2));
 				System.Windows.Forms.Application.DoEvents ();
 				m_retorno = Cancel_Payment (transaction_id,stimestamp,m_tipo,m_numero,m_ano,valor);
-			} catch (Exception) {
+			} catch (Exception ex) {
+				MainMod.WriteEventLog (ex,"cSIBSGateway_Cancelamento","Cancelamento");
+				UpdateLog (ex.Message,1500);
 				m_retorno = 0;
 				DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			} finally {
+				if (myConn.State == System.Data.ConnectionState.Open) {
+					MainMod.UseMaster (myConn);
+					myConn.Close ();
+				}
+				myConn.Dispose ();
 			}
-			// Reached after a gateway failure and after the catch block as well, so the dialog
-			// result alone does not tell whether the cancellation succeeded. Callers read Retorno
-			// for that.
-			DialogResult = System.Windows.Forms.DialogResult.OK;
+			// Reached after a gateway failure and after the catch block as well; both close the
+			// dialog with Cancel, and only a completed cancellation with OK.
+			DialogResult = m_retorno == 1 ? System.Windows.Forms.DialogResult.OK : System.Windows.Forms.DialogResult.Cancel;
 		}
 
 
@@ -397,8 +406,10 @@ namespace MelneFen
 					}
 				} finally {
 					if (response != null) {
+						if (response.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) response.Result.Dispose ();
 						response.Dispose ();
 					}
+					client.Dispose ();
 				}
 			} catch (Exception ex) {
 				UpdateLog (ex.Message,1500);

@@ -90,6 +90,9 @@ namespace MelneFen
             m_tipo_ori = tipo_ori;
             m_numero_ori = numero_ori;
             m_ano_ori = ano_ori;
+            m_tipo = tipo_ori;
+            m_numero = numero_ori;
+            m_ano = ano_ori;
             m_valor = valor;
             m_payment_timeout_sec = epagamentos.PaymentTimeoutSecs_SIBS;
             m_devolucao = devolucao;
@@ -418,7 +421,7 @@ namespace MelneFen
 
 
                             }
-                            finally { _response.Dispose(); }
+                            finally { if (_response.Status == TaskStatus.RanToCompletion) _response.Result.Dispose(); _response.Dispose(); }
 
 
 
@@ -434,7 +437,9 @@ namespace MelneFen
                     }
                     finally
                     {
+                        if (response.Status == TaskStatus.RanToCompletion) response.Result.Dispose();
                         response.Dispose();
+                        client.Dispose();
                     }
 
 
@@ -783,8 +788,10 @@ namespace MelneFen
                     }
                     finally
                     {
+                        if (response.Status == TaskStatus.RanToCompletion) response.Result.Dispose();
                         response.Dispose();
                         response = null;
+                        client.Dispose();
                     }
 
 
@@ -1029,7 +1036,7 @@ namespace MelneFen
                     // the 0 branch below.
                     try
                     {
-                        _sibs_transactionid = result.transactionID;  
+                        _sibs_transactionid = result.transactionID ?? "";
                     }
                     catch (Exception)
                     {
@@ -1085,8 +1092,10 @@ namespace MelneFen
                 }
                 finally
                 {
+                    if (response.Status == TaskStatus.RanToCompletion) response.Result.Dispose();
                     response.Dispose();
                     response = null;
+                    client.Dispose();
                 }
 
 
