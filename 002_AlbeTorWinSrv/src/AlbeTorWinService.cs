@@ -111,7 +111,8 @@ namespace AlbeTorWinSrv
                 tmrUpdate = new System.Timers.Timer();
                 tmrUpdate.AutoReset = true;
                 tmrUpdate.Elapsed += new System.Timers.ElapsedEventHandler(tmrUpdate_Elapsed);
-                tmrUpdate_Elapsed(null, null);
+                //A primeira verificação corre no timer, logo após o arranque, para o OnStart não esperar por ela
+                tmrUpdate.Start();
             }
             
         }
@@ -161,7 +162,7 @@ namespace AlbeTorWinSrv
             string ServiceVersion = serv.ServiceVersion();
 
 
-            if (ServiceVersion.CompareTo(servUploadDt)>= 0)
+            if (ComparaVersoes(ServiceVersion, servUploadDt)>= 0)
             {
                 tmrUpdate.Start();
                 return;
@@ -216,8 +217,10 @@ namespace AlbeTorWinSrv
                     }
 
                     string downloadURL = string.Format("{0}/MelneFen/{1}", mJalridorUrl, FileName);
-                    WebClient wc = new WebClient();
-                    wc.DownloadFile(downloadURL, LocalFile);
+                    using (WebClient wc = new WebClient())
+                    {
+                        wc.DownloadFile(downloadURL, LocalFile);
+                    }
                    
                     if (File.Exists(LocalFile))
                     {
@@ -248,7 +251,7 @@ namespace AlbeTorWinSrv
                         string ParentVersion = rowPackage["ParentVersion"].ToString();
                         if (parent.ToLower().Contains("dalnefen"))
                         {
-                            if (ParentVersion.CompareTo(updVRBVersion) > 0)
+                            if (ComparaVersoes(ParentVersion, updVRBVersion) > 0)
                             {
                                 updVRBVersion = ParentVersion;
 
@@ -324,7 +327,7 @@ namespace AlbeTorWinSrv
                                     }
                                     else
                                     {
-                                        if (versao.CompareTo(actVer) < 0)
+                                        if (ComparaVersoes(versao, actVer) < 0)
                                         {
                                             actVer = versao;
                                         }                                        
@@ -367,9 +370,13 @@ namespace AlbeTorWinSrv
                     cnnSQL.Dispose();
                 }
 
-                if (actVer.CompareTo(updVRBVersion) >= 0)
+                if (ComparaVersoes(actVer, updVRBVersion) >= 0)
                 {
                     newService = true;
+                }
+                else
+                {
+                    newService = false;
                 }
             }
 
@@ -409,7 +416,7 @@ namespace AlbeTorWinSrv
                     {
                         try
                         {
-                            File.Create(string.Format("{0}\\{1}", mSettingsDir, MainMod.SCMExitFileName));
+                            File.Create(string.Format("{0}\\{1}", mSettingsDir, MainMod.SCMExitFileName)).Dispose();
                             processes[0].WaitForExit();
                         }
                         catch { }
@@ -438,6 +445,24 @@ namespace AlbeTorWinSrv
             
         }
 
+        /// <summary>
+        /// Compares two versions such as "3.2.1" part by part as numbers, so "10.0.0" is above
+        /// "9.0.0"; an empty or unreadable version counts as the lowest.
+        /// </summary>
+        private static int ComparaVersoes(string versao1, string versao2)
+        {
+            Version v1, v2;
+            if (!Version.TryParse(versao1, out v1))
+            {
+                v1 = new Version();
+            }
+            if (!Version.TryParse(versao2, out v2))
+            {
+                v2 = new Version();
+            }
+            return v1.CompareTo(v2);
+        }
+
         protected override void OnStop()
         {
             try
@@ -448,12 +473,12 @@ namespace AlbeTorWinSrv
                     {
                         tmrUpdate.Stop();
                     }
-                    try
-                    {
-                        host.Close();
-                    }
-                    catch { }
                 }
+                try
+                {
+                    host.Close();
+                }
+                catch { }
                 ev.Close();
             }
             catch { }

@@ -9,26 +9,26 @@ namespace MelneFen.wsActualizacoes {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("svcutil", "6.0.0.0")]
     public interface Actualizacoes {
 
-        [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/VerAplic", ReplyAction="*")]
         [System.ServiceModel.XmlSerializerFormatAttribute(SupportFaults=true)]
         System.Data.DataSet VerAplic(System.Data.DataSet dsAplics);
         
-        [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/ListaAplicacoes", ReplyAction="*")]
         [System.ServiceModel.XmlSerializerFormatAttribute(SupportFaults=true)]
         System.Data.DataSet ListaAplicacoes(string i, int p);
         
-        [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/ListaAplicacoes2", ReplyAction="*")]
         System.Data.DataSet ListaAplicacoes2(string i, int p);
         
-        [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/GetDVersions", ReplyAction="*")]
         [return: System.ServiceModel.MessageParameterAttribute(Name="result")]
         System.Data.DataTable GetDVersions(int pp, string adpackage);
         
-        [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/GetServiceVersions", ReplyAction="*")]
         [return: System.ServiceModel.MessageParameterAttribute(Name="result")]
         System.Data.DataTable GetServiceVersions(int pp, string sname);
         
-        [System.ServiceModel.OperationContractAttribute(Action="*", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://vendor.example/GetFileDateTime", ReplyAction="*")]
         [return: System.ServiceModel.MessageParameterAttribute(Name="result")]
         string GetFileDateTime(int pp, string FileName);
     }
