@@ -118,8 +118,8 @@ namespace MelneFen.Tests
 
         /// <summary>
         /// Opens the window on a thread of its own, as the program does, and runs corpo there; the
-        /// window is closed at the end and its service poll stopped (it is not disposed with the
-        /// window, and would otherwise start or stop the service of a later test).
+        /// window is closed at the end and its service poll stopped (it would otherwise start or
+        /// stop the service of a later test).
         /// </summary>
         private static void NaJanela(Action<frmConfigura> corpo)
         {

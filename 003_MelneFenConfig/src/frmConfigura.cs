@@ -334,9 +334,9 @@ namespace MelneFenConfig
             ReadConfig();
 
 
-            // Created here rather than in the designer, so it is not owned by the components
-            // container and is not disposed with the form.
-            this.tmrRefreshService = new System.Windows.Forms.Timer();
+            // Created here rather than in the designer, but owned by the components container so
+            // that it stops and is disposed with the form.
+            this.tmrRefreshService = new System.Windows.Forms.Timer(this.components);
             this.tmrRefreshService.Interval = 1000;
             this.tmrRefreshService.Tick += new System.EventHandler(tmrRefreshService_Tick);
             this.tmrRefreshService.Start();
@@ -509,8 +509,8 @@ namespace MelneFenConfig
                 return;
             }
 
-            // Any value that parses as Int32 is accepted, so 0 or a negative number passes.
-            if (!Int32.TryParse(txtPortNumber.Text, out v_PortNumber))
+            // The port must be a number from 1 to 65535.
+            if (!Int32.TryParse(txtPortNumber.Text, out v_PortNumber) || v_PortNumber < 1 || v_PortNumber > 65535)
             {
                 MessageBox.Show("Porto inválido!", "Atenção:", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 this.txtPortNumber.Focus();

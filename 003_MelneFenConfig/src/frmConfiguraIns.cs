@@ -99,9 +99,15 @@ namespace MelneFenConfig
                 // or encrypted values that get saved. It opens against master so that it needs no
                 // application database.
                 System.Data.SqlClient.SqlConnection ConTest = new System.Data.SqlClient.SqlConnection(MelneFen.MainMod.ConnStrManual(txtSQLServer.Text, "master", txtLogin.Text, txtPassword.Text));
-                ConTest.Open();
-                ConTest.Close();
-                ConTest.Dispose();
+                try
+                {
+                    ConTest.Open();
+                    ConTest.Close();
+                }
+                finally
+                {
+                    ConTest.Dispose();
+                }
             }
             catch (System.Exception ex)
             {
@@ -156,6 +162,11 @@ namespace MelneFenConfig
                 {
                     Iv.SubItems[4].Text = CodEmpresa;
                     Iv.SubItems[5].Text = Vendedor;
+                }
+                else
+                {
+                    // Without the company panel the key follows the server name, as for a new row.
+                    Iv.Text = Server.Trim().ToLower();
                 }
             }
             else
