@@ -15,7 +15,16 @@ namespace MelneFen.Tests
     {
         public const string Login = "sa";
         public const string Password = "Teste#2026";
-        private static readonly Lazy<SqlEmTeste> s_instancia = new Lazy<SqlEmTeste>(() => new SqlEmTeste());
+        // Started on a thread of its own: a SOAP call leaves a finished transaction scope on the
+        // calling thread, which the stand-in's first SQLite connection would try to join.
+        private static readonly Lazy<SqlEmTeste> s_instancia = new Lazy<SqlEmTeste>(() =>
+        {
+            SqlEmTeste s = null;
+            Thread t = new Thread(() => s = new SqlEmTeste());
+            t.Start();
+            t.Join();
+            return s;
+        });
         private static int s_bases;
         private readonly string m_pasta;
 

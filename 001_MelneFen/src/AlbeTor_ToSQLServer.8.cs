@@ -629,9 +629,10 @@ namespace MelneFen
                     }
                 }
                 cmdDuplica.Dispose();
-                // None of the requested lines is open with a quantity to close, so nothing is
-                // closed: an empty list would otherwise take every open line of the client.
-                if (listaNumReg.Length == 0)
+                // Lines were asked for, but none is open with a quantity to close, so nothing is
+                // closed: an empty list would otherwise take every open line of the client, which
+                // only an empty request asks for.
+                if (listaNumReg.Length == 0 && ListaNumRegQuantFechar.Replace(";", "").Trim().Length != 0)
                 {
                     sqlTransaction.Rollback();
                     con.Close();
@@ -651,8 +652,9 @@ namespace MelneFen
                 cmdUpdate.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
                 cmdUpdate.Parameters.Add("@TipoOld", SqlDbType.VarChar, 3).Value = TipoAnt;
                 cmdUpdate.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
-                // listaNumReg is never empty here (an empty one is refused above), so this
-                // parameter and the CharIndex filter always restrict the update to its lines.
+                // When the request is empty, listaNumReg is empty too, and this parameter and the
+                // CharIndex filter are both left out. The update then retypes every open line of
+                // this client that has the previous type.
                 if (listaNumReg.Length != 0) cmdUpdate.Parameters.Add("@ListaNumReg", SqlDbType.VarChar, 8000).Value = listaNumReg.ToString();
                 StringBuilder sqlUpdate = new StringBuilder();
                 // The open lines are retyped to the new movement type and moved from Cliente to

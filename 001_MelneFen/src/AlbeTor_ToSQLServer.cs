@@ -42,9 +42,16 @@ namespace MelneFen
             try
             {
                 string sd = "";
-                // ExecuteScalar gives null when no row matches, and Convert.ToString turns it into
-                // "", which is treated the same as "N"; a failing query goes to the catch below.
-                sd = Convert.ToString(comm.ExecuteScalar());
+                try
+                {
+                    // ExecuteScalar gives null when no row matches, and the ToString call then
+                    // throws; this catch keeps sd as "", which is treated the same as "N". A failing
+                    // query goes on to the catch below.
+                    sd = comm.ExecuteScalar().ToString();
+                }
+                catch (NullReferenceException)
+                {
+                }
                 if (sd == null) sd = "N";
                 // The comparison is case sensitive, so only an exact "S" gives "1".
                 if (sd.Equals("S"))

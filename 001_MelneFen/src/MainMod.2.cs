@@ -158,8 +158,6 @@ namespace MelneFen
             SqlDataReader DtrDados = cmd.ExecuteReader();
             // At most one row is read. If no document matches, the reader and the command are
             // released and an empty string is returned.
-            try
-            {
             if (DtrDados.Read())
             {
                 TipoMovClassifica = DtrDados["TipoMovClassifica"].ToString();
@@ -380,17 +378,6 @@ namespace MelneFen
                 DtrDados.Dispose();
                 cmd.Dispose();
                 return "";
-            }
-            }
-            catch
-            {
-                // A failure while reading the row (such as a hash too short for field Q) releases
-                // the reader and the command before it goes up, so the caller's connection and
-                // transaction stay usable.
-                DtrDados.Close();
-                DtrDados.Dispose();
-                cmd.Dispose();
-                throw;
             }
             // The reader is closed here because the connection allows only one open reader at a
             // time, and the same command runs the next queries.
