@@ -237,13 +237,13 @@ namespace MelneFen
 					stimestamp = rs ["STransactionTimeStamp"].ToString ();
 					valor = MainMod.drdouble (rs ["Valor"]);
 				} else {
+					rs.Close ();
+					rs.Dispose ();
 					if (myConn.State == System.Data.ConnectionState.Open) {
 						MainMod.UseMaster (myConn);
 						myConn.Close ();
 					}
 					myConn.Dispose ();
-					rs.Close ();
-					rs.Dispose ();
 					System.Windows.Forms.MessageBox.Show (string.Format ("Documento Inexistente ({0}{1}/{2})",m_tipo,m_ano,m_numero),"Atenção",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Hand);
 					DialogResult = System.Windows.Forms.DialogResult.Cancel;
 					return;
@@ -279,10 +279,7 @@ namespace MelneFen
 				m_retorno = 0;
 				DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			} finally {
-				if (myConn.State == System.Data.ConnectionState.Open) {
-					MainMod.UseMaster (myConn);
-					myConn.Close ();
-				}
+				// Closes the connection (and a reader left open by a failure) on every path.
 				myConn.Dispose ();
 			}
 			// Reached after a gateway failure and after the catch block as well; both close the
