@@ -52,13 +52,8 @@ namespace MelneFen
             // instead of depending on the provider's create-on-open behaviour. A request that
             // created the same name after the check above makes it fail, and that is the same
             // name clash. Any other failure leaves the method without an exp_ text.
-            try
+            if (!MainMod.CriaFicheiroNovo(FileDBName))
             {
-                File.Open(FileDBName, FileMode.CreateNew).Close();
-            }
-            catch (IOException) when (File.Exists(FileDBName))
-            {
-                MainMod.Espera(1000);
                 return "exp_exists";
             }
 

@@ -63,14 +63,9 @@ namespace MelneFen
 
             try
             {
-                try
+                // Um pedido que criou o mesmo nome depois do teste acima é o mesmo conflito.
+                if (!MainMod.CriaFicheiroNovo(FileDBName))
                 {
-                    // CreateNew: um pedido que criou o mesmo nome depois do teste acima é o mesmo conflito.
-                    System.IO.File.Open(FileDBName, System.IO.FileMode.CreateNew).Close();
-                }
-                catch (System.IO.IOException) when (System.IO.File.Exists(FileDBName))
-                {
-                    MainMod.Espera(1000);
                     return "exp_exists";
                 }
                 using (SQLiteConnection currentConnSqlite = new SQLiteConnection(sqliteconstring))

@@ -179,6 +179,24 @@ namespace MelneFen
         }
 
         /// <summary>
+        /// Creates the empty file. False, after a one-second wait, when another request created
+        /// that name first (the same name clash as an existing file); any other failure throws.
+        /// </summary>
+        public static bool CriaFicheiroNovo(string ficheiro)
+        {
+            try
+            {
+                File.Open(ficheiro, FileMode.CreateNew).Close();
+                return true;
+            }
+            catch (IOException) when (File.Exists(ficheiro))
+            {
+                Espera(1000);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// SQL Server connection string with SQL authentication.
         /// </summary>
         public static string ConnStrManual(string server, string db, string uid, string pwd)

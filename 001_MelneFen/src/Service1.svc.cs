@@ -46,15 +46,10 @@ namespace MelneFen
             // this file, so it must point to the file actually created below.
             filecreated = ficheiro;
             string connString = string.Format("Data Source={0};", ficheiro);
-            try
+            // Another request that created the same name after the check above is the same
+            // name clash.
+            if (!MainMod.CriaFicheiroNovo(ficheiro))
             {
-                // CreateNew fails when another request created the same name after the check
-                // above, which is the same name clash.
-                File.Open(ficheiro, FileMode.CreateNew).Close();
-            }
-            catch (IOException) when (File.Exists(ficheiro))
-            {
-                MainMod.Espera(1000);
                 return "exp_exists";
             }
             SQLiteConnection connackup = new SQLiteConnection(connString);
