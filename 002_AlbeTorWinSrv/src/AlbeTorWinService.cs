@@ -55,12 +55,10 @@ namespace AlbeTorWinSrv
             
            
             string address = string.Format("http://{0}:{1}/MelneFen", mHostName, mPortNumber);
-            Uri adressURL = new Uri(address);
-            host = new ServiceHost(typeof(MelneFen.AlbeTorSrv), adressURL);
+            Uri addressURL = new Uri(address);
+            host = new ServiceHost(typeof(MelneFen.AlbeTorSrv), addressURL);
 
             host.Description.Namespace = "http://pt.jalridor.dalnefen/melnefen";
-            ContractDescription contract = new ContractDescription("AlbeTorSrv.AlbeTorSrv");
-            contract.Namespace = "http://pt.jalridor.dalnefen/melnefen";
 
             ServiceMetadataBehavior behavior;
             behavior = new ServiceMetadataBehavior();
@@ -74,7 +72,7 @@ namespace AlbeTorWinSrv
             readerQuotas.MaxBytesPerRead = int.MaxValue;
             readerQuotas.MaxDepth = int.MaxValue;
             readerQuotas.MaxNameTableCharCount = int.MaxValue;
-            basicHttpBinding.GetType().GetProperty("ReaderQuotas").SetValue(basicHttpBinding, readerQuotas, null);
+            basicHttpBinding.ReaderQuotas = readerQuotas;
 
             basicHttpBinding.MaxBufferSize = int.MaxValue;
             basicHttpBinding.MaxReceivedMessageSize = int.MaxValue;
@@ -142,13 +140,13 @@ namespace AlbeTorWinSrv
             //Nome do Ficheiro Local
             string LocalFile = Path.Combine(LocalPath, FileName);
             //Versão do Serviço no Servidor de Actualizações
-            string servUploadDt = "";
+            string servUploadVersion = "";
             try
             {
                 DataTable dtServVer = wsJalridor.GetServiceVersions(142536, "MelneFen");
                 if (dtServVer.Rows.Count > 0)
                 {
-                    servUploadDt = dtServVer.Rows[0]["ServiceVersion"].ToString();
+                    servUploadVersion = dtServVer.Rows[0]["ServiceVersion"].ToString();
                 }
             }
             catch (Exception ex)
@@ -162,7 +160,7 @@ namespace AlbeTorWinSrv
             string ServiceVersion = serv.ServiceVersion();
 
 
-            if (ComparaVersoes(ServiceVersion, servUploadDt)>= 0)
+            if (ComparaVersoes(ServiceVersion, servUploadVersion)>= 0)
             {
                 tmrUpdate.Start();
                 return;
@@ -172,7 +170,7 @@ namespace AlbeTorWinSrv
             string updUploadDt = "";
             try
             {
-                updUploadDt = wsJalridor.GetFileDateTime(142536, string.Format("pda/Android/MelneFen/{0}", FileName));
+                updUploadDt = wsJalridor.GetFileDateTime(142536, serverURL);
             }
             catch (Exception ex)
             {
@@ -235,14 +233,14 @@ namespace AlbeTorWinSrv
                         }
                     }
 
-                    StringBuilder updatedReady = new StringBuilder();
+                    StringBuilder packageNames = new StringBuilder();
 
-                    updatedReady.Append("pt.jalridor.albetor;");
+                    packageNames.Append("pt.jalridor.albetor;");
                     DataTable dtInfo = wsJalridor.GetDVersions(142536, "");
                     foreach (DataRow rowPackage in dtInfo.Rows)
                     {
                         //Considerar apenas os componentes indicados
-                        if (!updatedReady.ToString().Contains(rowPackage["PackageName"].ToString().ToLower()))
+                        if (!packageNames.ToString().Contains(rowPackage["PackageName"].ToString().ToLower()))
                         {
                             continue;
                         }
