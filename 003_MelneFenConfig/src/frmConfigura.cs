@@ -21,25 +21,25 @@ namespace MelneFenConfig
     {
         private Button butFechar;
         private Button butGravar;
-        private Label label1;
+        private Label lblHostName;
         private TextBox txtHostName;
-        private Label label2;
+        private Label lblPortNumber;
         private TextBox txtPortNumber;
         private RadioButton optServiceStop;
         private RadioButton optServiceStart;
-        private Label label3;
+        private Label lblFilePath;
         private TextBox txtFilePath;
-        private Button button1;
+        private Button butPasta;
         private FolderBrowserDialog digFolders;
         private ServiceController srvCont;
         private TextBox txtJalridorURL;
         private Label lblJalridorURL;
-        private Button button2;
+        private Button butTestes;
         private Button butUpdAdicionar;
         private Button butUpdAlterar;
         private Button butUpdEliminar;
         private ListView lvwUpdServers;
-        private Label label4;
+        private Label lblUpdServers;
         private Timer tmrCheckAct;
         private Timer tmrRefreshService;
 
@@ -55,14 +55,14 @@ namespace MelneFenConfig
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblHostName = new System.Windows.Forms.Label();
             this.txtHostName = new System.Windows.Forms.TextBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.lblPortNumber = new System.Windows.Forms.Label();
             this.txtPortNumber = new System.Windows.Forms.TextBox();
             this.optServiceStop = new System.Windows.Forms.RadioButton();
-            this.label3 = new System.Windows.Forms.Label();
+            this.lblFilePath = new System.Windows.Forms.Label();
             this.txtFilePath = new System.Windows.Forms.TextBox();
-            this.button1 = new System.Windows.Forms.Button();
+            this.butPasta = new System.Windows.Forms.Button();
             this.digFolders = new System.Windows.Forms.FolderBrowserDialog();
             this.srvCont = new System.ServiceProcess.ServiceController();
             this.optServiceStart = new System.Windows.Forms.RadioButton();
@@ -70,23 +70,23 @@ namespace MelneFenConfig
             this.butFechar = new System.Windows.Forms.Button();
             this.txtJalridorURL = new System.Windows.Forms.TextBox();
             this.lblJalridorURL = new System.Windows.Forms.Label();
-            this.button2 = new System.Windows.Forms.Button();
+            this.butTestes = new System.Windows.Forms.Button();
             this.butUpdAdicionar = new System.Windows.Forms.Button();
             this.butUpdAlterar = new System.Windows.Forms.Button();
             this.butUpdEliminar = new System.Windows.Forms.Button();
             this.lvwUpdServers = new System.Windows.Forms.ListView();
-            this.label4 = new System.Windows.Forms.Label();
+            this.lblUpdServers = new System.Windows.Forms.Label();
             this.tmrCheckAct = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
             // 
-            // label1
+            // lblHostName
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(9, 9);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(51, 13);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Anfitrião :";
+            this.lblHostName.AutoSize = true;
+            this.lblHostName.Location = new System.Drawing.Point(9, 9);
+            this.lblHostName.Name = "lblHostName";
+            this.lblHostName.Size = new System.Drawing.Size(51, 13);
+            this.lblHostName.TabIndex = 0;
+            this.lblHostName.Text = "Anfitrião :";
             // 
             // txtHostName
             // 
@@ -97,14 +97,14 @@ namespace MelneFenConfig
             this.txtHostName.TabIndex = 1;
             this.txtHostName.Enter += new System.EventHandler(this.txt_Enter);
             // 
-            // label2
+            // lblPortNumber
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(9, 48);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(38, 13);
-            this.label2.TabIndex = 2;
-            this.label2.Text = "Porto :";
+            this.lblPortNumber.AutoSize = true;
+            this.lblPortNumber.Location = new System.Drawing.Point(9, 48);
+            this.lblPortNumber.Name = "lblPortNumber";
+            this.lblPortNumber.Size = new System.Drawing.Size(38, 13);
+            this.lblPortNumber.TabIndex = 2;
+            this.lblPortNumber.Text = "Porto :";
             // 
             // txtPortNumber
             // 
@@ -131,14 +131,14 @@ namespace MelneFenConfig
             this.optServiceStop.UseVisualStyleBackColor = true;
             this.optServiceStop.CheckedChanged += new System.EventHandler(this.optServiceStop_CheckedChanged);
             // 
-            // label3
+            // lblFilePath
             // 
-            this.label3.AutoSize = true;
-            this.label3.Location = new System.Drawing.Point(9, 101);
-            this.label3.Name = "label3";
-            this.label3.Size = new System.Drawing.Size(169, 13);
-            this.label3.TabIndex = 4;
-            this.label3.Text = "Caminho para Recepção / Envio :";
+            this.lblFilePath.AutoSize = true;
+            this.lblFilePath.Location = new System.Drawing.Point(9, 101);
+            this.lblFilePath.Name = "lblFilePath";
+            this.lblFilePath.Size = new System.Drawing.Size(169, 13);
+            this.lblFilePath.TabIndex = 4;
+            this.lblFilePath.Text = "Caminho para Recepção / Envio :";
             // 
             // txtFilePath
             // 
@@ -149,15 +149,15 @@ namespace MelneFenConfig
             this.txtFilePath.TabIndex = 5;
             this.txtFilePath.Enter += new System.EventHandler(this.txt_Enter);
             // 
-            // button1
+            // butPasta
             // 
-            this.button1.Location = new System.Drawing.Point(367, 117);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(31, 20);
-            this.button1.TabIndex = 10;
-            this.button1.Text = "...";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.butPasta.Location = new System.Drawing.Point(367, 117);
+            this.butPasta.Name = "butPasta";
+            this.butPasta.Size = new System.Drawing.Size(31, 20);
+            this.butPasta.TabIndex = 10;
+            this.butPasta.Text = "...";
+            this.butPasta.UseVisualStyleBackColor = true;
+            this.butPasta.Click += new System.EventHandler(this.butPasta_Click);
             // 
             // digFolders
             // 
@@ -221,16 +221,16 @@ namespace MelneFenConfig
             this.lblJalridorURL.TabIndex = 18;
             this.lblJalridorURL.Text = "Endereço para download dos pacotes de instalação";
             // 
-            // button2
+            // butTestes
             // 
-            this.button2.Location = new System.Drawing.Point(210, 58);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(52, 26);
-            this.button2.TabIndex = 20;
-            this.button2.Text = "button2";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Visible = false;
-            this.button2.Click += new System.EventHandler(this.button2_Click_1);
+            this.butTestes.Location = new System.Drawing.Point(210, 58);
+            this.butTestes.Name = "butTestes";
+            this.butTestes.Size = new System.Drawing.Size(52, 26);
+            this.butTestes.TabIndex = 20;
+            this.butTestes.Text = "button2";
+            this.butTestes.UseVisualStyleBackColor = true;
+            this.butTestes.Visible = false;
+            this.butTestes.Click += new System.EventHandler(this.butTestes_Click);
             // 
             // butUpdAdicionar
             // 
@@ -270,14 +270,14 @@ namespace MelneFenConfig
             this.lvwUpdServers.TabIndex = 24;
             this.lvwUpdServers.UseCompatibleStateImageBehavior = false;
             // 
-            // label4
+            // lblUpdServers
             // 
-            this.label4.AutoSize = true;
-            this.label4.Location = new System.Drawing.Point(9, 198);
-            this.label4.Name = "label4";
-            this.label4.Size = new System.Drawing.Size(348, 13);
-            this.label4.TabIndex = 23;
-            this.label4.Text = "Lista de servidores a verificar no processo de actualizações automáticas";
+            this.lblUpdServers.AutoSize = true;
+            this.lblUpdServers.Location = new System.Drawing.Point(9, 198);
+            this.lblUpdServers.Name = "lblUpdServers";
+            this.lblUpdServers.Size = new System.Drawing.Size(348, 13);
+            this.lblUpdServers.TabIndex = 23;
+            this.lblUpdServers.Text = "Lista de servidores a verificar no processo de actualizações automáticas";
             // 
             // tmrCheckAct
             // 
@@ -293,19 +293,19 @@ namespace MelneFenConfig
             this.Controls.Add(this.butUpdAlterar);
             this.Controls.Add(this.butUpdEliminar);
             this.Controls.Add(this.lvwUpdServers);
-            this.Controls.Add(this.label4);
-            this.Controls.Add(this.button2);
+            this.Controls.Add(this.lblUpdServers);
+            this.Controls.Add(this.butTestes);
             this.Controls.Add(this.txtJalridorURL);
             this.Controls.Add(this.lblJalridorURL);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.butPasta);
             this.Controls.Add(this.txtFilePath);
-            this.Controls.Add(this.label3);
+            this.Controls.Add(this.lblFilePath);
             this.Controls.Add(this.optServiceStart);
             this.Controls.Add(this.optServiceStop);
             this.Controls.Add(this.txtPortNumber);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.lblPortNumber);
             this.Controls.Add(this.txtHostName);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lblHostName);
             this.Controls.Add(this.butGravar);
             this.Controls.Add(this.butFechar);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
@@ -452,7 +452,7 @@ namespace MelneFenConfig
             Int32 v_PortNumber = 0;
             String v_FilePath = "";
             String v_JalridorURL = "";
-            String v_Drivers = "";
+            String v_SrvVersion = "";
             Dictionary<String, UpdateSQLServer> v_UpdateServers = null;
 
             // Defaults shown when the stored settings cannot be read: this machine's name and port
@@ -462,7 +462,7 @@ namespace MelneFenConfig
 
             // Fills m_settingsdir, which tmrCheckAct_Tick later uses to look for the exit file.
             if (ServiceConfig.ReadConfig(ref m_settingsdir, ref v_HostName, ref v_PortNumber,
-                    ref v_FilePath, ref v_JalridorURL, ref v_UpdateServers, ref v_Drivers))
+                    ref v_FilePath, ref v_JalridorURL, ref v_UpdateServers, ref v_SrvVersion))
             {
                 txtHostName.Text = v_HostName;
                 txtPortNumber.Text = v_PortNumber.ToString();
@@ -616,7 +616,7 @@ namespace MelneFenConfig
             o_sender.SelectAll();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void butPasta_Click(object sender, EventArgs e)
         {
             try
             {
@@ -676,15 +676,7 @@ namespace MelneFenConfig
             this.tmrRefreshService.Start();
         }
 
-        private void old_optServiceStart()
-        {
-        }
-
-        private void button2_Click(object sender, EventArgs e)
-        {
-        }
-
-        private void button2_Click_1(object sender, EventArgs e)
+        private void butTestes_Click(object sender, EventArgs e)
         {
             frmTestes o_test = new frmTestes();
             o_test.ShowDialog();

@@ -1,7 +1,7 @@
 namespace MelneFenConfig
 {
     /// <summary>
-    /// Test window opened by the hidden button2 of frmConfigura.
+    /// Test window opened by the hidden butTestes of frmConfigura.
     /// </summary>
     public class frmTestes : System.Windows.Forms.Form
     {
