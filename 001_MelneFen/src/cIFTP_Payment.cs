@@ -400,7 +400,7 @@ namespace MelneFen
                         // Pumps the message queue so a Cancel click is handled between polls;
                         // without it m_cancelou would never become true while the loop runs.
                         Application.DoEvents();
-                        if (m_cancelou == true)
+                        if (m_cancelou)
                         {
                             // SE o pedido corrente nao foi pago é cancelado 
                             m_retorno = 0;
@@ -491,7 +491,7 @@ namespace MelneFen
                 m_iniciou_pagamento = false;
                 // Errors thrown during the exchange get a longer pause, and Cancel is disabled for
                 // it.
-                if (m_retorno == 0 && errosg == true)
+                if (m_retorno == 0 && errosg)
                 {
                     butCancelar.Enabled = false;
                     txtLog.BackColor = Color.Red;
@@ -558,7 +558,7 @@ namespace MelneFen
 
                 // Without a transaction id there is nothing to refund, so the dialog closes with
                 // Retorno 0 after the red message delay.
-                if (!(tID.Trim().Length > 0))
+                if (tID.Trim().Length == 0)
                 {
                     if (cnn.State == ConnectionState.Open)
                     {
@@ -728,7 +728,7 @@ namespace MelneFen
 
             // Both branches close with OK; only the error branch pauses first so the red log can
             // be read.
-            if (m_retorno == 0 && errosg == true)
+            if (m_retorno == 0 && errosg)
             {
                 txtLog.BackColor = Color.Red;
                 txtLog.ForeColor = Color.White;
@@ -744,7 +744,7 @@ namespace MelneFen
 
         private void butContinuar_MBWAY_Click(object sender, EventArgs e)
         {
-            if (m_devolucao == false)
+            if (!m_devolucao)
             {
                 Pagamento();
             }
@@ -767,7 +767,7 @@ namespace MelneFen
             {
             }
 
-            if (m_iniciou_pagamento == false)
+            if (!m_iniciou_pagamento)
             {
                 DialogResult = DialogResult.Cancel;
             }
