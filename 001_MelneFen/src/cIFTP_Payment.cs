@@ -321,7 +321,6 @@ namespace MelneFen
             // Timestamps come from the database clock, not the local one.
             string vTransactionTimeStamp = m_epagamentos.GetSQLServerDatetime();
             string vRequestDate = vTransactionTimeStamp;
-            string reference = "";
             // The mask accepts up to nine digits without requiring them, so the trimmed length
             // must be exactly nine.
             if (txtTelemovel.Text.Trim().Length != 9)
@@ -348,11 +347,9 @@ namespace MelneFen
                 string sValor = MainMod.FDNum1(m_valor, 2);
                 try
                 {
-                    var Conn_IFTP_MbWay = MainMod.CreateIFTP_MBWAY_Client(12000, m_epagamentos.Endpoint_MBW_IFTP);
+                    IFTP_MbWay.IfthenPayMBWSoapClient Conn_IFTP_MbWay = MainMod.CreateIFTP_MBWAY_Client(12000, m_epagamentos.Endpoint_MBW_IFTP);
 
-                    IFTP_MbWay.IfthenPayMBWSoapClient Pago_IFTP_MBWay = Conn_IFTP_MbWay;
-
-                    var respostaIFTP = Pago_IFTP_MBWay.SetPedidoSync(m_epagamentos.MBWayKey_IFTP, "03", vTransactionTimeStamp,
+                    var respostaIFTP = Conn_IFTP_MbWay.SetPedidoSync(m_epagamentos.MBWayKey_IFTP, "03", vTransactionTimeStamp,
                         sValor, clientAlias, "", "[REFERENCIA]");
 
                     UpdateLog("Comunicação aceite!", 500);
