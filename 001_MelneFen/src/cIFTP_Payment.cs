@@ -337,7 +337,7 @@ namespace MelneFen
                 string clientAlias = String.Format("351#{0}", txtTelemovel.Text);
                 // K appends the UTC offset, or "Z" for UTC values, and nothing for an unspecified
                 // Kind.
-                string m_wstimestramp = m_wsdate.ToString(m_dtformat);
+                string m_wstimestamp = m_wsdate.ToString(m_dtformat);
                 UpdateLog("Iniciando comunicação com IFThenPay..", 500);
                 //============================================================
                 butContinuar_MBWAY.Enabled = false;
@@ -373,7 +373,7 @@ namespace MelneFen
                     if (respostaIFTP.Estado.Equals("000"))
                     {
                         m_epagamentos.SaveLog_Transactions("0", "MBWAY", m_wsdate, respostaIFTP.IdPedido, m_tipo, m_numero, m_ano,
-                            m_valor, "", "", "UNPAID", "", m_wstimestramp, 0, "", vRequestDate,
+                            m_valor, "", "", "UNPAID", "", m_wstimestamp, 0, "", vRequestDate,
                             "", "", false, "");
                         // Log de recepção
                         m_epagamentos.SaveLog_Transactions_Debug(respostaIFTP.IdPedido, "R", TextoResposta);
@@ -624,8 +624,8 @@ namespace MelneFen
                                 IFT_Data.backofficekey = m_epagamentos.MBackOfficeKey_IFTP;
                                 IFT_Data.requestId = tID;
 
-                                JavaScriptSerializer IFT_Serialized = new JavaScriptSerializer();
-                                data = IFT_Serialized.Serialize(IFT_Data);
+                                JavaScriptSerializer IFT_Serializer = new JavaScriptSerializer();
+                                data = IFT_Serializer.Serialize(IFT_Data);
 
                                 var message = new HttpRequestMessage();
                                 message.Method = HttpMethod.Post;
@@ -664,7 +664,7 @@ namespace MelneFen
                                             // The key is cleared before the request is serialized
                                             // again, so the stored debug copy does not contain it.
                                             IFT_Data.backofficekey = "";
-                                            m_epagamentos.SaveLog_Transactions_Debug(iftp_transactionid, "E", IFT_Serialized.Serialize(IFT_Data));
+                                            m_epagamentos.SaveLog_Transactions_Debug(iftp_transactionid, "E", IFT_Serializer.Serialize(IFT_Data));
                                             m_epagamentos.SaveLog_Transactions_Debug(iftp_transactionid, "R", resultContent.Result);
 
                                             UpdateLog("Devolução efectuada com sucesso..", 0);
