@@ -263,7 +263,7 @@ namespace MelneFen
 
 				// Only the exact text "Success" blocks the cancellation. An empty status,
 				// including a NULL column, goes on to the gateway.
-				if (laststatus.ToString ().Equals ("Success")) {
+				if (laststatus.Equals ("Success")) {
 					System.Windows.Forms.MessageBox.Show (string.Format ("Documento já foi pago ({0}{1}/{2})",m_tipo,m_ano,m_numero),"Atenção",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Hand);
 					DialogResult = System.Windows.Forms.DialogResult.Cancel;
 					return;
