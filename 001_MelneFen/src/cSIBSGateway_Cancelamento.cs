@@ -380,8 +380,8 @@ namespace MelneFen
 
 					System.Runtime.Serialization.Json.DataContractJsonSerializer ds = new System.Runtime.Serialization.Json.DataContractJsonSerializer (typeof (SIBSPaymentStatus));
 
-					System.IO.MemoryStream stream1 = new System.IO.MemoryStream (System.Text.Encoding.UTF8.GetBytes (responseString.Result));
-					SIBSPaymentStatus oSIBSPaymentStatus = (SIBSPaymentStatus)ds.ReadObject (stream1);
+					System.IO.MemoryStream stream = new System.IO.MemoryStream (System.Text.Encoding.UTF8.GetBytes (responseString.Result));
+					SIBSPaymentStatus oSIBSPaymentStatus = (SIBSPaymentStatus)ds.ReadObject (stream);
 
 
 					if (response.Result.StatusCode == System.Net.HttpStatusCode.OK) {
