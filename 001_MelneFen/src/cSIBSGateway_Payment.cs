@@ -469,7 +469,6 @@ namespace MelneFen
 
                 m_retorno = 0;
             }
-            finally { }
 
             // Both branches do the same thing: any result of 0 turns the log red and holds it for
             // m_tempo_msg_vermelha ms so the cashier can read it.
@@ -573,7 +572,7 @@ namespace MelneFen
 
 
 
-                if (TransactionID.Trim().Length > 0 == false)
+                if (TransactionID.Trim().Length == 0)
                 {
 
 
@@ -678,7 +677,7 @@ namespace MelneFen
                     // An original of type MBREF whose EstadoElsif is not "1" goes to the
                     // cancellation endpoint first. The refund request built above is sent only
                     // when Cancel_Payment returns -1, or when this condition is false.
-                    if (estadoelsif.Equals("1") == false && TransactionTipo_ori.Equals("MBREF"))
+                    if (!estadoelsif.Equals("1") && TransactionTipo_ori.Equals("MBREF"))
                     {
                         int Conf_ok = Cancel_Payment(TransactionID, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
                         m_retorno = Conf_ok;
@@ -884,7 +883,7 @@ namespace MelneFen
             m_cancelou = true;
             Application.DoEvents();
 
-            if (m_iniciou_pagamento == false)
+            if (!m_iniciou_pagamento)
                 this.DialogResult = DialogResult.Cancel;
 
         }
