@@ -507,7 +507,7 @@ namespace MelneFen
 
             string transactiontimestamp="";
 
-            string TransactionID = "";
+            string TransactionID_ori = "";
             string TransactionTipo_ori = "MBWAY";
 
             string estadoelsif = "";
@@ -519,7 +519,7 @@ namespace MelneFen
 
             try
             {
-                TransactionID = "";
+                TransactionID_ori = "";
                 TransactionTipo_ori = "MBWAY";
                 estadoelsif = "";
 
@@ -532,7 +532,7 @@ namespace MelneFen
                 // the type "MBWAY", so the MBREF cancellation path below is never taken for it.
                 if (m_devol_hist_transid.Trim().Length > 0)
                 {
-                    TransactionID = m_devol_hist_transid;
+                    TransactionID_ori = m_devol_hist_transid;
                     transactiontimestamp = m_devol_hist_trans_timestamp;
                     TransactionTipo_ori = "MBWAY";
 
@@ -552,15 +552,15 @@ namespace MelneFen
                     if (dr.Read())
                     {
                         TransactionTipo_ori = dr["TransactionTipo"].ToString();
-                        TransactionID = dr["TransactionID"].ToString();
+                        TransactionID_ori = dr["TransactionID"].ToString();
                         estadoelsif = dr["estadoelsif"].ToString();
                         transactiontimestamp = dr["STransactionTimeStamp"].ToString();
 
                     }
                     else
                     {
-                        // The refund doesn't stop here. With TransactionID still empty, the check
-                        // below ends it.
+                        // The refund doesn't stop here. With TransactionID_ori still empty, the
+                        // check below ends it.
                         MessageBox.Show(string.Format("Documento Inexistente ({0}{1}/{2})", m_tipo_ori, m_ano_ori, m_numero_ori), "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
 
@@ -572,7 +572,7 @@ namespace MelneFen
 
 
 
-                if (TransactionID.Trim().Length == 0)
+                if (TransactionID_ori.Trim().Length == 0)
                 {
 
 
@@ -641,7 +641,7 @@ namespace MelneFen
 
                     SIBSOriginalTransaction originalTransaction;
                     originalTransaction = new SIBSOriginalTransaction();
-                    originalTransaction.id = TransactionID;
+                    originalTransaction.id = TransactionID_ori;
                     // The original's timestamp is sent exactly as stored. For MBWAY payments that
                     // is the string built with m_dtformat and saved when charging.
                     originalTransaction.datetime = transactiontimestamp;
@@ -662,7 +662,7 @@ namespace MelneFen
 
                     HttpRequestMessage request = new HttpRequestMessage();
                     request.Method = HttpMethod.Post;
-                    request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/refund", m_epagamentos.Endpoint_SIBS, TransactionID)); //https://sandbox.api.sibs.pt/api
+                    request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/refund", m_epagamentos.Endpoint_SIBS, TransactionID_ori)); //https://sandbox.api.sibs.pt/api
 
                     request.Headers.Add("Authorization", string.Format("Bearer {0}", m_epagamentos.Token_SIBS));
 
@@ -679,7 +679,7 @@ namespace MelneFen
                     // when Cancel_Payment returns -1, or when this condition is false.
                     if (!estadoelsif.Equals("1") && TransactionTipo_ori.Equals("MBREF"))
                     {
-                        int Conf_ok = Cancel_Payment(TransactionID, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
+                        int Conf_ok = Cancel_Payment(TransactionID_ori, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
                         m_retorno = Conf_ok;
                         if (Conf_ok == 0)
                         {
@@ -728,7 +728,7 @@ namespace MelneFen
                             // property returns the refund, not the original.
                             sibs_transactionid = result.transactionID;
 
-                            m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID, merchantTransactionId, "", "", false);
+                            m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID_ori, merchantTransactionId, "", "", false);
 
                             m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "E", Cancel_json);
                             m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", body.Result);
@@ -760,22 +760,22 @@ namespace MelneFen
                             UpdateLog("Não foi possível efectuar a devolução..", 2000);
 
                             // On this path sibs_transactionid is not read from the response.
-                            // Without an id, the body is logged under the original TransactionID
-                            // instead.
+                            // Without an id, the body is logged under the original's id,
+                            // TransactionID_ori, instead.
                             if (sibs_transactionid.Trim().Length > 0)
                             {
-                                m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID, merchantTransactionId, "", "", false);
+                                m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID_ori, merchantTransactionId, "", "", false);
                                 m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", body.Result);
                             }
                             else
                             {
                                 if (body.Result != null)
                                 {
-                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID, "R", body.Result);
+                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID_ori, "R", body.Result);
                                 }
                                 else
                                 {
-                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID, "R", "Sem resultado SIBS (body.result)");
+                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID_ori, "R", "Sem resultado SIBS (body.result)");
                                 }
 
                                 UpdateLog("Não foi possível devolver!", 1500);       
