@@ -276,18 +276,18 @@ namespace MelneFen
 
 
 
-                            HttpRequestMessage _request = new HttpRequestMessage();
-                            _request.Method = HttpMethod.Post;
-                            _request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/mbway-id/purchase", m_epagamentos.Endpoint_SIBS, sibs_transactionid)); //https://sandbox.api.sibs.pt/api
+                            HttpRequestMessage purchase_request = new HttpRequestMessage();
+                            purchase_request.Method = HttpMethod.Post;
+                            purchase_request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/mbway-id/purchase", m_epagamentos.Endpoint_SIBS, sibs_transactionid)); //https://sandbox.api.sibs.pt/api
 
                             // The purchase step authenticates with the signature returned by the
                             // create step, as a Digest header, not with the bearer token.
-                            _request.Headers.Add("Authorization", string.Format("Digest {0}", sibs_transaction_signature));
+                            purchase_request.Headers.Add("Authorization", string.Format("Digest {0}", sibs_transaction_signature));
 
 
-                            _request.Content = new StringContent(Checkout_json);
-                            _request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                            _request.Headers.Add("X-IBM-Client-Id", m_epagamentos.ClientID_SIBS);
+                            purchase_request.Content = new StringContent(Checkout_json);
+                            purchase_request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                            purchase_request.Headers.Add("X-IBM-Client-Id", m_epagamentos.ClientID_SIBS);
 
                             // The transaction row is written before the purchase request is sent,
                             // keyed by the gateway id and merchantTransactionId, so it exists even
@@ -300,16 +300,16 @@ namespace MelneFen
                             m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "E", Checkout_json);
 
 
-                            Task<HttpResponseMessage> _response = client.SendAsync(_request);
+                            Task<HttpResponseMessage> purchase_response = client.SendAsync(purchase_request);
 
 
                             try
                             {
-                                Task<string> _body = _response.Result.Content.ReadAsStringAsync();
+                                Task<string> purchase_body = purchase_response.Result.Content.ReadAsStringAsync();
 
-                                m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", _body.Result);
+                                m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", purchase_body.Result);
 
-                                if (_response.Result.StatusCode == System.Net.HttpStatusCode.OK)
+                                if (purchase_response.Result.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
                                     // Second checkpoint. The purchase request has already been
                                     // accepted, and this returns 0 without waiting for the
@@ -323,10 +323,10 @@ namespace MelneFen
                                     }
                                     UpdateLog("Pedido de pagamento efetuado com sucessso..", 500);
 
-                                    DataContractJsonSerializer _ser = new DataContractJsonSerializer(typeof(SIBSCheckout_purchase_result));
-                                    MemoryStream _stream = new MemoryStream(Encoding.UTF8.GetBytes(_body.Result));
+                                    DataContractJsonSerializer purchase_ser = new DataContractJsonSerializer(typeof(SIBSCheckout_purchase_result));
+                                    MemoryStream purchase_stream = new MemoryStream(Encoding.UTF8.GetBytes(purchase_body.Result));
 
-                                    SIBSCheckout_purchase_result _result = (SIBSCheckout_purchase_result)_ser.ReadObject(_stream);
+                                    SIBSCheckout_purchase_result purchase_result = (SIBSCheckout_purchase_result)purchase_ser.ReadObject(purchase_stream);
 
                                     string resultado;
                                     DateTime start;
@@ -411,7 +411,7 @@ namespace MelneFen
                                 }
                                 else
                                 {
-                                    UpdateLog(String.Format("Ocorreu uma anómalia no pedido de pagamento\r\n{0}", _response.Result.ReasonPhrase), 1500);
+                                    UpdateLog(String.Format("Ocorreu uma anómalia no pedido de pagamento\r\n{0}", purchase_response.Result.ReasonPhrase), 1500);
                                     m_retorno = 0;
 
                                 }
@@ -421,7 +421,7 @@ namespace MelneFen
 
 
                             }
-                            finally { if (_response.Status == TaskStatus.RanToCompletion) _response.Result.Dispose(); _response.Dispose(); }
+                            finally { if (purchase_response.Status == TaskStatus.RanToCompletion) purchase_response.Result.Dispose(); purchase_response.Dispose(); }
 
 
 
