@@ -679,9 +679,9 @@ namespace MelneFen
                     // when Cancel_Payment returns -1, or when this condition is false.
                     if (!estadoelsif.Equals("1") && TransactionTipo_ori.Equals("MBREF"))
                     {
-                        int Conf_ok = Cancel_Payment(TransactionID_ori, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
-                        m_retorno = Conf_ok;
-                        if (Conf_ok == 0)
+                        int retorno_cancelamento = Cancel_Payment(TransactionID_ori, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
+                        m_retorno = retorno_cancelamento;
+                        if (retorno_cancelamento == 0)
                         {
                             txtLog.BackColor = System.Drawing.Color.Red;
                             txtLog.ForeColor = System.Drawing.Color.White;
@@ -694,7 +694,7 @@ namespace MelneFen
 
                         // Only 0 and 1 leave here. A -1 from Cancel_Payment falls through, and the
                         // same original is then refunded.
-                        if (Conf_ok == 1)
+                        if (retorno_cancelamento == 1)
                         {
                             m_retorno = 1;
                             this.DialogResult = DialogResult.OK;
@@ -1030,12 +1030,12 @@ namespace MelneFen
                     string TransactionTipo = "MBREF";
 
 
-                    string _sibs_transactionid = "";
+                    string sibs_cancel_transactionid = "";
                     // A missing result is swallowed here and leaves the id empty, which leads to
                     // the 0 branch below.
                     try
                     {
-                        _sibs_transactionid = result.transactionID ?? "";
+                        sibs_cancel_transactionid = result.transactionID ?? "";
                     }
                     catch (Exception)
                     {
@@ -1050,8 +1050,8 @@ namespace MelneFen
                         if (result.paymentStatus.Equals("Success"))
                         {
 
-                            m_epagamentos.SaveLog_Transactions("2", TransactionTipo, dt_now, _sibs_transactionid, tipo, numero, ano, m_valor, "", "", result.paymentStatus, "", transactiontimestamp, 1, transaction_id, merchantTransactionId, "", "", true, "5");
-                            m_epagamentos.SaveLog_Transactions_Debug(_sibs_transactionid, "R", body.Result);
+                            m_epagamentos.SaveLog_Transactions("2", TransactionTipo, dt_now, sibs_cancel_transactionid, tipo, numero, ano, m_valor, "", "", result.paymentStatus, "", transactiontimestamp, 1, transaction_id, merchantTransactionId, "", "", true, "5");
+                            m_epagamentos.SaveLog_Transactions_Debug(sibs_cancel_transactionid, "R", body.Result);
                             
 
                             UpdateLog("Cancelamento concluído com sucesso.", 500);
@@ -1062,7 +1062,7 @@ namespace MelneFen
                     }
 
 
-                    if (_sibs_transactionid.Trim().Length == 0)
+                    if (sibs_cancel_transactionid.Trim().Length == 0)
                     {
                         if (body.Result != null)
                         {
