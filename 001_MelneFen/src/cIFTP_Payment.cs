@@ -321,7 +321,6 @@ namespace MelneFen
             // Timestamps come from the database clock, not the local one.
             string vTransactionTimeStamp = m_epagamentos.GetSQLServerDatetime();
             string vRequestDate = vTransactionTimeStamp;
-            string reference = "";
             // The mask accepts up to nine digits without requiring them, so the trimmed length
             // must be exactly nine.
             if (txtTelemovel.Text.Trim().Length != 9)
@@ -338,7 +337,7 @@ namespace MelneFen
                 string clientAlias = String.Format("351#{0}", txtTelemovel.Text);
                 // K appends the UTC offset, or "Z" for UTC values, and nothing for an unspecified
                 // Kind.
-                string m_wstimestramp = m_wsdate.ToString(m_dtformat);
+                string m_wstimestamp = m_wsdate.ToString(m_dtformat);
                 UpdateLog("Iniciando comunicação com IFThenPay..", 500);
                 //============================================================
                 butContinuar_MBWAY.Enabled = false;
@@ -348,11 +347,9 @@ namespace MelneFen
                 string sValor = MainMod.FDNum1(m_valor, 2);
                 try
                 {
-                    var Conn_IFTP_MbWay = MainMod.CreateIFTP_MBWAY_Client(12000, m_epagamentos.Endpoint_MBW_IFTP);
+                    IFTP_MbWay.IfthenPayMBWSoapClient Conn_IFTP_MbWay = MainMod.CreateIFTP_MBWAY_Client(12000, m_epagamentos.Endpoint_MBW_IFTP);
 
-                    IFTP_MbWay.IfthenPayMBWSoapClient Pago_IFTP_MBWay = Conn_IFTP_MbWay;
-
-                    var respostaIFTP = Pago_IFTP_MBWay.SetPedidoSync(m_epagamentos.MBWayKey_IFTP, "03", vTransactionTimeStamp,
+                    var respostaIFTP = Conn_IFTP_MbWay.SetPedidoSync(m_epagamentos.MBWayKey_IFTP, "03", vTransactionTimeStamp,
                         sValor, clientAlias, "", "[REFERENCIA]");
 
                     UpdateLog("Comunicação aceite!", 500);
@@ -376,7 +373,7 @@ namespace MelneFen
                     if (respostaIFTP.Estado.Equals("000"))
                     {
                         m_epagamentos.SaveLog_Transactions("0", "MBWAY", m_wsdate, respostaIFTP.IdPedido, m_tipo, m_numero, m_ano,
-                            m_valor, "", "", "UNPAID", "", m_wstimestramp, 0, "", vRequestDate,
+                            m_valor, "", "", "UNPAID", "", m_wstimestamp, 0, "", vRequestDate,
                             "", "", false, "");
                         // Log de recepção
                         m_epagamentos.SaveLog_Transactions_Debug(respostaIFTP.IdPedido, "R", TextoResposta);
@@ -400,7 +397,7 @@ namespace MelneFen
                         // Pumps the message queue so a Cancel click is handled between polls;
                         // without it m_cancelou would never become true while the loop runs.
                         Application.DoEvents();
-                        if (m_cancelou == true)
+                        if (m_cancelou)
                         {
                             // SE o pedido corrente nao foi pago é cancelado 
                             m_retorno = 0;
@@ -491,7 +488,7 @@ namespace MelneFen
                 m_iniciou_pagamento = false;
                 // Errors thrown during the exchange get a longer pause, and Cancel is disabled for
                 // it.
-                if (m_retorno == 0 && errosg == true)
+                if (m_retorno == 0 && errosg)
                 {
                     butCancelar.Enabled = false;
                     txtLog.BackColor = Color.Red;
@@ -558,7 +555,7 @@ namespace MelneFen
 
                 // Without a transaction id there is nothing to refund, so the dialog closes with
                 // Retorno 0 after the red message delay.
-                if (!(tID.Trim().Length > 0))
+                if (tID.Trim().Length == 0)
                 {
                     if (cnn.State == ConnectionState.Open)
                     {
@@ -627,8 +624,8 @@ namespace MelneFen
                                 IFT_Data.backofficekey = m_epagamentos.MBackOfficeKey_IFTP;
                                 IFT_Data.requestId = tID;
 
-                                JavaScriptSerializer IFT_Serialized = new JavaScriptSerializer();
-                                data = IFT_Serialized.Serialize(IFT_Data);
+                                JavaScriptSerializer IFT_Serializer = new JavaScriptSerializer();
+                                data = IFT_Serializer.Serialize(IFT_Data);
 
                                 var message = new HttpRequestMessage();
                                 message.Method = HttpMethod.Post;
@@ -667,7 +664,7 @@ namespace MelneFen
                                             // The key is cleared before the request is serialized
                                             // again, so the stored debug copy does not contain it.
                                             IFT_Data.backofficekey = "";
-                                            m_epagamentos.SaveLog_Transactions_Debug(iftp_transactionid, "E", IFT_Serialized.Serialize(IFT_Data));
+                                            m_epagamentos.SaveLog_Transactions_Debug(iftp_transactionid, "E", IFT_Serializer.Serialize(IFT_Data));
                                             m_epagamentos.SaveLog_Transactions_Debug(iftp_transactionid, "R", resultContent.Result);
 
                                             UpdateLog("Devolução efectuada com sucesso..", 0);
@@ -728,7 +725,7 @@ namespace MelneFen
 
             // Both branches close with OK; only the error branch pauses first so the red log can
             // be read.
-            if (m_retorno == 0 && errosg == true)
+            if (m_retorno == 0 && errosg)
             {
                 txtLog.BackColor = Color.Red;
                 txtLog.ForeColor = Color.White;
@@ -744,7 +741,7 @@ namespace MelneFen
 
         private void butContinuar_MBWAY_Click(object sender, EventArgs e)
         {
-            if (m_devolucao == false)
+            if (!m_devolucao)
             {
                 Pagamento();
             }
@@ -767,7 +764,7 @@ namespace MelneFen
             {
             }
 
-            if (m_iniciou_pagamento == false)
+            if (!m_iniciou_pagamento)
             {
                 DialogResult = DialogResult.Cancel;
             }

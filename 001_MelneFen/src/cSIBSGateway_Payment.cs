@@ -276,18 +276,18 @@ namespace MelneFen
 
 
 
-                            HttpRequestMessage _request = new HttpRequestMessage();
-                            _request.Method = HttpMethod.Post;
-                            _request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/mbway-id/purchase", m_epagamentos.Endpoint_SIBS, sibs_transactionid)); //https://sandbox.api.sibs.pt/api
+                            HttpRequestMessage purchase_request = new HttpRequestMessage();
+                            purchase_request.Method = HttpMethod.Post;
+                            purchase_request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/mbway-id/purchase", m_epagamentos.Endpoint_SIBS, sibs_transactionid)); //https://sandbox.api.sibs.pt/api
 
                             // The purchase step authenticates with the signature returned by the
                             // create step, as a Digest header, not with the bearer token.
-                            _request.Headers.Add("Authorization", string.Format("Digest {0}", sibs_transaction_signature));
+                            purchase_request.Headers.Add("Authorization", string.Format("Digest {0}", sibs_transaction_signature));
 
 
-                            _request.Content = new StringContent(Checkout_json);
-                            _request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                            _request.Headers.Add("X-IBM-Client-Id", m_epagamentos.ClientID_SIBS);
+                            purchase_request.Content = new StringContent(Checkout_json);
+                            purchase_request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                            purchase_request.Headers.Add("X-IBM-Client-Id", m_epagamentos.ClientID_SIBS);
 
                             // The transaction row is written before the purchase request is sent,
                             // keyed by the gateway id and merchantTransactionId, so it exists even
@@ -300,16 +300,16 @@ namespace MelneFen
                             m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "E", Checkout_json);
 
 
-                            Task<HttpResponseMessage> _response = client.SendAsync(_request);
+                            Task<HttpResponseMessage> purchase_response = client.SendAsync(purchase_request);
 
 
                             try
                             {
-                                Task<string> _body = _response.Result.Content.ReadAsStringAsync();
+                                Task<string> purchase_body = purchase_response.Result.Content.ReadAsStringAsync();
 
-                                m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", _body.Result);
+                                m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", purchase_body.Result);
 
-                                if (_response.Result.StatusCode == System.Net.HttpStatusCode.OK)
+                                if (purchase_response.Result.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
                                     // Second checkpoint. The purchase request has already been
                                     // accepted, and this returns 0 without waiting for the
@@ -323,10 +323,10 @@ namespace MelneFen
                                     }
                                     UpdateLog("Pedido de pagamento efetuado com sucessso..", 500);
 
-                                    DataContractJsonSerializer _ser = new DataContractJsonSerializer(typeof(SIBSCheckout_purchase_result));
-                                    MemoryStream _stream = new MemoryStream(Encoding.UTF8.GetBytes(_body.Result));
+                                    DataContractJsonSerializer purchase_ser = new DataContractJsonSerializer(typeof(SIBSCheckout_purchase_result));
+                                    MemoryStream purchase_stream = new MemoryStream(Encoding.UTF8.GetBytes(purchase_body.Result));
 
-                                    SIBSCheckout_purchase_result _result = (SIBSCheckout_purchase_result)_ser.ReadObject(_stream);
+                                    SIBSCheckout_purchase_result purchase_result = (SIBSCheckout_purchase_result)purchase_ser.ReadObject(purchase_stream);
 
                                     string resultado;
                                     DateTime start;
@@ -411,7 +411,7 @@ namespace MelneFen
                                 }
                                 else
                                 {
-                                    UpdateLog(String.Format("Ocorreu uma anómalia no pedido de pagamento\r\n{0}", _response.Result.ReasonPhrase), 1500);
+                                    UpdateLog(String.Format("Ocorreu uma anómalia no pedido de pagamento\r\n{0}", purchase_response.Result.ReasonPhrase), 1500);
                                     m_retorno = 0;
 
                                 }
@@ -421,7 +421,7 @@ namespace MelneFen
 
 
                             }
-                            finally { if (_response.Status == TaskStatus.RanToCompletion) _response.Result.Dispose(); _response.Dispose(); }
+                            finally { if (purchase_response.Status == TaskStatus.RanToCompletion) purchase_response.Result.Dispose(); purchase_response.Dispose(); }
 
 
 
@@ -469,7 +469,6 @@ namespace MelneFen
 
                 m_retorno = 0;
             }
-            finally { }
 
             // Both branches do the same thing: any result of 0 turns the log red and holds it for
             // m_tempo_msg_vermelha ms so the cashier can read it.
@@ -508,7 +507,7 @@ namespace MelneFen
 
             string transactiontimestamp="";
 
-            string TransactionID = "";
+            string TransactionID_ori = "";
             string TransactionTipo_ori = "MBWAY";
 
             string estadoelsif = "";
@@ -520,7 +519,7 @@ namespace MelneFen
 
             try
             {
-                TransactionID = "";
+                TransactionID_ori = "";
                 TransactionTipo_ori = "MBWAY";
                 estadoelsif = "";
 
@@ -533,7 +532,7 @@ namespace MelneFen
                 // the type "MBWAY", so the MBREF cancellation path below is never taken for it.
                 if (m_devol_hist_transid.Trim().Length > 0)
                 {
-                    TransactionID = m_devol_hist_transid;
+                    TransactionID_ori = m_devol_hist_transid;
                     transactiontimestamp = m_devol_hist_trans_timestamp;
                     TransactionTipo_ori = "MBWAY";
 
@@ -553,15 +552,15 @@ namespace MelneFen
                     if (dr.Read())
                     {
                         TransactionTipo_ori = dr["TransactionTipo"].ToString();
-                        TransactionID = dr["TransactionID"].ToString();
+                        TransactionID_ori = dr["TransactionID"].ToString();
                         estadoelsif = dr["estadoelsif"].ToString();
                         transactiontimestamp = dr["STransactionTimeStamp"].ToString();
 
                     }
                     else
                     {
-                        // The refund doesn't stop here. With TransactionID still empty, the check
-                        // below ends it.
+                        // The refund doesn't stop here. With TransactionID_ori still empty, the
+                        // check below ends it.
                         MessageBox.Show(string.Format("Documento Inexistente ({0}{1}/{2})", m_tipo_ori, m_ano_ori, m_numero_ori), "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
 
@@ -573,7 +572,7 @@ namespace MelneFen
 
 
 
-                if (TransactionID.Trim().Length > 0 == false)
+                if (TransactionID_ori.Trim().Length == 0)
                 {
 
 
@@ -642,7 +641,7 @@ namespace MelneFen
 
                     SIBSOriginalTransaction originalTransaction;
                     originalTransaction = new SIBSOriginalTransaction();
-                    originalTransaction.id = TransactionID;
+                    originalTransaction.id = TransactionID_ori;
                     // The original's timestamp is sent exactly as stored. For MBWAY payments that
                     // is the string built with m_dtformat and saved when charging.
                     originalTransaction.datetime = transactiontimestamp;
@@ -663,7 +662,7 @@ namespace MelneFen
 
                     HttpRequestMessage request = new HttpRequestMessage();
                     request.Method = HttpMethod.Post;
-                    request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/refund", m_epagamentos.Endpoint_SIBS, TransactionID)); //https://sandbox.api.sibs.pt/api
+                    request.RequestUri = new Uri(string.Format("{0}/api/v2/payments/{1}/refund", m_epagamentos.Endpoint_SIBS, TransactionID_ori)); //https://sandbox.api.sibs.pt/api
 
                     request.Headers.Add("Authorization", string.Format("Bearer {0}", m_epagamentos.Token_SIBS));
 
@@ -678,11 +677,11 @@ namespace MelneFen
                     // An original of type MBREF whose EstadoElsif is not "1" goes to the
                     // cancellation endpoint first. The refund request built above is sent only
                     // when Cancel_Payment returns -1, or when this condition is false.
-                    if (estadoelsif.Equals("1") == false && TransactionTipo_ori.Equals("MBREF"))
+                    if (!estadoelsif.Equals("1") && TransactionTipo_ori.Equals("MBREF"))
                     {
-                        int Conf_ok = Cancel_Payment(TransactionID, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
-                        m_retorno = Conf_ok;
-                        if (Conf_ok == 0)
+                        int retorno_cancelamento = Cancel_Payment(TransactionID_ori, transactiontimestamp, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor);
+                        m_retorno = retorno_cancelamento;
+                        if (retorno_cancelamento == 0)
                         {
                             txtLog.BackColor = System.Drawing.Color.Red;
                             txtLog.ForeColor = System.Drawing.Color.White;
@@ -695,7 +694,7 @@ namespace MelneFen
 
                         // Only 0 and 1 leave here. A -1 from Cancel_Payment falls through, and the
                         // same original is then refunded.
-                        if (Conf_ok == 1)
+                        if (retorno_cancelamento == 1)
                         {
                             m_retorno = 1;
                             this.DialogResult = DialogResult.OK;
@@ -729,7 +728,7 @@ namespace MelneFen
                             // property returns the refund, not the original.
                             sibs_transactionid = result.transactionID;
 
-                            m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID, merchantTransactionId, "", "", false);
+                            m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID_ori, merchantTransactionId, "", "", false);
 
                             m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "E", Cancel_json);
                             m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", body.Result);
@@ -761,22 +760,22 @@ namespace MelneFen
                             UpdateLog("Não foi possível efectuar a devolução..", 2000);
 
                             // On this path sibs_transactionid is not read from the response.
-                            // Without an id, the body is logged under the original TransactionID
-                            // instead.
+                            // Without an id, the body is logged under the original's id,
+                            // TransactionID_ori, instead.
                             if (sibs_transactionid.Trim().Length > 0)
                             {
-                                m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID, merchantTransactionId, "", "", false);
+                                m_epagamentos.SaveLog_Transactions("1", TransactionTipo_ori, dt_now, sibs_transactionid, m_tipo_ori, m_numero_ori, m_ano_ori, m_valor, "", "", "", "", transactiontimestamp, 1, TransactionID_ori, merchantTransactionId, "", "", false);
                                 m_epagamentos.SaveLog_Transactions_Debug(sibs_transactionid, "R", body.Result);
                             }
                             else
                             {
                                 if (body.Result != null)
                                 {
-                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID, "R", body.Result);
+                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID_ori, "R", body.Result);
                                 }
                                 else
                                 {
-                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID, "R", "Sem resultado SIBS (body.result)");
+                                    m_epagamentos.SaveLog_Transactions_Debug(TransactionID_ori, "R", "Sem resultado SIBS (body.result)");
                                 }
 
                                 UpdateLog("Não foi possível devolver!", 1500);       
@@ -884,7 +883,7 @@ namespace MelneFen
             m_cancelou = true;
             Application.DoEvents();
 
-            if (m_iniciou_pagamento == false)
+            if (!m_iniciou_pagamento)
                 this.DialogResult = DialogResult.Cancel;
 
         }
@@ -1031,12 +1030,12 @@ namespace MelneFen
                     string TransactionTipo = "MBREF";
 
 
-                    string _sibs_transactionid = "";
+                    string sibs_cancel_transactionid = "";
                     // A missing result is swallowed here and leaves the id empty, which leads to
                     // the 0 branch below.
                     try
                     {
-                        _sibs_transactionid = result.transactionID ?? "";
+                        sibs_cancel_transactionid = result.transactionID ?? "";
                     }
                     catch (Exception)
                     {
@@ -1051,8 +1050,8 @@ namespace MelneFen
                         if (result.paymentStatus.Equals("Success"))
                         {
 
-                            m_epagamentos.SaveLog_Transactions("2", TransactionTipo, dt_now, _sibs_transactionid, tipo, numero, ano, m_valor, "", "", result.paymentStatus, "", transactiontimestamp, 1, transaction_id, merchantTransactionId, "", "", true, "5");
-                            m_epagamentos.SaveLog_Transactions_Debug(_sibs_transactionid, "R", body.Result);
+                            m_epagamentos.SaveLog_Transactions("2", TransactionTipo, dt_now, sibs_cancel_transactionid, tipo, numero, ano, m_valor, "", "", result.paymentStatus, "", transactiontimestamp, 1, transaction_id, merchantTransactionId, "", "", true, "5");
+                            m_epagamentos.SaveLog_Transactions_Debug(sibs_cancel_transactionid, "R", body.Result);
                             
 
                             UpdateLog("Cancelamento concluído com sucesso.", 500);
@@ -1063,7 +1062,7 @@ namespace MelneFen
                     }
 
 
-                    if (_sibs_transactionid.Trim().Length == 0)
+                    if (sibs_cancel_transactionid.Trim().Length == 0)
                     {
                         if (body.Result != null)
                         {
