@@ -52,7 +52,7 @@ namespace MelneFen
             c2 = Color.FromArgb(255, 169, 169, 169);
             c3 = Color.FromArgb(255, 169, 169, 169);
 
-            while (true == true)
+            while (true)
             {
                 msgOut = "";
 
@@ -114,7 +114,7 @@ namespace MelneFen
                 {
                     selectCommand.CommandText = "Select DocCliRapid2Linhas, DocCliRapid_ConfImpDescAlt, ClassificaRGPD_FT from ParamGeralDiv";
                     System.Data.SqlClient.SqlDataReader drPar = selectCommand.ExecuteReader();
-                    if (drPar.Read() == true)
+                    if (drPar.Read())
                     {
                         iDocCliRapid2Linhas = MainMod.drint(drPar["DocCliRapid2Linhas"]);
                         iDocCliRapid_ConfImpDescAlt = MainMod.drint(drPar["DocCliRapid_ConfImpDescAlt"]);
@@ -141,7 +141,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    if (dr.Read() == true)
+                    if (dr.Read())
                     {
                         insertCommand.Parameters.Clear();
                         insertCommand.Parameters.Add("@CasaDec", DbType.Int16).Value = MainMod.drint(dr["CasaDec"]);
@@ -291,7 +291,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -450,7 +450,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -505,7 +505,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -561,7 +561,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -725,7 +725,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -968,7 +968,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1118,7 +1118,7 @@ namespace MelneFen
                     insertCommand.CommandText = "Insert Into ProdutosDia (Produto, Data) values (@Produto, @Data)";
 
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         insertCommand.Parameters["@Produto"].Value = dr["Produto"].ToString();
                         insertCommand.Parameters["@Data"].Value = dr["Data"].ToString();
@@ -1153,7 +1153,7 @@ namespace MelneFen
                     insertCommand.CommandText = "Insert Into ProdutosFav (Produto, Ordem) values (@Produto, @Ordem)";
 
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         insertCommand.Parameters["@Produto"].Value = dr["Produto"].ToString();
                         insertCommand.Parameters["@Ordem"].Value = MainMod.drint(dr["Ordem"]);
@@ -1194,7 +1194,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1248,7 +1248,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1440,7 +1440,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1508,7 +1508,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1563,7 +1563,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
