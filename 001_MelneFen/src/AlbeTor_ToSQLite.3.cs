@@ -344,13 +344,13 @@ namespace MelneFen
                             int iHasPic = 0;
                             if (img != null)
                             {
-                                img = (Image)MainMod.ScaleImage(img, iImgSize, iImgSize);
+                                img = MainMod.ScaleImage(img, iImgSize, iImgSize);
                                 iHasPic = 1;
                             }
                             else
                             {
                                 img = MelneFen.Properties.Resources.no_picture;
-                                img = (Image)MainMod.ScaleImage(img, iImgSize, iImgSize);
+                                img = MainMod.ScaleImage(img, iImgSize, iImgSize);
                                 iHasPic = 1;
                             }
                             insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
@@ -1057,7 +1057,7 @@ namespace MelneFen
                             if (img != null)
                             {
                                 Image foto = img;
-                                img = (Image)MainMod.ScaleImage(foto, iImgSize, iImgSize);
+                                img = MainMod.ScaleImage(foto, iImgSize, iImgSize);
                                 foto.Dispose();
                                 insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
                                 insertCommand.Parameters["@PoeCaption"].Value = 1;
@@ -1310,7 +1310,7 @@ namespace MelneFen
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_Green_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_Green_256;
                     imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "ML";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
@@ -1318,56 +1318,56 @@ namespace MelneFen
                     insertCommand.ExecuteNonQuery();
 
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_Green_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_Green_256;
                     Graphics g;
                     g = Graphics.FromImage(imgc);
                     Image tmpImg = MelneFen.Properties.Resources.Datetime_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, 0));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MLR";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MO";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     g = Graphics.FromImage(imgc);
                     tmpImg = MelneFen.Properties.Resources.Datetime_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, 0));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MOR";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     g = Graphics.FromImage(imgc);
                     tmpImg = MelneFen.Properties.Resources.Cashier_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, imgc.Height - tmpImg.Height));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MOC";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     g = Graphics.FromImage(imgc);
                     tmpImg = MelneFen.Properties.Resources.Datetime_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, 0));
                     tmpImg = MelneFen.Properties.Resources.Cashier_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, imgc.Height - tmpImg.Height));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MORC";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
