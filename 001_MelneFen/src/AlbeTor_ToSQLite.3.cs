@@ -58,21 +58,21 @@ namespace MelneFen
 
 
                 string outFile = "";
-                string strScriptSQL = CriaDBVeba(i_db, i_l, ref outFile, cn);
-                if (strScriptSQL.StartsWith("exp_"))
+                string strConnSQLite = CriaDBVeba(i_db, i_l, ref outFile, cn);
+                if (strConnSQLite.StartsWith("exp_"))
                 {
-                    if (strScriptSQL.ToLower() == "exp_exists")
+                    if (strConnSQLite.ToLower() == "exp_exists")
                         continue;
 
                     cn.Close();
                     cn.Dispose();
-                    return strScriptSQL;
+                    return strConnSQLite;
                 }
 
                 SqlCommand selectCommand = new SqlCommand();
                 selectCommand.Connection = cn;
 
-                SQLiteConnection cnSQLite = new SQLiteConnection(strScriptSQL);
+                SQLiteConnection cnSQLite = new SQLiteConnection(strConnSQLite);
                 try
                 {
                     cnSQLite.Open();
