@@ -47,10 +47,10 @@ namespace MelneFen
             {
                 return string.Format("exp_{0}", Ex.Message);
             }
-            Color c1, c2, c3;
-            c1 = Color.FromArgb(200, 55, 55, 55);
-            c2 = Color.FromArgb(255, 169, 169, 169);
-            c3 = Color.FromArgb(255, 169, 169, 169);
+            Color corFundo, corMargem, corTexto;
+            corFundo = Color.FromArgb(200, 55, 55, 55);
+            corMargem = Color.FromArgb(255, 169, 169, 169);
+            corTexto = Color.FromArgb(255, 169, 169, 169);
 
             while (true)
             {
@@ -1064,7 +1064,7 @@ namespace MelneFen
                             }
                             else
                             {
-                                img = MainMod.DrawButton(iImgSize, iImgSize, fnt, cap, c1, c2, c3);
+                                img = MainMod.DrawButton(iImgSize, iImgSize, fnt, cap, corFundo, corMargem, corTexto);
                                 insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
                                 insertCommand.Parameters["@PoeCaption"].Value = 0;
                             }
@@ -1292,19 +1292,19 @@ namespace MelneFen
                     insertCommand.CommandText = "Insert Into ImgAux (Chave, Img, ImgHi) values (@Chave, @Img, @ImgHi)";
 
                     Image imgc;
-                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Favoritos", c1, c2, c3);
+                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Favoritos", corFundo, corMargem, corTexto);
                     insertCommand.Parameters["@Chave"].Value = "PROFAV";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Produtos do Dia", c1, c2, c3);
+                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Produtos do Dia", corFundo, corMargem, corTexto);
                     insertCommand.Parameters["@Chave"].Value = "PRODIA";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "", c1, c2, c3);
+                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "", corFundo, corMargem, corTexto);
                     insertCommand.Parameters["@Chave"].Value = "";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
@@ -1376,7 +1376,7 @@ namespace MelneFen
                     if (iusaFichasCli == 1)
                     {
                         Font fnt_b = new Font(fnt, FontStyle.Bold);
-                        imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt_b, "Pesquisa de Clientes", c1, c2, c3);
+                        imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt_b, "Pesquisa de Clientes", corFundo, corMargem, corTexto);
                         insertCommand.Parameters["@Chave"].Value = "PESQCLIENTES";
                         insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                         insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
