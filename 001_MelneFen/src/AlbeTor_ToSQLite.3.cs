@@ -213,7 +213,7 @@ namespace MelneFen
                     return string.Format("exp_{0} {1}", "ParamGeral", Ex.Message);
                 }
 
-                List<UtilizadorCliDiv> l = new List<UtilizadorCliDiv>();
+                List<UtilizadorCliDiv> utilizadoresCliDiv = new List<UtilizadorCliDiv>();
 
                 SQL = new StringBuilder();
                 SQLc = new StringBuilder();
@@ -295,10 +295,10 @@ namespace MelneFen
                     {
                         try
                         {
-                            UtilizadorCliDiv lnew = new UtilizadorCliDiv();
-                            lnew.Utilizador = dr["Utilizador"].ToString();
-                            lnew.ListaCliDiv = dr["ClientesDiv"].ToString();
-                            l.Add(lnew);
+                            UtilizadorCliDiv novoUtilizadorCliDiv = new UtilizadorCliDiv();
+                            novoUtilizadorCliDiv.Utilizador = dr["Utilizador"].ToString();
+                            novoUtilizadorCliDiv.ListaCliDiv = dr["ClientesDiv"].ToString();
+                            utilizadoresCliDiv.Add(novoUtilizadorCliDiv);
 
                             insertCommand.Parameters["@Utilizador"].Value = dr["Utilizador"].ToString();
                             insertCommand.Parameters["@Login"].Value = dr["Login"].ToString();
@@ -378,13 +378,13 @@ namespace MelneFen
                     insertCommand.Parameters.Add("@Utilizador", DbType.String);
                     insertCommand.Parameters.Add("@Cliente", DbType.String);
                     insertCommand.Parameters.Add("@Ordem", DbType.Int16);
-                    foreach (UtilizadorCliDiv ldiv in l)
+                    foreach (UtilizadorCliDiv utilizadorCliDiv in utilizadoresCliDiv)
                     {
-                        insertCommand.Parameters["@Utilizador"].Value = ldiv.Utilizador;
-                        string[] lp = ldiv.ListaCliDiv.Split("£".ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
-                        for (int i = 0; i < lp.Length; i++)
+                        insertCommand.Parameters["@Utilizador"].Value = utilizadorCliDiv.Utilizador;
+                        string[] clientesDiv = utilizadorCliDiv.ListaCliDiv.Split("£".ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
+                        for (int i = 0; i < clientesDiv.Length; i++)
                         {
-                            insertCommand.Parameters["@Cliente"].Value = lp[i];
+                            insertCommand.Parameters["@Cliente"].Value = clientesDiv[i];
                             insertCommand.Parameters["@Ordem"].Value = i;
                             insertCommand.ExecuteNonQuery();
                         }
