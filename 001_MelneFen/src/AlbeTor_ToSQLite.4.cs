@@ -130,7 +130,7 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX ParamGeral0 ON ParamGeral (NumRegisto)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 // The command is released before its connection is closed, and this cleanup is
                 // repeated in every catch below. Tables created before the failure stay in the
@@ -141,7 +141,7 @@ namespace MelneFen
                 // The provider's message is returned after the prefix, for example "exp_table
                 // ParamGeral already exists". Callers that read the text after exp_ see the SQLite
                 // wording.
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA UTILIZADOR *****************************************
@@ -203,12 +203,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX UtilConfGeral0 ON UtilConfGeral (Utilizador)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABGRUPOCLI *****************************************
@@ -243,12 +243,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabGrupoCli1 ON TabGrupoCli (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABFAMCLI *****************************************
@@ -272,12 +272,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabFamCli1 ON TabFamCli (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABSUBFAMCLI *****************************************
@@ -304,12 +304,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabFamSubFamCli1 ON TabSubFamCli (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TabGrupoPro *****************************************
@@ -333,12 +333,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabGrupoPro1 ON TabGrupoPro (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABFAMPRO *****************************************
@@ -362,12 +362,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabFamPro1 ON TabFamPro (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABSUBFAMPRO *****************************************
@@ -391,12 +391,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabSubFamPro1 ON TabSubFamPro (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABPAIS *****************************************
@@ -420,12 +420,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX TabPais1 ON TabPais (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA PAGACOMO *****************************************
@@ -447,12 +447,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX PagaComo0 ON PagaComo (Codigo)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABSITUACO *****************************************
@@ -475,12 +475,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX TabSituacao0 ON TabSituacao (Codigo)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA TABTIPOMOV *****************************************
@@ -503,12 +503,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX TabTipoMov0 ON TabTipoMov (Codigo)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA CLIENTES *****************************************
@@ -613,12 +613,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX Clientes0 ON Clientes (Codigo)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA PRODUTOS *****************************************
@@ -729,12 +729,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX Produtos3 ON Produtos (Descricao)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA PRODUTOSDIA *****************************************
@@ -756,12 +756,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX ProdutosDia0 ON ProdutosDia (Produto)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA PRODUTOSFAV *****************************************
@@ -784,12 +784,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX ProdutosFav0 ON ProdutosFav (Produto)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA HISTORICOOBS *****************************************
@@ -812,12 +812,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX HistoricoObs0 ON HistoricoObs (Codigo)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA HISTORICOOBSPRO *****************************************
@@ -839,12 +839,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE UNIQUE INDEX HistoricoObsPro0 ON HistoricoObsPro (Codigo, Produto)";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA IMGAUX *****************************************
@@ -867,12 +867,12 @@ namespace MelneFen
                 cmdDb.ExecuteNonQuery();
 
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
 
@@ -914,12 +914,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE INDEX IX_Composicao ON Composicao (Produto) ";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA Config_POSProdutosGFS *****************************************
@@ -942,12 +942,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE Unique INDEX IX_Config_POSProdutosGFS ON Config_POSProdutosGFS (Codigo, ChaveTab, ChaveCodigo) ";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA Config_POSProdutosFAV *****************************************
@@ -970,12 +970,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE Unique INDEX IX_Config_POSProdutosFAV ON Config_POSProdutosFAV (Codigo, Produto) ";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
             //*********************** cria TABELA UtilConfGeralCliDiv *****************************************
@@ -998,12 +998,12 @@ namespace MelneFen
                 cmdDb.CommandText = "CREATE Unique INDEX IX_UtilConfGeralCliDiv ON UtilConfGeralCliDiv (Utilizador, Cliente) ";
                 cmdDb.ExecuteNonQuery();
             }
-            catch (System.Data.SQLite.SQLiteException exSql2)
+            catch (System.Data.SQLite.SQLiteException exSQLite)
             {
                 cmdDb.Dispose();
                 currentConnSqlite.Close();
                 currentConnSqlite.Dispose();
-                return String.Format("exp_{0}", exSql2.Message);
+                return String.Format("exp_{0}", exSQLite.Message);
             }
 
 
