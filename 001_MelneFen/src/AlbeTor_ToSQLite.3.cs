@@ -47,32 +47,32 @@ namespace MelneFen
             {
                 return string.Format("exp_{0}", Ex.Message);
             }
-            Color c1, c2, c3;
-            c1 = Color.FromArgb(200, 55, 55, 55);
-            c2 = Color.FromArgb(255, 169, 169, 169);
-            c3 = Color.FromArgb(255, 169, 169, 169);
+            Color corFundo, corMargem, corTexto;
+            corFundo = Color.FromArgb(200, 55, 55, 55);
+            corMargem = Color.FromArgb(255, 169, 169, 169);
+            corTexto = Color.FromArgb(255, 169, 169, 169);
 
-            while (true == true)
+            while (true)
             {
                 msgOut = "";
 
 
                 string outFile = "";
-                string strScriptSQL = CriaDBVeba(i_db, i_l, ref outFile, cn);
-                if (strScriptSQL.StartsWith("exp_"))
+                string strConnSQLite = CriaDBVeba(i_db, i_l, ref outFile, cn);
+                if (strConnSQLite.StartsWith("exp_"))
                 {
-                    if (strScriptSQL.ToLower() == "exp_exists")
+                    if (strConnSQLite.ToLower() == "exp_exists")
                         continue;
 
                     cn.Close();
                     cn.Dispose();
-                    return strScriptSQL;
+                    return strConnSQLite;
                 }
 
                 SqlCommand selectCommand = new SqlCommand();
                 selectCommand.Connection = cn;
 
-                SQLiteConnection cnSQLite = new SQLiteConnection(strScriptSQL);
+                SQLiteConnection cnSQLite = new SQLiteConnection(strConnSQLite);
                 try
                 {
                     cnSQLite.Open();
@@ -114,7 +114,7 @@ namespace MelneFen
                 {
                     selectCommand.CommandText = "Select DocCliRapid2Linhas, DocCliRapid_ConfImpDescAlt, ClassificaRGPD_FT from ParamGeralDiv";
                     System.Data.SqlClient.SqlDataReader drPar = selectCommand.ExecuteReader();
-                    if (drPar.Read() == true)
+                    if (drPar.Read())
                     {
                         iDocCliRapid2Linhas = MainMod.drint(drPar["DocCliRapid2Linhas"]);
                         iDocCliRapid_ConfImpDescAlt = MainMod.drint(drPar["DocCliRapid_ConfImpDescAlt"]);
@@ -141,7 +141,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    if (dr.Read() == true)
+                    if (dr.Read())
                     {
                         insertCommand.Parameters.Clear();
                         insertCommand.Parameters.Add("@CasaDec", DbType.Int16).Value = MainMod.drint(dr["CasaDec"]);
@@ -213,7 +213,7 @@ namespace MelneFen
                     return string.Format("exp_{0} {1}", "ParamGeral", Ex.Message);
                 }
 
-                List<UtilizadorCliDiv> l = new List<UtilizadorCliDiv>();
+                List<UtilizadorCliDiv> utilizadoresCliDiv = new List<UtilizadorCliDiv>();
 
                 SQL = new StringBuilder();
                 SQLc = new StringBuilder();
@@ -291,14 +291,14 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
-                            UtilizadorCliDiv lnew = new UtilizadorCliDiv();
-                            lnew.Utilizador = dr["Utilizador"].ToString();
-                            lnew.ListaCliDiv = dr["ClientesDiv"].ToString();
-                            l.Add(lnew);
+                            UtilizadorCliDiv novoUtilizadorCliDiv = new UtilizadorCliDiv();
+                            novoUtilizadorCliDiv.Utilizador = dr["Utilizador"].ToString();
+                            novoUtilizadorCliDiv.ListaCliDiv = dr["ClientesDiv"].ToString();
+                            utilizadoresCliDiv.Add(novoUtilizadorCliDiv);
 
                             insertCommand.Parameters["@Utilizador"].Value = dr["Utilizador"].ToString();
                             insertCommand.Parameters["@Login"].Value = dr["Login"].ToString();
@@ -344,13 +344,13 @@ namespace MelneFen
                             int iHasPic = 0;
                             if (img != null)
                             {
-                                img = (Image)MainMod.ScaleImage(img, iImgSize, iImgSize);
+                                img = MainMod.ScaleImage(img, iImgSize, iImgSize);
                                 iHasPic = 1;
                             }
                             else
                             {
                                 img = MelneFen.Properties.Resources.no_picture;
-                                img = (Image)MainMod.ScaleImage(img, iImgSize, iImgSize);
+                                img = MainMod.ScaleImage(img, iImgSize, iImgSize);
                                 iHasPic = 1;
                             }
                             insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
@@ -378,13 +378,13 @@ namespace MelneFen
                     insertCommand.Parameters.Add("@Utilizador", DbType.String);
                     insertCommand.Parameters.Add("@Cliente", DbType.String);
                     insertCommand.Parameters.Add("@Ordem", DbType.Int16);
-                    foreach (UtilizadorCliDiv ldiv in l)
+                    foreach (UtilizadorCliDiv utilizadorCliDiv in utilizadoresCliDiv)
                     {
-                        insertCommand.Parameters["@Utilizador"].Value = ldiv.Utilizador;
-                        string[] lp = ldiv.ListaCliDiv.Split("£".ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
-                        for (int i = 0; i < lp.Length; i++)
+                        insertCommand.Parameters["@Utilizador"].Value = utilizadorCliDiv.Utilizador;
+                        string[] clientesDiv = utilizadorCliDiv.ListaCliDiv.Split("£".ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
+                        for (int i = 0; i < clientesDiv.Length; i++)
                         {
-                            insertCommand.Parameters["@Cliente"].Value = lp[i];
+                            insertCommand.Parameters["@Cliente"].Value = clientesDiv[i];
                             insertCommand.Parameters["@Ordem"].Value = i;
                             insertCommand.ExecuteNonQuery();
                         }
@@ -450,7 +450,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -505,7 +505,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -561,7 +561,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -725,7 +725,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -968,7 +968,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1057,14 +1057,14 @@ namespace MelneFen
                             if (img != null)
                             {
                                 Image foto = img;
-                                img = (Image)MainMod.ScaleImage(foto, iImgSize, iImgSize);
+                                img = MainMod.ScaleImage(foto, iImgSize, iImgSize);
                                 foto.Dispose();
                                 insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
                                 insertCommand.Parameters["@PoeCaption"].Value = 1;
                             }
                             else
                             {
-                                img = MainMod.DrawButton(iImgSize, iImgSize, fnt, cap, c1, c2, c3);
+                                img = MainMod.DrawButton(iImgSize, iImgSize, fnt, cap, corFundo, corMargem, corTexto);
                                 insertCommand.Parameters["@Foto"].Value = MainMod.ImageToDB(img);
                                 insertCommand.Parameters["@PoeCaption"].Value = 0;
                             }
@@ -1118,7 +1118,7 @@ namespace MelneFen
                     insertCommand.CommandText = "Insert Into ProdutosDia (Produto, Data) values (@Produto, @Data)";
 
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         insertCommand.Parameters["@Produto"].Value = dr["Produto"].ToString();
                         insertCommand.Parameters["@Data"].Value = dr["Data"].ToString();
@@ -1153,7 +1153,7 @@ namespace MelneFen
                     insertCommand.CommandText = "Insert Into ProdutosFav (Produto, Ordem) values (@Produto, @Ordem)";
 
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         insertCommand.Parameters["@Produto"].Value = dr["Produto"].ToString();
                         insertCommand.Parameters["@Ordem"].Value = MainMod.drint(dr["Ordem"]);
@@ -1194,7 +1194,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1248,7 +1248,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1292,25 +1292,25 @@ namespace MelneFen
                     insertCommand.CommandText = "Insert Into ImgAux (Chave, Img, ImgHi) values (@Chave, @Img, @ImgHi)";
 
                     Image imgc;
-                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Favoritos", c1, c2, c3);
+                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Favoritos", corFundo, corMargem, corTexto);
                     insertCommand.Parameters["@Chave"].Value = "PROFAV";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Produtos do Dia", c1, c2, c3);
+                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "Produtos do Dia", corFundo, corMargem, corTexto);
                     insertCommand.Parameters["@Chave"].Value = "PRODIA";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "", c1, c2, c3);
+                    imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt, "", corFundo, corMargem, corTexto);
                     insertCommand.Parameters["@Chave"].Value = "";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_Green_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_Green_256;
                     imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "ML";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
@@ -1318,56 +1318,56 @@ namespace MelneFen
                     insertCommand.ExecuteNonQuery();
 
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_Green_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_Green_256;
                     Graphics g;
                     g = Graphics.FromImage(imgc);
                     Image tmpImg = MelneFen.Properties.Resources.Datetime_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, 0));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MLR";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MO";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     g = Graphics.FromImage(imgc);
                     tmpImg = MelneFen.Properties.Resources.Datetime_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, 0));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MOR";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     g = Graphics.FromImage(imgc);
                     tmpImg = MelneFen.Properties.Resources.Cashier_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, imgc.Height - tmpImg.Height));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MOC";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
                     insertCommand.ExecuteNonQuery();
 
-                    imgc = (Image)MelneFen.Properties.Resources.Mesa_red_256;
+                    imgc = MelneFen.Properties.Resources.Mesa_red_256;
                     g = Graphics.FromImage(imgc);
                     tmpImg = MelneFen.Properties.Resources.Datetime_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, 0));
                     tmpImg = MelneFen.Properties.Resources.Cashier_Overlay_256;
                     g.DrawImage(tmpImg, new Point(imgc.Width - tmpImg.Width, imgc.Height - tmpImg.Height));
                     g.Dispose();
-                    imgc = (Image)MainMod.ScaleImage(imgc, iImgSize, iImgSize);
+                    imgc = MainMod.ScaleImage(imgc, iImgSize, iImgSize);
                     insertCommand.Parameters["@Chave"].Value = "MORC";
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.3f, 1f));
@@ -1376,7 +1376,7 @@ namespace MelneFen
                     if (iusaFichasCli == 1)
                     {
                         Font fnt_b = new Font(fnt, FontStyle.Bold);
-                        imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt_b, "Pesquisa de Clientes", c1, c2, c3);
+                        imgc = MainMod.DrawButton((int)dLarguraBotao, (int)dAltBotao, fnt_b, "Pesquisa de Clientes", corFundo, corMargem, corTexto);
                         insertCommand.Parameters["@Chave"].Value = "PESQCLIENTES";
                         insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(imgc);
                         insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(imgc, 1.5f, 1f));
@@ -1440,7 +1440,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1508,7 +1508,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
@@ -1563,7 +1563,7 @@ namespace MelneFen
                 try
                 {
                     dr = selectCommand.ExecuteReader();
-                    while (dr.Read() == true)
+                    while (dr.Read())
                     {
                         try
                         {
