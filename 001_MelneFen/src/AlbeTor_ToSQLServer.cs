@@ -41,20 +41,20 @@ namespace MelneFen
             comm.CommandText = sb.ToString();
             try
             {
-                string sd = "";
+                string disponivel = "";
                 try
                 {
                     // ExecuteScalar gives null when no row matches, and the ToString call then
-                    // throws; this catch keeps sd as "", which is treated the same as "N". A failing
+                    // throws; this catch keeps disponivel as "", which is treated the same as "N". A failing
                     // query goes on to the catch below.
-                    sd = comm.ExecuteScalar().ToString();
+                    disponivel = comm.ExecuteScalar().ToString();
                 }
                 catch (NullReferenceException)
                 {
                 }
-                if (sd == null) sd = "N";
+                if (disponivel == null) disponivel = "N";
                 // The comparison is case sensitive, so only an exact "S" gives "1".
-                if (sd.Equals("S"))
+                if (disponivel.Equals("S"))
                 {
                     ret = "1";
                 }
@@ -95,8 +95,8 @@ namespace MelneFen
             StringBuilder sb;
             // Record numbers are separated by ';'; empty entries are dropped, so "12;;15;" updates
             // 12 and 15, and an empty list runs no update and returns "".
-            string[] ln = listapedidos.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string nrpedido in ln)
+            string[] nrspedidos = listapedidos.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string nrpedido in nrspedidos)
             {
                 try
                 {
@@ -483,7 +483,7 @@ namespace MelneFen
                 // Runs last, inside the caller's transaction, so the QR code is built from the row
                 // just inserted; a false result becomes an exception, so a caller that rolls back
                 // on exceptions loses the whole document.
-                if( MainMod.QRCode_Check(Tipo,Numero,Ano,conn, trans,false, ref retMessage) == false)
+                if( !MainMod.QRCode_Check(Tipo,Numero,Ano,conn, trans,false, ref retMessage))
                 {
                     // The message carries the "QRCode:" prefix and a line break, so callers can
                     // tell this failure from a database error.
