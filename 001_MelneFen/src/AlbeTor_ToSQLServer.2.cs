@@ -334,7 +334,7 @@ namespace MelneFen
         /// <param name="Utilizador">Utilizador</param>
         private void CalculaImpostosMovTerceiro(SqlCommand cmd, string CliFor, string Terceiro, string Tipo, string Numero, string Ano, DateTime DataSys, string Utilizador)
         {
-            bool Ok = false;
+            bool HaImpostos = false;
             cmd.Parameters.Clear();
             cmd.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
             cmd.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
@@ -348,25 +348,25 @@ namespace MelneFen
             #region Inicializa Variaveis
             // There are 20 tax-code slots per document and 6 VAT-table columns per code, matching
             // the six TabIva/TaxaIva/IncidIva/ValIva columns written at the end.
-            const int Arrelem = 20, ArreElem2 = 6;
-            string[,] TabIva = new string[Arrelem, ArreElem2];
-            decimal[,] TaxaIva = new decimal[Arrelem, ArreElem2];
-            decimal[,] IncidIva = new decimal[Arrelem, ArreElem2];
-            decimal[,] ValorIva = new decimal[Arrelem, ArreElem2];
-            string[] CodigoImposto = new string[Arrelem];
-            decimal[] Incidencia = new decimal[Arrelem];
-            decimal[] Imposto = new decimal[Arrelem];
-            decimal[] ValorIvaT = new decimal[Arrelem];
+            const int MaxCodigosImposto = 20, MaxTabelasIva = 6;
+            string[,] TabIva = new string[MaxCodigosImposto, MaxTabelasIva];
+            decimal[,] TaxaIva = new decimal[MaxCodigosImposto, MaxTabelasIva];
+            decimal[,] IncidIva = new decimal[MaxCodigosImposto, MaxTabelasIva];
+            decimal[,] ValorIva = new decimal[MaxCodigosImposto, MaxTabelasIva];
+            string[] CodigoImposto = new string[MaxCodigosImposto];
+            decimal[] Incidencia = new decimal[MaxCodigosImposto];
+            decimal[] Imposto = new decimal[MaxCodigosImposto];
+            decimal[] ValorIvaT = new decimal[MaxCodigosImposto];
 
             // Slots start as empty strings and zeros so that the empty-string checks below can
             // tell a free slot from a used one.
-            for (int i = 0; i < Arrelem; i++)
+            for (int i = 0; i < MaxCodigosImposto; i++)
             {
                 CodigoImposto[i] = "";
                 Incidencia[i] = 0;
                 Imposto[i] = 0;
                 ValorIvaT[i] = 0;
-                for (int j = 0; j < ArreElem2; j++)
+                for (int j = 0; j < MaxTabelasIva; j++)
                 {
                     TabIva[i, j] = "";
                     TaxaIva[i, j] = 0;
@@ -381,7 +381,7 @@ namespace MelneFen
             SqlDataReader dr = cmd.ExecuteReader();
             while (dr.Read())
             {
-                Ok = true;
+                HaImpostos = true;
                 if (Elem == -1)
                 {
                     Elem = 0;
@@ -401,7 +401,7 @@ namespace MelneFen
                     CodigoImposto[Elem] = dr["CodigoImposto"].ToString();
 
                 }
-                for (int i = 0; i < ArreElem2; i++)
+                for (int i = 0; i < MaxTabelasIva; i++)
                 {
                     // Each code keeps up to 6 VAT tables. A row is added to the column that
                     // already holds its table, or else to the first free column. With all 6
@@ -434,7 +434,7 @@ namespace MelneFen
             #endregion
             // When no row was marked for processing, nothing is written and the client or supplier
             // is not read.
-            if (!Ok)
+            if (!HaImpostos)
             {
                 return;
             }
@@ -454,16 +454,16 @@ namespace MelneFen
             }
             // These stay 0 when the third party is not found, and 0 is what then reaches
             // ArredondaVal.
-            int ArreondaIvaGeral = 0, DecIvaGeral = 0;
+            int ArredondaIvaGeral = 0, DecIvaGeral = 0;
             dr = cmd.ExecuteReader();
             if (dr.Read())
             {
-                ArreondaIvaGeral = MainMod.drint(dr["ArreIvaGeral"]);
+                ArredondaIvaGeral = MainMod.drint(dr["ArreIvaGeral"]);
                 DecIvaGeral = MainMod.drint(dr["DecIvaGeral"]);
             }
             dr.Close();
             dr.Dispose();
-            for (Elem = 0; Elem < Arrelem; Elem++)
+            for (Elem = 0; Elem < MaxCodigosImposto; Elem++)
             {
                 // Only slots that received a code are written, one ImpostosMovTerceiro row per
                 // code. The unused slots at the end are skipped.
@@ -479,7 +479,7 @@ namespace MelneFen
                     cmd.Parameters.Add("@Incidencia", SqlDbType.Money).Value = Incidencia[Elem];
                     // Only the tax amount goes through the third party's rounding. Incidence and
                     // the VAT values are stored as summed.
-                    cmd.Parameters.Add("@Imposto", SqlDbType.Money).Value = MainMod.ArredondaVal(Imposto[Elem], DecIvaGeral, ArreondaIvaGeral);
+                    cmd.Parameters.Add("@Imposto", SqlDbType.Money).Value = MainMod.ArredondaVal(Imposto[Elem], DecIvaGeral, ArredondaIvaGeral);
                     cmd.Parameters.Add("@TabIva1", SqlDbType.VarChar, 3).Value = TabIva[Elem, 0];
                     cmd.Parameters.Add("@TabIva2", SqlDbType.VarChar, 3).Value = TabIva[Elem, 1];
                     cmd.Parameters.Add("@TabIva3", SqlDbType.VarChar, 3).Value = TabIva[Elem, 2];
