@@ -60,7 +60,6 @@ namespace MelneFen
             #endregion
 
             //Lanca os dados do Transporte Associado ao Documento
-            sb = new StringBuilder();
             cmd.Parameters.Clear();
             cmd.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
             cmd.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
