@@ -210,16 +210,16 @@ namespace MelneFen
                 cmd.CommandText = "Select Impostos, ArreIvaLin, DecIvaLin from Clientes Where Codigo=@Codigo";
             else
                 cmd.CommandText = "Select Impostos, ArreIvaLin, DecIvaLin from Fornece Where Codigo=@Codigo";
-            string impos = "";
+            string impostosTerceiro = "";
             int ArreIvaLin = 0, DecIvaLin = 0;
             try
             {
                 SqlDataReader dr = cmd.ExecuteReader();
                 if (dr.Read())
                 {
-                    // If the third party is not found, impos stays empty and the method returns at
+                    // If the third party is not found, impostosTerceiro stays empty and the method returns at
                     // the next check. Rounding settings keep their default of 0 in that case.
-                    impos = dr["Impostos"].ToString();
+                    impostosTerceiro = dr["Impostos"].ToString();
                     ArreIvaLin = MainMod.drint(dr["ArreIvaLin"]);
                     DecIvaLin = MainMod.drint(dr["DecIvaLin"]);
                 }
@@ -232,44 +232,44 @@ namespace MelneFen
             }
             // With no tax codes configured the method returns before the delete. Any tax rows
             // already stored for this line are left as they were.
-            if (impos.Trim().Equals(""))
+            if (impostosTerceiro.Trim().Equals(""))
                 return;
             cmd.Parameters.Clear();
             cmd.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = Produto;
             List<ProdutosImpostos> lprodutosImpostos = new List<ProdutosImpostos>();
             cmd.CommandText = "Select * from ProdutosImpostos Where Produto=@Codigo";
-            SqlDataReader dr1 = cmd.ExecuteReader();
+            SqlDataReader drProdutosImpostos = cmd.ExecuteReader();
             ProdutosImpostos pi;
-            while (dr1.Read())
+            while (drProdutosImpostos.Read())
             {
                 // A rule applies when its code appears inside the third party's Impostos text.
                 // This is a substring search, not a split into separate codes; a code at the
                 // very start of the text counts too.
-                if (impos.IndexOf(dr1["Codigo"].ToString()) >= 0)
+                if (impostosTerceiro.IndexOf(drProdutosImpostos["Codigo"].ToString()) >= 0)
                 {
                     pi = new ProdutosImpostos();
-                    pi.Codigo = dr1["Codigo"].ToString();
-                    pi.ValorUnitario = MainMod.drDecimal(dr1["ValorUnitario"]);
-                    pi.Factor1 = MainMod.drDecimal(dr1["Factor1"]);
-                    pi.Factor2 = MainMod.drDecimal(dr1["Factor2"]);
-                    pi.Factor3 = MainMod.drDecimal(dr1["Factor3"]);
-                    pi.Incid_Iliqido = MainMod.drint(dr1["Incid_Iliquido"]);
-                    pi.Incid_Desconto = MainMod.drint(dr1["Incid_Desconto"]);
-                    pi.ValorResulSujeitoIva = MainMod.drint(dr1["ValorResulSujeitoIVA"]);
-                    pi.CalculaPrecoZero = MainMod.drint(dr1["CalculaPrecoZero"]);
-                    pi.ConvertePV1 = MainMod.drDecimal(dr1["ConvertePV1"]);
-                    pi.ConvertePV2 = MainMod.drDecimal(dr1["ConvertePV2"]);
-                    pi.ConvertePV3 = MainMod.drDecimal(dr1["ConvertePV3"]);
-                    pi.ConvertePV4 = MainMod.drDecimal(dr1["ConvertePV4"]);
-                    pi.MotivoIseIva = dr1["MotivoIseIva"].ToString();
-                    pi.UltValorComIva = MainMod.drDecimal(dr1["UltValorComIva"]);
+                    pi.Codigo = drProdutosImpostos["Codigo"].ToString();
+                    pi.ValorUnitario = MainMod.drDecimal(drProdutosImpostos["ValorUnitario"]);
+                    pi.Factor1 = MainMod.drDecimal(drProdutosImpostos["Factor1"]);
+                    pi.Factor2 = MainMod.drDecimal(drProdutosImpostos["Factor2"]);
+                    pi.Factor3 = MainMod.drDecimal(drProdutosImpostos["Factor3"]);
+                    pi.Incid_Iliqido = MainMod.drint(drProdutosImpostos["Incid_Iliquido"]);
+                    pi.Incid_Desconto = MainMod.drint(drProdutosImpostos["Incid_Desconto"]);
+                    pi.ValorResulSujeitoIva = MainMod.drint(drProdutosImpostos["ValorResulSujeitoIVA"]);
+                    pi.CalculaPrecoZero = MainMod.drint(drProdutosImpostos["CalculaPrecoZero"]);
+                    pi.ConvertePV1 = MainMod.drDecimal(drProdutosImpostos["ConvertePV1"]);
+                    pi.ConvertePV2 = MainMod.drDecimal(drProdutosImpostos["ConvertePV2"]);
+                    pi.ConvertePV3 = MainMod.drDecimal(drProdutosImpostos["ConvertePV3"]);
+                    pi.ConvertePV4 = MainMod.drDecimal(drProdutosImpostos["ConvertePV4"]);
+                    pi.MotivoIseIva = drProdutosImpostos["MotivoIseIva"].ToString();
+                    pi.UltValorComIva = MainMod.drDecimal(drProdutosImpostos["UltValorComIva"]);
                     lprodutosImpostos.Add(pi);
                 }
             }
-            dr1.Close();
-            dr1.Dispose();
-            decimal IlIqui = 0, TotDesco = 0, QttNormal = 0, Preco = 0, TaxaIVA =0;
-            string TabIVA = "", NParcial = "", identifica1="";
+            drProdutosImpostos.Close();
+            drProdutosImpostos.Dispose();
+            decimal ValorIliquido = 0, TotalDesconto = 0, QuantNormal = 0, Preco = 0, TaxaIVA =0;
+            string TabIVA = "", NParcial = "", identificaLinha="";
             cmd.Parameters.Clear();
             cmd.Parameters.Add("@NumRegisto", SqlDbType.BigInt).Value = NumRegMovPro;
             cmd.CommandText = "Select tipo,Numero,Ano,Codigo,TotalDesconto,QuantNormal,Preco,ValorIliQ,Identifica,IvaTabela,IvaTaxa,Aplic,Terceiro, Identifica " +
@@ -279,14 +279,14 @@ namespace MelneFen
             SqlDataReader drMovProduto = cmd.ExecuteReader();
             if (drMovProduto.Read())
             {
-                IlIqui = MainMod.drDecimal(drMovProduto["ValorIliq"]);
-                TotDesco = MainMod.drDecimal(drMovProduto["TotalDesconto"]);
-                QttNormal = MainMod.drDecimal(drMovProduto["QuantNormal"]);
+                ValorIliquido = MainMod.drDecimal(drMovProduto["ValorIliq"]);
+                TotalDesconto = MainMod.drDecimal(drMovProduto["TotalDesconto"]);
+                QuantNormal = MainMod.drDecimal(drMovProduto["QuantNormal"]);
                 Preco = MainMod.drDecimal(drMovProduto["Preco"]);
                 TabIVA = drMovProduto["IvaTabela"].ToString();
                 TaxaIVA = MainMod.drDecimal(drMovProduto["IvaTaxa"]);
                 NParcial = drMovProduto["Aplic"].ToString();
-                identifica1 = drMovProduto["Identifica"].ToString();
+                identificaLinha = drMovProduto["Identifica"].ToString();
             }
             else
             {
@@ -297,7 +297,7 @@ namespace MelneFen
             drMovProduto.Close();
             drMovProduto.Dispose();
             cmd.Parameters.Clear();
-            cmd.Parameters.Add("@Identifica", SqlDbType.VarChar, 40).Value = identifica1;
+            cmd.Parameters.Add("@Identifica", SqlDbType.VarChar, 40).Value = identificaLinha;
             // All tax rows for this line are removed before new ones are inserted. Running the
             // calculation twice for the same Identifica therefore leaves one set of rows, not
             // duplicates.
@@ -305,14 +305,14 @@ namespace MelneFen
             cmd.ExecuteNonQuery();
             foreach (ProdutosImpostos item in lprodutosImpostos)
             {
-                decimal incidencia = 0, Impost = 0, Factor1 =0, Factor2 =0, Factor3=0, valUnito=0;
+                decimal incidencia = 0, Imposto = 0, Factor1 =0, Factor2 =0, Factor3=0, valUnito=0;
                 decimal ValorIVA=0;
                 valUnito = Preco;
                 // A fixed per-unit amount takes precedence over the percentage factors. For
                 // example, 0.50 per unit with quantity 4 gives 2.00.
                 if (item.ValorUnitario > 0)
                 {
-                    Impost = item.ValorUnitario * QttNormal;
+                    Imposto = item.ValorUnitario * QuantNormal;
                 }
                 else
                 {
@@ -324,22 +324,22 @@ namespace MelneFen
                     if (item.Incid_Iliqido == 1 || item.Incid_Desconto == 1)
                     {
                         if (item.Incid_Iliqido == 1)
-                            incidencia = IlIqui;
+                            incidencia = ValorIliquido;
                         if (item.Incid_Desconto == 1)
-                            incidencia = incidencia - TotDesco;
+                            incidencia = incidencia - TotalDesconto;
                         if (item.Factor1 > 0)
-                            Impost = incidencia * (item.Factor1 / 100);
+                            Imposto = incidencia * (item.Factor1 / 100);
                         if (item.Factor2 > 0)
-                            Impost = Impost * (item.Factor2 / 100);
+                            Imposto = Imposto * (item.Factor2 / 100);
                         if (item.Factor3 > 0)
-                            Impost = Impost * (item.Factor3 / 100);
+                            Imposto = Imposto * (item.Factor3 / 100);
                     }
                     // In quantity mode the factors are plain multipliers, and a zero factor counts
                     // as 1. For example, quantity 3 with factors 2, 0, 5 gives 3 × 2 × 1 × 5 = 30.
                     // When all three factors are 0, the tax is 0.
                     if (item.Incid_Iliqido == 0 && item.Incid_Desconto == 0)
                     {
-                        Impost = 0;
+                        Imposto = 0;
                         if (item.Factor1>0 || item.Factor2 >0 || item.Factor3>0)
                         {
                             Factor1 = item.Factor1;
@@ -351,48 +351,48 @@ namespace MelneFen
                                 Factor2 = 1;
                             if (Factor3 == 0)
                                 Factor3 = 1;
-                            Impost = QttNormal * Factor1;
-                            Impost = Impost * Factor2;
-                            Impost = Impost * Factor3;
+                            Imposto = QuantNormal * Factor1;
+                            Imposto = Imposto * Factor2;
+                            Imposto = Imposto * Factor3;
                         }
                     }
                 }
                 // VAT on the tax uses the line's own VAT rate. For example, tax 9 at rate 23 gives
                 // 2.07.
-                if (item.ValorResulSujeitoIva == 1 && Impost!=0)
+                if (item.ValorResulSujeitoIva == 1 && Imposto!=0)
                 {
-                    ValorIVA = Impost * (TaxaIVA / 100);
+                    ValorIVA = Imposto * (TaxaIVA / 100);
                 }
                 // A positive per-unit value including VAT becomes a line total. For example, 1.20
                 // with quantity 5 gives 6.00. This changes the item in the list, but the list is
                 // rebuilt on every call.
                 if (item.UltValorComIva > 0)
                 {
-                    item.UltValorComIva = QttNormal * item.UltValorComIva;
+                    item.UltValorComIva = QuantNormal * item.UltValorComIva;
                 }
                 // Rules that produce neither a tax nor a base are skipped, so no zero rows are
                 // stored for them.
-                if (Impost != 0 || incidencia != 0)
+                if (Imposto != 0 || incidencia != 0)
                 {
-                    StringBuilder sql3 = new StringBuilder();
-                    sql3.Append("Insert Into ImpostosMovProduto (");
-                    sql3.AppendLine("Tipo, Numero, Ano, CliFor, Terceiro, Produto, Identifica, CodigoImposto, ValorUnitario, Factor1, Factor2, Factor3, ");
-                    sql3.AppendLine("Incidencia, Imposto, ValorIVA, TaxaIVA, TabIVA, Processa, Act_UPC, Utilizador, DataSys, Estado, Estado_DataSys, ");
-                    sql3.AppendLine("Estado_Utilizador, Estado_Motivo, MotivoIseIva, UltValorComIva ");
-                    sql3.AppendLine(") Values (");
-                    sql3.AppendLine("@Tipo, @Numero, @Ano, @CliFor, @Terceiro, @Produto, @Identifica, @CodigoImposto, @ValorUnitario, @Factor1, @Factor2, @Factor3, ");
-                    sql3.AppendLine("@Incidencia, @Imposto,  @ValorIVA, @TaxaIVA, @TabIVA, @Processa, @Act_UPC, @Utilizador, @DataSys, 'N', @DataSys, ");
-                    sql3.AppendLine("@Utilizador, '', @MotivoIseIva, @UltValorComIva");
-                    sql3.AppendLine(")");
+                    StringBuilder sqlInsert = new StringBuilder();
+                    sqlInsert.Append("Insert Into ImpostosMovProduto (");
+                    sqlInsert.AppendLine("Tipo, Numero, Ano, CliFor, Terceiro, Produto, Identifica, CodigoImposto, ValorUnitario, Factor1, Factor2, Factor3, ");
+                    sqlInsert.AppendLine("Incidencia, Imposto, ValorIVA, TaxaIVA, TabIVA, Processa, Act_UPC, Utilizador, DataSys, Estado, Estado_DataSys, ");
+                    sqlInsert.AppendLine("Estado_Utilizador, Estado_Motivo, MotivoIseIva, UltValorComIva ");
+                    sqlInsert.AppendLine(") Values (");
+                    sqlInsert.AppendLine("@Tipo, @Numero, @Ano, @CliFor, @Terceiro, @Produto, @Identifica, @CodigoImposto, @ValorUnitario, @Factor1, @Factor2, @Factor3, ");
+                    sqlInsert.AppendLine("@Incidencia, @Imposto,  @ValorIVA, @TaxaIVA, @TabIVA, @Processa, @Act_UPC, @Utilizador, @DataSys, 'N', @DataSys, ");
+                    sqlInsert.AppendLine("@Utilizador, '', @MotivoIseIva, @UltValorComIva");
+                    sqlInsert.AppendLine(")");
                     cmd.Parameters.Clear();
-                    cmd.CommandText = sql3.ToString();
+                    cmd.CommandText = sqlInsert.ToString();
                     cmd.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
                     cmd.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
                     cmd.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
                     cmd.Parameters.Add("@CliFor", SqlDbType.VarChar, 3).Value = CliFor;
                     cmd.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = Terceiro;
                     cmd.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = Produto;
-                    cmd.Parameters.Add("@Identifica", SqlDbType.VarChar,40).Value = identifica1;
+                    cmd.Parameters.Add("@Identifica", SqlDbType.VarChar,40).Value = identificaLinha;
                     cmd.Parameters.Add("@CodigoImposto", SqlDbType.VarChar, 10).Value = item.Codigo;
                     cmd.Parameters.Add("@ValorUnitario", SqlDbType.Money).Value =item.ValorUnitario ;
                     cmd.Parameters.Add("@Factor1", SqlDbType.Money).Value = Factor1;
@@ -401,7 +401,7 @@ namespace MelneFen
                     cmd.Parameters.Add("@Incidencia", SqlDbType.Money).Value = incidencia;
                     // Tax, VAT and the value including VAT are rounded with the third party's
                     // decimals and rounding mode, not the product's.
-                    cmd.Parameters.Add("@Imposto", SqlDbType.Money).Value = MainMod.ArredondaVal(Impost, DecIvaLin, ArreIvaLin);
+                    cmd.Parameters.Add("@Imposto", SqlDbType.Money).Value = MainMod.ArredondaVal(Imposto, DecIvaLin, ArreIvaLin);
                     // A tax that is subject to VAT stores the rate and table with no exemption
                     // reason. A tax that is not subject to VAT stores zero VAT and the rule's
                     // exemption reason instead.
