@@ -268,8 +268,8 @@ namespace MelneFen
             }
             drProdutosImpostos.Close();
             drProdutosImpostos.Dispose();
-            decimal ValorIliquido = 0, TotalDesconto = 0, QuantNormal = 0, Preco = 0, TaxaIVA =0;
-            string TabIVA = "", NParcial = "", identificaLinha="";
+            decimal ValorIliquido = 0, TotalDesconto = 0, QuantNormal = 0, TaxaIVA =0;
+            string TabIVA = "", identificaLinha="";
             cmd.Parameters.Clear();
             cmd.Parameters.Add("@NumRegisto", SqlDbType.BigInt).Value = NumRegMovPro;
             cmd.CommandText = "Select tipo,Numero,Ano,Codigo,TotalDesconto,QuantNormal,Preco,ValorIliQ,Identifica,IvaTabela,IvaTaxa,Aplic,Terceiro, Identifica " +
@@ -282,10 +282,8 @@ namespace MelneFen
                 ValorIliquido = MainMod.drDecimal(drMovProduto["ValorIliq"]);
                 TotalDesconto = MainMod.drDecimal(drMovProduto["TotalDesconto"]);
                 QuantNormal = MainMod.drDecimal(drMovProduto["QuantNormal"]);
-                Preco = MainMod.drDecimal(drMovProduto["Preco"]);
                 TabIVA = drMovProduto["IvaTabela"].ToString();
                 TaxaIVA = MainMod.drDecimal(drMovProduto["IvaTaxa"]);
-                NParcial = drMovProduto["Aplic"].ToString();
                 identificaLinha = drMovProduto["Identifica"].ToString();
             }
             else
@@ -305,9 +303,8 @@ namespace MelneFen
             cmd.ExecuteNonQuery();
             foreach (ProdutosImpostos item in lprodutosImpostos)
             {
-                decimal incidencia = 0, Imposto = 0, Factor1 =0, Factor2 =0, Factor3=0, valUnito=0;
+                decimal incidencia = 0, Imposto = 0, Factor1 =0, Factor2 =0, Factor3=0;
                 decimal ValorIVA=0;
-                valUnito = Preco;
                 // A fixed per-unit amount takes precedence over the percentage factors. For
                 // example, 0.50 per unit with quantity 4 gives 2.00.
                 if (item.ValorUnitario > 0)
