@@ -222,8 +222,8 @@ namespace MelneFen
         public string CheckPassword(string sqlServer, string dbName, string uid, string pwd, string uidvalid, string pwdvalid, string keyp)
         {
             string result = "", passBD = "";
-            bool controlaAux1 = false;
-            bool controlaAux2 = false;
+            bool passwordValida = false;
+            bool utilizadorExiste = false;
             SqlConnection conn = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try
             {
@@ -238,23 +238,23 @@ namespace MelneFen
                 SqlDataReader rd = comm.ExecuteReader();
                 if (rd.Read())
                 {
-                    controlaAux2 = true;
+                    utilizadorExiste = true;
                     passBD = rd["Password"].ToString();
                     CSSL cssl = new CSSL();
-                    string auxDec = cssl.Decrypt(passBD, keyp);
-                    controlaAux1 = auxDec != null && auxDec.Equals(pwdvalid);
+                    string passDecifrada = cssl.Decrypt(passBD, keyp);
+                    passwordValida = passDecifrada != null && passDecifrada.Equals(pwdvalid);
                 }
                 rd.Close();
                 rd.Dispose();
                 conn.Close();
 
-                if (controlaAux1)
+                if (passwordValida)
                 {
                     result = "ok";
                 }
                 else
                 {
-                    if (controlaAux2)
+                    if (utilizadorExiste)
                     {
                         result = "exp_Password Inválida!";
                     }
@@ -286,7 +286,7 @@ namespace MelneFen
                 conn.Open();
 
                 //irá buscar a listadescmesa para verificar se existem mesas livres para usar modo descanso
-                string listaStr = "";
+                string listaCliDiv = "";
                 int minutosCtrl = 0;
 
                 //data e hora sistema
@@ -306,7 +306,7 @@ namespace MelneFen
                 SqlDataReader rd = comm1.ExecuteReader();
                 if (rd.Read())
                 {
-                    listaStr = rd["ClientesDiv"].ToString();
+                    listaCliDiv = rd["ClientesDiv"].ToString();
                     dtSys = MainMod.drDateTime(rd["DataSys"]);
                     minutosCtrl = MainMod.drint(rd["Reserva_CtrlHora"]);
                 }
@@ -346,7 +346,7 @@ namespace MelneFen
                 comm1.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = dataSys;
                 comm1.Parameters.Add("@HoraIni", SqlDbType.VarChar, 5).Value = horaIni;
                 comm1.Parameters.Add("@HoraFim", SqlDbType.VarChar, 5).Value = horaFim;
-                comm1.Parameters.Add("@ListaCliDiv", SqlDbType.VarChar, 8000).Value = listaStr;
+                comm1.Parameters.Add("@ListaCliDiv", SqlDbType.VarChar, 8000).Value = listaCliDiv;
 
                 SqlDataReader rd1 = comm1.ExecuteReader();
                 string descricao = "";
@@ -458,27 +458,27 @@ namespace MelneFen
                 TimeSpan addhorasMinutos = new TimeSpan(0, Reserva_CtrlHora, 0);
 
                 //hora data
-                string horaEActual;
+                string horaFimControlo;
 
                 StringBuilder sb;
                 SqlDataReader rd2;
-                int int1, int2;
-                string[] lista;
-                MainMod.Reservas res;
+                int posCliente, posCda;
+                string[] clientesReserva;
+                MainMod.Reservas reserva;
 
                 //Preenche com Clientes com reserva
                 //Data actual
                 DateTime dataActual = DateTime.Now;
                 dataActual = dataActual.Add(addhorasMinutos);
-                //hora actual
-                horaEActual = dataActual.ToString("HH:mm");
+                //hora de fim do controlo (hora actual mais Reserva_CtrlHora)
+                horaFimControlo = dataActual.ToString("HH:mm");
                 comm.Parameters.Clear();
-                SqlParameter pt2 = comm.Parameters.Add("@Data", SqlDbType.VarChar, 10);
+                SqlParameter paramData = comm.Parameters.Add("@Data", SqlDbType.VarChar, 10);
                 dataActual = DateTime.Now;
-                pt2.Value = dataActual.ToString("yyyy-MM-dd");
-                SqlParameter pt3 = comm.Parameters.Add("@Hora", SqlDbType.VarChar, 5);
+                paramData.Value = dataActual.ToString("yyyy-MM-dd");
+                SqlParameter paramHora = comm.Parameters.Add("@Hora", SqlDbType.VarChar, 5);
                 dataActual = DateTime.Now;
-                pt3.Value = dataActual.ToString("HH:mm");
+                paramHora.Value = dataActual.ToString("HH:mm");
                 sb = new StringBuilder();
                 sb.Append("Select Cliente, Data, Hora, Descricao, Contacto, NumPessoas ");
                 sb.Append("from Clientes_Reservas ");
@@ -490,49 +490,49 @@ namespace MelneFen
                 rd2 = comm.ExecuteReader();
                 while (rd2.Read())
                 {
-                    if (rd2["hora"].ToString().CompareTo(horaEActual) > 0)
+                    if (rd2["hora"].ToString().CompareTo(horaFimControlo) > 0)
                     {
                         //reserva fora do controlo
                     }
                     else
                     {
                         //clientes na reserva
-                        lista = rd2["Cliente"].ToString().Split(";".ToCharArray());
+                        clientesReserva = rd2["Cliente"].ToString().Split(";".ToCharArray());
                         //percorer lista de clientes e verifica de existe nas cdas para inserir a reserva
-                        for (int1 = 0; int1 < lista.Length; int1++)
+                        for (posCliente = 0; posCliente < clientesReserva.Length; posCliente++)
                         {
                             //se branco continua
-                            if (lista[int1].Trim() == "")
+                            if (clientesReserva[posCliente].Trim() == "")
                             {
                                 continue;
                             }
 
                             //percorer a cda
-                            int2 = 0;
-                            for (int2 = 0; int2 < cdaData.Count; int2++)
+                            posCda = 0;
+                            for (posCda = 0; posCda < cdaData.Count; posCda++)
                             {
-                                if (cdaData[int2].Cliente == lista[int1])
+                                if (cdaData[posCda].Cliente == clientesReserva[posCliente])
                                 {
                                     break;
                                 }
                             }
 
-                            res = new MainMod.Reservas();
-                            res.Data = rd2["Data"].ToString();
-                            res.Hora = rd2["Hora"].ToString();
-                            res.Descricao = rd2["Descricao"].ToString();
-                            res.Contacto = rd2["Contacto"].ToString();
-                            res.NumPessoas = MainMod.drint(rd2["NumPessoas"]);
+                            reserva = new MainMod.Reservas();
+                            reserva.Data = rd2["Data"].ToString();
+                            reserva.Hora = rd2["Hora"].ToString();
+                            reserva.Descricao = rd2["Descricao"].ToString();
+                            reserva.Contacto = rd2["Contacto"].ToString();
+                            reserva.NumPessoas = MainMod.drint(rd2["NumPessoas"]);
 
-                            if (int2 < cdaData.Count)
+                            if (posCda < cdaData.Count)
                             {
                                 //cliente já existe
-                                cdaData[int2].Res.Add(res);
+                                cdaData[posCda].Res.Add(reserva);
                             }
                             else
                             {
                                 //cliente não existe. inserir cliente na cda e inserir reserva
-                                cdaData.Add(new MainMod.CliDocAbertoReservas(lista[int1], res));
+                                cdaData.Add(new MainMod.CliDocAbertoReservas(clientesReserva[posCliente], reserva));
                             }
                         }
 
@@ -616,11 +616,11 @@ namespace MelneFen
             {
                 if (resultValLinha.TotalDesconto == 0)
                 {
-                    decimal auxVal3 = resultValLinha.PrecoAplicado * resultValLinha.QuantNormal;
+                    decimal valorComIva = resultValLinha.PrecoAplicado * resultValLinha.QuantNormal;
 
-                    resultValLinha.ValorIliq = auxVal3 / (1 + (resultValLinha.IvaTaxa / 100));
+                    resultValLinha.ValorIliq = valorComIva / (1 + (resultValLinha.IvaTaxa / 100));
                     resultValLinha.ValorIliq = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, resultValLinha.ValorIliq, MainMod.TipoArredondamento.ValorProdutos_Iliquido, CasaDecGeral, true);
-                    resultValLinha.IvaValor = auxVal3 - resultValLinha.ValorIliq;
+                    resultValLinha.IvaValor = valorComIva - resultValLinha.ValorIliq;
                     resultValLinha.IvaValor = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, resultValLinha.IvaValor, MainMod.TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, true);
                 }
             }
@@ -640,86 +640,86 @@ namespace MelneFen
             for (int i = 0; i < resultValLinha.ImpostosMovProduto.Count; i++)
             {
                 //apenas se valorunitario
-                ProdutosImpostos impostos = resultValLinha.ImpostosMovProduto[i];
-                if (impostos.ValorUnitario > 0)
+                ProdutosImpostos imposto = resultValLinha.ImpostosMovProduto[i];
+                if (imposto.ValorUnitario > 0)
                 {
-                    impostos.Incidencia = impostos.ValorUnitario;
-                    impostos.ValorImposto = impostos.ValorUnitario * resultValLinha.QuantNormal;
+                    imposto.Incidencia = imposto.ValorUnitario;
+                    imposto.ValorImposto = imposto.ValorUnitario * resultValLinha.QuantNormal;
                 }
                 else
                 {
-                    if (impostos.Incid_Iliqido != 0 || impostos.Incid_Desconto != 0)//Incidencia sobre o Valor Ilíquido ou Incid desconto
+                    if (imposto.Incid_Iliqido != 0 || imposto.Incid_Desconto != 0)//Incidencia sobre o Valor Ilíquido ou Incid desconto
                     {
-                        if (impostos.Incid_Iliqido == 1)
+                        if (imposto.Incid_Iliqido == 1)
                         {
-                            impostos.Incidencia = resultValLinha.ValorIliq;
+                            imposto.Incidencia = resultValLinha.ValorIliq;
                         }
-                        if (impostos.Incid_Desconto == 1)
+                        if (imposto.Incid_Desconto == 1)
                         {
-                            impostos.Incidencia = impostos.Incidencia - resultValLinha.TotalDesconto;
+                            imposto.Incidencia = imposto.Incidencia - resultValLinha.TotalDesconto;
                         }
                         //Calcula Imposto
-                        if (impostos.Factor1 != 0)//calcula factor1
+                        if (imposto.Factor1 != 0)//calcula factor1
                         {
-                            impostos.ValorImposto = impostos.Incidencia * (impostos.Factor1 / 100);
+                            imposto.ValorImposto = imposto.Incidencia * (imposto.Factor1 / 100);
                         }
-                        if (impostos.Factor2 != 0)//factor2
+                        if (imposto.Factor2 != 0)//factor2
                         {
-                            impostos.ValorImposto = impostos.ValorImposto * (impostos.Factor2 / 100);
+                            imposto.ValorImposto = imposto.ValorImposto * (imposto.Factor2 / 100);
                         }
-                        if (impostos.Factor3 != 0)//fator3
+                        if (imposto.Factor3 != 0)//fator3
                         {
-                            impostos.ValorImposto = impostos.ValorImposto * (impostos.Factor3 / 100);
+                            imposto.ValorImposto = imposto.ValorImposto * (imposto.Factor3 / 100);
                         }
                     }
                     else
                     {
-                        if (impostos.Incid_Iliqido == 0 && impostos.Incid_Desconto == 0)
+                        if (imposto.Incid_Iliqido == 0 && imposto.Incid_Desconto == 0)
                         {
-                            if (impostos.Factor1 > 0 || impostos.Factor2 > 0 || impostos.Factor3 > 0)
+                            if (imposto.Factor1 > 0 || imposto.Factor2 > 0 || imposto.Factor3 > 0)
                             {
                                 //tratar os valores com 0
-                                if (impostos.Factor1 == 0)
+                                if (imposto.Factor1 == 0)
                                 {
-                                    impostos.Factor1 = 1;
+                                    imposto.Factor1 = 1;
                                 }
-                                if (impostos.Factor2 == 0)
+                                if (imposto.Factor2 == 0)
                                 {
-                                    impostos.Factor2 = 1;
+                                    imposto.Factor2 = 1;
                                 }
-                                if (impostos.Factor3 == 0)
+                                if (imposto.Factor3 == 0)
                                 {
-                                    impostos.Factor3 = 1;
+                                    imposto.Factor3 = 1;
                                 }
 
-                                impostos.ValorImposto = resultValLinha.QuantNormal * impostos.Factor1;
-                                impostos.ValorImposto = impostos.ValorImposto * impostos.Factor2;
-                                impostos.ValorImposto = impostos.ValorImposto * impostos.Factor3;
+                                imposto.ValorImposto = resultValLinha.QuantNormal * imposto.Factor1;
+                                imposto.ValorImposto = imposto.ValorImposto * imposto.Factor2;
+                                imposto.ValorImposto = imposto.ValorImposto * imposto.Factor3;
                             }
                         }
                     }
                 }
 
-                if (impostos.ValorResulSujeitoIva == 1)
+                if (imposto.ValorResulSujeitoIva == 1)
                 {
-                    impostos.ValorIva = impostos.ValorImposto * (resultValLinha.IvaTaxa / 100);
+                    imposto.ValorIva = imposto.ValorImposto * (resultValLinha.IvaTaxa / 100);
                 }
                 else
                 {
-                    impostos.ValorIva = 0;
+                    imposto.ValorIva = 0;
                 }
 
                 //Calcula Preço 0
-                if (impostos.CalculaPrecoZero == 0)
+                if (imposto.CalculaPrecoZero == 0)
                 {
                     if (resultValLinha.Preco == 0)
                     {
-                        impostos.ValorImposto = 0;
-                        impostos.ValorIva = 0;
+                        imposto.ValorImposto = 0;
+                        imposto.ValorIva = 0;
                     }
                 }
-                impostos.ValorImposto = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, impostos.ValorImposto, MainMod.TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, false);
-                impostos.ValorIva = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, impostos.ValorIva, MainMod.TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, false);
+                imposto.ValorImposto = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, imposto.ValorImposto, MainMod.TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, false);
+                imposto.ValorIva = MainMod.Arredonda_Valores(conn, "C", resultValLinha.Terceiro, imposto.ValorIva, MainMod.TipoArredondamento.ValorProdutos_IVA, CasaDecGeral, false);
             }
 
             return resultValLinha;
