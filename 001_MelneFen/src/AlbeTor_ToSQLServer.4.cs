@@ -508,7 +508,6 @@ namespace MelneFen
                             }
 
                             //percorer a cda
-                            posCda = 0;
                             for (posCda = 0; posCda < cdaData.Count; posCda++)
                             {
                                 if (cdaData[posCda].Cliente == clientesReserva[posCliente])
