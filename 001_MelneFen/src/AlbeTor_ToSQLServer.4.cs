@@ -197,7 +197,7 @@ namespace MelneFen
             }
             catch (Exception)
             {
-                return string.Format("{0}", "exp_" + result);
+                return "exp_" + result;
             }
 
             SqlCommand comm = new SqlCommand();
@@ -266,7 +266,7 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
-                result = string.Format("{0}", "exp_" + ex.Message);
+                result = "exp_" + ex.Message;
             }
 
             conn.Dispose();
@@ -401,7 +401,7 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
-                result = string.Format("{0}", "exp_" + ex.Message);
+                result = "exp_" + ex.Message;
                 conn.Close();
                 conn.Dispose();
                 return result;
@@ -422,7 +422,7 @@ namespace MelneFen
             }
             catch (Exception ex)
             {
-                return string.Format("{0}", "exp_" + ex.Message);
+                return "exp_" + ex.Message;
             }
 
             SqlCommand comm = new SqlCommand();
