@@ -243,10 +243,10 @@ namespace MelneFen
             currentQuant = ListLinha[0].QuantNormal;
             if (ListLinha.Count > 0)
             {
-                string sdsFormat = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                string sepDecimal = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                 // The incoming quantity uses a dot, and it is converted to the server culture's
                 // separator before it is parsed for the new quantity.
-                Quant = Quant.Replace(".", sdsFormat);
+                Quant = Quant.Replace(".", sepDecimal);
                 ListLinha[0].ObsLinha = Obs;
 
 
@@ -397,13 +397,13 @@ namespace MelneFen
                 return string.Format("exp_{0}", Resposta);
             }
 
-            string[] separador1 = listaNumRegisto.Split(";".ToCharArray());
+            string[] numRegistos = listaNumRegisto.Split(";".ToCharArray());
             //verificar se o utilizador pode
-            for (int i = 0; i < separador1.Length; i++)
+            for (int i = 0; i < numRegistos.Length; i++)
             {
-                if (separador1[i].Trim() != "")
+                if (numRegistos[i].Trim() != "")
                 {
-                    if (!CheckPodeAlterarTalao(ConnQueryMP, Utilizador, Terceiro, MainMod.drint(separador1[i])))
+                    if (!CheckPodeAlterarTalao(ConnQueryMP, Utilizador, Terceiro, MainMod.drint(numRegistos[i])))
                     {
                         ConnQueryMP.Close();
                         ConnQueryMP.Dispose();
@@ -421,9 +421,9 @@ namespace MelneFen
             cmdTrans.Connection = ConnTrans;
             cmdTrans.Transaction = transaction;
 
-            for (int i = 0; i < separador1.Length; i++)
+            for (int i = 0; i < numRegistos.Length; i++)
             {
-                if (separador1[i].Trim() != "")
+                if (numRegistos[i].Trim() != "")
                 {
                     try
                     {
@@ -432,7 +432,7 @@ namespace MelneFen
                         cmdTrans.Parameters.Clear();
                         cmdTrans.Parameters.Add("@NumRegisto", System.Data.SqlDbType.BigInt);
                         cmdTrans.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50);
-                        cmdTrans.Parameters["@NumRegisto"].Value = MainMod.drint(separador1[i]);
+                        cmdTrans.Parameters["@NumRegisto"].Value = MainMod.drint(numRegistos[i]);
                         cmdTrans.Parameters["@Identifica"].Value = "";
 
                         System.Text.StringBuilder sb1 = new System.Text.StringBuilder();
@@ -533,7 +533,7 @@ namespace MelneFen
                             // Production links are removed after the line. DeleteProducao reuses
                             // the transactional command, so those deletes roll back together with
                             // the line.
-                            DeleteProducao(ConnQueryMP, cmdTrans, identifica, MainMod.drint(separador1[i]));
+                            DeleteProducao(ConnQueryMP, cmdTrans, identifica, MainMod.drint(numRegistos[i]));
                         }
                         else
                         {
