@@ -579,12 +579,12 @@ namespace MelneFen
                         //se não tiver disponivel então o histórico copa tem de acusar isso, desta forma a emissão de talões 
                         System.Data.SqlClient.SqlCommand cmdQueryDispo = new SqlCommand(cmdDispo, ConnQueryMP);
                         cmdQueryDispo.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50).Value = identifica;
-                        object Result = Convert.ToString(cmdQueryDispo.ExecuteScalar());
+                        string disponivel = Convert.ToString(cmdQueryDispo.ExecuteScalar());
                         cmdQueryDispo.Dispose();
                         // A cancellation is only raised when the request is not available in the
                         // kitchen and it was printed at least once. A request that never reached a
                         // receipt needs no cancellation.
-                        if (!Result.ToString().Equals("S"))
+                        if (!disponivel.Equals("S"))
                         {
                             //aqui temos de ver se o pedido alguma vez foi emitido, só assim saberemos se este artigo necessita de ir parar ao talão
                             //na ordem de cancelamento destes pedidos
