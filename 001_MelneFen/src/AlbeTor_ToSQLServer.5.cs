@@ -450,7 +450,6 @@ namespace MelneFen
 
                         string identifica = null;
                         string desccopa = "";
-                        string localcopa = "";
                         decimal qcopa = 0;
                         string codigocopa = "";
                         string terceirocopa = "";
@@ -555,7 +554,6 @@ namespace MelneFen
                         //aqui estamos a ver se o pedido foi entregue antes do eliminar
 
 
-                        int ContaRegs = 0;
                         cmdTrans.Parameters.Clear();
                         cmdTrans.Transaction = transaction;
                         cmdTrans.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50).Value = identifica;
@@ -566,7 +564,7 @@ namespace MelneFen
                         sb2.AppendLine("Delete from HistoricoCopa Where IdentificaMovPro=@Identifica and JaImprimiu='N'");
                         sb2.AppendLine("Select @@RowCount as Contagem");
                         cmdTrans.CommandText = sb2.ToString();
-                        ContaRegs = MainMod.drint(cmdTrans.ExecuteScalar());
+                        cmdTrans.ExecuteScalar();
 
                         cmdTrans.Parameters.Add("@UtilCozinha", System.Data.SqlDbType.VarChar, 2).Value = Vendedor;
                         //se este pedido tiver entregue a
@@ -654,7 +652,7 @@ namespace MelneFen
 
                 System.Data.SqlClient.SqlCommand cmdId = new SqlCommand();
                 cmdId.Connection = connRead;
-                cmdId.Parameters.Add("@NumRegisto", System.Data.SqlDbType.BigInt).Value = MainMod.drint(numRegisto);
+                cmdId.Parameters.Add("@NumRegisto", System.Data.SqlDbType.BigInt).Value = numRegisto;
                 cmdId.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50).Value = Identifica;
                 cmdId.CommandText = "Select Origem_Identifica from MovProduto_Ligacoes With (NoLock) Where Destino_Identifica=@identifica";
                 System.Data.SqlClient.SqlDataReader dr = cmdId.ExecuteReader();
