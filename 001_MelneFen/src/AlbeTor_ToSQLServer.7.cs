@@ -48,7 +48,7 @@ namespace MelneFen
 
             // Both counts stay 0 when ParamGeral has no row, so every later rounding uses zero
             // decimal places.
-            int casasdecimaisQtd = 0;
+            int casasdecimaisGeral = 0;
             int casasdecimaisPrc = 0;
             cmd.CommandText = "Select CasaDec, CasaDecPreco from ParamGeral";
             try
@@ -56,7 +56,7 @@ namespace MelneFen
                 SqlDataReader dr = cmd.ExecuteReader();
                 if (dr.Read())
                 {
-                    casasdecimaisQtd = MainMod.drint(dr["CasaDec"]);
+                    casasdecimaisGeral = MainMod.drint(dr["CasaDec"]);
                     casasdecimaisPrc = MainMod.drint(dr["CasaDecPreco"]);
                 }
                 dr.Close();
@@ -78,7 +78,7 @@ namespace MelneFen
             {
                 // The line list is passed as "N<number>;", the same token CharIndex matching expects
                 // in the SQL, e.g. numreg 42 gives "N42;".
-                List<ValoresDaLinha> vl = CarregaValoresDaLinha(cnn, cnn, null, "N" + numreg.ToString() + ";", casasdecimaisQtd, casasdecimaisPrc);
+                List<ValoresDaLinha> vl = CarregaValoresDaLinha(cnn, cnn, null, "N" + numreg.ToString() + ";", casasdecimaisGeral, casasdecimaisPrc);
 
                 StringBuilder sb = new StringBuilder();
                 if (vl.Count > 0)
@@ -86,7 +86,7 @@ namespace MelneFen
                     // The simulated quantity replaces the stored one before recalculation, so price
                     // and totals reflect the new quantity, not the saved line.
                     vl[0].QuantNormal = MainMod.drDecimal(quantsimula);
-                    ValoresDaLinha vlr = CalculaValoresLinha(cnn, vl[0], casasdecimaisPrc, casasdecimaisQtd);
+                    ValoresDaLinha vlr = CalculaValoresLinha(cnn, vl[0], casasdecimaisPrc, casasdecimaisGeral);
                     decimal val = vlr.ValorTotal;
 
                     // Line total as shown to the client: net value plus each extra tax and its VAT,
@@ -132,7 +132,7 @@ namespace MelneFen
 
             int formulaIva = -1;
             string terceiro = "";
-            int nrCasasDecQtd = 0;
+            int nrCasasDecGeral = 0;
             int nrCasasDecPrc = 0;
 
             string[] vendas = listasimula.Split(";".ToCharArray());
@@ -145,13 +145,13 @@ namespace MelneFen
                 // without ':' throws outside the try block below.
                 if (vendas[j].Trim() != "")
                 {
-                    string[] llv = vendas[j].Split(":".ToCharArray());
-                    string qstr = llv[1].Replace(".", _sepDecimal);
+                    string[] partesVenda = vendas[j].Split(":".ToCharArray());
+                    string qstr = partesVenda[1].Replace(".", _sepDecimal);
                     decimal quantLin = MainMod.drDecimal(qstr);
-                    sbNrReg.AppendFormat("{0};", llv[0]);
+                    sbNrReg.AppendFormat("{0};", partesVenda[0]);
                     NrQuant nrQ = new NrQuant();
                     // Substring(1) drops the leading 'N' of the token, e.g. "N42" becomes 42.
-                    nrQ.numRegisto = MainMod.drint(llv[0].Substring(1));
+                    nrQ.numRegisto = MainMod.drint(partesVenda[0].Substring(1));
                     nrQ.quantNormal = quantLin;
                     lstNrQuant.Add(nrQ);
                 }
@@ -175,13 +175,13 @@ namespace MelneFen
                 SqlDataReader dr = cmd.ExecuteReader();
                 if (dr.Read())
                 {
-                    nrCasasDecQtd = MainMod.drint(dr["CasaDec"]);
+                    nrCasasDecGeral = MainMod.drint(dr["CasaDec"]);
                     nrCasasDecPrc = MainMod.drint(dr["CasaDecPreco"]);
                 }
                 dr.Close();
                 dr.Dispose();
 
-                vl = CarregaValoresDaLinha(cnn1, cnn, null, sbNrReg.ToString(), nrCasasDecQtd, nrCasasDecPrc);
+                vl = CarregaValoresDaLinha(cnn1, cnn, null, sbNrReg.ToString(), nrCasasDecGeral, nrCasasDecPrc);
                 for (int i = 0; i < vl.Count; i++)
                 {
                     // A loaded line with no matching entry in the request is recalculated with
@@ -196,7 +196,7 @@ namespace MelneFen
                         }
                     }
                     vl[i].QuantNormal = quantNormal;
-                    vl[i] = CalculaValoresLinha(cnn, vl[i], nrCasasDecPrc, nrCasasDecQtd);
+                    vl[i] = CalculaValoresLinha(cnn, vl[i], nrCasasDecPrc, nrCasasDecGeral);
 
                 }
                 if (vl.Count > 0)
@@ -392,12 +392,12 @@ namespace MelneFen
                 {
                     if (vendas[j].Trim().Length != 0)
                     {
-                        string[] llv = vendas[j].Split(":".ToCharArray());
-                        decimal quantLin = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(llv[1]));
+                        string[] partesVenda = vendas[j].Split(":".ToCharArray());
+                        decimal quantLin = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(partesVenda[1]));
                         if (quantLin != 0)
                         {
                             NrQuant nrQ = new NrQuant();
-                            nrQ.numRegisto = MainMod.drint(llv[0].Substring(1));
+                            nrQ.numRegisto = MainMod.drint(partesVenda[0].Substring(1));
                             nrQ.quantNormal = quantLin;
                             lstNrQuant.Add(nrQ);
                             strNReg.AppendFormat("N{0};", nrQ.numRegisto.ToString());
@@ -408,8 +408,8 @@ namespace MelneFen
 
             // First check: pending rate changes dated exactly on the closing date for rates used
             // by these lines. Pending product rate changes up to that date are counted next.
-            int conta = 0;
-            int conta1 = 0;
+            int contaAlteracoesIva = 0;
+            int contaAlteracoesProdutos = 0;
             // cmd is shared across all queries; parameters are set once here and reused, and two
             // more are added later, so their order matters.
             cmd.Parameters.Clear();
@@ -431,7 +431,7 @@ namespace MelneFen
 
             try
             {
-                conta = MainMod.drint(cmd.ExecuteScalar());
+                contaAlteracoesIva = MainMod.drint(cmd.ExecuteScalar());
             }
             catch (Exception ex)
             {
@@ -451,7 +451,7 @@ namespace MelneFen
 
             try
             {
-                conta1 = MainMod.drint(cmd.ExecuteScalar());
+                contaAlteracoesProdutos = MainMod.drint(cmd.ExecuteScalar());
             }
             catch (Exception ex)
             {
@@ -459,7 +459,7 @@ namespace MelneFen
             }
 
             // Any pending change affecting these lines blocks the close.
-            if (conta + conta1 > 0)
+            if (contaAlteracoesIva + contaAlteracoesProdutos > 0)
             {
                 return resultado;
             }
