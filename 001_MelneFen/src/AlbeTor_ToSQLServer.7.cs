@@ -226,9 +226,8 @@ namespace MelneFen
                 decimal totimpostos = 0;
                 decimal tottotal = 0;
                 List<MainMod.TotaisIva> ltotiva = new List<MainMod.TotaisIva>();
-                foreach (ValoresDaLinha dvl in vl)
+                foreach (ValoresDaLinha vlr in vl)
                 {
-                    ValoresDaLinha vlr = dvl;
                     totliq = totliq + vlr.ValorIliq;
                     totdesc = totdesc + vlr.TotalDesconto;
                     totiva = totiva + vlr.IvaValor;
@@ -287,9 +286,8 @@ namespace MelneFen
                     totliq = 0;
                     totdesc = 0;
                     totiva = 0;
-                    foreach (MainMod.TotaisIva dti in ltotiva)
+                    foreach (MainMod.TotaisIva ti in ltotiva)
                     {
-                        MainMod.TotaisIva ti = dti;
                         // VAT-inclusive prices with no discount are split back out of the gross.
                         // E.g. base 110 + VAT 0 at 10%: vtot 110, base 110 / 1.10 = 100, VAT 10.
                         if (ti.Incluido == 1 && ti.Desconto == 0)
@@ -325,9 +323,8 @@ namespace MelneFen
                 tottotal = MainMod.Arredonda_Valores(cnn1, "C", terceiro, tottotal, MainMod.TipoArredondamento.Total_Total, nrCasasDecPrc);
 
                 StringBuilder sbli = new StringBuilder();
-                foreach (ValoresDaLinha dvl in vl)
+                foreach (ValoresDaLinha vlr in vl)
                 {
-                    ValoresDaLinha vlr = dvl;
                     // Per-line totals use the same formula as CalculaLinha_Totais, so they are not
                     // affected by the formula 1 regrouping above.
                     decimal vliquido = vlr.ValorTotal;
