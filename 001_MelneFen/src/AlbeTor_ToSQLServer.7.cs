@@ -376,7 +376,7 @@ namespace MelneFen
             bool resultado = false;
             StringBuilder strNReg = new StringBuilder();
 
-            if (FazerSimula2 == false)
+            if (!FazerSimula2)
             {
                 strNReg.Append(ListaNumRegFechar);
             }
