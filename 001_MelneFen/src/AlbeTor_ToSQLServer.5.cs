@@ -243,10 +243,10 @@ namespace MelneFen
             currentQuant = ListLinha[0].QuantNormal;
             if (ListLinha.Count > 0)
             {
-                string sdsFormat = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                string sepDecimal = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                 // The incoming quantity uses a dot, and it is converted to the server culture's
                 // separator before it is parsed for the new quantity.
-                Quant = Quant.Replace(".", sdsFormat);
+                Quant = Quant.Replace(".", sepDecimal);
                 ListLinha[0].ObsLinha = Obs;
 
 
@@ -397,13 +397,13 @@ namespace MelneFen
                 return string.Format("exp_{0}", Resposta);
             }
 
-            string[] separador1 = listaNumRegisto.Split(";".ToCharArray());
+            string[] numRegistos = listaNumRegisto.Split(";".ToCharArray());
             //verificar se o utilizador pode
-            for (int i = 0; i < separador1.Length; i++)
+            for (int i = 0; i < numRegistos.Length; i++)
             {
-                if (separador1[i].Trim() != "")
+                if (numRegistos[i].Trim() != "")
                 {
-                    if (!CheckPodeAlterarTalao(ConnQueryMP, Utilizador, Terceiro, MainMod.drint(separador1[i])))
+                    if (!CheckPodeAlterarTalao(ConnQueryMP, Utilizador, Terceiro, MainMod.drint(numRegistos[i])))
                     {
                         ConnQueryMP.Close();
                         ConnQueryMP.Dispose();
@@ -421,9 +421,9 @@ namespace MelneFen
             cmdTrans.Connection = ConnTrans;
             cmdTrans.Transaction = transaction;
 
-            for (int i = 0; i < separador1.Length; i++)
+            for (int i = 0; i < numRegistos.Length; i++)
             {
-                if (separador1[i].Trim() != "")
+                if (numRegistos[i].Trim() != "")
                 {
                     try
                     {
@@ -432,7 +432,7 @@ namespace MelneFen
                         cmdTrans.Parameters.Clear();
                         cmdTrans.Parameters.Add("@NumRegisto", System.Data.SqlDbType.BigInt);
                         cmdTrans.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50);
-                        cmdTrans.Parameters["@NumRegisto"].Value = MainMod.drint(separador1[i]);
+                        cmdTrans.Parameters["@NumRegisto"].Value = MainMod.drint(numRegistos[i]);
                         cmdTrans.Parameters["@Identifica"].Value = "";
 
                         System.Text.StringBuilder sb1 = new System.Text.StringBuilder();
@@ -450,7 +450,6 @@ namespace MelneFen
 
                         string identifica = null;
                         string desccopa = "";
-                        string localcopa = "";
                         decimal qcopa = 0;
                         string codigocopa = "";
                         string terceirocopa = "";
@@ -533,7 +532,7 @@ namespace MelneFen
                             // Production links are removed after the line. DeleteProducao reuses
                             // the transactional command, so those deletes roll back together with
                             // the line.
-                            DeleteProducao(ConnQueryMP, cmdTrans, identifica, MainMod.drint(separador1[i]));
+                            DeleteProducao(ConnQueryMP, cmdTrans, identifica, MainMod.drint(numRegistos[i]));
                         }
                         else
                         {
@@ -555,7 +554,6 @@ namespace MelneFen
                         //aqui estamos a ver se o pedido foi entregue antes do eliminar
 
 
-                        int ContaRegs = 0;
                         cmdTrans.Parameters.Clear();
                         cmdTrans.Transaction = transaction;
                         cmdTrans.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50).Value = identifica;
@@ -566,7 +564,7 @@ namespace MelneFen
                         sb2.AppendLine("Delete from HistoricoCopa Where IdentificaMovPro=@Identifica and JaImprimiu='N'");
                         sb2.AppendLine("Select @@RowCount as Contagem");
                         cmdTrans.CommandText = sb2.ToString();
-                        ContaRegs = MainMod.drint(cmdTrans.ExecuteScalar());
+                        cmdTrans.ExecuteScalar();
 
                         cmdTrans.Parameters.Add("@UtilCozinha", System.Data.SqlDbType.VarChar, 2).Value = Vendedor;
                         //se este pedido tiver entregue a
@@ -579,12 +577,12 @@ namespace MelneFen
                         //se não tiver disponivel então o histórico copa tem de acusar isso, desta forma a emissão de talões 
                         System.Data.SqlClient.SqlCommand cmdQueryDispo = new SqlCommand(cmdDispo, ConnQueryMP);
                         cmdQueryDispo.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50).Value = identifica;
-                        object Result = Convert.ToString(cmdQueryDispo.ExecuteScalar());
+                        string disponivel = Convert.ToString(cmdQueryDispo.ExecuteScalar());
                         cmdQueryDispo.Dispose();
                         // A cancellation is only raised when the request is not available in the
                         // kitchen and it was printed at least once. A request that never reached a
                         // receipt needs no cancellation.
-                        if (!Result.ToString().Equals("S"))
+                        if (!disponivel.Equals("S"))
                         {
                             //aqui temos de ver se o pedido alguma vez foi emitido, só assim saberemos se este artigo necessita de ir parar ao talão
                             //na ordem de cancelamento destes pedidos
@@ -654,7 +652,7 @@ namespace MelneFen
 
                 System.Data.SqlClient.SqlCommand cmdId = new SqlCommand();
                 cmdId.Connection = connRead;
-                cmdId.Parameters.Add("@NumRegisto", System.Data.SqlDbType.BigInt).Value = MainMod.drint(numRegisto);
+                cmdId.Parameters.Add("@NumRegisto", System.Data.SqlDbType.BigInt).Value = numRegisto;
                 cmdId.Parameters.Add("@Identifica", System.Data.SqlDbType.VarChar, 50).Value = Identifica;
                 cmdId.CommandText = "Select Origem_Identifica from MovProduto_Ligacoes With (NoLock) Where Destino_Identifica=@identifica";
                 System.Data.SqlClient.SqlDataReader dr = cmdId.ExecuteReader();
