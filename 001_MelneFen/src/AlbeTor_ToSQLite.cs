@@ -18,12 +18,12 @@ namespace MelneFen
         public string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize, int mvNum)
         {
             string Result = "";
-            // Page or batch size passed to the postal-code copy. It stays 1 when ftSize is empty
+            // Font-size level passed to the postal-code copy. It stays 1 when ftSize is empty
             // or not an integer, because the parse failure is swallowed.
-            int nl = 1;
+            int nivelLetra = 1;
             try
             {
-                nl = int.Parse(ftSize);
+                nivelLetra = int.Parse(ftSize);
             }
             catch { }
             // This one SQL Server connection is shared by every table copy below and is closed on
@@ -47,12 +47,12 @@ namespace MelneFen
                 // pFile receives the path of the new SQLite file and is read back and deleted at
                 // the end. The returned value is either a SQLite connection string or an "exp_"
                 // error.
-                string connSQLite = CriaDBVebaTransf(dbName, uid, ref pFile, connSQL);
-                if (connSQLite.StartsWith("exp_"))
+                string connStringSQLite = CriaDBVebaTransf(dbName, uid, ref pFile, connSQL);
+                if (connStringSQLite.StartsWith("exp_"))
                 {
                     // "exp_exists" is treated as a retryable name clash, so a fresh file is
                     // attempted. Any other error ends the export.
-                    if (connSQLite.ToLower() == "exp_exists")
+                    if (connStringSQLite.ToLower() == "exp_exists")
                     {
                         continue;
                     }
@@ -60,12 +60,12 @@ namespace MelneFen
                     {
                         connSQL.Close();
                         connSQL.Dispose();
-                        return connSQLite;
+                        return connStringSQLite;
                     }
                 }
                 SqlCommand cmdSQL = new SqlCommand();
                 cmdSQL.Connection = connSQL;
-                SQLiteConnection connSQLite_ = new SQLiteConnection(connSQLite);
+                SQLiteConnection connSQLite_ = new SQLiteConnection(connStringSQLite);
                 try
                 {
                     connSQLite_.Open();
@@ -239,7 +239,7 @@ namespace MelneFen
                     {
                         // The results of the postal-code and printer copies are not checked, so a
                         // failure in either one does not stop the export.
-                        Result = CopiaTabelaCodDesc(ref connSQL, ref connSQLite_, "v_tabpostal", false, tabCod, tabDesc, nl);
+                        Result = CopiaTabelaCodDesc(ref connSQL, ref connSQLite_, "v_tabpostal", false, tabCod, tabDesc, nivelLetra);
                     }
                     else if (tab == "printers")
                     {
