@@ -271,7 +271,7 @@ namespace MelneFen
                     // result is still returned.
                     System.IO.File.Delete(pFile);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
