@@ -132,8 +132,8 @@ namespace MelneFen
             double Escala = 1;
             if (FtSize > 1) Escala = FtSize / 10d + 1;
             Font fnt = new Font("Arial", getFontSize(22f, FtSize));
-            Color c1 = Color.FromArgb(200, 55, 55, 55);
-            Color c2 = Color.FromArgb(255, 169, 169, 169);
+            Color corFundo = Color.FromArgb(200, 55, 55, 55);
+            Color corMargemTexto = Color.FromArgb(255, 169, 169, 169);
 
             SqlCommand selectCommand = new SqlCommand(SQL.ToString(), cn);
             selectCommand.Parameters.Add("@Codigo", SqlDbType.VarChar, 20).Value = TabCodigo.Trim() + "%";
@@ -147,7 +147,7 @@ namespace MelneFen
             {
                 if (Imagens)
                 {
-                    Image img = MainMod.DrawButton((int)(240 * Escala), (int)(80 * Escala), fnt, dr["Descricao"].ToString(), c1, c2, c2);
+                    Image img = MainMod.DrawButton((int)(240 * Escala), (int)(80 * Escala), fnt, dr["Descricao"].ToString(), corFundo, corMargemTexto, corMargemTexto);
                     insertCommand.Parameters["@Img"].Value = MainMod.ImageToDB(img);
                     insertCommand.Parameters["@ImgHi"].Value = MainMod.ImageToDB(MainMod.ImageBrightAndContrast(img, 1.5f, 1f));
                 }
