@@ -35,7 +35,7 @@ namespace MelneFen
             {
                 return "exp_Invalid database file name";
             }
-            if (File.Exists(ficheiro) == true)
+            if (File.Exists(ficheiro))
             {
                 // Waiting one second moves DateTime.Now past the current second. The caller's
                 // retry then builds a different file name instead of spinning on the same one.
@@ -285,7 +285,7 @@ namespace MelneFen
                     conn.Dispose();
                     return string.Format("exp_{0}", e.Message);
                 }
-                while (Rec.Read() == true)
+                while (Rec.Read())
                 {
                     try
                     {
@@ -453,7 +453,7 @@ namespace MelneFen
                 servcommand.Parameters.Clear();
                 StringBuilder msgSel = new StringBuilder();
                 StringBuilder msg = new StringBuilder();
-                if (paraentrega == true)
+                if (paraentrega)
                 {
                     msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
                     msgSel.AppendLine("(case ");
@@ -564,7 +564,7 @@ namespace MelneFen
                     connupd.Dispose();
                     return string.Format("exp_{0}", e.Message);
                 }
-                while (Rec.Read() == true)
+                while (Rec.Read())
                 {
                     try
                     {
@@ -595,7 +595,7 @@ namespace MelneFen
                         sconback.ExecuteNonQuery();
                         // Only the zone listing marks lines as printed. The delivery listing reads
                         // them without changing the server.
-                        if (paraentrega == false)
+                        if (!paraentrega)
                         {
                             // Each row is marked right after its local insert, with no
                             // transaction. If a later row fails, the rows already marked stay
