@@ -52,15 +52,15 @@ namespace MelneFen
             {
                 return "exp_exists";
             }
-            SQLiteConnection connackup = new SQLiteConnection(connString);
-            connackup.Open();
-            SQLiteCommand servcommandbck = new SQLiteCommand(connackup);
+            SQLiteConnection connSQLite = new SQLiteConnection(connString);
+            connSQLite.Open();
+            SQLiteCommand cmdSQLite = new SQLiteCommand(connSQLite);
             // No journal and no sync make the bulk insert faster. The file is throwaway and is
             // deleted after it is sent, so losing it on a crash has no lasting effect.
-            servcommandbck.CommandText = "PRAGMA journal_mode = OFF";
-            servcommandbck.ExecuteNonQuery();
-            servcommandbck.CommandText = "PRAGMA synchronous = 0";
-            servcommandbck.ExecuteNonQuery();
+            cmdSQLite.CommandText = "PRAGMA journal_mode = OFF";
+            cmdSQLite.ExecuteNonQuery();
+            cmdSQLite.CommandText = "PRAGMA synchronous = 0";
+            cmdSQLite.ExecuteNonQuery();
             StringBuilder sql = new StringBuilder();
 
             sql.Append("Create Table HistoricoCopa (");
@@ -96,19 +96,19 @@ namespace MelneFen
 
             try
             {
-                servcommandbck.CommandText = sql.ToString();
-                servcommandbck.ExecuteNonQuery();
+                cmdSQLite.CommandText = sql.ToString();
+                cmdSQLite.ExecuteNonQuery();
             }
             catch (SQLiteException e)
             {
-                servcommandbck.Dispose();
-                connackup.Close();
-                connackup.Dispose();
+                cmdSQLite.Dispose();
+                connSQLite.Close();
+                connSQLite.Dispose();
                 return string.Format("exp_{0}", e.Message);
             }
-            servcommandbck.Dispose();
-            connackup.Close();
-            connackup.Dispose();
+            cmdSQLite.Dispose();
+            connSQLite.Close();
+            connSQLite.Dispose();
             return connString;
         }
 
@@ -144,7 +144,7 @@ namespace MelneFen
                 Zona = "";
             }
             string ret = "";
-            SQLiteConnection connackup;
+            SQLiteConnection connSQLite;
             SqlConnection conn = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try
             {
@@ -171,10 +171,10 @@ namespace MelneFen
 
                 SqlCommand servcommand = new SqlCommand();
                 servcommand.Connection = conn;
-                connackup = new SQLiteConnection(cDB);
+                connSQLite = new SQLiteConnection(cDB);
                 try
                 {
-                    connackup.Open();
+                    connSQLite.Open();
                 }
                 catch (Exception e)
                 {
@@ -184,20 +184,20 @@ namespace MelneFen
                     ret = string.Format("exp_{0}", e.Message);
                     break;
                 }
-                SQLiteCommand sconback = new SQLiteCommand();
-                sconback.Connection = connackup;
+                SQLiteCommand cmdSQLite = new SQLiteCommand();
+                cmdSQLite.Connection = connSQLite;
                 try
                 {
-                    sconback.CommandText = "PRAGMA journal_mode = OFF";
-                    sconback.ExecuteNonQuery();
-                    sconback.CommandText = "PRAGMA synchronous = 0";
-                    sconback.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA journal_mode = OFF";
+                    cmdSQLite.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA synchronous = 0";
+                    cmdSQLite.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -243,32 +243,32 @@ namespace MelneFen
 
                 // The names and order of these parameters must match the INSERT text above. Values
                 // are looked up by name for each row read.
-                sconback.Parameters.Clear();
-                sconback.Parameters.Add("@Produto", DbType.String);
-                sconback.Parameters.Add("@Descricao", DbType.String);
-                sconback.Parameters.Add("@Quantidade", DbType.Double);
-                sconback.Parameters.Add("@Cliente", DbType.String);
-                sconback.Parameters.Add("@CliDesc", DbType.String);
-                sconback.Parameters.Add("@CliDescOutra", DbType.String);
-                sconback.Parameters.Add("@ObsLinha", DbType.String);
-                sconback.Parameters.Add("@Utilizador", DbType.String);
-                sconback.Parameters.Add("@UtilDesc", DbType.String);
-                sconback.Parameters.Add("@DataSys", DbType.DateTime);
-                sconback.Parameters.Add("@PodeImprimir", DbType.String);
-                sconback.Parameters.Add("@Anulacao", DbType.String);
-                sconback.Parameters.Add("@JaImprimiu", DbType.String);
-                sconback.Parameters.Add("@Disponivel", DbType.String);
-                sconback.Parameters.Add("@IdentificaMovPro", DbType.String);
-                sconback.Parameters.Add("@DataSysDisponivel", DbType.String);
-                sconback.Parameters.Add("@DataSysAnulacao", DbType.String);
-                sconback.Parameters.Add("@DataPedido", DbType.String);
-                sconback.Parameters.Add("@NumeroPedido", DbType.String);
-                sconback.Parameters.Add("@HoraPedido", DbType.String);
-                sconback.Parameters.Add("@Entregue", DbType.String);
-                sconback.Parameters.Add("@NumRegistoHC", DbType.Int32);
-                sconback.Parameters.Add("@TodoPronto", DbType.Int32);
+                cmdSQLite.Parameters.Clear();
+                cmdSQLite.Parameters.Add("@Produto", DbType.String);
+                cmdSQLite.Parameters.Add("@Descricao", DbType.String);
+                cmdSQLite.Parameters.Add("@Quantidade", DbType.Double);
+                cmdSQLite.Parameters.Add("@Cliente", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDescOutra", DbType.String);
+                cmdSQLite.Parameters.Add("@ObsLinha", DbType.String);
+                cmdSQLite.Parameters.Add("@Utilizador", DbType.String);
+                cmdSQLite.Parameters.Add("@UtilDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSys", DbType.DateTime);
+                cmdSQLite.Parameters.Add("@PodeImprimir", DbType.String);
+                cmdSQLite.Parameters.Add("@Anulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@JaImprimiu", DbType.String);
+                cmdSQLite.Parameters.Add("@Disponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@IdentificaMovPro", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysDisponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysAnulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@DataPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@NumeroPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@HoraPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@Entregue", DbType.String);
+                cmdSQLite.Parameters.Add("@NumRegistoHC", DbType.Int32);
+                cmdSQLite.Parameters.Add("@TodoPronto", DbType.Int32);
 
-                sconback.CommandText = msg.ToString();
+                cmdSQLite.CommandText = msg.ToString();
 
                 System.Data.SqlClient.SqlDataReader Rec;
                 try
@@ -277,9 +277,9 @@ namespace MelneFen
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -289,41 +289,41 @@ namespace MelneFen
                 {
                     try
                     {
-                        sconback.Parameters["@Produto"].Value = Rec["Produto"];
-                        sconback.Parameters["@Descricao"].Value = Rec["Descricao"];
-                        sconback.Parameters["@Quantidade"].Value = Rec["Quantidade"];
-                        sconback.Parameters["@Cliente"].Value = Rec["Cliente"];
-                        sconback.Parameters["@CliDesc"].Value = Rec["CliDesc"];
-                        sconback.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
-                        sconback.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
-                        sconback.Parameters["@Utilizador"].Value = Rec["Utilizador"];
-                        sconback.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
-                        sconback.Parameters["@DataSys"].Value = Rec["DataSys"];
-                        sconback.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
-                        sconback.Parameters["@Anulacao"].Value = Rec["Anulacao"];
+                        cmdSQLite.Parameters["@Produto"].Value = Rec["Produto"];
+                        cmdSQLite.Parameters["@Descricao"].Value = Rec["Descricao"];
+                        cmdSQLite.Parameters["@Quantidade"].Value = Rec["Quantidade"];
+                        cmdSQLite.Parameters["@Cliente"].Value = Rec["Cliente"];
+                        cmdSQLite.Parameters["@CliDesc"].Value = Rec["CliDesc"];
+                        cmdSQLite.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
+                        cmdSQLite.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
+                        cmdSQLite.Parameters["@Utilizador"].Value = Rec["Utilizador"];
+                        cmdSQLite.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
+                        cmdSQLite.Parameters["@DataSys"].Value = Rec["DataSys"];
+                        cmdSQLite.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
+                        cmdSQLite.Parameters["@Anulacao"].Value = Rec["Anulacao"];
                         // Every copied row is stored as printed. For the customer panel this
                         // matches the JaImprimiu='S' filter. For the kitchen the server rows are
                         // marked the same way right after.
-                        sconback.Parameters["@JaImprimiu"].Value = "S";
-                        sconback.Parameters["@Disponivel"].Value = Rec["Disponivel"];
-                        sconback.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
-                        sconback.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
-                        sconback.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
-                        sconback.Parameters["@DataPedido"].Value = Rec["DataPedido"];
-                        sconback.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
-                        sconback.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
-                        sconback.Parameters["@Entregue"].Value = Rec["Entregue"];
-                        sconback.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
-                        sconback.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
+                        cmdSQLite.Parameters["@JaImprimiu"].Value = "S";
+                        cmdSQLite.Parameters["@Disponivel"].Value = Rec["Disponivel"];
+                        cmdSQLite.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
+                        cmdSQLite.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
+                        cmdSQLite.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
+                        cmdSQLite.Parameters["@DataPedido"].Value = Rec["DataPedido"];
+                        cmdSQLite.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
+                        cmdSQLite.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
+                        cmdSQLite.Parameters["@Entregue"].Value = Rec["Entregue"];
+                        cmdSQLite.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
+                        cmdSQLite.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
 
-                        sconback.ExecuteNonQuery();
+                        cmdSQLite.ExecuteNonQuery();
                     }
                     catch (Exception e)
                     {
                         Rec.Close();
-                        sconback.Dispose();
-                        connackup.Close();
-                        connackup.Dispose();
+                        cmdSQLite.Dispose();
+                        connSQLite.Close();
+                        connSQLite.Dispose();
                         servcommand.Dispose();
                         conn.Close();
                         conn.Dispose();
@@ -337,9 +337,9 @@ namespace MelneFen
                 Rec.Close();
                 conn.Close();
                 conn.Dispose();
-                sconback.Dispose();
-                connackup.Close();
-                connackup.Dispose();
+                cmdSQLite.Dispose();
+                connSQLite.Close();
+                connSQLite.Dispose();
                 string filecopy = "";
                 System.IO.FileStream fs = System.IO.File.Open(filecreated, FileMode.Open);
                 // The whole file is read into one buffer and cast to int. This assumes the file
@@ -396,7 +396,7 @@ namespace MelneFen
                 return string.Format("exp_{0}", e.Message);
             }
 
-            SQLiteConnection connackup;
+            SQLiteConnection connSQLite;
             while (true)
             {
                 string filecreated = "";
@@ -413,10 +413,10 @@ namespace MelneFen
 
                 SqlCommand servcommand = new SqlCommand();
                 servcommand.Connection = conn;
-                connackup = new SQLiteConnection(cDB);
+                connSQLite = new SQLiteConnection(cDB);
                 try
                 {
-                    connackup.Open();
+                    connSQLite.Open();
                 }
                 catch (Exception e)
                 {
@@ -428,20 +428,20 @@ namespace MelneFen
                     ret = string.Format("exp_{0}", e.Message);
                     break;
                 }
-                SQLiteCommand sconback = new SQLiteCommand();
-                sconback.Connection = connackup;
+                SQLiteCommand cmdSQLite = new SQLiteCommand();
+                cmdSQLite.Connection = connSQLite;
                 try
                 {
-                    sconback.CommandText = "PRAGMA journal_mode = OFF";
-                    sconback.ExecuteNonQuery();
-                    sconback.CommandText = "PRAGMA synchronous = 0";
-                    sconback.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA journal_mode = OFF";
+                    cmdSQLite.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA synchronous = 0";
+                    cmdSQLite.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -515,32 +515,32 @@ namespace MelneFen
                 msg.AppendLine(" VALUES ");
                 msg.AppendLine("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto ) ");
 
-                sconback.Parameters.Clear();
-                sconback.Parameters.Add("@Produto", DbType.String);
-                sconback.Parameters.Add("@Descricao", DbType.String);
-                sconback.Parameters.Add("@Quantidade", DbType.Double);
-                sconback.Parameters.Add("@Cliente", DbType.String);
-                sconback.Parameters.Add("@CliDesc", DbType.String);
-                sconback.Parameters.Add("@CliDescOutra", DbType.String);
-                sconback.Parameters.Add("@ObsLinha", DbType.String);
-                sconback.Parameters.Add("@Utilizador", DbType.String);
-                sconback.Parameters.Add("@UtilDesc", DbType.String);
-                sconback.Parameters.Add("@DataSys", DbType.DateTime);
-                sconback.Parameters.Add("@PodeImprimir", DbType.String);
-                sconback.Parameters.Add("@Anulacao", DbType.String);
-                sconback.Parameters.Add("@JaImprimiu", DbType.String);
-                sconback.Parameters.Add("@Disponivel", DbType.String);
-                sconback.Parameters.Add("@IdentificaMovPro", DbType.String);
-                sconback.Parameters.Add("@DataSysDisponivel", DbType.String);
-                sconback.Parameters.Add("@DataSysAnulacao", DbType.String);
-                sconback.Parameters.Add("@DataPedido", DbType.String);
-                sconback.Parameters.Add("@NumeroPedido", DbType.String);
-                sconback.Parameters.Add("@HoraPedido", DbType.String);
-                sconback.Parameters.Add("@Entregue", DbType.String);
-                sconback.Parameters.Add("@NumRegistoHC", DbType.Int32);
-                sconback.Parameters.Add("@TodoPronto", DbType.Int32);
+                cmdSQLite.Parameters.Clear();
+                cmdSQLite.Parameters.Add("@Produto", DbType.String);
+                cmdSQLite.Parameters.Add("@Descricao", DbType.String);
+                cmdSQLite.Parameters.Add("@Quantidade", DbType.Double);
+                cmdSQLite.Parameters.Add("@Cliente", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDescOutra", DbType.String);
+                cmdSQLite.Parameters.Add("@ObsLinha", DbType.String);
+                cmdSQLite.Parameters.Add("@Utilizador", DbType.String);
+                cmdSQLite.Parameters.Add("@UtilDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSys", DbType.DateTime);
+                cmdSQLite.Parameters.Add("@PodeImprimir", DbType.String);
+                cmdSQLite.Parameters.Add("@Anulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@JaImprimiu", DbType.String);
+                cmdSQLite.Parameters.Add("@Disponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@IdentificaMovPro", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysDisponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysAnulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@DataPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@NumeroPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@HoraPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@Entregue", DbType.String);
+                cmdSQLite.Parameters.Add("@NumRegistoHC", DbType.Int32);
+                cmdSQLite.Parameters.Add("@TodoPronto", DbType.Int32);
 
-                sconback.CommandText = msg.ToString();
+                cmdSQLite.CommandText = msg.ToString();
 
                 SqlCommand servcommandupd = new SqlCommand();
                 servcommandupd.Connection = connupd;
@@ -554,9 +554,9 @@ namespace MelneFen
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -568,31 +568,31 @@ namespace MelneFen
                 {
                     try
                     {
-                        sconback.Parameters["@Produto"].Value = Rec["Produto"];
-                        sconback.Parameters["@Descricao"].Value = Rec["Descricao"];
-                        sconback.Parameters["@Quantidade"].Value = Rec["Quantidade"];
-                        sconback.Parameters["@Cliente"].Value = Rec["Cliente"];
-                        sconback.Parameters["@CliDesc"].Value = Rec["CliDesc"];
-                        sconback.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
-                        sconback.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
-                        sconback.Parameters["@Utilizador"].Value = Rec["Utilizador"];
-                        sconback.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
-                        sconback.Parameters["@DataSys"].Value = Rec["DataSys"];
-                        sconback.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
-                        sconback.Parameters["@Anulacao"].Value = Rec["Anulacao"];
-                        sconback.Parameters["@JaImprimiu"].Value = "S";
-                        sconback.Parameters["@Disponivel"].Value = Rec["Disponivel"];
-                        sconback.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
-                        sconback.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
-                        sconback.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
-                        sconback.Parameters["@DataPedido"].Value = Rec["DataPedido"];
-                        sconback.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
-                        sconback.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
-                        sconback.Parameters["@Entregue"].Value = Rec["Entregue"];
-                        sconback.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
-                        sconback.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
+                        cmdSQLite.Parameters["@Produto"].Value = Rec["Produto"];
+                        cmdSQLite.Parameters["@Descricao"].Value = Rec["Descricao"];
+                        cmdSQLite.Parameters["@Quantidade"].Value = Rec["Quantidade"];
+                        cmdSQLite.Parameters["@Cliente"].Value = Rec["Cliente"];
+                        cmdSQLite.Parameters["@CliDesc"].Value = Rec["CliDesc"];
+                        cmdSQLite.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
+                        cmdSQLite.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
+                        cmdSQLite.Parameters["@Utilizador"].Value = Rec["Utilizador"];
+                        cmdSQLite.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
+                        cmdSQLite.Parameters["@DataSys"].Value = Rec["DataSys"];
+                        cmdSQLite.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
+                        cmdSQLite.Parameters["@Anulacao"].Value = Rec["Anulacao"];
+                        cmdSQLite.Parameters["@JaImprimiu"].Value = "S";
+                        cmdSQLite.Parameters["@Disponivel"].Value = Rec["Disponivel"];
+                        cmdSQLite.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
+                        cmdSQLite.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
+                        cmdSQLite.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
+                        cmdSQLite.Parameters["@DataPedido"].Value = Rec["DataPedido"];
+                        cmdSQLite.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
+                        cmdSQLite.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
+                        cmdSQLite.Parameters["@Entregue"].Value = Rec["Entregue"];
+                        cmdSQLite.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
+                        cmdSQLite.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
 
-                        sconback.ExecuteNonQuery();
+                        cmdSQLite.ExecuteNonQuery();
                         // Only the zone listing marks lines as printed. The delivery listing reads
                         // them without changing the server.
                         if (!paraentrega)
@@ -607,9 +607,9 @@ namespace MelneFen
                     catch (Exception e)
                     {
                         Rec.Close();
-                        sconback.Dispose();
-                        connackup.Close();
-                        connackup.Dispose();
+                        cmdSQLite.Dispose();
+                        connSQLite.Close();
+                        connSQLite.Dispose();
                         servcommand.Dispose();
                         conn.Close();
                         conn.Dispose();
@@ -621,9 +621,9 @@ namespace MelneFen
                 Rec.Close();
                 conn.Close();
                 conn.Dispose();
-                sconback.Dispose();
-                connackup.Close();
-                connackup.Dispose();
+                cmdSQLite.Dispose();
+                connSQLite.Close();
+                connSQLite.Dispose();
                 connupd.Close();
                 connupd.Dispose();
                 string filecopy = "";
