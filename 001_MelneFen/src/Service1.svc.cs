@@ -205,41 +205,41 @@ namespace MelneFen
                 }
 
                 servcommand.Parameters.Clear();
-                StringBuilder msgSel = new StringBuilder();
-                StringBuilder msg = new StringBuilder();
+                StringBuilder sqlSelect = new StringBuilder();
+                StringBuilder sqlInsert = new StringBuilder();
 
-                msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
-                msgSel.AppendLine("(case ");
-                msgSel.AppendLine("When ");
-                msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                msgSel.AppendLine("from HistoricoCopa as HC ");
-                msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                msgSel.AppendLine("Where HC.Anulacao='N')  -  ");
-                msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                msgSel.AppendLine("from HistoricoCopa as HC ");
-                msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                msgSel.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
-                msgSel.AppendLine("Else 1 ");
-                msgSel.AppendLine("End) as TodoPronto ");
-                msgSel.AppendLine("from HistoricoCopa ");
-                msgSel.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
-                msgSel.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
-                msgSel.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
-                msgSel.AppendLine("where PodeImprimir='S' and JaImprimiu='S' and Anulacao='N' ");
+                sqlSelect.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
+                sqlSelect.AppendLine("(case ");
+                sqlSelect.AppendLine("When ");
+                sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                sqlSelect.AppendLine("Where HC.Anulacao='N')  -  ");
+                sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                sqlSelect.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
+                sqlSelect.AppendLine("Else 1 ");
+                sqlSelect.AppendLine("End) as TodoPronto ");
+                sqlSelect.AppendLine("from HistoricoCopa ");
+                sqlSelect.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
+                sqlSelect.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
+                sqlSelect.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
+                sqlSelect.AppendLine("where PodeImprimir='S' and JaImprimiu='S' and Anulacao='N' ");
                 // The zone filter and its parameter are added together. Adding one without the
                 // other leaves @zona undeclared or unused.
                 if (Zona.Trim().Length > 0)
                 {
-                    msgSel.AppendLine("and produtos.zona=@zona ");
+                    sqlSelect.AppendLine("and produtos.zona=@zona ");
                     servcommand.Parameters.Add("@zona", SqlDbType.VarChar).Value = Zona;
                 }
 
-                servcommand.CommandText = msgSel.ToString();
+                servcommand.CommandText = sqlSelect.ToString();
 
 
-                msg.Append("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
-                msg.Append(" VALUES ");
-                msg.Append("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto) ");
+                sqlInsert.Append("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
+                sqlInsert.Append(" VALUES ");
+                sqlInsert.Append("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto) ");
 
                 // The names and order of these parameters must match the INSERT text above. Values
                 // are looked up by name for each row read.
@@ -268,7 +268,7 @@ namespace MelneFen
                 cmdSQLite.Parameters.Add("@NumRegistoHC", DbType.Int32);
                 cmdSQLite.Parameters.Add("@TodoPronto", DbType.Int32);
 
-                cmdSQLite.CommandText = msg.ToString();
+                cmdSQLite.CommandText = sqlInsert.ToString();
 
                 System.Data.SqlClient.SqlDataReader Rec;
                 try
@@ -451,69 +451,69 @@ namespace MelneFen
                 }
 
                 servcommand.Parameters.Clear();
-                StringBuilder msgSel = new StringBuilder();
-                StringBuilder msg = new StringBuilder();
+                StringBuilder sqlSelect = new StringBuilder();
+                StringBuilder sqlInsert = new StringBuilder();
                 if (paraentrega)
                 {
-                    msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
-                    msgSel.AppendLine("(case ");
-                    msgSel.AppendLine("When ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.Anulacao='N')  -  ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
-                    msgSel.AppendLine("Else 1 ");
-                    msgSel.AppendLine("End) as TodoPronto");
-                    msgSel.AppendLine("from HistoricoCopa ");
-                    msgSel.AppendLine(" inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
-                    msgSel.AppendLine(" inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
-                    msgSel.AppendLine(" inner Join UtilConfGeral on UtilConfGeral.Utilizador=@utilizador");
-                    msgSel.AppendLine(" inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
+                    sqlSelect.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
+                    sqlSelect.AppendLine("(case ");
+                    sqlSelect.AppendLine("When ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.Anulacao='N')  -  ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
+                    sqlSelect.AppendLine("Else 1 ");
+                    sqlSelect.AppendLine("End) as TodoPronto");
+                    sqlSelect.AppendLine("from HistoricoCopa ");
+                    sqlSelect.AppendLine(" inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
+                    sqlSelect.AppendLine(" inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
+                    sqlSelect.AppendLine(" inner Join UtilConfGeral on UtilConfGeral.Utilizador=@utilizador");
+                    sqlSelect.AppendLine(" inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
                     // ClientesDiv is a list of client codes, each ending in '£'. The code is framed
                     // by '£' on both sides and the list gets a leading '£', so only whole codes
                     // match: "£12£" is not found in "£112£".
-                    msgSel.AppendLine(" Where CHARINDEX('£'+HistoricoCopa.Cliente+'£','£'+UtilConfGeral.ClientesDiv)>0 ");
-                    msgSel.AppendLine(" and Anulacao='N' and isnull(Entregue,'')<>'S' and isnull(Disponivel,'')='S' and PodeImprimir='S' ");
+                    sqlSelect.AppendLine(" Where CHARINDEX('£'+HistoricoCopa.Cliente+'£','£'+UtilConfGeral.ClientesDiv)>0 ");
+                    sqlSelect.AppendLine(" and Anulacao='N' and isnull(Entregue,'')<>'S' and isnull(Disponivel,'')='S' and PodeImprimir='S' ");
                     // In this branch Zona is not used at all. The selection comes only from the
                     // user's client list.
                     servcommand.Parameters.Add("@utilizador", SqlDbType.VarChar).Value = utilizador;
                 }
                 else
                 {
-                    msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
-                    msgSel.AppendLine("(case ");
-                    msgSel.AppendLine("When ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.Anulacao='N')  -  ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
-                    msgSel.AppendLine("Else 1 ");
-                    msgSel.AppendLine("End) as TodoPronto ");
-                    msgSel.AppendLine("from HistoricoCopa ");
-                    msgSel.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
-                    msgSel.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
-                    msgSel.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
+                    sqlSelect.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
+                    sqlSelect.AppendLine("(case ");
+                    sqlSelect.AppendLine("When ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.Anulacao='N')  -  ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
+                    sqlSelect.AppendLine("Else 1 ");
+                    sqlSelect.AppendLine("End) as TodoPronto ");
+                    sqlSelect.AppendLine("from HistoricoCopa ");
+                    sqlSelect.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
+                    sqlSelect.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
+                    sqlSelect.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
                     // Here Zona is always bound, even when empty. An empty or null Zona matches no
                     // zone rather than all of them, unlike the customer panel.
-                    msgSel.AppendLine("where produtos.zona=@zona and isnull(Entregue,'')<>'S' and PodeImprimir='S' ");
+                    sqlSelect.AppendLine("where produtos.zona=@zona and isnull(Entregue,'')<>'S' and PodeImprimir='S' ");
                     servcommand.Parameters.Add("@zona", SqlDbType.VarChar).Value = Zona;
                 }
 
 
-                servcommand.CommandText = msgSel.ToString();
+                servcommand.CommandText = sqlSelect.ToString();
 
 
-                msg.AppendLine("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
-                msg.AppendLine(" VALUES ");
-                msg.AppendLine("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto ) ");
+                sqlInsert.AppendLine("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
+                sqlInsert.AppendLine(" VALUES ");
+                sqlInsert.AppendLine("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto ) ");
 
                 cmdSQLite.Parameters.Clear();
                 cmdSQLite.Parameters.Add("@Produto", DbType.String);
@@ -540,7 +540,7 @@ namespace MelneFen
                 cmdSQLite.Parameters.Add("@NumRegistoHC", DbType.Int32);
                 cmdSQLite.Parameters.Add("@TodoPronto", DbType.Int32);
 
-                cmdSQLite.CommandText = msg.ToString();
+                cmdSQLite.CommandText = sqlInsert.ToString();
 
                 SqlCommand servcommandupd = new SqlCommand();
                 servcommandupd.Connection = connupd;
