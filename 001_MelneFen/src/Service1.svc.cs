@@ -340,13 +340,12 @@ namespace MelneFen
                 cmdSQLite.Dispose();
                 connSQLite.Close();
                 connSQLite.Dispose();
-                string filecopy = "";
                 System.IO.FileStream fs = System.IO.File.Open(filecreated, FileMode.Open);
                 // The whole file is read into one buffer and cast to int. This assumes the file
                 // stays well under 2 GB.
                 byte[] binaryData = new Byte[fs.Length];
                 fs.Read(binaryData, 0, (int)fs.Length);
-                filecopy = Convert.ToBase64String(binaryData);
+                ret = Convert.ToBase64String(binaryData);
                 fs.Close();
                 try
                 {
@@ -357,7 +356,6 @@ namespace MelneFen
                 {
                 }
 
-                ret = filecopy;
                 break;
             }
             return ret;
@@ -626,12 +624,11 @@ namespace MelneFen
                 connSQLite.Dispose();
                 connupd.Close();
                 connupd.Dispose();
-                string filecopy = "";
 
                 System.IO.FileStream fs = System.IO.File.Open(filecreated, FileMode.Open);
                 byte[] binaryData = new Byte[fs.Length];
                 fs.Read(binaryData, 0, (int)fs.Length);
-                filecopy = Convert.ToBase64String(binaryData);
+                ret = Convert.ToBase64String(binaryData);
                 fs.Close();
 
 
@@ -643,7 +640,6 @@ namespace MelneFen
                 {
                 }
 
-                ret = filecopy;
                 break;
             }
             return ret;
