@@ -35,7 +35,7 @@ namespace MelneFen
             {
                 return "exp_Invalid database file name";
             }
-            if (File.Exists(ficheiro) == true)
+            if (File.Exists(ficheiro))
             {
                 // Waiting one second moves DateTime.Now past the current second. The caller's
                 // retry then builds a different file name instead of spinning on the same one.
@@ -52,15 +52,15 @@ namespace MelneFen
             {
                 return "exp_exists";
             }
-            SQLiteConnection connackup = new SQLiteConnection(connString);
-            connackup.Open();
-            SQLiteCommand servcommandbck = new SQLiteCommand(connackup);
+            SQLiteConnection connSQLite = new SQLiteConnection(connString);
+            connSQLite.Open();
+            SQLiteCommand cmdSQLite = new SQLiteCommand(connSQLite);
             // No journal and no sync make the bulk insert faster. The file is throwaway and is
             // deleted after it is sent, so losing it on a crash has no lasting effect.
-            servcommandbck.CommandText = "PRAGMA journal_mode = OFF";
-            servcommandbck.ExecuteNonQuery();
-            servcommandbck.CommandText = "PRAGMA synchronous = 0";
-            servcommandbck.ExecuteNonQuery();
+            cmdSQLite.CommandText = "PRAGMA journal_mode = OFF";
+            cmdSQLite.ExecuteNonQuery();
+            cmdSQLite.CommandText = "PRAGMA synchronous = 0";
+            cmdSQLite.ExecuteNonQuery();
             StringBuilder sql = new StringBuilder();
 
             sql.Append("Create Table HistoricoCopa (");
@@ -96,19 +96,19 @@ namespace MelneFen
 
             try
             {
-                servcommandbck.CommandText = sql.ToString();
-                servcommandbck.ExecuteNonQuery();
+                cmdSQLite.CommandText = sql.ToString();
+                cmdSQLite.ExecuteNonQuery();
             }
             catch (SQLiteException e)
             {
-                servcommandbck.Dispose();
-                connackup.Close();
-                connackup.Dispose();
+                cmdSQLite.Dispose();
+                connSQLite.Close();
+                connSQLite.Dispose();
                 return string.Format("exp_{0}", e.Message);
             }
-            servcommandbck.Dispose();
-            connackup.Close();
-            connackup.Dispose();
+            cmdSQLite.Dispose();
+            connSQLite.Close();
+            connSQLite.Dispose();
             return connString;
         }
 
@@ -144,7 +144,7 @@ namespace MelneFen
                 Zona = "";
             }
             string ret = "";
-            SQLiteConnection connackup;
+            SQLiteConnection connSQLite;
             SqlConnection conn = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try
             {
@@ -171,10 +171,10 @@ namespace MelneFen
 
                 SqlCommand servcommand = new SqlCommand();
                 servcommand.Connection = conn;
-                connackup = new SQLiteConnection(cDB);
+                connSQLite = new SQLiteConnection(cDB);
                 try
                 {
-                    connackup.Open();
+                    connSQLite.Open();
                 }
                 catch (Exception e)
                 {
@@ -184,20 +184,20 @@ namespace MelneFen
                     ret = string.Format("exp_{0}", e.Message);
                     break;
                 }
-                SQLiteCommand sconback = new SQLiteCommand();
-                sconback.Connection = connackup;
+                SQLiteCommand cmdSQLite = new SQLiteCommand();
+                cmdSQLite.Connection = connSQLite;
                 try
                 {
-                    sconback.CommandText = "PRAGMA journal_mode = OFF";
-                    sconback.ExecuteNonQuery();
-                    sconback.CommandText = "PRAGMA synchronous = 0";
-                    sconback.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA journal_mode = OFF";
+                    cmdSQLite.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA synchronous = 0";
+                    cmdSQLite.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -205,70 +205,70 @@ namespace MelneFen
                 }
 
                 servcommand.Parameters.Clear();
-                StringBuilder msgSel = new StringBuilder();
-                StringBuilder msg = new StringBuilder();
+                StringBuilder sqlSelect = new StringBuilder();
+                StringBuilder sqlInsert = new StringBuilder();
 
-                msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
-                msgSel.AppendLine("(case ");
-                msgSel.AppendLine("When ");
-                msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                msgSel.AppendLine("from HistoricoCopa as HC ");
-                msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                msgSel.AppendLine("Where HC.Anulacao='N')  -  ");
-                msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                msgSel.AppendLine("from HistoricoCopa as HC ");
-                msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                msgSel.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
-                msgSel.AppendLine("Else 1 ");
-                msgSel.AppendLine("End) as TodoPronto ");
-                msgSel.AppendLine("from HistoricoCopa ");
-                msgSel.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
-                msgSel.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
-                msgSel.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
-                msgSel.AppendLine("where PodeImprimir='S' and JaImprimiu='S' and Anulacao='N' ");
+                sqlSelect.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
+                sqlSelect.AppendLine("(case ");
+                sqlSelect.AppendLine("When ");
+                sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                sqlSelect.AppendLine("Where HC.Anulacao='N')  -  ");
+                sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                sqlSelect.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
+                sqlSelect.AppendLine("Else 1 ");
+                sqlSelect.AppendLine("End) as TodoPronto ");
+                sqlSelect.AppendLine("from HistoricoCopa ");
+                sqlSelect.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
+                sqlSelect.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
+                sqlSelect.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
+                sqlSelect.AppendLine("where PodeImprimir='S' and JaImprimiu='S' and Anulacao='N' ");
                 // The zone filter and its parameter are added together. Adding one without the
                 // other leaves @zona undeclared or unused.
                 if (Zona.Trim().Length > 0)
                 {
-                    msgSel.AppendLine("and produtos.zona=@zona ");
+                    sqlSelect.AppendLine("and produtos.zona=@zona ");
                     servcommand.Parameters.Add("@zona", SqlDbType.VarChar).Value = Zona;
                 }
 
-                servcommand.CommandText = msgSel.ToString();
+                servcommand.CommandText = sqlSelect.ToString();
 
 
-                msg.Append("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
-                msg.Append(" VALUES ");
-                msg.Append("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto) ");
+                sqlInsert.Append("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
+                sqlInsert.Append(" VALUES ");
+                sqlInsert.Append("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto) ");
 
                 // The names and order of these parameters must match the INSERT text above. Values
                 // are looked up by name for each row read.
-                sconback.Parameters.Clear();
-                sconback.Parameters.Add("@Produto", DbType.String);
-                sconback.Parameters.Add("@Descricao", DbType.String);
-                sconback.Parameters.Add("@Quantidade", DbType.Double);
-                sconback.Parameters.Add("@Cliente", DbType.String);
-                sconback.Parameters.Add("@CliDesc", DbType.String);
-                sconback.Parameters.Add("@CliDescOutra", DbType.String);
-                sconback.Parameters.Add("@ObsLinha", DbType.String);
-                sconback.Parameters.Add("@Utilizador", DbType.String);
-                sconback.Parameters.Add("@UtilDesc", DbType.String);
-                sconback.Parameters.Add("@DataSys", DbType.DateTime);
-                sconback.Parameters.Add("@PodeImprimir", DbType.String);
-                sconback.Parameters.Add("@Anulacao", DbType.String);
-                sconback.Parameters.Add("@JaImprimiu", DbType.String);
-                sconback.Parameters.Add("@Disponivel", DbType.String);
-                sconback.Parameters.Add("@IdentificaMovPro", DbType.String);
-                sconback.Parameters.Add("@DataSysDisponivel", DbType.String);
-                sconback.Parameters.Add("@DataSysAnulacao", DbType.String);
-                sconback.Parameters.Add("@DataPedido", DbType.String);
-                sconback.Parameters.Add("@NumeroPedido", DbType.String);
-                sconback.Parameters.Add("@HoraPedido", DbType.String);
-                sconback.Parameters.Add("@Entregue", DbType.String);
-                sconback.Parameters.Add("@NumRegistoHC", DbType.Int32);
-                sconback.Parameters.Add("@TodoPronto", DbType.Int32);
+                cmdSQLite.Parameters.Clear();
+                cmdSQLite.Parameters.Add("@Produto", DbType.String);
+                cmdSQLite.Parameters.Add("@Descricao", DbType.String);
+                cmdSQLite.Parameters.Add("@Quantidade", DbType.Double);
+                cmdSQLite.Parameters.Add("@Cliente", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDescOutra", DbType.String);
+                cmdSQLite.Parameters.Add("@ObsLinha", DbType.String);
+                cmdSQLite.Parameters.Add("@Utilizador", DbType.String);
+                cmdSQLite.Parameters.Add("@UtilDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSys", DbType.DateTime);
+                cmdSQLite.Parameters.Add("@PodeImprimir", DbType.String);
+                cmdSQLite.Parameters.Add("@Anulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@JaImprimiu", DbType.String);
+                cmdSQLite.Parameters.Add("@Disponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@IdentificaMovPro", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysDisponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysAnulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@DataPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@NumeroPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@HoraPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@Entregue", DbType.String);
+                cmdSQLite.Parameters.Add("@NumRegistoHC", DbType.Int32);
+                cmdSQLite.Parameters.Add("@TodoPronto", DbType.Int32);
 
-                sconback.CommandText = msg.ToString();
+                cmdSQLite.CommandText = sqlInsert.ToString();
 
                 System.Data.SqlClient.SqlDataReader Rec;
                 try
@@ -277,53 +277,53 @@ namespace MelneFen
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
                     return string.Format("exp_{0}", e.Message);
                 }
-                while (Rec.Read() == true)
+                while (Rec.Read())
                 {
                     try
                     {
-                        sconback.Parameters["@Produto"].Value = Rec["Produto"];
-                        sconback.Parameters["@Descricao"].Value = Rec["Descricao"];
-                        sconback.Parameters["@Quantidade"].Value = Rec["Quantidade"];
-                        sconback.Parameters["@Cliente"].Value = Rec["Cliente"];
-                        sconback.Parameters["@CliDesc"].Value = Rec["CliDesc"];
-                        sconback.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
-                        sconback.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
-                        sconback.Parameters["@Utilizador"].Value = Rec["Utilizador"];
-                        sconback.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
-                        sconback.Parameters["@DataSys"].Value = Rec["DataSys"];
-                        sconback.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
-                        sconback.Parameters["@Anulacao"].Value = Rec["Anulacao"];
+                        cmdSQLite.Parameters["@Produto"].Value = Rec["Produto"];
+                        cmdSQLite.Parameters["@Descricao"].Value = Rec["Descricao"];
+                        cmdSQLite.Parameters["@Quantidade"].Value = Rec["Quantidade"];
+                        cmdSQLite.Parameters["@Cliente"].Value = Rec["Cliente"];
+                        cmdSQLite.Parameters["@CliDesc"].Value = Rec["CliDesc"];
+                        cmdSQLite.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
+                        cmdSQLite.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
+                        cmdSQLite.Parameters["@Utilizador"].Value = Rec["Utilizador"];
+                        cmdSQLite.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
+                        cmdSQLite.Parameters["@DataSys"].Value = Rec["DataSys"];
+                        cmdSQLite.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
+                        cmdSQLite.Parameters["@Anulacao"].Value = Rec["Anulacao"];
                         // Every copied row is stored as printed. For the customer panel this
                         // matches the JaImprimiu='S' filter. For the kitchen the server rows are
                         // marked the same way right after.
-                        sconback.Parameters["@JaImprimiu"].Value = "S";
-                        sconback.Parameters["@Disponivel"].Value = Rec["Disponivel"];
-                        sconback.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
-                        sconback.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
-                        sconback.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
-                        sconback.Parameters["@DataPedido"].Value = Rec["DataPedido"];
-                        sconback.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
-                        sconback.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
-                        sconback.Parameters["@Entregue"].Value = Rec["Entregue"];
-                        sconback.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
-                        sconback.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
+                        cmdSQLite.Parameters["@JaImprimiu"].Value = "S";
+                        cmdSQLite.Parameters["@Disponivel"].Value = Rec["Disponivel"];
+                        cmdSQLite.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
+                        cmdSQLite.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
+                        cmdSQLite.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
+                        cmdSQLite.Parameters["@DataPedido"].Value = Rec["DataPedido"];
+                        cmdSQLite.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
+                        cmdSQLite.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
+                        cmdSQLite.Parameters["@Entregue"].Value = Rec["Entregue"];
+                        cmdSQLite.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
+                        cmdSQLite.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
 
-                        sconback.ExecuteNonQuery();
+                        cmdSQLite.ExecuteNonQuery();
                     }
                     catch (Exception e)
                     {
                         Rec.Close();
-                        sconback.Dispose();
-                        connackup.Close();
-                        connackup.Dispose();
+                        cmdSQLite.Dispose();
+                        connSQLite.Close();
+                        connSQLite.Dispose();
                         servcommand.Dispose();
                         conn.Close();
                         conn.Dispose();
@@ -337,16 +337,15 @@ namespace MelneFen
                 Rec.Close();
                 conn.Close();
                 conn.Dispose();
-                sconback.Dispose();
-                connackup.Close();
-                connackup.Dispose();
-                string filecopy = "";
+                cmdSQLite.Dispose();
+                connSQLite.Close();
+                connSQLite.Dispose();
                 System.IO.FileStream fs = System.IO.File.Open(filecreated, FileMode.Open);
                 // The whole file is read into one buffer and cast to int. This assumes the file
                 // stays well under 2 GB.
                 byte[] binaryData = new Byte[fs.Length];
                 fs.Read(binaryData, 0, (int)fs.Length);
-                filecopy = Convert.ToBase64String(binaryData);
+                ret = Convert.ToBase64String(binaryData);
                 fs.Close();
                 try
                 {
@@ -357,7 +356,6 @@ namespace MelneFen
                 {
                 }
 
-                ret = filecopy;
                 break;
             }
             return ret;
@@ -396,7 +394,7 @@ namespace MelneFen
                 return string.Format("exp_{0}", e.Message);
             }
 
-            SQLiteConnection connackup;
+            SQLiteConnection connSQLite;
             while (true)
             {
                 string filecreated = "";
@@ -413,10 +411,10 @@ namespace MelneFen
 
                 SqlCommand servcommand = new SqlCommand();
                 servcommand.Connection = conn;
-                connackup = new SQLiteConnection(cDB);
+                connSQLite = new SQLiteConnection(cDB);
                 try
                 {
-                    connackup.Open();
+                    connSQLite.Open();
                 }
                 catch (Exception e)
                 {
@@ -428,20 +426,20 @@ namespace MelneFen
                     ret = string.Format("exp_{0}", e.Message);
                     break;
                 }
-                SQLiteCommand sconback = new SQLiteCommand();
-                sconback.Connection = connackup;
+                SQLiteCommand cmdSQLite = new SQLiteCommand();
+                cmdSQLite.Connection = connSQLite;
                 try
                 {
-                    sconback.CommandText = "PRAGMA journal_mode = OFF";
-                    sconback.ExecuteNonQuery();
-                    sconback.CommandText = "PRAGMA synchronous = 0";
-                    sconback.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA journal_mode = OFF";
+                    cmdSQLite.ExecuteNonQuery();
+                    cmdSQLite.CommandText = "PRAGMA synchronous = 0";
+                    cmdSQLite.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -451,96 +449,96 @@ namespace MelneFen
                 }
 
                 servcommand.Parameters.Clear();
-                StringBuilder msgSel = new StringBuilder();
-                StringBuilder msg = new StringBuilder();
-                if (paraentrega == true)
+                StringBuilder sqlSelect = new StringBuilder();
+                StringBuilder sqlInsert = new StringBuilder();
+                if (paraentrega)
                 {
-                    msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
-                    msgSel.AppendLine("(case ");
-                    msgSel.AppendLine("When ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.Anulacao='N')  -  ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
-                    msgSel.AppendLine("Else 1 ");
-                    msgSel.AppendLine("End) as TodoPronto");
-                    msgSel.AppendLine("from HistoricoCopa ");
-                    msgSel.AppendLine(" inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
-                    msgSel.AppendLine(" inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
-                    msgSel.AppendLine(" inner Join UtilConfGeral on UtilConfGeral.Utilizador=@utilizador");
-                    msgSel.AppendLine(" inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
+                    sqlSelect.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
+                    sqlSelect.AppendLine("(case ");
+                    sqlSelect.AppendLine("When ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.Anulacao='N')  -  ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
+                    sqlSelect.AppendLine("Else 1 ");
+                    sqlSelect.AppendLine("End) as TodoPronto");
+                    sqlSelect.AppendLine("from HistoricoCopa ");
+                    sqlSelect.AppendLine(" inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
+                    sqlSelect.AppendLine(" inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
+                    sqlSelect.AppendLine(" inner Join UtilConfGeral on UtilConfGeral.Utilizador=@utilizador");
+                    sqlSelect.AppendLine(" inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
                     // ClientesDiv is a list of client codes, each ending in '£'. The code is framed
                     // by '£' on both sides and the list gets a leading '£', so only whole codes
                     // match: "£12£" is not found in "£112£".
-                    msgSel.AppendLine(" Where CHARINDEX('£'+HistoricoCopa.Cliente+'£','£'+UtilConfGeral.ClientesDiv)>0 ");
-                    msgSel.AppendLine(" and Anulacao='N' and isnull(Entregue,'')<>'S' and isnull(Disponivel,'')='S' and PodeImprimir='S' ");
+                    sqlSelect.AppendLine(" Where CHARINDEX('£'+HistoricoCopa.Cliente+'£','£'+UtilConfGeral.ClientesDiv)>0 ");
+                    sqlSelect.AppendLine(" and Anulacao='N' and isnull(Entregue,'')<>'S' and isnull(Disponivel,'')='S' and PodeImprimir='S' ");
                     // In this branch Zona is not used at all. The selection comes only from the
                     // user's client list.
                     servcommand.Parameters.Add("@utilizador", SqlDbType.VarChar).Value = utilizador;
                 }
                 else
                 {
-                    msgSel.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
-                    msgSel.AppendLine("(case ");
-                    msgSel.AppendLine("When ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.Anulacao='N')  -  ");
-                    msgSel.AppendLine("(Select count(HC.numregisto)  ");
-                    msgSel.AppendLine("from HistoricoCopa as HC ");
-                    msgSel.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
-                    msgSel.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
-                    msgSel.AppendLine("Else 1 ");
-                    msgSel.AppendLine("End) as TodoPronto ");
-                    msgSel.AppendLine("from HistoricoCopa ");
-                    msgSel.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
-                    msgSel.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
-                    msgSel.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
+                    sqlSelect.AppendLine("Select HistoricoCopa.*, Clientes.Descricao as CliDesc, Clientes.DescricaoOutra as CliDescOutra, Utilizador.Login as UtilDesc, ");
+                    sqlSelect.AppendLine("(case ");
+                    sqlSelect.AppendLine("When ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.Anulacao='N')  -  ");
+                    sqlSelect.AppendLine("(Select count(HC.numregisto)  ");
+                    sqlSelect.AppendLine("from HistoricoCopa as HC ");
+                    sqlSelect.AppendLine("Inner Join MovProduto on MovProduto.Identifica = HC.IdentificaMovPro and HC.NumeroPedido = HistoricoCopa.NumeroPedido and HC.DataPedido = HistoricoCopa.DataPedido ");
+                    sqlSelect.AppendLine("Where HC.JaImprimiu='S' and HC.Anulacao='N' and Disponivel='S') > 0 Then 0 ");
+                    sqlSelect.AppendLine("Else 1 ");
+                    sqlSelect.AppendLine("End) as TodoPronto ");
+                    sqlSelect.AppendLine("from HistoricoCopa ");
+                    sqlSelect.AppendLine("inner join Produtos on Produtos.Codigo=HistoricoCopa.Produto ");
+                    sqlSelect.AppendLine("inner join Clientes on Clientes.Codigo=HistoricoCopa.Cliente ");
+                    sqlSelect.AppendLine("inner join Utilizador on Utilizador.Codigo=HistoricoCopa.Utilizador ");
                     // Here Zona is always bound, even when empty. An empty or null Zona matches no
                     // zone rather than all of them, unlike the customer panel.
-                    msgSel.AppendLine("where produtos.zona=@zona and isnull(Entregue,'')<>'S' and PodeImprimir='S' ");
+                    sqlSelect.AppendLine("where produtos.zona=@zona and isnull(Entregue,'')<>'S' and PodeImprimir='S' ");
                     servcommand.Parameters.Add("@zona", SqlDbType.VarChar).Value = Zona;
                 }
 
 
-                servcommand.CommandText = msgSel.ToString();
+                servcommand.CommandText = sqlSelect.ToString();
 
 
-                msg.AppendLine("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
-                msg.AppendLine(" VALUES ");
-                msg.AppendLine("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto ) ");
+                sqlInsert.AppendLine("Insert into HistoricoCopa (Produto,Descricao,Quantidade,Cliente, CliDesc, CliDescOutra, ObsLinha, Utilizador, UtilDesc, DataSys,PodeImprimir, Anulacao, JaImprimiu, Disponivel, IdentificaMovPro, DataSysDisponivel, DataSysAnulacao, DataPedido, NumeroPedido, HoraPedido, Entregue, NumRegistoHC, TodoPronto) ");
+                sqlInsert.AppendLine(" VALUES ");
+                sqlInsert.AppendLine("(@Produto,@Descricao,@Quantidade,@Cliente,@CliDesc, @CliDescOutra, @ObsLinha, @Utilizador, @UtilDesc, @DataSys,@PodeImprimir, @Anulacao, @JaImprimiu, @Disponivel, @IdentificaMovPro, @DataSysDisponivel, @DataSysAnulacao, @DataPedido, @NumeroPedido, @HoraPedido, @Entregue, @NumRegistoHC, @TodoPronto ) ");
 
-                sconback.Parameters.Clear();
-                sconback.Parameters.Add("@Produto", DbType.String);
-                sconback.Parameters.Add("@Descricao", DbType.String);
-                sconback.Parameters.Add("@Quantidade", DbType.Double);
-                sconback.Parameters.Add("@Cliente", DbType.String);
-                sconback.Parameters.Add("@CliDesc", DbType.String);
-                sconback.Parameters.Add("@CliDescOutra", DbType.String);
-                sconback.Parameters.Add("@ObsLinha", DbType.String);
-                sconback.Parameters.Add("@Utilizador", DbType.String);
-                sconback.Parameters.Add("@UtilDesc", DbType.String);
-                sconback.Parameters.Add("@DataSys", DbType.DateTime);
-                sconback.Parameters.Add("@PodeImprimir", DbType.String);
-                sconback.Parameters.Add("@Anulacao", DbType.String);
-                sconback.Parameters.Add("@JaImprimiu", DbType.String);
-                sconback.Parameters.Add("@Disponivel", DbType.String);
-                sconback.Parameters.Add("@IdentificaMovPro", DbType.String);
-                sconback.Parameters.Add("@DataSysDisponivel", DbType.String);
-                sconback.Parameters.Add("@DataSysAnulacao", DbType.String);
-                sconback.Parameters.Add("@DataPedido", DbType.String);
-                sconback.Parameters.Add("@NumeroPedido", DbType.String);
-                sconback.Parameters.Add("@HoraPedido", DbType.String);
-                sconback.Parameters.Add("@Entregue", DbType.String);
-                sconback.Parameters.Add("@NumRegistoHC", DbType.Int32);
-                sconback.Parameters.Add("@TodoPronto", DbType.Int32);
+                cmdSQLite.Parameters.Clear();
+                cmdSQLite.Parameters.Add("@Produto", DbType.String);
+                cmdSQLite.Parameters.Add("@Descricao", DbType.String);
+                cmdSQLite.Parameters.Add("@Quantidade", DbType.Double);
+                cmdSQLite.Parameters.Add("@Cliente", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@CliDescOutra", DbType.String);
+                cmdSQLite.Parameters.Add("@ObsLinha", DbType.String);
+                cmdSQLite.Parameters.Add("@Utilizador", DbType.String);
+                cmdSQLite.Parameters.Add("@UtilDesc", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSys", DbType.DateTime);
+                cmdSQLite.Parameters.Add("@PodeImprimir", DbType.String);
+                cmdSQLite.Parameters.Add("@Anulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@JaImprimiu", DbType.String);
+                cmdSQLite.Parameters.Add("@Disponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@IdentificaMovPro", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysDisponivel", DbType.String);
+                cmdSQLite.Parameters.Add("@DataSysAnulacao", DbType.String);
+                cmdSQLite.Parameters.Add("@DataPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@NumeroPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@HoraPedido", DbType.String);
+                cmdSQLite.Parameters.Add("@Entregue", DbType.String);
+                cmdSQLite.Parameters.Add("@NumRegistoHC", DbType.Int32);
+                cmdSQLite.Parameters.Add("@TodoPronto", DbType.Int32);
 
-                sconback.CommandText = msg.ToString();
+                cmdSQLite.CommandText = sqlInsert.ToString();
 
                 SqlCommand servcommandupd = new SqlCommand();
                 servcommandupd.Connection = connupd;
@@ -554,9 +552,9 @@ namespace MelneFen
                 }
                 catch (Exception e)
                 {
-                    sconback.Dispose();
-                    connackup.Close();
-                    connackup.Dispose();
+                    cmdSQLite.Dispose();
+                    connSQLite.Close();
+                    connSQLite.Dispose();
                     servcommand.Dispose();
                     conn.Close();
                     conn.Dispose();
@@ -564,38 +562,38 @@ namespace MelneFen
                     connupd.Dispose();
                     return string.Format("exp_{0}", e.Message);
                 }
-                while (Rec.Read() == true)
+                while (Rec.Read())
                 {
                     try
                     {
-                        sconback.Parameters["@Produto"].Value = Rec["Produto"];
-                        sconback.Parameters["@Descricao"].Value = Rec["Descricao"];
-                        sconback.Parameters["@Quantidade"].Value = Rec["Quantidade"];
-                        sconback.Parameters["@Cliente"].Value = Rec["Cliente"];
-                        sconback.Parameters["@CliDesc"].Value = Rec["CliDesc"];
-                        sconback.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
-                        sconback.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
-                        sconback.Parameters["@Utilizador"].Value = Rec["Utilizador"];
-                        sconback.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
-                        sconback.Parameters["@DataSys"].Value = Rec["DataSys"];
-                        sconback.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
-                        sconback.Parameters["@Anulacao"].Value = Rec["Anulacao"];
-                        sconback.Parameters["@JaImprimiu"].Value = "S";
-                        sconback.Parameters["@Disponivel"].Value = Rec["Disponivel"];
-                        sconback.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
-                        sconback.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
-                        sconback.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
-                        sconback.Parameters["@DataPedido"].Value = Rec["DataPedido"];
-                        sconback.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
-                        sconback.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
-                        sconback.Parameters["@Entregue"].Value = Rec["Entregue"];
-                        sconback.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
-                        sconback.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
+                        cmdSQLite.Parameters["@Produto"].Value = Rec["Produto"];
+                        cmdSQLite.Parameters["@Descricao"].Value = Rec["Descricao"];
+                        cmdSQLite.Parameters["@Quantidade"].Value = Rec["Quantidade"];
+                        cmdSQLite.Parameters["@Cliente"].Value = Rec["Cliente"];
+                        cmdSQLite.Parameters["@CliDesc"].Value = Rec["CliDesc"];
+                        cmdSQLite.Parameters["@CliDescOutra"].Value = Rec["CliDescOutra"];
+                        cmdSQLite.Parameters["@ObsLinha"].Value = Rec["ObsLinha"];
+                        cmdSQLite.Parameters["@Utilizador"].Value = Rec["Utilizador"];
+                        cmdSQLite.Parameters["@UtilDesc"].Value = Rec["UtilDesc"];
+                        cmdSQLite.Parameters["@DataSys"].Value = Rec["DataSys"];
+                        cmdSQLite.Parameters["@PodeImprimir"].Value = Rec["PodeImprimir"];
+                        cmdSQLite.Parameters["@Anulacao"].Value = Rec["Anulacao"];
+                        cmdSQLite.Parameters["@JaImprimiu"].Value = "S";
+                        cmdSQLite.Parameters["@Disponivel"].Value = Rec["Disponivel"];
+                        cmdSQLite.Parameters["@IdentificaMovPro"].Value = Rec["IdentificaMovPro"];
+                        cmdSQLite.Parameters["@DataSysDisponivel"].Value = Rec["DataSysDisponivel"];
+                        cmdSQLite.Parameters["@DataSysAnulacao"].Value = Rec["DataSysAnulacao"];
+                        cmdSQLite.Parameters["@DataPedido"].Value = Rec["DataPedido"];
+                        cmdSQLite.Parameters["@NumeroPedido"].Value = Rec["NumeroPedido"];
+                        cmdSQLite.Parameters["@HoraPedido"].Value = Rec["HoraPedido"];
+                        cmdSQLite.Parameters["@Entregue"].Value = Rec["Entregue"];
+                        cmdSQLite.Parameters["@NumRegistoHC"].Value = Rec["NumRegisto"];
+                        cmdSQLite.Parameters["@TodoPronto"].Value = Rec["TodoPronto"];
 
-                        sconback.ExecuteNonQuery();
+                        cmdSQLite.ExecuteNonQuery();
                         // Only the zone listing marks lines as printed. The delivery listing reads
                         // them without changing the server.
-                        if (paraentrega == false)
+                        if (!paraentrega)
                         {
                             // Each row is marked right after its local insert, with no
                             // transaction. If a later row fails, the rows already marked stay
@@ -607,9 +605,9 @@ namespace MelneFen
                     catch (Exception e)
                     {
                         Rec.Close();
-                        sconback.Dispose();
-                        connackup.Close();
-                        connackup.Dispose();
+                        cmdSQLite.Dispose();
+                        connSQLite.Close();
+                        connSQLite.Dispose();
                         servcommand.Dispose();
                         conn.Close();
                         conn.Dispose();
@@ -621,17 +619,16 @@ namespace MelneFen
                 Rec.Close();
                 conn.Close();
                 conn.Dispose();
-                sconback.Dispose();
-                connackup.Close();
-                connackup.Dispose();
+                cmdSQLite.Dispose();
+                connSQLite.Close();
+                connSQLite.Dispose();
                 connupd.Close();
                 connupd.Dispose();
-                string filecopy = "";
 
                 System.IO.FileStream fs = System.IO.File.Open(filecreated, FileMode.Open);
                 byte[] binaryData = new Byte[fs.Length];
                 fs.Read(binaryData, 0, (int)fs.Length);
-                filecopy = Convert.ToBase64String(binaryData);
+                ret = Convert.ToBase64String(binaryData);
                 fs.Close();
 
 
@@ -643,7 +640,6 @@ namespace MelneFen
                 {
                 }
 
-                ret = filecopy;
                 break;
             }
             return ret;
