@@ -110,15 +110,15 @@ namespace MelneFen
 
                 mySqlCmd.CommandText = Cmd.ToString();
                 List<string> ListaIdentifica = new List<string>();
-                SqlDataReader DrStock = mySqlCmd.ExecuteReader();
-                while (DrStock.Read())
+                SqlDataReader DrIdentifica = mySqlCmd.ExecuteReader();
+                while (DrIdentifica.Read())
                 {
-                    ListaIdentifica.Add(DrStock["Identifica"].ToString());
+                    ListaIdentifica.Add(DrIdentifica["Identifica"].ToString());
                 }
                 // The reader is closed before the update loop reuses the command on the same
                 // connection.
-                DrStock.Close();
-                DrStock.Dispose();
+                DrIdentifica.Close();
+                DrIdentifica.Dispose();
 
                 mySqlCmd.Parameters.Add("@Identifica", SqlDbType.VarChar, 40);
                 for (int i = 0; i < ListaIdentifica.Count; i++)
@@ -241,7 +241,7 @@ namespace MelneFen
         /// rethrown, so the caller can roll back the line update and the kitchen rows together.
         /// Returns true once the MovProduto update has run.
         /// </summary>
-        private bool UpdateValoresNaLinha(SqlConnection connRead, SqlConnection connRead2, SqlConnection connSave, SqlTransaction trans, ValoresDaLinha valUpdate, int CasaDecGeral, int CasaDecPreco, String Cambio, string Utilizador, bool consultamesa, string UtilCozinha, bool EmDuplicacaco, bool DuplicacaoAlteraQuant)
+        private bool UpdateValoresNaLinha(SqlConnection connRead, SqlConnection connRead2, SqlConnection connSave, SqlTransaction trans, ValoresDaLinha valUpdate, int CasaDecGeral, int CasaDecPreco, String Cambio, string Utilizador, bool consultamesa, string UtilCozinha, bool EmDuplicacao, bool DuplicacaoAlteraQuant)
         {
             Boolean resp = false;
             SqlCommand mySqlCmd = new SqlCommand();
@@ -331,24 +331,24 @@ namespace MelneFen
                     mySqlDependente.Parameters.Add("@Identifica", SqlDbType.VarChar, 40).Value = valUpdate.Identifica;
                     mySqlDependente.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = UtilCozinha;
 
-                    int LinhasImpressas = 0;
-                    if (!EmDuplicacaco)
+                    int LinhasAlteradas = 0;
+                    if (!EmDuplicacao)
                     {
                         // This first tries to change kitchen rows that are not yet printed and not
                         // cancelled. HoraPedido is built as HH:mm with zero padding, so 9:05
                         // becomes '09:05'. The affected-row count decides the next branch.
                         mySqlDependente.CommandText = "Update HistoricoCopa Set Utilizador=@Utilizador, DataSys=getDate(),HoraPedido=Right('0' + convert(varchar(2), DatePart(HOUR, getDate())),2) + ':' + Right('0' + convert(varchar(2), DatePart(MINUTE, getDate())),2), Quantidade=@QuantUpd, ObsLinha=@ObsLinha Where IdentificaMovPro=@Identifica and JaImprimiu='N' and Anulacao='N'";
-                        LinhasImpressas = mySqlDependente.ExecuteNonQuery();
+                        LinhasAlteradas = mySqlDependente.ExecuteNonQuery();
                         // Zero rows means the kitchen has already printed the order. It is not
                         // edited in place: the printed rows are closed, a cancellation copy is
                         // written, and a fresh row with the new quantity is added.
-                        if (LinhasImpressas == 0)
+                        if (LinhasAlteradas == 0)
                         {
                             // Marcar as Entregues como SIM
                             mySqlDependente.CommandText = "Update HistoricoCopa Set Entregue='S' Where IdentificaMovPro= @Identifica and Anulacao='N' and PodeImprimir='S' and Entregue <>'S' ";
                             // Marks the printable, non-cancelled rows as delivered, so the lookup
                             // below finds the latest one among them.
-                            LinhasImpressas = mySqlDependente.ExecuteNonQuery();
+                            LinhasAlteradas = mySqlDependente.ExecuteNonQuery();
 
                             // obter ultimo registo
                             mySqlDependente.CommandText = "Select top 1 NumRegisto from HistoricoCopa Where IdentificaMovPro=@Identifica and Anulacao='N' and PodeImprimir='S' and Entregue='S' Order By NumRegisto Desc";
@@ -434,7 +434,7 @@ namespace MelneFen
         /// </summary>
         private List<ValoresDaLinha> CarregaValoresDaLinha(SqlConnection connRead, SqlConnection connTrans, SqlTransaction trans, string ListaNumRegisto, int CasaDecGeral, int CasaDecPreco)
         {
-            List<ValoresDaLinha> lressp = new List<ValoresDaLinha>();
+            List<ValoresDaLinha> listaLinhas = new List<ValoresDaLinha>();
             SqlCommand mySqlCmd = new SqlCommand();
 
             StringBuilder Cmd = new StringBuilder();
@@ -482,13 +482,13 @@ namespace MelneFen
             }
 
             SqlDataReader DrGeral = mySqlCmd.ExecuteReader();
-            int i = 0;
+            int numRegistoAnterior = 0;
             ValoresDaLinha linhaMovPro = new ValoresDaLinha();
             while (DrGeral.Read())
             {
                 // Repeated rows of the same line add only their tax to the line object already in
                 // the list.
-                if (i != MainMod.drint(DrGeral["NumReg"]))
+                if (numRegistoAnterior != MainMod.drint(DrGeral["NumReg"]))
                 {
                     linhaMovPro = new ValoresDaLinha();
                     linhaMovPro.NumRegisto = MainMod.drint(DrGeral["NumReg"]);
@@ -526,8 +526,8 @@ namespace MelneFen
                     linhaMovPro.Ref1 = DrGeral["Ref1"].ToString();
                     linhaMovPro.RefDtValidade = DrGeral["RefDtValidade"].ToString();
                     linhaMovPro.Promocao = DrGeral["Promocao"].ToString();
-                    i = linhaMovPro.NumRegisto;
-                    lressp.Add(linhaMovPro);
+                    numRegistoAnterior = linhaMovPro.NumRegisto;
+                    listaLinhas.Add(linhaMovPro);
                 }
 
                 // CodigoImposto is converted to '' by IsNull when there is no tax, so an untaxed
@@ -559,7 +559,7 @@ namespace MelneFen
 
             mySqlCmd.Dispose();
 
-            return lressp;
+            return listaLinhas;
         }
         #endregion
         #region SuporteDados
