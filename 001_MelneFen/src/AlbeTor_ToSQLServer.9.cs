@@ -348,7 +348,7 @@ namespace MelneFen
                             mySqlDependente.CommandText = "Update HistoricoCopa Set Entregue='S' Where IdentificaMovPro= @Identifica and Anulacao='N' and PodeImprimir='S' and Entregue <>'S' ";
                             // Marks the printable, non-cancelled rows as delivered, so the lookup
                             // below finds the latest one among them.
-                            LinhasAlteradas = mySqlDependente.ExecuteNonQuery();
+                            mySqlDependente.ExecuteNonQuery();
 
                             // obter ultimo registo
                             mySqlDependente.CommandText = "Select top 1 NumRegisto from HistoricoCopa Where IdentificaMovPro=@Identifica and Anulacao='N' and PodeImprimir='S' and Entregue='S' Order By NumRegisto Desc";
