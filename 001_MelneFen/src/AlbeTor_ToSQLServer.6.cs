@@ -34,7 +34,7 @@ namespace MelneFen
 
             // Starts from the value passed in, and CheckLimitesFS may overwrite it later by
             // reference. The result is stored with the customer movement.
-            int iLimiteRestMes = MainMod.drint(iSujeitoPassivo);
+            int SujeitoPassivo = MainMod.drint(iSujeitoPassivo);
 
             // Two connections are used. Trans carries every write inside CtrlTrans, while Conn
             // runs the plain reads, some of them with NoLock. Reads on Conn do not see writes made
@@ -55,10 +55,10 @@ namespace MelneFen
             }
 
             // Ver se Serie com Utilizador/Sujeito Passivo de IVA preenchido
-            bool ApSujeitoPassivo = false;
+            bool PedeSujeitoPassivo = false;
             // When the series asks for a taxable-person value, a -1 from the caller counts as "not
             // defined" and the close is refused before any transaction starts.
-            if(MainMod.VerSePedeSujeitoPassivo(Trans,TipoMov,ref ApSujeitoPassivo))
+            if(MainMod.VerSePedeSujeitoPassivo(Trans,TipoMov,ref PedeSujeitoPassivo))
             {
                 if (MainMod.drint(iSujeitoPassivo) == -1)
                 {
@@ -97,7 +97,7 @@ namespace MelneFen
 
                 string Vendedor = "";
                 string DestData = "";
-                string DestAno = "";
+                string DestDataDoc = "";
                 string DestPeriodo = "";
                 string DestTipoDoc = "";
 
@@ -119,15 +119,15 @@ namespace MelneFen
                 // is later replaced by the document total.
                 ValorDadoPago = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Entregou));
 
-                // All dates come from the server clock, not the client. DestAno is the first 10
+                // All dates come from the server clock, not the client. DestDataDoc is the first 10
                 // characters (the date), DestPeriodo the first 4 (the year).
                 DestData = MainMod.GetServerData(Conn, true);
-                DestAno = DestData.Substring(0, 10);
+                DestDataDoc = DestData.Substring(0, 10);
                 DestPeriodo = DestData.Substring(0, 4);
                 // A length of 0 always yields an empty string, so DestTipoDoc is always "".
                 DestTipoDoc = DestData.Substring(11, 0);
 
-                if (DestAno.Trim() == "")
+                if (DestDataDoc.Trim() == "")
                 {
                     CtrlTrans.Rollback();
                     Trans.Close(); Trans.Dispose();
@@ -149,7 +149,7 @@ namespace MelneFen
                 // here.
                 if (CliFecha.Trim() == "") { CliFecha = Cliente; }
 
-                if (MainMod.VerDatas(Conn, DestAno) == false)
+                if (MainMod.VerDatas(Conn, DestDataDoc) == false)
                 {
                     CtrlTrans.Rollback();
                     Trans.Close(); Trans.Dispose();
@@ -451,7 +451,7 @@ namespace MelneFen
                         CmdNovo.Connection = Trans;
                         CmdNovo.Transaction = CtrlTrans;
                         string Identifica = Guid.NewGuid().ToString();
-                        int NumRegNovo = MeteNoMovPro(CmdNovo, DrMov["Codigo"].ToString(), DrMov["Descricao"].ToString(), TipoMov, "", DestPeriodo, DestAno,
+                        int NumRegNovo = MeteNoMovPro(CmdNovo, DrMov["Codigo"].ToString(), DrMov["Descricao"].ToString(), TipoMov, "", DestPeriodo, DestDataDoc,
                             MainMod.drDecimal(DrMov["preco"]), MainMod.drDecimal(DrMov["QuantNormal"]), DrMov["IvaTabela"].ToString(),
                             MainMod.drDecimal(DrMov["IvaTaxa"]), MainMod.drDecimal(DrMov["ValorIva"]),
                             MainMod.drDecimal(DrMov["DescontoPer1"]), MainMod.drDecimal(DrMov["DescontoPer2"]), MainMod.drDecimal(DrMov["DescontoPer3"]),
@@ -556,7 +556,7 @@ namespace MelneFen
 
                 string Numero = "";
                 SqlCommand CmdControl;
-                SqlDataReader DRcV;
+                SqlDataReader DrControl;
 
                 // Takes the next number in the series and skips any number already present in
                 // MovCliente for this type and year, advancing the counter each time. The loop
@@ -565,7 +565,7 @@ namespace MelneFen
                 {
 
 
-                    Numero = MainMod.ProximoNumTabTipoMov(Trans, CtrlTrans, TipoMov, DestAno);
+                    Numero = MainMod.ProximoNumTabTipoMov(Trans, CtrlTrans, TipoMov, DestDataDoc);
 
                     CmdControl = new SqlCommand();
                     CmdControl.Connection = Conn;
@@ -573,18 +573,18 @@ namespace MelneFen
                     CmdControl.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
                     CmdControl.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = DestPeriodo;
                     CmdControl.CommandText = "Select NumRegisto from MovCliente Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
-                    DRcV = CmdControl.ExecuteReader();
-                    if (!DRcV.Read())
+                    DrControl = CmdControl.ExecuteReader();
+                    if (!DrControl.Read())
                     {
                         break;
                     }
-                    DRcV.Close();
-                    DRcV.Dispose();
+                    DrControl.Close();
+                    DrControl.Dispose();
                     MainMod.ActTipoMov(Trans, CtrlTrans, TipoMov, Numero);
                 }
                 // Closes the reader left open by the break.
-                DRcV.Close();
-                DRcV.Dispose();
+                DrControl.Close();
+                DrControl.Dispose();
 
 
                 SqlCommand CmdTmp = new SqlCommand();
@@ -648,11 +648,11 @@ namespace MelneFen
                 CmdTotals.Parameters.Add("@ListaNumReg", SqlDbType.VarChar, 8000).Value = ListaNumRegFechar;
 
                 SqlDataReader DRTot = CmdTotals.ExecuteReader();
-                bool Enc1;
+                bool TabelaEncontrada;
                 int PosTaxa;
                 while (DRTot.Read())
                 {
-                    Enc1 = false;
+                    TabelaEncontrada = false;
 
 
                     TotalIRS += MainMod.drDecimal(DRTot["IncidIRS"]);
@@ -666,11 +666,11 @@ namespace MelneFen
                     {
                         if (TotlTxiva[PosTaxa].Tabela == DRTot["IvaTabela"].ToString())
                         {
-                            Enc1 = true; break;
+                            TabelaEncontrada = true; break;
                         }
                     }
 
-                    if (Enc1 == false)
+                    if (TabelaEncontrada == false)
                     {
                         MainMod.TotaisIva NovoIva = new MainMod.TotaisIva();
                         TotlTxiva.Add(NovoIva);
@@ -722,7 +722,7 @@ namespace MelneFen
                 CmdTotals.Transaction = CtrlTrans;
                 CmdTotals.Parameters.Add("@NumRegisto", SqlDbType.Int);
                 CmdTotals.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
-                CmdTotals.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = DestAno;
+                CmdTotals.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = DestDataDoc;
                 CmdTotals.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = DestPeriodo;
                 CmdTotals.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
                 CmdTotals.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
@@ -764,7 +764,7 @@ namespace MelneFen
                     return string.Format("exp_Documento com mais do que seis taxas de IVA!\r\nPara poder encerrar tem que separar os produtos por vários documentos!");
                 }
 
-                if (!CheckMudaIva(CmdTotals, DestAno, TipoMov, Numero, Cliente, Utilizador,  ListaNumRegFechar, false))
+                if (!CheckMudaIva(CmdTotals, DestDataDoc, TipoMov, Numero, Cliente, Utilizador,  ListaNumRegFechar, false))
                 {
                     CtrlTrans.Rollback();
                     CmdTotals.Dispose();
@@ -791,36 +791,36 @@ namespace MelneFen
                     }
                 }
 
-                decimal TotalR = new decimal(0);
-                decimal TotalI = new decimal(0);
+                decimal TotalDocumento = new decimal(0);
+                decimal TotalIliquido = new decimal(0);
                 decimal TotalIva = new decimal(0);
                 decimal TotalDesconto = new decimal(0);
                 decimal ValCarregado = new decimal(0);
                 DateTime DataVenc;
                 for (PosTaxa = 0; PosTaxa < TotlTxiva.Count; PosTaxa++)
                 {
-                    TotalI += TotlTxiva[PosTaxa].Incidencia;
+                    TotalIliquido += TotlTxiva[PosTaxa].Incidencia;
                     TotalDesconto += TotlTxiva[PosTaxa].Desconto;
                     TotalIva += TotlTxiva[PosTaxa].Valor;
                 }
 
-                TotalI = MainMod.Arredonda_Valores(Conn, "C", CliFecha, TotalI, MainMod.TipoArredondamento.Total_Iliquido, CasaDecimal, false);
+                TotalIliquido = MainMod.Arredonda_Valores(Conn, "C", CliFecha, TotalIliquido, MainMod.TipoArredondamento.Total_Iliquido, CasaDecimal, false);
                 TotalDesconto = MainMod.Arredonda_Valores(Conn, "C", CliFecha, TotalDesconto, MainMod.TipoArredondamento.Total_Desconto, CasaDecimal, false);
                 TotalIva = MainMod.Arredonda_Valores(Conn, "C", CliFecha, TotalIva, MainMod.TipoArredondamento.Total_IVA, CasaDecimal, false);
 
 
                 // Total = (base − discount) + VAT − withheld IRS + taxes outside VAT, each part
                 // rounded first. For example, (100 − 10) + 20.70 − 0 + 0 = 110.70.
-                TotalR = (TotalI - TotalDesconto) + TotalIva - ValorIRS + TotalOutrosImpFicamDoc;
-                TotalR = MainMod.Arredonda_Valores(Conn, "C", CliFecha, TotalR, MainMod.TipoArredondamento.Total_Total, CasaDecimal, false);
+                TotalDocumento = (TotalIliquido - TotalDesconto) + TotalIva - ValorIRS + TotalOutrosImpFicamDoc;
+                TotalDocumento = MainMod.Arredonda_Valores(Conn, "C", CliFecha, TotalDocumento, MainMod.TipoArredondamento.Total_Total, CasaDecimal, false);
 
                 // Only when AfectaCli does not start with "S" is the total left outstanding, with
                 // a due date equal to the document date plus the payment-condition days. Otherwise
                 // the document counts as paid on the spot.
                 if (AfectaCli.Substring(0, 1) != "S")
                 {
-                    ValCarregado = TotalR;
-                    DataVenc = DateTime.Parse(DestAno);
+                    ValCarregado = TotalDocumento;
+                    DataVenc = DateTime.Parse(DestDataDoc);
                     DataPag = DataVenc.AddDays(CondPagamento).ToString("yyyy-MM-dd");
                 }
                 else
@@ -829,12 +829,12 @@ namespace MelneFen
                     DataPag = "";
                 }
 
-                if (ApSujeitoPassivo)
+                if (PedeSujeitoPassivo)
                 {
                     // Ver se pode gravar na série
                     if (!MainMod.CheckLimitesFS(Conn, TipoMov, CliFecha, TotlTxiva[0].Tabela,
                         TotlTxiva[1].Tabela, TotlTxiva[2].Tabela, TotlTxiva[3].Tabela, TotlTxiva[4].Tabela,
-                        TotlTxiva[5].Tabela, TotalR, ref iLimiteRestMes, ref MsgErro))
+                        TotlTxiva[5].Tabela, TotalDocumento, ref SujeitoPassivo, ref MsgErro))
                     {
                         CtrlTrans.Rollback();
 
@@ -847,7 +847,7 @@ namespace MelneFen
 
                     // A zero-total document is refused. This check comes after the limits check
                     // and before any hash or movement row is written.
-                    if (TotalR == new decimal(0))
+                    if (TotalDocumento == new decimal(0))
                 {
                     CtrlTrans.Rollback();
 
@@ -865,22 +865,22 @@ namespace MelneFen
                 string NumDocAT = "";
                 // The hash is generated before the movement row is inserted, because the hash, its
                 // key version and its characters are stored in that row.
-                NumDocAT = MainMod.GetNumDocAT(SAFT_Classif, TipoMov, Numero, DestAno, QRCode_AnoIniValidaSeries);
-                MainMod.GeraHash(Trans, CtrlTrans, keyp, TipoMov, Numero, DestAno, DestData, TotalR, ValorIRS, "C", "",
+                NumDocAT = MainMod.GetNumDocAT(SAFT_Classif, TipoMov, Numero, DestDataDoc, QRCode_AnoIniValidaSeries);
+                MainMod.GeraHash(Trans, CtrlTrans, keyp, TipoMov, Numero, DestDataDoc, DestData, TotalDocumento, ValorIRS, "C", "",
                     "", out Hash, out KeyVersion, out HashChar, NumDocAT);
 
                 // Documents whose AfectaCli starts with "S" are paid on the document date.
                 if (AfectaCli.StartsWith("S"))
                 {
-                    DataPag = DestAno;
+                    DataPag = DestDataDoc;
                     CondPagamento = 0;
                 }
 
                 // When nothing handed over was given, the amount given equals the document total.
-                if (ValorDadoPago == new decimal(0)) { ValorDadoPago = TotalR; }
+                if (ValorDadoPago == new decimal(0)) { ValorDadoPago = TotalDocumento; }
                 MeteNoMovCli(Trans, CtrlTrans, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal,
-                    CliFechaCodPostal, CliFechaDefere, CliFechaContrib, DestAno, TipoMov, Numero, DestPeriodo,
-                    Vendedor, CondPagamento, DataPag, new decimal(0), new decimal(0), TotalI, TotalIva, TotalR,
+                    CliFechaCodPostal, CliFechaDefere, CliFechaContrib, DestDataDoc, TipoMov, Numero, DestPeriodo,
+                    Vendedor, CondPagamento, DataPag, new decimal(0), new decimal(0), TotalIliquido, TotalIva, TotalDocumento,
                     ValCarregado, ValorDadoPago, AfectaCli, Modulo, CliPagaComo, TotlTxiva[0].Incidencia,
                     TotlTxiva[1].Incidencia, TotlTxiva[2].Incidencia, TotlTxiva[3].Incidencia,
                     TotlTxiva[0].Desconto, TotlTxiva[1].Desconto, TotlTxiva[2].Desconto, TotlTxiva[3].Desconto,
@@ -893,7 +893,7 @@ namespace MelneFen
                     CliFechaPais, new decimal(0), new decimal(0), new decimal(0), Hash, KeyVersion, HashChar,
                     Versao, "", new decimal(0),
                     TotlTxiva[0].MotivoIse, TotlTxiva[1].MotivoIse, TotlTxiva[2].MotivoIse, TotlTxiva[3].MotivoIse,
-                    iLimiteRestMes, TipoRetencao, MotivoRetencao, stsCae, SaftIvaIseRegiao, AfectaCaixa, TipoMovClassifica, NumDocAT,
+                    SujeitoPassivo, TipoRetencao, MotivoRetencao, stsCae, SaftIvaIseRegiao, AfectaCaixa, TipoMovClassifica, NumDocAT,
                     FormulaCalcCambioB, keyp,
                     ContribuinteEmpresa, TotlTxiva[4].Incidencia, TotlTxiva[4].Desconto, TotlTxiva[4].Valor, TotlTxiva[4].Taxa, TotlTxiva[4].Tabela, new decimal(0), TotlTxiva[4].MotivoIse,
                     TotlTxiva[5].Incidencia, TotlTxiva[5].Desconto, TotlTxiva[5].Valor, TotlTxiva[5].Taxa, TotlTxiva[5].Tabela, new decimal(0), TotlTxiva[5].MotivoIse, "");
@@ -912,7 +912,7 @@ namespace MelneFen
 
                 CtrlTrans.Commit();
 
-                CodRetorno = string.Format("{0};{1};{2}", TipoMov, Numero, DestAno);
+                CodRetorno = string.Format("{0};{1};{2}", TipoMov, Numero, DestDataDoc);
             }
             catch (Exception ex)
             {
