@@ -149,7 +149,7 @@ namespace MelneFen
                 // here.
                 if (CliFecha.Trim() == "") { CliFecha = Cliente; }
 
-                if (MainMod.VerDatas(Conn, DestDataDoc) == false)
+                if (!MainMod.VerDatas(Conn, DestDataDoc))
                 {
                     CtrlTrans.Rollback();
                     Trans.Close(); Trans.Dispose();
@@ -670,7 +670,7 @@ namespace MelneFen
                         }
                     }
 
-                    if (TabelaEncontrada == false)
+                    if (!TabelaEncontrada)
                     {
                         MainMod.TotaisIva NovoIva = new MainMod.TotaisIva();
                         TotlTxiva.Add(NovoIva);
@@ -698,7 +698,7 @@ namespace MelneFen
                 {
                     // A non-empty table with a 0% rate must carry an exemption reason, otherwise
                     // the document is refused.
-                    if (TotlTxiva[PosTaxa].Tabela.Equals("") == false)
+                    if (!TotlTxiva[PosTaxa].Tabela.Equals(""))
                     {
                         if (TotlTxiva[PosTaxa].Taxa == new decimal(0))
                         {
@@ -728,9 +728,7 @@ namespace MelneFen
                 CmdTotals.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
                 foreach (int iNumRegisto in NumRegistos)
                 {
-                    // PosTaxa is reused here only as a temporary holder for the register number.
-                    PosTaxa = iNumRegisto;
-                    CmdTotals.Parameters["@NumRegisto"].Value = PosTaxa;
+                    CmdTotals.Parameters["@NumRegisto"].Value = iNumRegisto;
                     // Marks each line as closed and stamps it with the document's number, date and
                     // year. The dependent tax and extra-data rows are stamped with the same key.
                     CmdTotals.CommandText = "Update MovProduto Set Utilizador=@Utilizador, Tipo=@Tipo, Fechado='S', Numero=@Numero, Data=@Data, Ano=@Ano Where NumRegisto=@NumRegisto";
@@ -899,10 +897,9 @@ namespace MelneFen
                     TotlTxiva[5].Incidencia, TotlTxiva[5].Desconto, TotlTxiva[5].Valor, TotlTxiva[5].Taxa, TotlTxiva[5].Tabela, new decimal(0), TotlTxiva[5].MotivoIse, "");
 
                 
-                string NumDocUnico = "";
-                // The result is not used further, but the call writes inside the transaction and
+                // The result is not used, but the call writes inside the transaction and
                 // comes after the movement row exists.
-                NumDocUnico = MainMod.GeraHashElsif(Trans, CtrlTrans, sqlServer, dbName, uid, pwd, TipoMov, Numero, DestPeriodo, Versao, true);
+                MainMod.GeraHashElsif(Trans, CtrlTrans, sqlServer, dbName, uid, pwd, TipoMov, Numero, DestPeriodo, Versao, true);
 
                 // Commits the used number to the series counter so the next close starts after it.
                 MainMod.ActTipoMov(Trans, CtrlTrans, TipoMov, Numero);
