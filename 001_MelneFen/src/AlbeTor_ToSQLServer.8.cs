@@ -56,9 +56,9 @@ namespace MelneFen
                 }
             }
             string msgErro = "";
-            string AnoContabilidadeAtual = "";
+            string saftClassifica = "";
             // The year passed in is the first four characters of the server date.
-            if (!MainMod.ValidaTipoClassifica(con, TipoMov, MainMod.GetServerData(con2, false).Substring(0, 4), ref msgErro, ref AnoContabilidadeAtual))
+            if (!MainMod.ValidaTipoClassifica(con, TipoMov, MainMod.GetServerData(con2, false).Substring(0, 4), ref msgErro, ref saftClassifica))
             {
                 con.Close();
                 con.Dispose();
@@ -69,9 +69,9 @@ namespace MelneFen
                 result = string.Format("exp_{0}", msgErro);
                 return result;
             }
-            // An empty year or "@@@" means the type has no classification, and such documents
+            // An empty classification or "@@@" means the type has none, and such documents
             // cannot be closed here.
-            if (AnoContabilidadeAtual.Equals("") || AnoContabilidadeAtual.Equals("@@@"))
+            if (saftClassifica.Equals("") || saftClassifica.Equals("@@@"))
             {
                 con.Close();
                 con.Dispose();
@@ -107,7 +107,7 @@ namespace MelneFen
                 string vendedor = "";
                 string dataHoraServidor = "";
                 string dataDoc = "";
-                string serverData = "";
+                string anoDoc = "";
                 string horaServidor = "";
                 int diversos = 0;
                 int formulaIva = 0;
@@ -119,15 +119,15 @@ namespace MelneFen
                 string ivaIseRegiao = "";
                 string anoIniValidaSeries = "";
                 string anoIniQRCode = "";
-                decimal entrege = default(decimal);
+                decimal valorEntregue = default(decimal);
                 // The delivered amount is converted to the system decimal separator before
                 // parsing.
-                entrege = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Entregou));
+                valorEntregue = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Entregou));
                 dataHoraServidor = MainMod.GetServerData(con2, true);
                 // The server value starts with "yyyy-MM-dd". The first ten characters are the
                 // document date and the first four are the year.
                 dataDoc = dataHoraServidor.Substring(0, 10);
-                serverData = dataHoraServidor.Substring(0, 4);
+                anoDoc = dataHoraServidor.Substring(0, 4);
                 horaServidor = dataHoraServidor.Substring(11, 0);
                 if (dataDoc.Trim() == "")
                 {
@@ -185,9 +185,9 @@ namespace MelneFen
                 string guiaTransp = "N";
                 string cambiodef = "";
                 int permiteDocZero = 0;
-                bool permiteSujPassivo = false;
+                bool tipoGuiaTransporte = false;
                 string empVersao = "";
-                int empBaseArredondLinha = 0;
+                int empFormulaCalcCambioB = 0;
                 string empContribuinte = "";
                 SqlCommand cmdParam = new SqlCommand();
                 cmdParam.Connection = con2;
@@ -206,7 +206,7 @@ namespace MelneFen
                         if (LocalDescarga.Trim().Length == 0) LocalDescarga = sqlDataReader["LocalDescarga"].ToString();
                         ivaIseRegiao = sqlDataReader["Saft_IvaIseRegiao"].ToString();
                         empCAE = sqlDataReader["Cae"].ToString();
-                        empBaseArredondLinha = MainMod.drint(sqlDataReader["FormulaCalcCambioB"]);
+                        empFormulaCalcCambioB = MainMod.drint(sqlDataReader["FormulaCalcCambioB"]);
                         empContribuinte = sqlDataReader["ContribuinteEmpresa"].ToString();
                     }
                     else
@@ -256,7 +256,7 @@ namespace MelneFen
                     return result;
                 }
                 cmdParam.Dispose();
-                string StkActual = "";
+                string caixaUtil = "";
                 SqlCommand cmdUtil = new SqlCommand();
                 cmdUtil.Connection = con2;
                 try
@@ -267,7 +267,7 @@ namespace MelneFen
                     if (sqlDataReader.Read())
                     {
                         guiaTransp = sqlDataReader["GuiaTransp"].ToString();
-                        StkActual = sqlDataReader["Caixa"].ToString();
+                        caixaUtil = sqlDataReader["Caixa"].ToString();
                         permiteDocZero = MainMod.drint(sqlDataReader["PermiteDocZero"]);
                     }
                     else
@@ -301,11 +301,11 @@ namespace MelneFen
                     result = string.Format("exp_{0}", ex.Message);
                     return result;
                 }
-                // permiteSujPassivo is set only when the movement type equals the user's
+                // tipoGuiaTransporte is set only when the movement type equals the user's
                 // GuiaTransp type. This changes how lines are found and split.
                 if (TipoMov == guiaTransp)
                 {
-                    permiteSujPassivo = true;
+                    tipoGuiaTransporte = true;
                 }
                 SqlCommand cmdCliente = new SqlCommand();
                 cmdCliente.Connection = con2;
@@ -380,7 +380,7 @@ namespace MelneFen
                 sqlTipo.Append("from MovProduto With (NoLock) ");
                 sqlTipo.Append("Where Fechado='N' and CliFor='C' and Terceiro=@Cliente ");
                 // Except for the type matched at 283, only open lines marked S+ are considered.
-                if (!permiteSujPassivo) sqlTipo.Append("and AfectaCli='S+' ");
+                if (!tipoGuiaTransporte) sqlTipo.Append("and AfectaCli='S+' ");
                 cmdTipo.CommandText = sqlTipo.ToString();
                 sqlDataReader = cmdTipo.ExecuteReader();
                 // With no open lines for the client there is nothing to close, so the call is
@@ -513,17 +513,17 @@ namespace MelneFen
                 // not S+ or not this client's are never marked.
                 while (sqlDataReader.Read())
                 {
-                    foreach (NrQuant item in listaNrQuant)
+                    foreach (NrQuant nrQuant in listaNrQuant)
                     {
-                        if (item.numRegisto == MainMod.drint(sqlDataReader["NumRegisto"]))
+                        if (nrQuant.numRegisto == MainMod.drint(sqlDataReader["NumRegisto"]))
                         {
-                            if (permiteSujPassivo)
+                            if (tipoGuiaTransporte)
                             {
-                                item.duplica = true;
+                                nrQuant.duplica = true;
                             }
-                            else if (MainMod.drDecimal(sqlDataReader["QuantNormal"]) != item.quantNormal)
+                            else if (MainMod.drDecimal(sqlDataReader["QuantNormal"]) != nrQuant.quantNormal)
                             {
-                                item.duplica = true;
+                                nrQuant.duplica = true;
                             }
                             break;
                         }
@@ -552,25 +552,25 @@ namespace MelneFen
                 listaNumReg = new StringBuilder();
                 for (int idx = 0; idx < linhas.Count; idx++)
                 {
-                    foreach (NrQuant item2 in listaNrQuant)
+                    foreach (NrQuant nrQuant in listaNrQuant)
                     {
-                        if (item2.numRegisto == linhas[idx].NumRegisto)
+                        if (nrQuant.numRegisto == linhas[idx].NumRegisto)
                         {
-                            if (item2.duplica)
+                            if (nrQuant.duplica)
                             {
                                 // For the type matched at 283 the original line is left as it is.
                                 // The copy points back to it through IdentificaRelacionado
                                 // instead.
-                                if (!permiteSujPassivo)
+                                if (!tipoGuiaTransporte)
                                 {
                                     // Worked split: 10 units are open and 4 are requested. The
                                     // original keeps 10 - 4 = 6 and has its values recalculated
                                     // and saved. The copy created below gets the 4 and is the row
                                     // that is closed.
                                     ValoresDaLinha linhaOriginal = linhas[idx];
-                                    linhaOriginal.QuantNormal -= item2.quantNormal;
+                                    linhaOriginal.QuantNormal -= nrQuant.quantNormal;
                                     linhaOriginal = CalculaValoresLinha(con2, linhaOriginal, casaDecPreco, casaDec);
-                                    UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaOriginal, casaDec, casaDecPreco, cambiodef, linhaOriginal.Utilizador, permiteSujPassivo, SerUt, true, true);
+                                    UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaOriginal, casaDec, casaDecPreco, cambiodef, linhaOriginal.Utilizador, tipoGuiaTransporte, SerUt, true, true);
                                 }
                                 // DuplicateRecord runs with this command's parameters. The same
                                 // command is then reused for the Update, so the parameter values
@@ -582,7 +582,7 @@ namespace MelneFen
                                 StringBuilder sqlUpdDuplica = new StringBuilder();
                                 sqlUpdDuplica.AppendLine("Update MovProduto Set ");
                                 sqlUpdDuplica.AppendLine("Identifica=@Identifica");
-                                if (permiteSujPassivo)
+                                if (tipoGuiaTransporte)
                                 {
                                     sqlUpdDuplica.AppendLine(", IdentificaRelacionado=@IdentificaRelacionado");
                                     cmdDuplica.Parameters["@IdentificaRelacionado"].Value = linhas[idx].Identifica;
@@ -613,10 +613,10 @@ namespace MelneFen
                                 // linhaNova starts from the original's values, but its quantity is
                                 // the requested one and its register number is the copy's. The
                                 // document totals are then read from the copy.
-                                linhaNova.QuantNormal = item2.quantNormal;
+                                linhaNova.QuantNormal = nrQuant.quantNormal;
                                 linhaNova = CalculaValoresLinha(con2, linhaNova, casaDecPreco, casaDec);
                                 linhaNova.NumRegisto = novoNumRegisto;
-                                UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaNova, casaDec, casaDecPreco, cambiodef, linhaNova.Utilizador, permiteSujPassivo, SerUt, true, false);
+                                UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaNova, casaDec, casaDecPreco, cambiodef, linhaNova.Utilizador, tipoGuiaTransporte, SerUt, true, false);
                                 listaNumReg.AppendFormat("N{0};", linhaNova.NumRegisto.ToString());
                                 linhas[idx] = linhaNova;
                             }
@@ -728,7 +728,7 @@ namespace MelneFen
                     cmdNumero.Connection = con2;
                     cmdNumero.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
                     cmdNumero.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numeroDoc;
-                    cmdNumero.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = serverData;
+                    cmdNumero.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = anoDoc;
                     cmdNumero.CommandText = "Select NumRegisto from MovCliente Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
                     sqlDataReader = cmdNumero.ExecuteReader();
                     if (!sqlDataReader.Read())
@@ -815,8 +815,8 @@ namespace MelneFen
                     }
                     if (!encontrado)
                     {
-                        MainMod.TotaisIva item3 = new MainMod.TotaisIva();
-                        totaisIva.Add(item3);
+                        MainMod.TotaisIva novoIva = new MainMod.TotaisIva();
+                        totaisIva.Add(novoIva);
                         indice = totaisIva.Count - 1;
                     }
                     totaisIva[indice].Tabela = sqlDataReader["IvaTabela"].ToString();
@@ -858,11 +858,11 @@ namespace MelneFen
                 cmdLinhasDoc.Parameters.Add("@NumRegisto", SqlDbType.Int);
                 cmdLinhasDoc.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numeroDoc;
                 cmdLinhasDoc.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = dataDoc;
-                cmdLinhasDoc.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = serverData;
+                cmdLinhasDoc.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = anoDoc;
                 cmdLinhasDoc.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
-                foreach (int item4 in numRegistos)
+                foreach (int numRegisto in numRegistos)
                 {
-                    cmdLinhasDoc.Parameters["@NumRegisto"].Value = item4;
+                    cmdLinhasDoc.Parameters["@NumRegisto"].Value = numRegisto;
                     // Each listed line is closed with the new type, number, date and year. Its
                     // extra taxes and other data are stamped through the line's Identifica.
                     cmdLinhasDoc.CommandText = "Update MovProduto Set Tipo=@Tipo, Fechado='S', Numero=@Numero, Data=@Data, Ano=@Ano Where NumRegisto=@NumRegisto";
@@ -1000,8 +1000,8 @@ namespace MelneFen
                 int hashNr = 0;
                 // This must run after the number and total are final, because the hash is built
                 // from the type, number, date, total and IRS value.
-                string anoInDoc = MainMod.GetNumDocAT(AnoContabilidadeAtual, TipoMov, numeroDoc, dataDoc, anoIniValidaSeries);
-                MainMod.GeraHash(con, sqlTransaction, keyp, TipoMov, numeroDoc, dataDoc, dataHoraServidor, totalDocumento, valorIRS, "C", "", "", out hashGerado, out hashNr, out hashInfo, anoInDoc);
+                string numDocAT = MainMod.GetNumDocAT(saftClassifica, TipoMov, numeroDoc, dataDoc, anoIniValidaSeries);
+                MainMod.GeraHash(con, sqlTransaction, keyp, TipoMov, numeroDoc, dataDoc, dataHoraServidor, totalDocumento, valorIRS, "C", "", "", out hashGerado, out hashNr, out hashInfo, numDocAT);
                 // Types starting with S are due on the document date with no payment term. This
                 // overrides the empty date set at 820.
                 if (AfectaCli.StartsWith("S"))
@@ -1011,7 +1011,7 @@ namespace MelneFen
                 }
                 // When nothing delivered is given, the document is treated as paid exactly in
                 // full.
-                if (entrege == 0m) entrege = totalDocumento;
+                if (valorEntregue == 0m) valorEntregue = totalDocumento;
                 // All six table codes are passed, including empty padding entries.
                 if (!MainMod.TabIVA_VerificaRegioesIva(totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, totaisIva[4].Tabela, totaisIva[5].Tabela, con, sqlTransaction))
                 {
@@ -1049,9 +1049,9 @@ namespace MelneFen
                 }
                 // Only rates 0 to 3 go in the positional slots. Rates 4 and 5 are passed near the
                 // end of the call.
-                MeteNoMovCli(con, sqlTransaction, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, dataDoc, TipoMov, numeroDoc, serverData, vendedor, condPag, dataVencimento, 0m, 0m, totalIliquido, totalIva, totalDocumento, valorPendente, entrege, AfectaCli, modulo, CliPagaComo, totaisIva[0].Incidencia, totaisIva[1].Incidencia, totaisIva[2].Incidencia, totaisIva[3].Incidencia, totaisIva[0].Desconto, totaisIva[1].Desconto, totaisIva[2].Desconto, totaisIva[3].Desconto, totaisIva[0].Valor, totaisIva[1].Valor, totaisIva[2].Valor, totaisIva[3].Valor, totaisIva[0].Taxa, totaisIva[1].Taxa, totaisIva[2].Taxa, totaisIva[3].Taxa, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, "", Observacoes, cambiodef, 1m, Utilizador, dataHoraServidor, totalDesconto, LocalCarga, LocalDescarga, 0m, "", "", "", incidIRS, valorIRS, StkActual, 0m, 0m, 0m, 0m, "000", "", CliFechaPais, 0m, 0m, 0m, hashGerado, hashNr, hashInfo, empVersao, "", 0m, totaisIva[0].MotivoIse, totaisIva[1].MotivoIse, totaisIva[2].MotivoIse, totaisIva[3].MotivoIse, sujeitoPassivo, tipoRetencao, motivoRetencao, empCAE, ivaIseRegiao, AfectaCaixa, tipoMovClassifica, anoInDoc, empBaseArredondLinha, keyp, empContribuinte, totaisIva[4].Incidencia, totaisIva[4].Desconto, totaisIva[4].Valor, totaisIva[4].Taxa, totaisIva[4].Tabela, 0m, totaisIva[4].MotivoIse, totaisIva[5].Incidencia, totaisIva[5].Desconto, totaisIva[5].Valor, totaisIva[5].Taxa, totaisIva[5].Tabela, 0m, totaisIva[5].MotivoIse, refMbWay);
+                MeteNoMovCli(con, sqlTransaction, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, dataDoc, TipoMov, numeroDoc, anoDoc, vendedor, condPag, dataVencimento, 0m, 0m, totalIliquido, totalIva, totalDocumento, valorPendente, valorEntregue, AfectaCli, modulo, CliPagaComo, totaisIva[0].Incidencia, totaisIva[1].Incidencia, totaisIva[2].Incidencia, totaisIva[3].Incidencia, totaisIva[0].Desconto, totaisIva[1].Desconto, totaisIva[2].Desconto, totaisIva[3].Desconto, totaisIva[0].Valor, totaisIva[1].Valor, totaisIva[2].Valor, totaisIva[3].Valor, totaisIva[0].Taxa, totaisIva[1].Taxa, totaisIva[2].Taxa, totaisIva[3].Taxa, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, "", Observacoes, cambiodef, 1m, Utilizador, dataHoraServidor, totalDesconto, LocalCarga, LocalDescarga, 0m, "", "", "", incidIRS, valorIRS, caixaUtil, 0m, 0m, 0m, 0m, "000", "", CliFechaPais, 0m, 0m, 0m, hashGerado, hashNr, hashInfo, empVersao, "", 0m, totaisIva[0].MotivoIse, totaisIva[1].MotivoIse, totaisIva[2].MotivoIse, totaisIva[3].MotivoIse, sujeitoPassivo, tipoRetencao, motivoRetencao, empCAE, ivaIseRegiao, AfectaCaixa, tipoMovClassifica, numDocAT, empFormulaCalcCambioB, keyp, empContribuinte, totaisIva[4].Incidencia, totaisIva[4].Desconto, totaisIva[4].Valor, totaisIva[4].Taxa, totaisIva[4].Tabela, 0m, totaisIva[4].MotivoIse, totaisIva[5].Incidencia, totaisIva[5].Desconto, totaisIva[5].Valor, totaisIva[5].Taxa, totaisIva[5].Tabela, 0m, totaisIva[5].MotivoIse, refMbWay);
                 // Temporary client discounts are cleared, except for the type matched at 283.
-                if (!permiteSujPassivo)
+                if (!tipoGuiaTransporte)
                 {
                     SqlCommand cmdDescCli = new SqlCommand();
                     cmdDescCli.Connection = con;
@@ -1063,14 +1063,14 @@ namespace MelneFen
                 }
                 // The generated value is checked. It is regenerated up to three more times, and if
                 // none passes the exception rolls the whole document back.
-                string hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, true);
-                if (!MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, hashElsif).Equals("ok"))
+                string hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, true);
+                if (!MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, hashElsif).Equals("ok"))
                 {
                     bool hashOk = false;
                     for (int tentativa = 0; tentativa < 3; tentativa++)
                     {
-                        hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, true);
-                        if (MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, hashElsif).Equals("ok"))
+                        hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, true);
+                        if (MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, hashElsif).Equals("ok"))
                         {
                             hashOk = true;
                             break;
