@@ -14,7 +14,6 @@ namespace MelneFen
             //
             Observacoes = Observacoes.Replace("<@rn>", "\r\n");
             //
-            string SerUt = Utilizador;
             if (iMbWayTlm == null) iMbWayTlm = "";
             //
             if (CliFecha.Trim() == "") CliFecha = Cliente;
@@ -35,8 +34,7 @@ namespace MelneFen
             {
                 con.Close();
                 con2.Close();
-                result = string.Format("exp_{0}", ex.Message);
-                return result;
+                return string.Format("exp_{0}", ex.Message);
             }
             bool pedeSujeitoPassivo = false;
             // When the type asks for the VAT liable flag, -1 means it was not supplied and closing
@@ -51,8 +49,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = "exp_Sujeito Passivo de IVA não definido;";
-                    return result;
+                    return "exp_Sujeito Passivo de IVA não definido;";
                 }
             }
             string msgErro = "";
@@ -66,8 +63,7 @@ namespace MelneFen
                 con2.Dispose();
                 con3.Close();
                 con3.Dispose();
-                result = string.Format("exp_{0}", msgErro);
-                return result;
+                return string.Format("exp_{0}", msgErro);
             }
             // An empty classification or "@@@" means the type has none, and such documents
             // cannot be closed here.
@@ -79,8 +75,7 @@ namespace MelneFen
                 con2.Dispose();
                 con3.Close();
                 con3.Dispose();
-                result = "exp_Documentos sem classificação para SAF-T PT não podem ser encerrados pelo Verb@ Pad.\r\nEncerre o documento no Verb@.";
-                return result;
+                return "exp_Documentos sem classificação para SAF-T PT não podem ser encerrados pelo Verb@ Pad.\r\nEncerre o documento no Verb@.";
             }
 
             CAlbeTorLic cAlbeTorLic = new CAlbeTorLic();
@@ -138,8 +133,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foi possível recolher a data {0}", dataHoraServidor);
-                    return result;
+                    return string.Format("exp_Não foi possível recolher a data {0}", dataHoraServidor);
                 }
                 // Both dates are zero-padded "yyyy-MM-dd", so comparing them as strings gives date
                 // order.
@@ -164,8 +158,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = "exp_Cliente não definido!";
-                    return result;
+                    return "exp_Cliente não definido!";
                 }
                 if (CliFecha.Trim() == "") CliFecha = Cliente;
                 if (!MainMod.VerDatas(con2, dataDoc))
@@ -177,8 +170,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Data inválida {0}", dataHoraServidor);
-                    return result;
+                    return string.Format("exp_Data inválida {0}", dataHoraServidor);
                 }
                 int casaDec = 0;
                 int casaDecPreco = 0;
@@ -221,8 +213,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = "exp_Falha ao Ler Configurações";
-                        return result;
+                        return "exp_Falha ao Ler Configurações";
                     }
                     sqlDataReader.Close();
                     cmdParam.Parameters.Clear();
@@ -240,7 +231,6 @@ namespace MelneFen
                     }
                     sqlDataReader.Close();
                     sqlDataReader.Dispose();
-                    sqlDataReader.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -252,8 +242,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_{0}", ex.Message);
-                    return result;
+                    return string.Format("exp_{0}", ex.Message);
                 }
                 cmdParam.Dispose();
                 string caixaUtil = "";
@@ -282,8 +271,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = "exp_Falha ao Ler Configurações do Utilizador";
-                        return result;
+                        return "exp_Falha ao Ler Configurações do Utilizador";
                     }
                     sqlDataReader.Close();
                     sqlDataReader.Dispose();
@@ -298,8 +286,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_{0}", ex.Message);
-                    return result;
+                    return string.Format("exp_{0}", ex.Message);
                 }
                 // tipoGuiaTransporte is set only when the movement type equals the user's
                 // GuiaTransp type. This changes how lines are found and split.
@@ -358,8 +345,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Contribuinte não definido para o Cliente {0}", CliFechaDesc);
-                    return result;
+                    return string.Format("exp_Contribuinte não definido para o Cliente {0}", CliFechaDesc);
                 }
                 if (CliFechaDesc.Trim().Length == 0) CliFechaDesc = "Desconhecido";
                 if (CliFechaMorada.Trim().Length == 0) CliFechaMorada = "Desconhecido";
@@ -402,8 +388,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
-                    return result;
+                    return string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
                 }
                 sqlDataReader.Close();
                 cmdTipo.Parameters.Clear();
@@ -432,8 +417,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foi possível ler a configuração do tipo {0}", TipoMov);
-                    return result;
+                    return string.Format("exp_Não foi possível ler a configuração do tipo {0}", TipoMov);
                 }
                 sqlDataReader.Close();
                 cmdTipo.Dispose();
@@ -448,8 +432,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não pode encerrar documentos de conferência com data posterior a 01/07/2017.\r\nTipo de Movimento: {0}", TipoMov);
-                    return result;
+                    return string.Format("exp_Não pode encerrar documentos de conferência com data posterior a 01/07/2017.\r\nTipo de Movimento: {0}", TipoMov);
                 }
                 // These types are refused on or before the given date.
                 if (!(dataDoc.CompareTo("2016-12-31") > 0) && (tipoMovClassifica.Equals("CM") || tipoMovClassifica.Equals("CC") || tipoMovClassifica.Equals("FO") || tipoMovClassifica.Equals("NE") || tipoMovClassifica.Equals("OU") || tipoMovClassifica.Equals("OR") || tipoMovClassifica.Equals("PF")))
@@ -462,8 +445,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Este documento só é válido a partir de 01/01/2017.\r\nTipo de Movimento: {0}", TipoMov);
-                    return result;
+                    return string.Format("exp_Este documento só é válido a partir de 01/01/2017.\r\nTipo de Movimento: {0}", TipoMov);
                 }
                 List<NrQuant> listaNrQuant = new List<NrQuant>();
                 StringBuilder listaNumReg = new StringBuilder();
@@ -570,7 +552,7 @@ namespace MelneFen
                                     ValoresDaLinha linhaOriginal = linhas[idx];
                                     linhaOriginal.QuantNormal -= nrQuant.quantNormal;
                                     linhaOriginal = CalculaValoresLinha(con2, linhaOriginal, casaDecPreco, casaDec);
-                                    UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaOriginal, casaDec, casaDecPreco, cambiodef, linhaOriginal.Utilizador, tipoGuiaTransporte, SerUt, true, true);
+                                    UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaOriginal, casaDec, casaDecPreco, cambiodef, linhaOriginal.Utilizador, tipoGuiaTransporte, Utilizador, true, true);
                                 }
                                 // DuplicateRecord runs with this command's parameters. The same
                                 // command is then reused for the Update, so the parameter values
@@ -616,7 +598,7 @@ namespace MelneFen
                                 linhaNova.QuantNormal = nrQuant.quantNormal;
                                 linhaNova = CalculaValoresLinha(con2, linhaNova, casaDecPreco, casaDec);
                                 linhaNova.NumRegisto = novoNumRegisto;
-                                UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaNova, casaDec, casaDecPreco, cambiodef, linhaNova.Utilizador, tipoGuiaTransporte, SerUt, true, false);
+                                UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaNova, casaDec, casaDecPreco, cambiodef, linhaNova.Utilizador, tipoGuiaTransporte, Utilizador, true, false);
                                 listaNumReg.AppendFormat("N{0};", linhaNova.NumRegisto.ToString());
                                 linhas[idx] = linhaNova;
                             }
@@ -641,8 +623,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
-                    return result;
+                    return string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
                 }
                 SqlCommand cmdUpdate = new SqlCommand();
                 cmdUpdate.Connection = con;
@@ -686,8 +667,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_{0}", msgErro);
-                    return result;
+                    return string.Format("exp_{0}", msgErro);
                 }
                 SqlCommand cmdVendedor = new SqlCommand();
                 cmdVendedor.Connection = con2;
@@ -713,8 +693,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = "exp_Não foi possível ler o vendedor dos movimentos!";
-                    return result;
+                    return "exp_Não foi possível ler o vendedor dos movimentos!";
                 }
                 string numeroDoc = "";
                 SqlCommand cmdNumero;
@@ -849,8 +828,7 @@ namespace MelneFen
                         con.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = string.Format("exp_Motivo de Isenção não preechido!\r\nFeche o documento no computador que tem o Dalnefen em Execução!");
-                        return result;
+                        return string.Format("exp_Motivo de Isenção não preechido!\r\nFeche o documento no computador que tem o Dalnefen em Execução!");
                     }
                 }
                 cmdLinhasDoc.Parameters.Clear();
@@ -894,8 +872,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Documento com mais do que seis taxas de IVA!\r\nPara poder encerrar tem que separar os produtos por vários documentos!");
-                    return result;
+                    return string.Format("exp_Documento com mais do que seis taxas de IVA!\r\nPara poder encerrar tem que separar os produtos por vários documentos!");
                 }
                 // When formulaIva is 1, VAT is recalculated per rate from the group totals instead
                 // of being summed line by line.
@@ -964,8 +941,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = string.Format("exp_{0}", msgErro);
-                        return result;
+                        return string.Format("exp_{0}", msgErro);
                     }
                 }
                 // Zero-total documents are allowed only when the user's PermiteDocZero setting is
@@ -979,8 +955,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não pode Encerrar Documentos com Total Igual a Zero!");
-                    return result;
+                    return string.Format("exp_Não pode Encerrar Documentos com Total Igual a Zero!");
                 }
                 // Pending VAT changes on the listed lines block the closing.
                 if (!CheckMudaIva(cmdLinhasDoc, dataDoc, TipoMov, numeroDoc, Cliente, Utilizador, listaNumReg.ToString(), false))
@@ -992,8 +967,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Existem alterações do IVA pendentes\r\nFeche o documento no Dalnefen!");
-                    return result;
+                    return string.Format("exp_Existem alterações do IVA pendentes\r\nFeche o documento no Dalnefen!");
                 }
                 string hashInfo = "";
                 string hashGerado = "";
@@ -1022,8 +996,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Documento com mais do que três regiões do IVA\r\nFeche o documento no Dalnefen!");
-                    return result;
+                    return string.Format("exp_Documento com mais do que três regiões do IVA\r\nFeche o documento no Dalnefen!");
                 }
                 string refMbWay = "";
                 // The mobile payment is requested for the final total. If it fails, everything is
@@ -1043,8 +1016,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = string.Format("exp_Não foi possível efetuar o pagamento por MBWay!\r\nSelecione outra forma de pagamento ou tente novamente por favor!");
-                        return result;
+                        return string.Format("exp_Não foi possível efetuar o pagamento por MBWay!\r\nSelecione outra forma de pagamento ou tente novamente por favor!");
                     }
                 }
                 // Only rates 0 to 3 go in the positional slots. Rates 4 and 5 are passed near the
@@ -1122,8 +1094,7 @@ namespace MelneFen
                 con2.Dispose();
                 con3.Close();
                 con3.Dispose();
-                result = string.Format("exp_{0}", ex.Message);
-                return result;
+                return string.Format("exp_{0}", ex.Message);
             }
             con.Close();
             con.Dispose();
