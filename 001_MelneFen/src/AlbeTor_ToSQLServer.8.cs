@@ -114,7 +114,7 @@ namespace MelneFen
                 string ivaIseRegiao = "";
                 string anoIniValidaSeries = "";
                 string anoIniQRCode = "";
-                decimal valorEntregue = default(decimal);
+                decimal valorEntregue = 0m;
                 // The delivered amount is converted to the system decimal separator before
                 // parsing.
                 valorEntregue = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Entregou));
@@ -422,7 +422,7 @@ namespace MelneFen
                 sqlDataReader.Close();
                 cmdTipo.Dispose();
                 // ISO string comparison: this type is refused on or after the cut-off date.
-                if (!(dataDoc.CompareTo("2017-07-01") < 0) && tipoMovClassifica.Equals("DC"))
+                if (dataDoc.CompareTo("2017-07-01") >= 0 && tipoMovClassifica.Equals("DC"))
                 {
                     con2.Close();
                     con2.Dispose();
@@ -435,7 +435,7 @@ namespace MelneFen
                     return string.Format("exp_Não pode encerrar documentos de conferência com data posterior a 01/07/2017.\r\nTipo de Movimento: {0}", TipoMov);
                 }
                 // These types are refused on or before the given date.
-                if (!(dataDoc.CompareTo("2016-12-31") > 0) && (tipoMovClassifica.Equals("CM") || tipoMovClassifica.Equals("CC") || tipoMovClassifica.Equals("FO") || tipoMovClassifica.Equals("NE") || tipoMovClassifica.Equals("OU") || tipoMovClassifica.Equals("OR") || tipoMovClassifica.Equals("PF")))
+                if (dataDoc.CompareTo("2016-12-31") <= 0 && (tipoMovClassifica.Equals("CM") || tipoMovClassifica.Equals("CC") || tipoMovClassifica.Equals("FO") || tipoMovClassifica.Equals("NE") || tipoMovClassifica.Equals("OU") || tipoMovClassifica.Equals("OR") || tipoMovClassifica.Equals("PF")))
                 {
                     con2.Close();
                     con2.Dispose();
@@ -726,13 +726,13 @@ namespace MelneFen
                 cmdLOCK.Connection = con;
                 cmdLOCK.Transaction = sqlTransaction;
                 cmdLOCK.ExecuteNonQuery();
-                decimal incidIRS = default(decimal);
-                decimal valorIRS = default(decimal);
-                decimal totalIliquido = default(decimal);
-                decimal totalIva = default(decimal);
-                decimal totalDesconto = default(decimal);
-                decimal outrosImpSemIva = default(decimal);
-                decimal valorPendente = default(decimal);
+                decimal incidIRS = 0m;
+                decimal valorIRS = 0m;
+                decimal totalIliquido = 0m;
+                decimal totalIva = 0m;
+                decimal totalDesconto = 0m;
+                decimal outrosImpSemIva = 0m;
+                decimal valorPendente = 0m;
                 List<MainMod.TotaisIva> totaisIva = new List<MainMod.TotaisIva>();
                 List<int> numRegistos = new List<int>();
                 SqlCommand cmdLinhasDoc = new SqlCommand();
