@@ -14,7 +14,6 @@ namespace MelneFen
             //
             Observacoes = Observacoes.Replace("<@rn>", "\r\n");
             //
-            string SerUt = Utilizador;
             if (iMbWayTlm == null) iMbWayTlm = "";
             //
             if (CliFecha.Trim() == "") CliFecha = Cliente;
@@ -35,8 +34,7 @@ namespace MelneFen
             {
                 con.Close();
                 con2.Close();
-                result = string.Format("exp_{0}", ex.Message);
-                return result;
+                return string.Format("exp_{0}", ex.Message);
             }
             bool pedeSujeitoPassivo = false;
             // When the type asks for the VAT liable flag, -1 means it was not supplied and closing
@@ -51,14 +49,13 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = "exp_Sujeito Passivo de IVA não definido;";
-                    return result;
+                    return "exp_Sujeito Passivo de IVA não definido;";
                 }
             }
             string msgErro = "";
-            string AnoContabilidadeAtual = "";
+            string saftClassifica = "";
             // The year passed in is the first four characters of the server date.
-            if (!MainMod.ValidaTipoClassifica(con, TipoMov, MainMod.GetServerData(con2, false).Substring(0, 4), ref msgErro, ref AnoContabilidadeAtual))
+            if (!MainMod.ValidaTipoClassifica(con, TipoMov, MainMod.GetServerData(con2, false).Substring(0, 4), ref msgErro, ref saftClassifica))
             {
                 con.Close();
                 con.Dispose();
@@ -66,12 +63,11 @@ namespace MelneFen
                 con2.Dispose();
                 con3.Close();
                 con3.Dispose();
-                result = string.Format("exp_{0}", msgErro);
-                return result;
+                return string.Format("exp_{0}", msgErro);
             }
-            // An empty year or "@@@" means the type has no classification, and such documents
+            // An empty classification or "@@@" means the type has none, and such documents
             // cannot be closed here.
-            if (AnoContabilidadeAtual.Equals("") || AnoContabilidadeAtual.Equals("@@@"))
+            if (saftClassifica.Equals("") || saftClassifica.Equals("@@@"))
             {
                 con.Close();
                 con.Dispose();
@@ -79,8 +75,7 @@ namespace MelneFen
                 con2.Dispose();
                 con3.Close();
                 con3.Dispose();
-                result = "exp_Documentos sem classificação para SAF-T PT não podem ser encerrados pelo Verb@ Pad.\r\nEncerre o documento no Verb@.";
-                return result;
+                return "exp_Documentos sem classificação para SAF-T PT não podem ser encerrados pelo Verb@ Pad.\r\nEncerre o documento no Verb@.";
             }
 
             CAlbeTorLic cAlbeTorLic = new CAlbeTorLic();
@@ -107,7 +102,7 @@ namespace MelneFen
                 string vendedor = "";
                 string dataHoraServidor = "";
                 string dataDoc = "";
-                string serverData = "";
+                string anoDoc = "";
                 string horaServidor = "";
                 int diversos = 0;
                 int formulaIva = 0;
@@ -119,15 +114,15 @@ namespace MelneFen
                 string ivaIseRegiao = "";
                 string anoIniValidaSeries = "";
                 string anoIniQRCode = "";
-                decimal entrege = default(decimal);
+                decimal valorEntregue = 0m;
                 // The delivered amount is converted to the system decimal separator before
                 // parsing.
-                entrege = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Entregou));
+                valorEntregue = MainMod.drDecimal(MainMod.AlteraSepValorParaSistema(Entregou));
                 dataHoraServidor = MainMod.GetServerData(con2, true);
                 // The server value starts with "yyyy-MM-dd". The first ten characters are the
                 // document date and the first four are the year.
                 dataDoc = dataHoraServidor.Substring(0, 10);
-                serverData = dataHoraServidor.Substring(0, 4);
+                anoDoc = dataHoraServidor.Substring(0, 4);
                 horaServidor = dataHoraServidor.Substring(11, 0);
                 if (dataDoc.Trim() == "")
                 {
@@ -138,8 +133,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foi possível recolher a data {0}", dataHoraServidor);
-                    return result;
+                    return string.Format("exp_Não foi possível recolher a data {0}", dataHoraServidor);
                 }
                 // Both dates are zero-padded "yyyy-MM-dd", so comparing them as strings gives date
                 // order.
@@ -164,8 +158,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = "exp_Cliente não definido!";
-                    return result;
+                    return "exp_Cliente não definido!";
                 }
                 if (CliFecha.Trim() == "") CliFecha = Cliente;
                 if (!MainMod.VerDatas(con2, dataDoc))
@@ -177,17 +170,16 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Data inválida {0}", dataHoraServidor);
-                    return result;
+                    return string.Format("exp_Data inválida {0}", dataHoraServidor);
                 }
                 int casaDec = 0;
                 int casaDecPreco = 0;
                 string guiaTransp = "N";
                 string cambiodef = "";
                 int permiteDocZero = 0;
-                bool permiteSujPassivo = false;
+                bool tipoGuiaTransporte = false;
                 string empVersao = "";
-                int empBaseArredondLinha = 0;
+                int empFormulaCalcCambioB = 0;
                 string empContribuinte = "";
                 SqlCommand cmdParam = new SqlCommand();
                 cmdParam.Connection = con2;
@@ -206,7 +198,7 @@ namespace MelneFen
                         if (LocalDescarga.Trim().Length == 0) LocalDescarga = sqlDataReader["LocalDescarga"].ToString();
                         ivaIseRegiao = sqlDataReader["Saft_IvaIseRegiao"].ToString();
                         empCAE = sqlDataReader["Cae"].ToString();
-                        empBaseArredondLinha = MainMod.drint(sqlDataReader["FormulaCalcCambioB"]);
+                        empFormulaCalcCambioB = MainMod.drint(sqlDataReader["FormulaCalcCambioB"]);
                         empContribuinte = sqlDataReader["ContribuinteEmpresa"].ToString();
                     }
                     else
@@ -221,8 +213,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = "exp_Falha ao Ler Configurações";
-                        return result;
+                        return "exp_Falha ao Ler Configurações";
                     }
                     sqlDataReader.Close();
                     cmdParam.Parameters.Clear();
@@ -240,7 +231,6 @@ namespace MelneFen
                     }
                     sqlDataReader.Close();
                     sqlDataReader.Dispose();
-                    sqlDataReader.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -252,11 +242,10 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_{0}", ex.Message);
-                    return result;
+                    return string.Format("exp_{0}", ex.Message);
                 }
                 cmdParam.Dispose();
-                string StkActual = "";
+                string caixaUtil = "";
                 SqlCommand cmdUtil = new SqlCommand();
                 cmdUtil.Connection = con2;
                 try
@@ -267,7 +256,7 @@ namespace MelneFen
                     if (sqlDataReader.Read())
                     {
                         guiaTransp = sqlDataReader["GuiaTransp"].ToString();
-                        StkActual = sqlDataReader["Caixa"].ToString();
+                        caixaUtil = sqlDataReader["Caixa"].ToString();
                         permiteDocZero = MainMod.drint(sqlDataReader["PermiteDocZero"]);
                     }
                     else
@@ -282,8 +271,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = "exp_Falha ao Ler Configurações do Utilizador";
-                        return result;
+                        return "exp_Falha ao Ler Configurações do Utilizador";
                     }
                     sqlDataReader.Close();
                     sqlDataReader.Dispose();
@@ -298,14 +286,13 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_{0}", ex.Message);
-                    return result;
+                    return string.Format("exp_{0}", ex.Message);
                 }
-                // permiteSujPassivo is set only when the movement type equals the user's
+                // tipoGuiaTransporte is set only when the movement type equals the user's
                 // GuiaTransp type. This changes how lines are found and split.
                 if (TipoMov == guiaTransp)
                 {
-                    permiteSujPassivo = true;
+                    tipoGuiaTransporte = true;
                 }
                 SqlCommand cmdCliente = new SqlCommand();
                 cmdCliente.Connection = con2;
@@ -358,8 +345,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Contribuinte não definido para o Cliente {0}", CliFechaDesc);
-                    return result;
+                    return string.Format("exp_Contribuinte não definido para o Cliente {0}", CliFechaDesc);
                 }
                 if (CliFechaDesc.Trim().Length == 0) CliFechaDesc = "Desconhecido";
                 if (CliFechaMorada.Trim().Length == 0) CliFechaMorada = "Desconhecido";
@@ -380,7 +366,7 @@ namespace MelneFen
                 sqlTipo.Append("from MovProduto With (NoLock) ");
                 sqlTipo.Append("Where Fechado='N' and CliFor='C' and Terceiro=@Cliente ");
                 // Except for the type matched at 283, only open lines marked S+ are considered.
-                if (!permiteSujPassivo) sqlTipo.Append("and AfectaCli='S+' ");
+                if (!tipoGuiaTransporte) sqlTipo.Append("and AfectaCli='S+' ");
                 cmdTipo.CommandText = sqlTipo.ToString();
                 sqlDataReader = cmdTipo.ExecuteReader();
                 // With no open lines for the client there is nothing to close, so the call is
@@ -402,8 +388,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
-                    return result;
+                    return string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
                 }
                 sqlDataReader.Close();
                 cmdTipo.Parameters.Clear();
@@ -432,13 +417,12 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foi possível ler a configuração do tipo {0}", TipoMov);
-                    return result;
+                    return string.Format("exp_Não foi possível ler a configuração do tipo {0}", TipoMov);
                 }
                 sqlDataReader.Close();
                 cmdTipo.Dispose();
                 // ISO string comparison: this type is refused on or after the cut-off date.
-                if (!(dataDoc.CompareTo("2017-07-01") < 0) && tipoMovClassifica.Equals("DC"))
+                if (dataDoc.CompareTo("2017-07-01") >= 0 && tipoMovClassifica.Equals("DC"))
                 {
                     con2.Close();
                     con2.Dispose();
@@ -448,11 +432,10 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não pode encerrar documentos de conferência com data posterior a 01/07/2017.\r\nTipo de Movimento: {0}", TipoMov);
-                    return result;
+                    return string.Format("exp_Não pode encerrar documentos de conferência com data posterior a 01/07/2017.\r\nTipo de Movimento: {0}", TipoMov);
                 }
                 // These types are refused on or before the given date.
-                if (!(dataDoc.CompareTo("2016-12-31") > 0) && (tipoMovClassifica.Equals("CM") || tipoMovClassifica.Equals("CC") || tipoMovClassifica.Equals("FO") || tipoMovClassifica.Equals("NE") || tipoMovClassifica.Equals("OU") || tipoMovClassifica.Equals("OR") || tipoMovClassifica.Equals("PF")))
+                if (dataDoc.CompareTo("2016-12-31") <= 0 && (tipoMovClassifica.Equals("CM") || tipoMovClassifica.Equals("CC") || tipoMovClassifica.Equals("FO") || tipoMovClassifica.Equals("NE") || tipoMovClassifica.Equals("OU") || tipoMovClassifica.Equals("OR") || tipoMovClassifica.Equals("PF")))
                 {
                     con2.Close();
                     con2.Dispose();
@@ -462,8 +445,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Este documento só é válido a partir de 01/01/2017.\r\nTipo de Movimento: {0}", TipoMov);
-                    return result;
+                    return string.Format("exp_Este documento só é válido a partir de 01/01/2017.\r\nTipo de Movimento: {0}", TipoMov);
                 }
                 List<NrQuant> listaNrQuant = new List<NrQuant>();
                 StringBuilder listaNumReg = new StringBuilder();
@@ -513,17 +495,17 @@ namespace MelneFen
                 // not S+ or not this client's are never marked.
                 while (sqlDataReader.Read())
                 {
-                    foreach (NrQuant item in listaNrQuant)
+                    foreach (NrQuant nrQuant in listaNrQuant)
                     {
-                        if (item.numRegisto == MainMod.drint(sqlDataReader["NumRegisto"]))
+                        if (nrQuant.numRegisto == MainMod.drint(sqlDataReader["NumRegisto"]))
                         {
-                            if (permiteSujPassivo)
+                            if (tipoGuiaTransporte)
                             {
-                                item.duplica = true;
+                                nrQuant.duplica = true;
                             }
-                            else if (MainMod.drDecimal(sqlDataReader["QuantNormal"]) != item.quantNormal)
+                            else if (MainMod.drDecimal(sqlDataReader["QuantNormal"]) != nrQuant.quantNormal)
                             {
-                                item.duplica = true;
+                                nrQuant.duplica = true;
                             }
                             break;
                         }
@@ -552,25 +534,25 @@ namespace MelneFen
                 listaNumReg = new StringBuilder();
                 for (int idx = 0; idx < linhas.Count; idx++)
                 {
-                    foreach (NrQuant item2 in listaNrQuant)
+                    foreach (NrQuant nrQuant in listaNrQuant)
                     {
-                        if (item2.numRegisto == linhas[idx].NumRegisto)
+                        if (nrQuant.numRegisto == linhas[idx].NumRegisto)
                         {
-                            if (item2.duplica)
+                            if (nrQuant.duplica)
                             {
                                 // For the type matched at 283 the original line is left as it is.
                                 // The copy points back to it through IdentificaRelacionado
                                 // instead.
-                                if (!permiteSujPassivo)
+                                if (!tipoGuiaTransporte)
                                 {
                                     // Worked split: 10 units are open and 4 are requested. The
                                     // original keeps 10 - 4 = 6 and has its values recalculated
                                     // and saved. The copy created below gets the 4 and is the row
                                     // that is closed.
                                     ValoresDaLinha linhaOriginal = linhas[idx];
-                                    linhaOriginal.QuantNormal -= item2.quantNormal;
+                                    linhaOriginal.QuantNormal -= nrQuant.quantNormal;
                                     linhaOriginal = CalculaValoresLinha(con2, linhaOriginal, casaDecPreco, casaDec);
-                                    UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaOriginal, casaDec, casaDecPreco, cambiodef, linhaOriginal.Utilizador, permiteSujPassivo, SerUt, true, true);
+                                    UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaOriginal, casaDec, casaDecPreco, cambiodef, linhaOriginal.Utilizador, tipoGuiaTransporte, Utilizador, true, true);
                                 }
                                 // DuplicateRecord runs with this command's parameters. The same
                                 // command is then reused for the Update, so the parameter values
@@ -582,7 +564,7 @@ namespace MelneFen
                                 StringBuilder sqlUpdDuplica = new StringBuilder();
                                 sqlUpdDuplica.AppendLine("Update MovProduto Set ");
                                 sqlUpdDuplica.AppendLine("Identifica=@Identifica");
-                                if (permiteSujPassivo)
+                                if (tipoGuiaTransporte)
                                 {
                                     sqlUpdDuplica.AppendLine(", IdentificaRelacionado=@IdentificaRelacionado");
                                     cmdDuplica.Parameters["@IdentificaRelacionado"].Value = linhas[idx].Identifica;
@@ -613,10 +595,10 @@ namespace MelneFen
                                 // linhaNova starts from the original's values, but its quantity is
                                 // the requested one and its register number is the copy's. The
                                 // document totals are then read from the copy.
-                                linhaNova.QuantNormal = item2.quantNormal;
+                                linhaNova.QuantNormal = nrQuant.quantNormal;
                                 linhaNova = CalculaValoresLinha(con2, linhaNova, casaDecPreco, casaDec);
                                 linhaNova.NumRegisto = novoNumRegisto;
-                                UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaNova, casaDec, casaDecPreco, cambiodef, linhaNova.Utilizador, permiteSujPassivo, SerUt, true, false);
+                                UpdateValoresNaLinha(con2, con3, con, sqlTransaction, linhaNova, casaDec, casaDecPreco, cambiodef, linhaNova.Utilizador, tipoGuiaTransporte, Utilizador, true, false);
                                 listaNumReg.AppendFormat("N{0};", linhaNova.NumRegisto.ToString());
                                 linhas[idx] = linhaNova;
                             }
@@ -641,8 +623,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
-                    return result;
+                    return string.Format("exp_Não foram encontrados lançamentos para este cliente {0}", Cliente);
                 }
                 SqlCommand cmdUpdate = new SqlCommand();
                 cmdUpdate.Connection = con;
@@ -686,8 +667,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_{0}", msgErro);
-                    return result;
+                    return string.Format("exp_{0}", msgErro);
                 }
                 SqlCommand cmdVendedor = new SqlCommand();
                 cmdVendedor.Connection = con2;
@@ -713,8 +693,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = "exp_Não foi possível ler o vendedor dos movimentos!";
-                    return result;
+                    return "exp_Não foi possível ler o vendedor dos movimentos!";
                 }
                 string numeroDoc = "";
                 SqlCommand cmdNumero;
@@ -728,7 +707,7 @@ namespace MelneFen
                     cmdNumero.Connection = con2;
                     cmdNumero.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
                     cmdNumero.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numeroDoc;
-                    cmdNumero.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = serverData;
+                    cmdNumero.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = anoDoc;
                     cmdNumero.CommandText = "Select NumRegisto from MovCliente Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
                     sqlDataReader = cmdNumero.ExecuteReader();
                     if (!sqlDataReader.Read())
@@ -747,13 +726,13 @@ namespace MelneFen
                 cmdLOCK.Connection = con;
                 cmdLOCK.Transaction = sqlTransaction;
                 cmdLOCK.ExecuteNonQuery();
-                decimal incidIRS = default(decimal);
-                decimal valorIRS = default(decimal);
-                decimal totalIliquido = default(decimal);
-                decimal totalIva = default(decimal);
-                decimal totalDesconto = default(decimal);
-                decimal outrosImpSemIva = default(decimal);
-                decimal valorPendente = default(decimal);
+                decimal incidIRS = 0m;
+                decimal valorIRS = 0m;
+                decimal totalIliquido = 0m;
+                decimal totalIva = 0m;
+                decimal totalDesconto = 0m;
+                decimal outrosImpSemIva = 0m;
+                decimal valorPendente = 0m;
                 List<MainMod.TotaisIva> totaisIva = new List<MainMod.TotaisIva>();
                 List<int> numRegistos = new List<int>();
                 SqlCommand cmdLinhasDoc = new SqlCommand();
@@ -815,8 +794,8 @@ namespace MelneFen
                     }
                     if (!encontrado)
                     {
-                        MainMod.TotaisIva item3 = new MainMod.TotaisIva();
-                        totaisIva.Add(item3);
+                        MainMod.TotaisIva novoIva = new MainMod.TotaisIva();
+                        totaisIva.Add(novoIva);
                         indice = totaisIva.Count - 1;
                     }
                     totaisIva[indice].Tabela = sqlDataReader["IvaTabela"].ToString();
@@ -849,8 +828,7 @@ namespace MelneFen
                         con.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = string.Format("exp_Motivo de Isenção não preechido!\r\nFeche o documento no computador que tem o Dalnefen em Execução!");
-                        return result;
+                        return string.Format("exp_Motivo de Isenção não preechido!\r\nFeche o documento no computador que tem o Dalnefen em Execução!");
                     }
                 }
                 cmdLinhasDoc.Parameters.Clear();
@@ -858,11 +836,11 @@ namespace MelneFen
                 cmdLinhasDoc.Parameters.Add("@NumRegisto", SqlDbType.Int);
                 cmdLinhasDoc.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = numeroDoc;
                 cmdLinhasDoc.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = dataDoc;
-                cmdLinhasDoc.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = serverData;
+                cmdLinhasDoc.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = anoDoc;
                 cmdLinhasDoc.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = TipoMov;
-                foreach (int item4 in numRegistos)
+                foreach (int numRegisto in numRegistos)
                 {
-                    cmdLinhasDoc.Parameters["@NumRegisto"].Value = item4;
+                    cmdLinhasDoc.Parameters["@NumRegisto"].Value = numRegisto;
                     // Each listed line is closed with the new type, number, date and year. Its
                     // extra taxes and other data are stamped through the line's Identifica.
                     cmdLinhasDoc.CommandText = "Update MovProduto Set Tipo=@Tipo, Fechado='S', Numero=@Numero, Data=@Data, Ano=@Ano Where NumRegisto=@NumRegisto";
@@ -894,8 +872,7 @@ namespace MelneFen
                     con.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Documento com mais do que seis taxas de IVA!\r\nPara poder encerrar tem que separar os produtos por vários documentos!");
-                    return result;
+                    return string.Format("exp_Documento com mais do que seis taxas de IVA!\r\nPara poder encerrar tem que separar os produtos por vários documentos!");
                 }
                 // When formulaIva is 1, VAT is recalculated per rate from the group totals instead
                 // of being summed line by line.
@@ -964,8 +941,7 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = string.Format("exp_{0}", msgErro);
-                        return result;
+                        return string.Format("exp_{0}", msgErro);
                     }
                 }
                 // Zero-total documents are allowed only when the user's PermiteDocZero setting is
@@ -979,8 +955,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Não pode Encerrar Documentos com Total Igual a Zero!");
-                    return result;
+                    return string.Format("exp_Não pode Encerrar Documentos com Total Igual a Zero!");
                 }
                 // Pending VAT changes on the listed lines block the closing.
                 if (!CheckMudaIva(cmdLinhasDoc, dataDoc, TipoMov, numeroDoc, Cliente, Utilizador, listaNumReg.ToString(), false))
@@ -992,16 +967,15 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Existem alterações do IVA pendentes\r\nFeche o documento no Dalnefen!");
-                    return result;
+                    return string.Format("exp_Existem alterações do IVA pendentes\r\nFeche o documento no Dalnefen!");
                 }
                 string hashInfo = "";
                 string hashGerado = "";
                 int hashNr = 0;
                 // This must run after the number and total are final, because the hash is built
                 // from the type, number, date, total and IRS value.
-                string anoInDoc = MainMod.GetNumDocAT(AnoContabilidadeAtual, TipoMov, numeroDoc, dataDoc, anoIniValidaSeries);
-                MainMod.GeraHash(con, sqlTransaction, keyp, TipoMov, numeroDoc, dataDoc, dataHoraServidor, totalDocumento, valorIRS, "C", "", "", out hashGerado, out hashNr, out hashInfo, anoInDoc);
+                string numDocAT = MainMod.GetNumDocAT(saftClassifica, TipoMov, numeroDoc, dataDoc, anoIniValidaSeries);
+                MainMod.GeraHash(con, sqlTransaction, keyp, TipoMov, numeroDoc, dataDoc, dataHoraServidor, totalDocumento, valorIRS, "C", "", "", out hashGerado, out hashNr, out hashInfo, numDocAT);
                 // Types starting with S are due on the document date with no payment term. This
                 // overrides the empty date set at 820.
                 if (AfectaCli.StartsWith("S"))
@@ -1011,7 +985,7 @@ namespace MelneFen
                 }
                 // When nothing delivered is given, the document is treated as paid exactly in
                 // full.
-                if (entrege == 0m) entrege = totalDocumento;
+                if (valorEntregue == 0m) valorEntregue = totalDocumento;
                 // All six table codes are passed, including empty padding entries.
                 if (!MainMod.TabIVA_VerificaRegioesIva(totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, totaisIva[4].Tabela, totaisIva[5].Tabela, con, sqlTransaction))
                 {
@@ -1022,8 +996,7 @@ namespace MelneFen
                     con2.Dispose();
                     con3.Close();
                     con3.Dispose();
-                    result = string.Format("exp_Documento com mais do que três regiões do IVA\r\nFeche o documento no Dalnefen!");
-                    return result;
+                    return string.Format("exp_Documento com mais do que três regiões do IVA\r\nFeche o documento no Dalnefen!");
                 }
                 string refMbWay = "";
                 // The mobile payment is requested for the final total. If it fails, everything is
@@ -1043,15 +1016,14 @@ namespace MelneFen
                         con2.Dispose();
                         con3.Close();
                         con3.Dispose();
-                        result = string.Format("exp_Não foi possível efetuar o pagamento por MBWay!\r\nSelecione outra forma de pagamento ou tente novamente por favor!");
-                        return result;
+                        return string.Format("exp_Não foi possível efetuar o pagamento por MBWay!\r\nSelecione outra forma de pagamento ou tente novamente por favor!");
                     }
                 }
                 // Only rates 0 to 3 go in the positional slots. Rates 4 and 5 are passed near the
                 // end of the call.
-                MeteNoMovCli(con, sqlTransaction, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, dataDoc, TipoMov, numeroDoc, serverData, vendedor, condPag, dataVencimento, 0m, 0m, totalIliquido, totalIva, totalDocumento, valorPendente, entrege, AfectaCli, modulo, CliPagaComo, totaisIva[0].Incidencia, totaisIva[1].Incidencia, totaisIva[2].Incidencia, totaisIva[3].Incidencia, totaisIva[0].Desconto, totaisIva[1].Desconto, totaisIva[2].Desconto, totaisIva[3].Desconto, totaisIva[0].Valor, totaisIva[1].Valor, totaisIva[2].Valor, totaisIva[3].Valor, totaisIva[0].Taxa, totaisIva[1].Taxa, totaisIva[2].Taxa, totaisIva[3].Taxa, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, "", Observacoes, cambiodef, 1m, Utilizador, dataHoraServidor, totalDesconto, LocalCarga, LocalDescarga, 0m, "", "", "", incidIRS, valorIRS, StkActual, 0m, 0m, 0m, 0m, "000", "", CliFechaPais, 0m, 0m, 0m, hashGerado, hashNr, hashInfo, empVersao, "", 0m, totaisIva[0].MotivoIse, totaisIva[1].MotivoIse, totaisIva[2].MotivoIse, totaisIva[3].MotivoIse, sujeitoPassivo, tipoRetencao, motivoRetencao, empCAE, ivaIseRegiao, AfectaCaixa, tipoMovClassifica, anoInDoc, empBaseArredondLinha, keyp, empContribuinte, totaisIva[4].Incidencia, totaisIva[4].Desconto, totaisIva[4].Valor, totaisIva[4].Taxa, totaisIva[4].Tabela, 0m, totaisIva[4].MotivoIse, totaisIva[5].Incidencia, totaisIva[5].Desconto, totaisIva[5].Valor, totaisIva[5].Taxa, totaisIva[5].Tabela, 0m, totaisIva[5].MotivoIse, refMbWay);
+                MeteNoMovCli(con, sqlTransaction, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, dataDoc, TipoMov, numeroDoc, anoDoc, vendedor, condPag, dataVencimento, 0m, 0m, totalIliquido, totalIva, totalDocumento, valorPendente, valorEntregue, AfectaCli, modulo, CliPagaComo, totaisIva[0].Incidencia, totaisIva[1].Incidencia, totaisIva[2].Incidencia, totaisIva[3].Incidencia, totaisIva[0].Desconto, totaisIva[1].Desconto, totaisIva[2].Desconto, totaisIva[3].Desconto, totaisIva[0].Valor, totaisIva[1].Valor, totaisIva[2].Valor, totaisIva[3].Valor, totaisIva[0].Taxa, totaisIva[1].Taxa, totaisIva[2].Taxa, totaisIva[3].Taxa, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, "", Observacoes, cambiodef, 1m, Utilizador, dataHoraServidor, totalDesconto, LocalCarga, LocalDescarga, 0m, "", "", "", incidIRS, valorIRS, caixaUtil, 0m, 0m, 0m, 0m, "000", "", CliFechaPais, 0m, 0m, 0m, hashGerado, hashNr, hashInfo, empVersao, "", 0m, totaisIva[0].MotivoIse, totaisIva[1].MotivoIse, totaisIva[2].MotivoIse, totaisIva[3].MotivoIse, sujeitoPassivo, tipoRetencao, motivoRetencao, empCAE, ivaIseRegiao, AfectaCaixa, tipoMovClassifica, numDocAT, empFormulaCalcCambioB, keyp, empContribuinte, totaisIva[4].Incidencia, totaisIva[4].Desconto, totaisIva[4].Valor, totaisIva[4].Taxa, totaisIva[4].Tabela, 0m, totaisIva[4].MotivoIse, totaisIva[5].Incidencia, totaisIva[5].Desconto, totaisIva[5].Valor, totaisIva[5].Taxa, totaisIva[5].Tabela, 0m, totaisIva[5].MotivoIse, refMbWay);
                 // Temporary client discounts are cleared, except for the type matched at 283.
-                if (!permiteSujPassivo)
+                if (!tipoGuiaTransporte)
                 {
                     SqlCommand cmdDescCli = new SqlCommand();
                     cmdDescCli.Connection = con;
@@ -1063,14 +1035,14 @@ namespace MelneFen
                 }
                 // The generated value is checked. It is regenerated up to three more times, and if
                 // none passes the exception rolls the whole document back.
-                string hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, true);
-                if (!MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, hashElsif).Equals("ok"))
+                string hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, true);
+                if (!MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, hashElsif).Equals("ok"))
                 {
                     bool hashOk = false;
                     for (int tentativa = 0; tentativa < 3; tentativa++)
                     {
-                        hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, true);
-                        if (MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, serverData, empVersao, hashElsif).Equals("ok"))
+                        hashElsif = MainMod.GeraHashElsif(con, sqlTransaction, sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, true);
+                        if (MainMod.GeraHashElsif_Check(sqlServer, dbName, uid, pwd, TipoMov, numeroDoc, anoDoc, empVersao, hashElsif).Equals("ok"))
                         {
                             hashOk = true;
                             break;
@@ -1122,8 +1094,7 @@ namespace MelneFen
                 con2.Dispose();
                 con3.Close();
                 con3.Dispose();
-                result = string.Format("exp_{0}", ex.Message);
-                return result;
+                return string.Format("exp_{0}", ex.Message);
             }
             con.Close();
             con.Dispose();
