@@ -77,16 +77,16 @@ namespace MelneFen
                 return true;
             }
 
-            StringBuilder Sql2 = new StringBuilder();
-            Sql2.AppendLine("Select TabTipoMov.Modulo, IsNull(Convert(varchar (1000), TabTipoMovSeriesAT.CodigoValidaAT),'') as CodigoValidaAT, TabTipoMov.TipoMovClassifica, TabTipoMov.GuiaTransp, ");
-            Sql2.AppendLine("IsNull(TabTipoMovSeriesAT.Considera_MB,0) as Considera_MB, IsNull(TabTipoMovSeriesAT.Considera_IBAN,0) as Considera_IBAN, IsNull(TabTipoMovSeriesAT.IBAN,'') as IBAN ");
-            Sql2.AppendLine("From TabTipoMov With (NoLock) ");
-            Sql2.AppendLine("Left Outer Join TabTipoMovSeriesAT With (NoLock) on TabTipoMovSeriesAT.Tipo = TabTipoMov.Codigo and TabTipoMovSeriesAT.Ano=@Ano");
-            Sql2.AppendLine("Where TabTipoMov.Codigo=@Tipo");
+            StringBuilder SqlTipoMov = new StringBuilder();
+            SqlTipoMov.AppendLine("Select TabTipoMov.Modulo, IsNull(Convert(varchar (1000), TabTipoMovSeriesAT.CodigoValidaAT),'') as CodigoValidaAT, TabTipoMov.TipoMovClassifica, TabTipoMov.GuiaTransp, ");
+            SqlTipoMov.AppendLine("IsNull(TabTipoMovSeriesAT.Considera_MB,0) as Considera_MB, IsNull(TabTipoMovSeriesAT.Considera_IBAN,0) as Considera_IBAN, IsNull(TabTipoMovSeriesAT.IBAN,'') as IBAN ");
+            SqlTipoMov.AppendLine("From TabTipoMov With (NoLock) ");
+            SqlTipoMov.AppendLine("Left Outer Join TabTipoMovSeriesAT With (NoLock) on TabTipoMovSeriesAT.Tipo = TabTipoMov.Codigo and TabTipoMovSeriesAT.Ano=@Ano");
+            SqlTipoMov.AppendLine("Where TabTipoMov.Codigo=@Tipo");
             Qy.Parameters.Clear();
             Qy.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
             Qy.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
-            Qy.CommandText = Sql2.ToString();
+            Qy.CommandText = SqlTipoMov.ToString();
             dr = Qy.ExecuteReader();
             if (dr.Read())
             {
@@ -112,7 +112,7 @@ namespace MelneFen
                 // onward. Earlier years carry on without it.
                 if (CodValAT.Equals(""))
                 {
-                    if (!(drint(Ano) < drint(AnoIniAT)))
+                    if (drint(Ano) >= drint(AnoIniAT))
                     {
                         dr.Close();
                         dr.Dispose();
@@ -143,18 +143,18 @@ namespace MelneFen
                 return false;
             }
 
-            string Db = "";
+            string TabelaDoc = "";
 
             // The module decides which document table holds the code. A module that maps to no
             // table needs no code and returns true.
             if (Modulo.Equals("CL") || Modulo.Equals("FC"))
-                Db = "MovCliente";
+                TabelaDoc = "MovCliente";
             else if (Modulo.Equals("FO") || Modulo.Equals("FC"))
-                Db = "MovFornece";
+                TabelaDoc = "MovFornece";
             else if (Modulo.Equals("EC"))
-                Db = "MovEnc";
+                TabelaDoc = "MovEnc";
 
-            if (Db.Equals(""))
+            if (TabelaDoc.Equals(""))
             {
                 dr.Close();
                 dr.Dispose();
@@ -163,14 +163,14 @@ namespace MelneFen
             }
 
             
-            StringBuilder Sql4 = new StringBuilder();
-            Sql4.AppendLine("Select Mov.QrCode, Mov.Estado ");
+            StringBuilder SqlDocumento = new StringBuilder();
+            SqlDocumento.AppendLine("Select Mov.QrCode, Mov.Estado ");
             // The table name comes only from the fixed module mapping above, so it is formatted in
             // rather than passed as a parameter.
-            Sql4.AppendFormat("from {0} as Mov \r\n", Db);
-            Sql4.AppendLine("Where Mov.Tipo=@Tipo and Numero=@Numero and Ano=@Ano ");
+            SqlDocumento.AppendFormat("from {0} as Mov \r\n", TabelaDoc);
+            SqlDocumento.AppendLine("Where Mov.Tipo=@Tipo and Numero=@Numero and Ano=@Ano ");
             Qy.Parameters.Clear();
-            Qy.CommandText = Sql4.ToString();
+            Qy.CommandText = SqlDocumento.ToString();
             Qy.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
             Qy.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
             Qy.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = Ano;
@@ -194,7 +194,7 @@ namespace MelneFen
             if (QRCodeExist.Equals("") || ForcaGera)
             {
                 swUpd = true;
-                QRC = QRCode_Create_(conn, trans, Tipo, Numero, Ano, Modulo, Considera_MB, Considera_IBAN, IBAN, Estado, Db, GuiaTransp, EntidadeContrib, AnoIniQRCode, QRCodeEntidade, QRCodeSubEntidade);
+                QRC = QRCode_Create_(conn, trans, Tipo, Numero, Ano, Modulo, Considera_MB, Considera_IBAN, IBAN, Estado, TabelaDoc, GuiaTransp, EntidadeContrib, AnoIniQRCode, QRCodeEntidade, QRCodeSubEntidade);
             }
             else
             {
@@ -209,7 +209,7 @@ namespace MelneFen
 
             if (swUpd)
             {
-                Qy.CommandText = string.Format("Update {0} Set QRCode=@QRCode Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano ", Db);
+                Qy.CommandText = string.Format("Update {0} Set QRCode=@QRCode Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano ", TabelaDoc);
                 // Parameters from the document select are not cleared here, so this update reuses
                 // @Tipo, @Numero and @Ano and only adds @QRCode.
                 Qy.Parameters.Add("@QRCode", SqlDbType.Text).Value = QRC;
@@ -219,7 +219,7 @@ namespace MelneFen
                 {
                     // Only cancelled documents also update their log copy, using the same
                     // parameter set as the update above.
-                    Qy.CommandText = string.Format("Update Log_{0} Set QRCode=@QRCode Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano ", Db);
+                    Qy.CommandText = string.Format("Update Log_{0} Set QRCode=@QRCode Where Tipo=@Tipo and Numero=@Numero and Ano=@Ano ", TabelaDoc);
                     Qy.ExecuteNonQuery();
                 }
             }
