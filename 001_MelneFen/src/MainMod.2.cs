@@ -27,8 +27,8 @@ namespace MelneFen
             bool[] MostraCampoQdoZero = new bool[40];
             int i = 0;
             StringBuilder Multibanco = new StringBuilder();
-            StringBuilder InstrucaoCmd = new StringBuilder();
-            StringBuilder QRCode_Data = new StringBuilder();
+            StringBuilder TabelaLinhas = new StringBuilder();
+            StringBuilder InstrucaoSql = new StringBuilder();
             // These are the start indexes of the three region blocks. A region is placed by offset
             // from its start, so for example the normal-rate tax of the second region is 16 + 7 =
             // 23, which is J8.
@@ -36,8 +36,8 @@ namespace MelneFen
             int TaxCountryRegionId = 0;
             StringBuilder VarOut = new StringBuilder();
             string TipoMovClassifica = "";
-            string TabelaItens = "";
-            bool CamepoValido = false;
+            string TabelaImpostosLinhas = "";
+            bool CampoValido = false;
             string IseRegiao = "";
             string MotivoIse = "";
             decimal _Valor = 0;
@@ -50,19 +50,19 @@ namespace MelneFen
             if (drint(Ano) < drint(AnoIniQRCode))
                 return "";
 
-            // InstrucaoCmd holds the line-item table name and stays empty for modules other than
+            // TabelaLinhas holds the line-item table name and stays empty for modules other than
             // FC, FF and EC. An empty name skips the per-line tax query further down.
-            TabelaItens = "ImpostosMovProduto";
+            TabelaImpostosLinhas = "ImpostosMovProduto";
             if (Modulo.Equals("FC") || Modulo.Equals("FF"))
             {
                 if (GuiaTransp == 0)
-                    InstrucaoCmd.Append("MovProduto");
+                    TabelaLinhas.Append("MovProduto");
                 else
-                    InstrucaoCmd.Append("HistoricoGuias");
+                    TabelaLinhas.Append("HistoricoGuias");
             }
             else if (Modulo.Equals("EC"))
             {
-                InstrucaoCmd.Append("MovEncLi");
+                TabelaLinhas.Append("MovEncLi");
             }
 
             // Documents in state "A" are read from the Log_ copies of every table. The item tables
@@ -70,10 +70,10 @@ namespace MelneFen
             if (EstadoDoc.Equals("A"))
             {
                 TabelaBase = "Log_" + TabelaBase;
-                if (InstrucaoCmd.ToString().Trim().Length > 0)
+                if (TabelaLinhas.ToString().Trim().Length > 0)
                 {
-                    InstrucaoCmd = new StringBuilder("Log_" + InstrucaoCmd);
-                    TabelaItens = "Log_" + TabelaItens;
+                    TabelaLinhas = new StringBuilder("Log_" + TabelaLinhas);
+                    TabelaImpostosLinhas = "Log_" + TabelaImpostosLinhas;
                 }
             }
 
@@ -100,58 +100,58 @@ namespace MelneFen
             MostraCampoQdoZero[32] = false; MostraCampoQdoZero[33] = false; MostraCampoQdoZero[34] = true; MostraCampoQdoZero[35] = true;
             MostraCampoQdoZero[36] = false; MostraCampoQdoZero[37] = true; MostraCampoQdoZero[38] = true; MostraCampoQdoZero[39] = false;
 
-            QRCode_Data.AppendLine("Select Mov.Estado, Mov.Tipo, Mov.Numero, Mov.Data, Mov.NumDocAt, Mov.Contribuinte, Mov.Pais, Mov.Estado, ");
-            QRCode_Data.AppendLine("Mov.TabIva1, Mov.TaxIva1, Mov.Valor1, Mov.Desconto1, Mov.ValIva1, IsNull(MotIse1.MotivoOficial,'') as MotivoIse1, ");
-            QRCode_Data.AppendLine("IsNull(TabIva1.Saft_TaxType,'') as Saft_TaxType1, IsNull(TabIva1.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion1, IsNull(TabIva1.Saft_TaxCode,'') as Saft_TaxCode1,");
-            QRCode_Data.AppendLine("IsNull(TabIva1.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj1,");
-            QRCode_Data.AppendLine("Mov.TabIva2, Mov.TaxIva2, Mov.Valor2, Mov.Desconto2, Mov.ValIva2, IsNull(MotIse2.MotivoOficial,'') as MotivoIse2, ");
-            QRCode_Data.AppendLine("IsNull(TabIva2.Saft_TaxType,'') as Saft_TaxType2, IsNull(TabIva2.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion2, IsNull(TabIva2.Saft_TaxCode,'') as Saft_TaxCode2,");
-            QRCode_Data.AppendLine("IsNull(TabIva2.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj2,");
-            QRCode_Data.AppendLine("Mov.TabIva3, Mov.TaxIva3, Mov.Valor3, Mov.Desconto3, Mov.ValIva3, IsNull(MotIse3.MotivoOficial,'') as MotivoIse3, ");
-            QRCode_Data.AppendLine("IsNull(TabIva3.Saft_TaxType,'') as Saft_TaxType3, IsNull(TabIva3.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion3, IsNull(TabIva3.Saft_TaxCode,'') as Saft_TaxCode3,");
-            QRCode_Data.AppendLine("IsNull(TabIva3.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj3,");
-            QRCode_Data.AppendLine("Mov.TabIva4, Mov.TaxIva4, Mov.Valor4, Mov.Desconto4, Mov.ValIva4, IsNull(MotIse4.MotivoOficial,'') as MotivoIse4, ");
-            QRCode_Data.AppendLine("IsNull(TabIva4.Saft_TaxType,'') as Saft_TaxType4, IsNull(TabIva4.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion4, IsNull(TabIva4.Saft_TaxCode,'') as Saft_TaxCode4,");
-            QRCode_Data.AppendLine("IsNull(TabIva4.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj4,");
-            QRCode_Data.AppendLine("Mov.TabIva5, Mov.TaxIva5, Mov.Valor5, Mov.Desconto5, Mov.ValIva5, IsNull(MotIse5.MotivoOficial,'') as MotivoIse5, ");
-            QRCode_Data.AppendLine("IsNull(TabIva5.Saft_TaxType,'') as Saft_TaxType5, IsNull(TabIva5.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion5, IsNull(TabIva5.Saft_TaxCode,'') as Saft_TaxCode5,");
-            QRCode_Data.AppendLine("IsNull(TabIva5.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj5,");
-            QRCode_Data.AppendLine("Mov.TabIva6, Mov.TaxIva6, Mov.Valor6, Mov.Desconto6, Mov.ValIva6, IsNull(MotIse6.MotivoOficial,'') as MotivoIse6, ");
-            QRCode_Data.AppendLine("IsNull(TabIva6.Saft_TaxType,'') as Saft_TaxType6, IsNull(TabIva6.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion6, IsNull(TabIva6.Saft_TaxCode,'') as Saft_TaxCode6,");
-            QRCode_Data.AppendLine("IsNull(TabIva6.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj6,");
-            QRCode_Data.AppendLine("Mov.Iva, Mov.Valor, Mov.Desconto, Mov.TotalDoc, Mov.ValorIRS, Mov.Hash, Mov.TipoMovClassifica, Mov.ATCUD, ");
+            InstrucaoSql.AppendLine("Select Mov.Estado, Mov.Tipo, Mov.Numero, Mov.Data, Mov.NumDocAt, Mov.Contribuinte, Mov.Pais, Mov.Estado, ");
+            InstrucaoSql.AppendLine("Mov.TabIva1, Mov.TaxIva1, Mov.Valor1, Mov.Desconto1, Mov.ValIva1, IsNull(MotIse1.MotivoOficial,'') as MotivoIse1, ");
+            InstrucaoSql.AppendLine("IsNull(TabIva1.Saft_TaxType,'') as Saft_TaxType1, IsNull(TabIva1.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion1, IsNull(TabIva1.Saft_TaxCode,'') as Saft_TaxCode1,");
+            InstrucaoSql.AppendLine("IsNull(TabIva1.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj1,");
+            InstrucaoSql.AppendLine("Mov.TabIva2, Mov.TaxIva2, Mov.Valor2, Mov.Desconto2, Mov.ValIva2, IsNull(MotIse2.MotivoOficial,'') as MotivoIse2, ");
+            InstrucaoSql.AppendLine("IsNull(TabIva2.Saft_TaxType,'') as Saft_TaxType2, IsNull(TabIva2.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion2, IsNull(TabIva2.Saft_TaxCode,'') as Saft_TaxCode2,");
+            InstrucaoSql.AppendLine("IsNull(TabIva2.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj2,");
+            InstrucaoSql.AppendLine("Mov.TabIva3, Mov.TaxIva3, Mov.Valor3, Mov.Desconto3, Mov.ValIva3, IsNull(MotIse3.MotivoOficial,'') as MotivoIse3, ");
+            InstrucaoSql.AppendLine("IsNull(TabIva3.Saft_TaxType,'') as Saft_TaxType3, IsNull(TabIva3.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion3, IsNull(TabIva3.Saft_TaxCode,'') as Saft_TaxCode3,");
+            InstrucaoSql.AppendLine("IsNull(TabIva3.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj3,");
+            InstrucaoSql.AppendLine("Mov.TabIva4, Mov.TaxIva4, Mov.Valor4, Mov.Desconto4, Mov.ValIva4, IsNull(MotIse4.MotivoOficial,'') as MotivoIse4, ");
+            InstrucaoSql.AppendLine("IsNull(TabIva4.Saft_TaxType,'') as Saft_TaxType4, IsNull(TabIva4.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion4, IsNull(TabIva4.Saft_TaxCode,'') as Saft_TaxCode4,");
+            InstrucaoSql.AppendLine("IsNull(TabIva4.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj4,");
+            InstrucaoSql.AppendLine("Mov.TabIva5, Mov.TaxIva5, Mov.Valor5, Mov.Desconto5, Mov.ValIva5, IsNull(MotIse5.MotivoOficial,'') as MotivoIse5, ");
+            InstrucaoSql.AppendLine("IsNull(TabIva5.Saft_TaxType,'') as Saft_TaxType5, IsNull(TabIva5.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion5, IsNull(TabIva5.Saft_TaxCode,'') as Saft_TaxCode5,");
+            InstrucaoSql.AppendLine("IsNull(TabIva5.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj5,");
+            InstrucaoSql.AppendLine("Mov.TabIva6, Mov.TaxIva6, Mov.Valor6, Mov.Desconto6, Mov.ValIva6, IsNull(MotIse6.MotivoOficial,'') as MotivoIse6, ");
+            InstrucaoSql.AppendLine("IsNull(TabIva6.Saft_TaxType,'') as Saft_TaxType6, IsNull(TabIva6.Saft_TaxCountryRegion,'') as Saft_TaxCountryRegion6, IsNull(TabIva6.Saft_TaxCode,'') as Saft_TaxCode6,");
+            InstrucaoSql.AppendLine("IsNull(TabIva6.QRCode_EnquadraIvaNaoSuj,0) as QRCode_EnquadraIvaNaoSuj6,");
+            InstrucaoSql.AppendLine("Mov.Iva, Mov.Valor, Mov.Desconto, Mov.TotalDoc, Mov.ValorIRS, Mov.Hash, Mov.TipoMovClassifica, Mov.ATCUD, ");
 
             // Only the customer-movement tables have stamp duty, the Multibanco reference, the
             // financial discount and the print date and total. Other tables get constant zero or
             // empty columns under the same names, so the reader code below stays the same.
             if (TabelaBase.ToLower().Equals("movcliente") || TabelaBase.ToLower().Equals("log_movcliente"))
-                QRCode_Data.AppendLine("ImpSelo, ReferenciaMB, DescontoFinanceiroPerc, Mov.DataPrint,Mov.TotalDocPrint, ");
+                InstrucaoSql.AppendLine("ImpSelo, ReferenciaMB, DescontoFinanceiroPerc, Mov.DataPrint,Mov.TotalDocPrint, ");
             else
-                QRCode_Data.AppendLine("Convert(money, 0) as ImpSelo, '' as ReferenciaMB, Convert(money, 0) as DescontoFinanceiroPerc, '' as DataPrint, Convert(money, 0) as TotalDocPrint, ");
+                InstrucaoSql.AppendLine("Convert(money, 0) as ImpSelo, '' as ReferenciaMB, Convert(money, 0) as DescontoFinanceiroPerc, '' as DataPrint, Convert(money, 0) as TotalDocPrint, ");
 
-            QRCode_Data.AppendLine("SAFT_IvaIseRegiao");
+            InstrucaoSql.AppendLine("SAFT_IvaIseRegiao");
 
-            QRCode_Data.AppendLine(", TabTipomov.AutoFacturacao, TabTipoMov.SAFT_DocResumo ");
-            QRCode_Data.AppendFormat("from {0} as Mov With (NoLock) \r\n", TabelaBase);
-            QRCode_Data.AppendLine("Inner Join TabTipoMov With (NoLock) on TabTipoMov.Codigo = Mov.Tipo ");
-            QRCode_Data.AppendLine("Left Outer Join TabIva as TabIva1 With (NoLock) on TabIva1.Codigo = Mov.TabIva1 ");
-            QRCode_Data.AppendLine("Left Outer Join TabIva as TabIva2 With (NoLock) on TabIva2.Codigo = Mov.TabIva2 ");
-            QRCode_Data.AppendLine("Left Outer Join TabIva as TabIva3 With (NoLock) on TabIva3.Codigo = Mov.TabIva3 ");
-            QRCode_Data.AppendLine("Left Outer Join TabIva as TabIva4 With (NoLock) on TabIva4.Codigo = Mov.TabIva4 ");
-            QRCode_Data.AppendLine("Left Outer Join TabIva as TabIva5 With (NoLock) on TabIva5.Codigo = Mov.TabIva5 ");
-            QRCode_Data.AppendLine("Left Outer Join TabIva as TabIva6 With (NoLock) on TabIva6.Codigo = Mov.TabIva6 ");
+            InstrucaoSql.AppendLine(", TabTipomov.AutoFacturacao, TabTipoMov.SAFT_DocResumo ");
+            InstrucaoSql.AppendFormat("from {0} as Mov With (NoLock) \r\n", TabelaBase);
+            InstrucaoSql.AppendLine("Inner Join TabTipoMov With (NoLock) on TabTipoMov.Codigo = Mov.Tipo ");
+            InstrucaoSql.AppendLine("Left Outer Join TabIva as TabIva1 With (NoLock) on TabIva1.Codigo = Mov.TabIva1 ");
+            InstrucaoSql.AppendLine("Left Outer Join TabIva as TabIva2 With (NoLock) on TabIva2.Codigo = Mov.TabIva2 ");
+            InstrucaoSql.AppendLine("Left Outer Join TabIva as TabIva3 With (NoLock) on TabIva3.Codigo = Mov.TabIva3 ");
+            InstrucaoSql.AppendLine("Left Outer Join TabIva as TabIva4 With (NoLock) on TabIva4.Codigo = Mov.TabIva4 ");
+            InstrucaoSql.AppendLine("Left Outer Join TabIva as TabIva5 With (NoLock) on TabIva5.Codigo = Mov.TabIva5 ");
+            InstrucaoSql.AppendLine("Left Outer Join TabIva as TabIva6 With (NoLock) on TabIva6.Codigo = Mov.TabIva6 ");
 
-            QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse1 With (NoLock) on MotIse1.Codigo = Mov.TabIva1MotivoIse ");
-            QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse2 With (NoLock) on MotIse2.Codigo = Mov.TabIva2MotivoIse ");
-            QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse3 With (NoLock) on MotIse3.Codigo = Mov.TabIva3MotivoIse ");
-            QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse4 With (NoLock) on MotIse4.Codigo = Mov.TabIva4MotivoIse ");
-            QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse5 With (NoLock) on MotIse5.Codigo = Mov.TabIva5MotivoIse ");
-            QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse6 With (NoLock) on MotIse6.Codigo = Mov.TabIva6MotivoIse ");
-            QRCode_Data.AppendLine("Where Mov.Tipo=@Tipo and Numero=@Numero and Ano=@Ano ");
+            InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse1 With (NoLock) on MotIse1.Codigo = Mov.TabIva1MotivoIse ");
+            InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse2 With (NoLock) on MotIse2.Codigo = Mov.TabIva2MotivoIse ");
+            InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse3 With (NoLock) on MotIse3.Codigo = Mov.TabIva3MotivoIse ");
+            InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse4 With (NoLock) on MotIse4.Codigo = Mov.TabIva4MotivoIse ");
+            InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse5 With (NoLock) on MotIse5.Codigo = Mov.TabIva5MotivoIse ");
+            InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse6 With (NoLock) on MotIse6.Codigo = Mov.TabIva6MotivoIse ");
+            InstrucaoSql.AppendLine("Where Mov.Tipo=@Tipo and Numero=@Numero and Ano=@Ano ");
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
             cmd.Transaction = trans;
-            cmd.CommandText = QRCode_Data.ToString();
+            cmd.CommandText = InstrucaoSql.ToString();
             cmd.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar, 3).Value = TipoDoc;
             cmd.Parameters.Add("@Numero", System.Data.SqlDbType.VarChar, 8).Value = NumeroDoc;
             cmd.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = Ano;
@@ -253,7 +253,7 @@ namespace MelneFen
                 _DescFinPerc = drDecimal(DtrDados["DescontoFinanceiroPerc"]);
 
                 // The six tax slots are used when at least one TabIvaN column is non-empty.
-                // Otherwise CamepoValido marks the document for the fallback that follows the
+                // Otherwise CampoValido marks the document for the fallback that follows the
                 // reader.
                 if (DtrDados["TabIva1"].ToString().Length + DtrDados["TabIva2"].ToString().Length + DtrDados["TabIva3"].ToString().Length +
                     DtrDados["TabIva4"].ToString().Length + DtrDados["TabIva5"].ToString().Length + DtrDados["TabIva6"].ToString().Length > 0)
@@ -368,7 +368,7 @@ namespace MelneFen
                 }
                 else
                 {
-                    CamepoValido = true;
+                    CampoValido = true;
                 }
 
             }
@@ -384,7 +384,7 @@ namespace MelneFen
             DtrDados.Close();
             DtrDados.Dispose();
 
-            if (CamepoValido)
+            if (CampoValido)
             {
                 // These are documents without tax-table lines. RG puts the whole net header value
                 // in L under region "0". RC rebuilds the totals from the cash-VAT allocations.
@@ -398,103 +398,103 @@ namespace MelneFen
                 }
                 else if (TipoMovClassifica.Equals("RC"))
                 {
-                    QRCode_Data = new StringBuilder();
+                    InstrucaoSql = new StringBuilder();
                     // The UNION reads allocations where this document is on either side,
                     // Tipo0/Num0/Ano0 or Tipo1/Num1/Ano1. The exemption reason comes from the
                     // document on the other side, on the one tax slot whose table matches the
                     // allocation. The six concatenated reasons are expected to yield a single
                     // code.
-                    QRCode_Data.AppendLine("Select AtribuiIvaCaixa.TabIva, TabIva.Saft_TaxType, TabIva.Saft_TaxCountryRegion, TabIva.Saft_TaxCode, TabIva.QRCode_EnquadraIvaNaoSuj, ");
-                    QRCode_Data.AppendLine("AtribuiIvaCaixa.Incidencia, AtribuiIvaCaixa.Montante, AtribuiIvaCaixa.ValorIRS, ");
-                    QRCode_Data.AppendLine("IsNull(MotIse1.MotivoOficial, '') + IsNull(MotIse2.MotivoOficial, '') + IsNull(MotIse3.MotivoOficial, '') + IsNull(MotIse4.MotivoOficial, '') + IsNull(MotIse5.MotivoOficial, '') + IsNull(MotIse6.MotivoOficial, '') as MotivoOficial");
-                    QRCode_Data.AppendLine("from AtribuiIvaCaixa With (NoLock)");
-                    QRCode_Data.AppendLine("Left Outer Join TabIva on TabIva.Codigo = AtribuiIvaCaixa.TabIva ");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli1 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli1.Tipo = AtribuiIvaCaixa.Tipo1");
-                    QRCode_Data.AppendLine("    and MCli1.Numero = AtribuiIvaCaixa.Num1 ");
-                    QRCode_Data.AppendLine("    and MCli1.Ano = AtribuiIvaCaixa.Ano1");
-                    QRCode_Data.AppendLine("    and MCli1.TabIva1 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli2 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli2.Tipo = AtribuiIvaCaixa.Tipo1");
-                    QRCode_Data.AppendLine("    and MCli2.Numero = AtribuiIvaCaixa.Num1 ");
-                    QRCode_Data.AppendLine("    and MCli2.Ano = AtribuiIvaCaixa.Ano1");
-                    QRCode_Data.AppendLine("    and MCli2.TabIva2 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli3 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli3.Tipo = AtribuiIvaCaixa.Tipo1");
-                    QRCode_Data.AppendLine("    and MCli3.Numero = AtribuiIvaCaixa.Num1 ");
-                    QRCode_Data.AppendLine("    and MCli3.Ano = AtribuiIvaCaixa.Ano1");
-                    QRCode_Data.AppendLine("    and MCli3.TabIva3 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli4 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli4.Tipo = AtribuiIvaCaixa.Tipo1");
-                    QRCode_Data.AppendLine("    and MCli4.Numero = AtribuiIvaCaixa.Num1 ");
-                    QRCode_Data.AppendLine("    and MCli4.Ano = AtribuiIvaCaixa.Ano1");
-                    QRCode_Data.AppendLine("    and MCli4.TabIva4 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli5 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli5.Tipo = AtribuiIvaCaixa.Tipo1");
-                    QRCode_Data.AppendLine("    and MCli5.Numero = AtribuiIvaCaixa.Num1 ");
-                    QRCode_Data.AppendLine("    and MCli5.Ano = AtribuiIvaCaixa.Ano1");
-                    QRCode_Data.AppendLine("    and MCli5.TabIva5 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli6 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli6.Tipo = AtribuiIvaCaixa.Tipo1");
-                    QRCode_Data.AppendLine("    and MCli6.Numero = AtribuiIvaCaixa.Num1 ");
-                    QRCode_Data.AppendLine("    and MCli6.Ano = AtribuiIvaCaixa.Ano1");
-                    QRCode_Data.AppendLine("    and MCli6.TabIva6 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Select AtribuiIvaCaixa.TabIva, TabIva.Saft_TaxType, TabIva.Saft_TaxCountryRegion, TabIva.Saft_TaxCode, TabIva.QRCode_EnquadraIvaNaoSuj, ");
+                    InstrucaoSql.AppendLine("AtribuiIvaCaixa.Incidencia, AtribuiIvaCaixa.Montante, AtribuiIvaCaixa.ValorIRS, ");
+                    InstrucaoSql.AppendLine("IsNull(MotIse1.MotivoOficial, '') + IsNull(MotIse2.MotivoOficial, '') + IsNull(MotIse3.MotivoOficial, '') + IsNull(MotIse4.MotivoOficial, '') + IsNull(MotIse5.MotivoOficial, '') + IsNull(MotIse6.MotivoOficial, '') as MotivoOficial");
+                    InstrucaoSql.AppendLine("from AtribuiIvaCaixa With (NoLock)");
+                    InstrucaoSql.AppendLine("Left Outer Join TabIva on TabIva.Codigo = AtribuiIvaCaixa.TabIva ");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli1 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli1.Tipo = AtribuiIvaCaixa.Tipo1");
+                    InstrucaoSql.AppendLine("    and MCli1.Numero = AtribuiIvaCaixa.Num1 ");
+                    InstrucaoSql.AppendLine("    and MCli1.Ano = AtribuiIvaCaixa.Ano1");
+                    InstrucaoSql.AppendLine("    and MCli1.TabIva1 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli2 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli2.Tipo = AtribuiIvaCaixa.Tipo1");
+                    InstrucaoSql.AppendLine("    and MCli2.Numero = AtribuiIvaCaixa.Num1 ");
+                    InstrucaoSql.AppendLine("    and MCli2.Ano = AtribuiIvaCaixa.Ano1");
+                    InstrucaoSql.AppendLine("    and MCli2.TabIva2 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli3 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli3.Tipo = AtribuiIvaCaixa.Tipo1");
+                    InstrucaoSql.AppendLine("    and MCli3.Numero = AtribuiIvaCaixa.Num1 ");
+                    InstrucaoSql.AppendLine("    and MCli3.Ano = AtribuiIvaCaixa.Ano1");
+                    InstrucaoSql.AppendLine("    and MCli3.TabIva3 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli4 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli4.Tipo = AtribuiIvaCaixa.Tipo1");
+                    InstrucaoSql.AppendLine("    and MCli4.Numero = AtribuiIvaCaixa.Num1 ");
+                    InstrucaoSql.AppendLine("    and MCli4.Ano = AtribuiIvaCaixa.Ano1");
+                    InstrucaoSql.AppendLine("    and MCli4.TabIva4 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli5 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli5.Tipo = AtribuiIvaCaixa.Tipo1");
+                    InstrucaoSql.AppendLine("    and MCli5.Numero = AtribuiIvaCaixa.Num1 ");
+                    InstrucaoSql.AppendLine("    and MCli5.Ano = AtribuiIvaCaixa.Ano1");
+                    InstrucaoSql.AppendLine("    and MCli5.TabIva5 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli6 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli6.Tipo = AtribuiIvaCaixa.Tipo1");
+                    InstrucaoSql.AppendLine("    and MCli6.Numero = AtribuiIvaCaixa.Num1 ");
+                    InstrucaoSql.AppendLine("    and MCli6.Ano = AtribuiIvaCaixa.Ano1");
+                    InstrucaoSql.AppendLine("    and MCli6.TabIva6 = AtribuiIvaCaixa.TabIva");
 
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse1 with (NoLock) on MotIse1.Codigo = MCli1.TabIva1MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse2 with (NoLock) on MotIse2.Codigo = MCli2.TabIva2MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse3 with (NoLock) on MotIse3.Codigo = MCli3.TabIva3MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse4 with (NoLock) on MotIse4.Codigo = MCli4.TabIva4MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse5 with (NoLock) on MotIse5.Codigo = MCli5.TabIva5MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse6 with (NoLock) on MotIse6.Codigo = MCli6.TabIva6MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse1 with (NoLock) on MotIse1.Codigo = MCli1.TabIva1MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse2 with (NoLock) on MotIse2.Codigo = MCli2.TabIva2MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse3 with (NoLock) on MotIse3.Codigo = MCli3.TabIva3MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse4 with (NoLock) on MotIse4.Codigo = MCli4.TabIva4MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse5 with (NoLock) on MotIse5.Codigo = MCli5.TabIva5MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse6 with (NoLock) on MotIse6.Codigo = MCli6.TabIva6MotivoIse");
 
-                    QRCode_Data.AppendLine("Where AtribuiIvaCaixa.Tipo0=@Tipo and AtribuiIvaCaixa.Num0=@Numero and AtribuiIvaCaixa.Ano0=@Ano");
+                    InstrucaoSql.AppendLine("Where AtribuiIvaCaixa.Tipo0=@Tipo and AtribuiIvaCaixa.Num0=@Numero and AtribuiIvaCaixa.Ano0=@Ano");
 
-                    QRCode_Data.AppendLine("UNION");
-                    QRCode_Data.AppendLine("Select AtribuiIvaCaixa.TabIva, TabIva.Saft_TaxType, TabIva.Saft_TaxCountryRegion, TabIva.Saft_TaxCode, TabIva.QRCode_EnquadraIvaNaoSuj, ");
-                    QRCode_Data.AppendLine("AtribuiIvaCaixa.Incidencia, AtribuiIvaCaixa.Montante, AtribuiIvaCaixa.ValorIRS, ");
-                    QRCode_Data.AppendLine("IsNull(MotIse1.MotivoOficial, '') + IsNull(MotIse2.MotivoOficial, '') + IsNull(MotIse3.MotivoOficial, '') + IsNull(MotIse4.MotivoOficial, '') + IsNull(MotIse5.MotivoOficial, '') + IsNull(MotIse6.MotivoOficial, '')as MotivoOficial");
-                    QRCode_Data.AppendLine("from AtribuiIvaCaixa With (NoLock)");
-                    QRCode_Data.AppendLine("Left Outer Join TabIva on TabIva.Codigo = AtribuiIvaCaixa.TabIva ");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli1 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli1.Tipo = AtribuiIvaCaixa.Tipo0");
-                    QRCode_Data.AppendLine("    and MCli1.Numero = AtribuiIvaCaixa.Num0");
-                    QRCode_Data.AppendLine("    and MCli1.Ano = AtribuiIvaCaixa.Ano0");
-                    QRCode_Data.AppendLine("    and MCli1.TabIva1 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli2 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli2.Tipo = AtribuiIvaCaixa.Tipo0");
-                    QRCode_Data.AppendLine("    and MCli2.Numero = AtribuiIvaCaixa.Num0");
-                    QRCode_Data.AppendLine("    and MCli2.Ano = AtribuiIvaCaixa.Ano0");
-                    QRCode_Data.AppendLine("    and MCli2.TabIva2 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli3 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli3.Tipo = AtribuiIvaCaixa.Tipo0");
-                    QRCode_Data.AppendLine("    and MCli3.Numero = AtribuiIvaCaixa.Num0");
-                    QRCode_Data.AppendLine("    and MCli3.Ano = AtribuiIvaCaixa.Ano0");
-                    QRCode_Data.AppendLine("    and MCli3.TabIva3 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli4 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli4.Tipo = AtribuiIvaCaixa.Tipo0");
-                    QRCode_Data.AppendLine("    and MCli4.Numero = AtribuiIvaCaixa.Num0");
-                    QRCode_Data.AppendLine("    and MCli4.Ano = AtribuiIvaCaixa.Ano0");
-                    QRCode_Data.AppendLine("    and MCli4.TabIva4 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli5 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli5.Tipo = AtribuiIvaCaixa.Tipo0");
-                    QRCode_Data.AppendLine("    and MCli5.Numero = AtribuiIvaCaixa.Num0");
-                    QRCode_Data.AppendLine("    and MCli5.Ano = AtribuiIvaCaixa.Ano0");
-                    QRCode_Data.AppendLine("    and MCli5.TabIva5 = AtribuiIvaCaixa.TabIva");
-                    QRCode_Data.AppendLine("Left Outer Join MovCliente as MCli6 With (NoLock)");
-                    QRCode_Data.AppendLine("    on MCli6.Tipo = AtribuiIvaCaixa.Tipo0");
-                    QRCode_Data.AppendLine("    and MCli6.Numero = AtribuiIvaCaixa.Num0");
-                    QRCode_Data.AppendLine("    and MCli6.Ano = AtribuiIvaCaixa.Ano0");
-                    QRCode_Data.AppendLine("    and MCli6.TabIva6 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("UNION");
+                    InstrucaoSql.AppendLine("Select AtribuiIvaCaixa.TabIva, TabIva.Saft_TaxType, TabIva.Saft_TaxCountryRegion, TabIva.Saft_TaxCode, TabIva.QRCode_EnquadraIvaNaoSuj, ");
+                    InstrucaoSql.AppendLine("AtribuiIvaCaixa.Incidencia, AtribuiIvaCaixa.Montante, AtribuiIvaCaixa.ValorIRS, ");
+                    InstrucaoSql.AppendLine("IsNull(MotIse1.MotivoOficial, '') + IsNull(MotIse2.MotivoOficial, '') + IsNull(MotIse3.MotivoOficial, '') + IsNull(MotIse4.MotivoOficial, '') + IsNull(MotIse5.MotivoOficial, '') + IsNull(MotIse6.MotivoOficial, '')as MotivoOficial");
+                    InstrucaoSql.AppendLine("from AtribuiIvaCaixa With (NoLock)");
+                    InstrucaoSql.AppendLine("Left Outer Join TabIva on TabIva.Codigo = AtribuiIvaCaixa.TabIva ");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli1 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli1.Tipo = AtribuiIvaCaixa.Tipo0");
+                    InstrucaoSql.AppendLine("    and MCli1.Numero = AtribuiIvaCaixa.Num0");
+                    InstrucaoSql.AppendLine("    and MCli1.Ano = AtribuiIvaCaixa.Ano0");
+                    InstrucaoSql.AppendLine("    and MCli1.TabIva1 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli2 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli2.Tipo = AtribuiIvaCaixa.Tipo0");
+                    InstrucaoSql.AppendLine("    and MCli2.Numero = AtribuiIvaCaixa.Num0");
+                    InstrucaoSql.AppendLine("    and MCli2.Ano = AtribuiIvaCaixa.Ano0");
+                    InstrucaoSql.AppendLine("    and MCli2.TabIva2 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli3 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli3.Tipo = AtribuiIvaCaixa.Tipo0");
+                    InstrucaoSql.AppendLine("    and MCli3.Numero = AtribuiIvaCaixa.Num0");
+                    InstrucaoSql.AppendLine("    and MCli3.Ano = AtribuiIvaCaixa.Ano0");
+                    InstrucaoSql.AppendLine("    and MCli3.TabIva3 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli4 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli4.Tipo = AtribuiIvaCaixa.Tipo0");
+                    InstrucaoSql.AppendLine("    and MCli4.Numero = AtribuiIvaCaixa.Num0");
+                    InstrucaoSql.AppendLine("    and MCli4.Ano = AtribuiIvaCaixa.Ano0");
+                    InstrucaoSql.AppendLine("    and MCli4.TabIva4 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli5 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli5.Tipo = AtribuiIvaCaixa.Tipo0");
+                    InstrucaoSql.AppendLine("    and MCli5.Numero = AtribuiIvaCaixa.Num0");
+                    InstrucaoSql.AppendLine("    and MCli5.Ano = AtribuiIvaCaixa.Ano0");
+                    InstrucaoSql.AppendLine("    and MCli5.TabIva5 = AtribuiIvaCaixa.TabIva");
+                    InstrucaoSql.AppendLine("Left Outer Join MovCliente as MCli6 With (NoLock)");
+                    InstrucaoSql.AppendLine("    on MCli6.Tipo = AtribuiIvaCaixa.Tipo0");
+                    InstrucaoSql.AppendLine("    and MCli6.Numero = AtribuiIvaCaixa.Num0");
+                    InstrucaoSql.AppendLine("    and MCli6.Ano = AtribuiIvaCaixa.Ano0");
+                    InstrucaoSql.AppendLine("    and MCli6.TabIva6 = AtribuiIvaCaixa.TabIva");
 
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse1 with (NoLock) on MotIse1.Codigo = MCli1.TabIva1MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse2 with (NoLock) on MotIse2.Codigo = MCli2.TabIva2MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse3 with (NoLock) on MotIse3.Codigo = MCli3.TabIva3MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse4 with (NoLock) on MotIse4.Codigo = MCli4.TabIva4MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse5 with (NoLock) on MotIse5.Codigo = MCli5.TabIva5MotivoIse");
-                    QRCode_Data.AppendLine("Left Outer Join TabMotivosIseIva as MotIse6 with (NoLock) on MotIse6.Codigo = MCli6.TabIva6MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse1 with (NoLock) on MotIse1.Codigo = MCli1.TabIva1MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse2 with (NoLock) on MotIse2.Codigo = MCli2.TabIva2MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse3 with (NoLock) on MotIse3.Codigo = MCli3.TabIva3MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse4 with (NoLock) on MotIse4.Codigo = MCli4.TabIva4MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse5 with (NoLock) on MotIse5.Codigo = MCli5.TabIva5MotivoIse");
+                    InstrucaoSql.AppendLine("Left Outer Join TabMotivosIseIva as MotIse6 with (NoLock) on MotIse6.Codigo = MCli6.TabIva6MotivoIse");
 
-                    QRCode_Data.AppendLine("Where AtribuiIvaCaixa.Tipo1=@Tipo and AtribuiIvaCaixa.Num1=@Numero and AtribuiIvaCaixa.Ano1=@Ano");
-                    cmd.CommandText = QRCode_Data.ToString();
+                    InstrucaoSql.AppendLine("Where AtribuiIvaCaixa.Tipo1=@Tipo and AtribuiIvaCaixa.Num1=@Numero and AtribuiIvaCaixa.Ano1=@Ano");
+                    cmd.CommandText = InstrucaoSql.ToString();
                     DtrDados = cmd.ExecuteReader();
                     while (DtrDados.Read())
                     {
@@ -592,23 +592,23 @@ namespace MelneFen
             // Per-line taxes whose TabIVA is empty are read from the item-tax table. Those with
             // reason M99 add to L, and the rest add to the exempt-base slot of their region. This
             // runs for every document that has a line-item table, in addition to the totals above.
-            if (InstrucaoCmd.Length > 0)
+            if (TabelaLinhas.Length > 0)
             {
-                QRCode_Data = new StringBuilder();
-                QRCode_Data.AppendLine("Select MovProduto.IvaTabela, ");
-                QRCode_Data.AppendLine("TabMotivosIseIva.MotivoOficial as MotivoIse, ImpostosMovProduto.Imposto, TabIva.Saft_TaxCountryRegion ");
-                QRCode_Data.AppendFormat("from {0} as MovProduto With (NoLock) \r\n", InstrucaoCmd);
-                QRCode_Data.AppendLine("Inner Join TabIva With (NoLock) on TabIva.Codigo = MovProduto.IvaTabela");
-                QRCode_Data.AppendFormat("Inner Join {0} as ImpostosMovProduto  With (NoLock) \r\n", TabelaItens);
-                QRCode_Data.AppendLine("    on ImpostosMovProduto.Tipo = MovProduto.Tipo");
-                QRCode_Data.AppendLine("    and ImpostosMovProduto.Numero = MovProduto.Numero");
-                QRCode_Data.AppendLine("    and ImpostosMovProduto.Ano = MovProduto.Ano");
-                QRCode_Data.AppendLine("    and ImpostosMovProduto.Produto  = MovProduto.Codigo");
-                QRCode_Data.AppendLine("    and ImpostosMovProduto.Identifica = MovProduto.Identifica");
-                QRCode_Data.AppendLine("Inner Join TabMotivosIseIva on TabMotivosIseIva.Codigo = ImpostosMovProduto.MotivoIseIva");
-                QRCode_Data.AppendLine("Where MovProduto.Tipo = @Tipo and MovProduto.Numero=@Numero and MovProduto.Ano = @Ano ");
-                QRCode_Data.AppendLine("and ImpostosMovProduto.TabIVA = ''");
-                cmd.CommandText = QRCode_Data.ToString();
+                InstrucaoSql = new StringBuilder();
+                InstrucaoSql.AppendLine("Select MovProduto.IvaTabela, ");
+                InstrucaoSql.AppendLine("TabMotivosIseIva.MotivoOficial as MotivoIse, ImpostosMovProduto.Imposto, TabIva.Saft_TaxCountryRegion ");
+                InstrucaoSql.AppendFormat("from {0} as MovProduto With (NoLock) \r\n", TabelaLinhas);
+                InstrucaoSql.AppendLine("Inner Join TabIva With (NoLock) on TabIva.Codigo = MovProduto.IvaTabela");
+                InstrucaoSql.AppendFormat("Inner Join {0} as ImpostosMovProduto  With (NoLock) \r\n", TabelaImpostosLinhas);
+                InstrucaoSql.AppendLine("    on ImpostosMovProduto.Tipo = MovProduto.Tipo");
+                InstrucaoSql.AppendLine("    and ImpostosMovProduto.Numero = MovProduto.Numero");
+                InstrucaoSql.AppendLine("    and ImpostosMovProduto.Ano = MovProduto.Ano");
+                InstrucaoSql.AppendLine("    and ImpostosMovProduto.Produto  = MovProduto.Codigo");
+                InstrucaoSql.AppendLine("    and ImpostosMovProduto.Identifica = MovProduto.Identifica");
+                InstrucaoSql.AppendLine("Inner Join TabMotivosIseIva on TabMotivosIseIva.Codigo = ImpostosMovProduto.MotivoIseIva");
+                InstrucaoSql.AppendLine("Where MovProduto.Tipo = @Tipo and MovProduto.Numero=@Numero and MovProduto.Ano = @Ano ");
+                InstrucaoSql.AppendLine("and ImpostosMovProduto.TabIVA = ''");
+                cmd.CommandText = InstrucaoSql.ToString();
                 DtrDados = cmd.ExecuteReader();
                 while (DtrDados.Read())
                 {
@@ -643,10 +643,10 @@ namespace MelneFen
             // skipped when blank.
             for (i = 0; i < Campos.Length; i++)
             {
-                CamepoValido = false;
+                CampoValido = false;
                 if (MostraCampoQdoZero[i])
                 {
-                    CamepoValido = true;
+                    CampoValido = true;
                 }
                 else
                 {
@@ -656,18 +656,18 @@ namespace MelneFen
                     {
                         if (drDecimal(ValorCampo[i]) != 0)
                         {
-                            CamepoValido = true;
+                            CampoValido = true;
                         }
                     }
                     else
                     {
                         if (ValorCampo[i].ToString().Trim().Length > 0)
                         {
-                            CamepoValido = true;
+                            CampoValido = true;
                         }
                     }
                 }
-                if (CamepoValido)
+                if (CampoValido)
                 {
                     if (VarOut.Length > 0)
                         VarOut.Append("*");
