@@ -231,7 +231,7 @@ namespace MelneFen
                                                                DtrDados["Hash"].ToString().Substring(10, 1),
                                                                DtrDados["Hash"].ToString().Substring(21, 1),
                                                                DtrDados["Hash"].ToString().Substring(30, 1)); // Q - Hash
-                ValorCampo[38] = "1458"; // R - Nr.Certificado 
+                ValorCampo[38] = NumCertificadoAT; // R - Nr.Certificado 
                 // The MB part needs the flag, a non-blank entity or sub-entity, and a reference.
                 // The TB part needs the flag and a non-blank IBAN. When both are present they are
                 // joined by ";", and both carry the document total with 2 decimals.
