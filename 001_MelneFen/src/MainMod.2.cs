@@ -164,7 +164,7 @@ namespace MelneFen
                 ValorCampo[0] = ContribuinteEmpresa; // A - Contribuinte do Emitente
                 ValorCampo[1] = DtrDados["Contribuinte"].ToString(); // B - Contribuinte do Adquirente
                 ValorCampo[2] = DtrDados["Pais"].ToString(); // C - País do adquirente
-                ValorCampo[3] = DtrDados["TipoMovClassifica"].ToString(); // D - Tipo do documento
+                ValorCampo[3] = TipoMovClassifica; // D - Tipo do documento
                 if (drint(DtrDados["AutoFacturacao"]) == 1)
                     ValorCampo[4] = "S"; // E - Auto Facturacao (S/N)
                 else if (drint(DtrDados["SAFT_DocResumo"]) == 1)
