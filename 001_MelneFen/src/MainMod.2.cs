@@ -77,10 +77,6 @@ namespace MelneFen
                 }
             }
 
-            TaxCountryRegionPos[0] = 8;
-            TaxCountryRegionPos[1] = 16;
-            TaxCountryRegionPos[2] = 24;
-
             Campos[0] = "A"; Campos[1] = "B"; Campos[2] = "C"; Campos[3] = "D"; Campos[4] = "E"; Campos[5] = "F"; Campos[6] = "G"; Campos[7] = "H";
             Campos[8] = "I1"; Campos[9] = "I2"; Campos[10] = "I3"; Campos[11] = "I4"; Campos[12] = "I5"; Campos[13] = "I6"; Campos[14] = "I7"; Campos[15] = "I8";
             Campos[16] = "J1"; Campos[17] = "J2"; Campos[18] = "J3"; Campos[19] = "J4"; Campos[20] = "J5"; Campos[21] = "J6"; Campos[22] = "J7"; Campos[23] = "J8";
