@@ -15,44 +15,42 @@ namespace MelneFen
         {
             string ret = "";
             // Settings sit under the machine-wide application-data folder, shared by all users.
-            DirectoryInfo dupdhdi = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
-            DirectoryInfo cdir=null;
+            DirectoryInfo commonAppDataDir = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
+            DirectoryInfo melneFenDir=null;
             try
             {
                 //check for Jalridor folder
-                IEnumerable<DirectoryInfo> withdirn=dupdhdi.GetDirectories();
+                IEnumerable<DirectoryInfo> subDirs=commonAppDataDir.GetDirectories();
                 DirectoryInfo elsifdir=null;
-                foreach(DirectoryInfo dirn in withdirn)
+                foreach(DirectoryInfo dirn in subDirs)
                 {
-                    DirectoryInfo di=dirn;
                     // The folder name is matched case-insensitively.
-                    if (di.Name.ToLower() == "jalridor")
+                    if (dirn.Name.ToLower() == "jalridor")
                     {
-                        elsifdir = di;
+                        elsifdir = dirn;
                     }
                 }
                 if (elsifdir == null)
                 {
-                    elsifdir = dupdhdi.CreateSubdirectory("Jalridor");
+                    elsifdir = commonAppDataDir.CreateSubdirectory("Jalridor");
                     ret = elsifdir.FullName;
                 }
 
                 //look for MelneFen folder
-                withdirn = elsifdir.GetDirectories();
-                foreach (DirectoryInfo dirn in withdirn)
+                subDirs = elsifdir.GetDirectories();
+                foreach (DirectoryInfo dirn in subDirs)
                 {
-                    DirectoryInfo di = dirn;
-                    if (di.Name.ToLower() == "melnefen")
+                    if (dirn.Name.ToLower() == "melnefen")
                     {
-                        cdir = di;
+                        melneFenDir = dirn;
                     }
                 }
-                if (cdir == null)
+                if (melneFenDir == null)
                 {
-                    cdir = elsifdir.CreateSubdirectory("MelneFen");
+                    melneFenDir = elsifdir.CreateSubdirectory("MelneFen");
 
                 }
-                ret = cdir.FullName;
+                ret = melneFenDir.FullName;
             }
             catch
             {
