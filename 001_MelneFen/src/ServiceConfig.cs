@@ -119,12 +119,10 @@ namespace MelneFen
                             {
                                 ss.Server = xn.SelectSingleNode("SQLServer").InnerText;
                                 ss.Login = xn.SelectSingleNode("SQLLogin").InnerText;
-                                string pwd = "";
                                 // Passwords are stored as Base64 of their UTF-8 bytes, the reverse
                                 // of the encoding in SaveConfigura.
                                 byte[] encbytesi = System.Convert.FromBase64String(xn.SelectSingleNode("SQLPwd").InnerText);
-                                pwd = System.Text.UTF8Encoding.UTF8.GetString(encbytesi);
-                                ss.Pwd = pwd;
+                                ss.Pwd = System.Text.UTF8Encoding.UTF8.GetString(encbytesi);
                             }
                             catch
                             {
