@@ -193,33 +193,33 @@ namespace MelneFen
             XmlDeclaration dec = doc.CreateXmlDeclaration("1.0", "utf-8", string.Empty);
             doc.AppendChild(dec);
             XmlElement root = (XmlElement)doc.AppendChild(doc.CreateElement("Config"));
-            XmlNode n2 = root.AppendChild(doc.CreateElement("HostName"));
-            n2.InnerText = hostname;
-            root.AppendChild(n2);
-            n2 = root.AppendChild(doc.CreateElement("portnumber"));
-            n2.InnerText = portnumber.ToString();
-            root.AppendChild(n2);
-            n2 = root.AppendChild(doc.CreateElement("FilePath"));
-            n2.InnerText = filepath;
-            root.AppendChild(n2);
+            XmlNode node = root.AppendChild(doc.CreateElement("HostName"));
+            node.InnerText = hostname;
+            root.AppendChild(node);
+            node = root.AppendChild(doc.CreateElement("portnumber"));
+            node.InnerText = portnumber.ToString();
+            root.AppendChild(node);
+            node = root.AppendChild(doc.CreateElement("FilePath"));
+            node.InnerText = filepath;
+            root.AppendChild(node);
             // Always written, even when empty, so the reader gets an empty string rather than a
             // missing node.
-            n2 = root.AppendChild(doc.CreateElement("elsifurl"));//optional...elsifdataserviceurl
-            n2.InnerText = elsifurl;
-            root.AppendChild(n2);
+            node = root.AppendChild(doc.CreateElement("elsifurl"));//optional...elsifdataserviceurl
+            node.InnerText = elsifurl;
+            root.AppendChild(node);
             //optional alternate update servers
             if (UpdateSQLServers.Count > 0)
             {
                 // Only written when there are servers; the reader treats an absent element as
                 // none.
-                n2 = root.AppendChild(doc.CreateElement("UpdateSQLServers"));
-                root.AppendChild(n2);
+                node = root.AppendChild(doc.CreateElement("UpdateSQLServers"));
+                root.AppendChild(node);
                 foreach (UpdateSQLServer ss in UpdateSQLServers.Values)
                 {
                     // Written as Base64 of the UTF-8 bytes so ReadConfig can decode it.
                     byte[] encbytes = System.Text.UTF8Encoding.UTF8.GetBytes(ss.Pwd);
                     string pwd = System.Convert.ToBase64String(encbytes);
-                    XmlElement ssn = (XmlElement)n2.AppendChild(doc.CreateElement("Server"));
+                    XmlElement ssn = (XmlElement)node.AppendChild(doc.CreateElement("Server"));
                     XmlNode ssnc = ssn.AppendChild(doc.CreateElement("SQLServer"));
                     ssnc.InnerText = ss.Server;
                     ssnc = ssn.AppendChild(doc.CreateElement("SQLLogin"));
@@ -228,8 +228,8 @@ namespace MelneFen
                     ssnc.InnerText = pwd;
                 }
             }
-            n2 = root.AppendChild(doc.CreateElement("updVRBVersion")); //updVRBVersion
-            n2.InnerText = updVRBVersion;
+            node = root.AppendChild(doc.CreateElement("updVRBVersion")); //updVRBVersion
+            node.InnerText = updVRBVersion;
             string pasta = GetSettingsDir();
             // An empty folder would put the file in the root of the drive.
             if (pasta.Trim().Length == 0)
