@@ -15,44 +15,42 @@ namespace MelneFen
         {
             string ret = "";
             // Settings sit under the machine-wide application-data folder, shared by all users.
-            DirectoryInfo dupdhdi = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
-            DirectoryInfo cdir=null;
+            DirectoryInfo commonAppDataDir = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
+            DirectoryInfo melneFenDir=null;
             try
             {
                 //check for Jalridor folder
-                IEnumerable<DirectoryInfo> withdirn=dupdhdi.GetDirectories();
+                IEnumerable<DirectoryInfo> subDirs=commonAppDataDir.GetDirectories();
                 DirectoryInfo elsifdir=null;
-                foreach(DirectoryInfo dirn in withdirn)
+                foreach(DirectoryInfo dirn in subDirs)
                 {
-                    DirectoryInfo di=dirn;
                     // The folder name is matched case-insensitively.
-                    if (di.Name.ToLower() == "jalridor")
+                    if (dirn.Name.ToLower() == "jalridor")
                     {
-                        elsifdir = di;
+                        elsifdir = dirn;
                     }
                 }
                 if (elsifdir == null)
                 {
-                    elsifdir = dupdhdi.CreateSubdirectory("Jalridor");
+                    elsifdir = commonAppDataDir.CreateSubdirectory("Jalridor");
                     ret = elsifdir.FullName;
                 }
 
                 //look for MelneFen folder
-                withdirn = elsifdir.GetDirectories();
-                foreach (DirectoryInfo dirn in withdirn)
+                subDirs = elsifdir.GetDirectories();
+                foreach (DirectoryInfo dirn in subDirs)
                 {
-                    DirectoryInfo di = dirn;
-                    if (di.Name.ToLower() == "melnefen")
+                    if (dirn.Name.ToLower() == "melnefen")
                     {
-                        cdir = di;
+                        melneFenDir = dirn;
                     }
                 }
-                if (cdir == null)
+                if (melneFenDir == null)
                 {
-                    cdir = elsifdir.CreateSubdirectory("MelneFen");
+                    melneFenDir = elsifdir.CreateSubdirectory("MelneFen");
 
                 }
-                ret = cdir.FullName;
+                ret = melneFenDir.FullName;
             }
             catch
             {
@@ -121,12 +119,10 @@ namespace MelneFen
                             {
                                 ss.Server = xn.SelectSingleNode("SQLServer").InnerText;
                                 ss.Login = xn.SelectSingleNode("SQLLogin").InnerText;
-                                string pwd = "";
                                 // Passwords are stored as Base64 of their UTF-8 bytes, the reverse
                                 // of the encoding in SaveConfigura.
                                 byte[] encbytesi = System.Convert.FromBase64String(xn.SelectSingleNode("SQLPwd").InnerText);
-                                pwd = System.Text.UTF8Encoding.UTF8.GetString(encbytesi);
-                                ss.Pwd = pwd;
+                                ss.Pwd = System.Text.UTF8Encoding.UTF8.GetString(encbytesi);
                             }
                             catch
                             {
@@ -197,33 +193,33 @@ namespace MelneFen
             XmlDeclaration dec = doc.CreateXmlDeclaration("1.0", "utf-8", string.Empty);
             doc.AppendChild(dec);
             XmlElement root = (XmlElement)doc.AppendChild(doc.CreateElement("Config"));
-            XmlNode n2 = root.AppendChild(doc.CreateElement("HostName"));
-            n2.InnerText = hostname;
-            root.AppendChild(n2);
-            n2 = root.AppendChild(doc.CreateElement("portnumber"));
-            n2.InnerText = portnumber.ToString();
-            root.AppendChild(n2);
-            n2 = root.AppendChild(doc.CreateElement("FilePath"));
-            n2.InnerText = filepath;
-            root.AppendChild(n2);
+            XmlNode node = root.AppendChild(doc.CreateElement("HostName"));
+            node.InnerText = hostname;
+            root.AppendChild(node);
+            node = root.AppendChild(doc.CreateElement("portnumber"));
+            node.InnerText = portnumber.ToString();
+            root.AppendChild(node);
+            node = root.AppendChild(doc.CreateElement("FilePath"));
+            node.InnerText = filepath;
+            root.AppendChild(node);
             // Always written, even when empty, so the reader gets an empty string rather than a
             // missing node.
-            n2 = root.AppendChild(doc.CreateElement("elsifurl"));//optional...elsifdataserviceurl
-            n2.InnerText = elsifurl;
-            root.AppendChild(n2);
+            node = root.AppendChild(doc.CreateElement("elsifurl"));//optional...elsifdataserviceurl
+            node.InnerText = elsifurl;
+            root.AppendChild(node);
             //optional alternate update servers
             if (UpdateSQLServers.Count > 0)
             {
                 // Only written when there are servers; the reader treats an absent element as
                 // none.
-                n2 = root.AppendChild(doc.CreateElement("UpdateSQLServers"));
-                root.AppendChild(n2);
+                node = root.AppendChild(doc.CreateElement("UpdateSQLServers"));
+                root.AppendChild(node);
                 foreach (UpdateSQLServer ss in UpdateSQLServers.Values)
                 {
                     // Written as Base64 of the UTF-8 bytes so ReadConfig can decode it.
                     byte[] encbytes = System.Text.UTF8Encoding.UTF8.GetBytes(ss.Pwd);
                     string pwd = System.Convert.ToBase64String(encbytes);
-                    XmlElement ssn = (XmlElement)n2.AppendChild(doc.CreateElement("Server"));
+                    XmlElement ssn = (XmlElement)node.AppendChild(doc.CreateElement("Server"));
                     XmlNode ssnc = ssn.AppendChild(doc.CreateElement("SQLServer"));
                     ssnc.InnerText = ss.Server;
                     ssnc = ssn.AppendChild(doc.CreateElement("SQLLogin"));
@@ -232,8 +228,8 @@ namespace MelneFen
                     ssnc.InnerText = pwd;
                 }
             }
-            n2 = root.AppendChild(doc.CreateElement("updVRBVersion")); //updVRBVersion
-            n2.InnerText = updVRBVersion;
+            node = root.AppendChild(doc.CreateElement("updVRBVersion")); //updVRBVersion
+            node.InnerText = updVRBVersion;
             string pasta = GetSettingsDir();
             // An empty folder would put the file in the root of the drive.
             if (pasta.Trim().Length == 0)
