@@ -45,7 +45,7 @@ namespace MelneFen.Tests
             Environment.SetEnvironmentVariable("WEBSERVICEUPDATER_REGISTO", m_registo);
             m_local = Path.Combine(Definicoes("dir"), "ServiceUpdate", "SetupMelneFen-Silent.exe");
             File.Delete(m_local);
-            m_servidores.Add("sql", new UpdateSQLServer { Server = SqlEmTeste.Instancia.Servidor, Login = SqlEmTeste.Login, Pwd = MainMod.EncryptData(SqlEmTeste.Password, MainMod.P.ToString()) });
+            m_servidores.Add("sql", new UpdateSQLServer { Server = SqlEmTeste.Instancia.Servidor, Login = SqlEmTeste.Login, Pwd = MainMod.EncryptData(SqlEmTeste.Password, MainMod.ChavePasswords) });
         }
 
         private static string Definicoes(string qual)

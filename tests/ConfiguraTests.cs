@@ -221,7 +221,7 @@ namespace MelneFen.Tests
                 Dictionary<string, UpdateSQLServer> lidos = null;
                 ServiceConfig.ReadConfig(ref dir, ref host, ref porto, ref path, ref url, ref lidos, ref versao);
                 UpdateSQLServer lido = lidos[SqlEmTeste.Instancia.Servidor.ToLower()];
-                Assert.Equal(SqlEmTeste.Password, MainMod.DecryptData(lido.Pwd, MainMod.P.ToString()));
+                Assert.Equal(SqlEmTeste.Password, MainMod.DecryptData(lido.Pwd, MainMod.ChavePasswords));
             });
         }
 

@@ -207,7 +207,7 @@ namespace MelneFen.Tests
         }
 
         /// <summary>
-        /// QRCode_Create_ on a document whose VAT groups are given as table codes: A (PT-AC, 16%,
+        /// QRCode_Create on a document whose VAT groups are given as table codes: A (PT-AC, 16%,
         /// base 100), M (PT-MA, 5%, base 50), 3 (PT, 23%, base 10), E (PT, exempt, base 40). Each
         /// region takes the next block (I, J, K); rates fill their slots; the optional fields are
         /// left out when zero, while N and O always show.
@@ -242,7 +242,7 @@ namespace MelneFen.Tests
             string qr;
             using (SqlConnection c = m_sql.Abre(db))
             {
-                qr = MainMod.QRCode_Create_(c, null, "FT1", "1", "2024", "CL", 0, 0, "", "N", "MovCliente", 0, "500000000", "2022", "", "");
+                qr = MainMod.QRCode_Create(c, null, "FT1", "1", "2024", "CL", 0, 0, "", "N", "MovCliente", 0, "500000000", "2022", "", "");
             }
             Assert.Equal("A:500000000*B:123456789*C:PT*D:FT*E:N*F:20240305*G:FT FT12024/1*H:ABCD-1*" + esperado + "*Q:0ALU*R:1458", qr);
         }

@@ -10,7 +10,7 @@ namespace MelneFen.Tests
         public void DefinicoesGravadasSaoLidas()
         {
             Dictionary<string, UpdateSQLServer> servidores = new Dictionary<string, UpdateSQLServer>();
-            servidores.Add("srv1", new UpdateSQLServer { Server = " SRV1 ", Login = "sa", Pwd = MainMod.EncryptData("segredo", MainMod.P.ToString()) });
+            servidores.Add("srv1", new UpdateSQLServer { Server = " SRV1 ", Login = "sa", Pwd = MainMod.EncryptData("segredo", MainMod.ChavePasswords) });
             ServiceConfig.SaveConfigura("127.0.0.1", 8123, "/tmp", "http://127.0.0.1:9/upd", servidores, "3.2.1");
 
             string dir = "", host = "", path = "", url = "", versao = "";
@@ -22,7 +22,7 @@ namespace MelneFen.Tests
             Assert.Equal("/tmp", path);
             Assert.Equal("http://127.0.0.1:9/upd/", url);
             Assert.Equal("3.2.1", versao);
-            Assert.Equal("segredo", MainMod.DecryptData(lidos["srv1"].Pwd, MainMod.P.ToString()));
+            Assert.Equal("segredo", MainMod.DecryptData(lidos["srv1"].Pwd, MainMod.ChavePasswords));
         }
 
         [Fact]

@@ -253,7 +253,7 @@ namespace MelneFen
                     pi.Factor1 = MainMod.drDecimal(drProdutosImpostos["Factor1"]);
                     pi.Factor2 = MainMod.drDecimal(drProdutosImpostos["Factor2"]);
                     pi.Factor3 = MainMod.drDecimal(drProdutosImpostos["Factor3"]);
-                    pi.Incid_Iliqido = MainMod.drint(drProdutosImpostos["Incid_Iliquido"]);
+                    pi.Incid_Iliquido = MainMod.drint(drProdutosImpostos["Incid_Iliquido"]);
                     pi.Incid_Desconto = MainMod.drint(drProdutosImpostos["Incid_Desconto"]);
                     pi.ValorResulSujeitoIva = MainMod.drint(drProdutosImpostos["ValorResulSujeitoIVA"]);
                     pi.CalculaPrecoZero = MainMod.drint(drProdutosImpostos["CalculaPrecoZero"]);
@@ -318,9 +318,9 @@ namespace MelneFen
                     // running result. For example, base 100 minus discount 10 gives 90; Factor1 20
                     // gives 18; Factor2 50 gives 9. If Factor1 is 0, the tax stays 0 whatever the
                     // other factors are.
-                    if (item.Incid_Iliqido == 1 || item.Incid_Desconto == 1)
+                    if (item.Incid_Iliquido == 1 || item.Incid_Desconto == 1)
                     {
-                        if (item.Incid_Iliqido == 1)
+                        if (item.Incid_Iliquido == 1)
                             incidencia = ValorIliquido;
                         if (item.Incid_Desconto == 1)
                             incidencia = incidencia - TotalDesconto;
@@ -334,7 +334,7 @@ namespace MelneFen
                     // In quantity mode the factors are plain multipliers, and a zero factor counts
                     // as 1. For example, quantity 3 with factors 2, 0, 5 gives 3 × 2 × 1 × 5 = 30.
                     // When all three factors are 0, the tax is 0.
-                    if (item.Incid_Iliqido == 0 && item.Incid_Desconto == 0)
+                    if (item.Incid_Iliquido == 0 && item.Incid_Desconto == 0)
                     {
                         Imposto = 0;
                         if (item.Factor1>0 || item.Factor2 >0 || item.Factor3>0)

@@ -69,7 +69,7 @@ namespace MelneFen
                     pi.Factor1 = MainMod.drDecimal(rd1["Factor1"]);
                     pi.Factor2 = MainMod.drDecimal(rd1["Factor2"]);
                     pi.Factor3 = MainMod.drDecimal(rd1["Factor3"]);
-                    pi.Incid_Iliqido = MainMod.drint(rd1["Incid_Iliquido"]);
+                    pi.Incid_Iliquido = MainMod.drint(rd1["Incid_Iliquido"]);
                     pi.Incid_Desconto = MainMod.drint(rd1["Incid_Desconto"]);
                     pi.ValorResulSujeitoIva = MainMod.drint(rd1["ValorResulSujeitoIVA"]);
                     pi.CalculaPrecoZero = MainMod.drint(rd1["CalculaPrecoZero"]);
@@ -108,9 +108,9 @@ namespace MelneFen
                 }
                 else
                 {
-                    if (p.Incid_Iliqido == 1 || p.Incid_Desconto == 1)//Incidencia sobre o Valor Ilíquido ou Incid desconto
+                    if (p.Incid_Iliquido == 1 || p.Incid_Desconto == 1)//Incidencia sobre o Valor Ilíquido ou Incid desconto
                     {
-                        if (p.Incid_Iliqido == 1)
+                        if (p.Incid_Iliquido == 1)
                         {
                             incidencia = ValorIliq;
                         }
@@ -132,7 +132,7 @@ namespace MelneFen
                             ValorImposto *= (p.Factor3 / 100);
                         }
                     }
-                    if (p.Incid_Iliqido == 0 && p.Incid_Desconto == 0)
+                    if (p.Incid_Iliquido == 0 && p.Incid_Desconto == 0)
                     {
                         ValorImposto = 0;
                         if (p.Factor1 > 0 || p.Factor2 > 0 || p.Factor3 > 0)
@@ -647,9 +647,9 @@ namespace MelneFen
                 }
                 else
                 {
-                    if (imposto.Incid_Iliqido != 0 || imposto.Incid_Desconto != 0)//Incidencia sobre o Valor Ilíquido ou Incid desconto
+                    if (imposto.Incid_Iliquido != 0 || imposto.Incid_Desconto != 0)//Incidencia sobre o Valor Ilíquido ou Incid desconto
                     {
-                        if (imposto.Incid_Iliqido == 1)
+                        if (imposto.Incid_Iliquido == 1)
                         {
                             imposto.Incidencia = resultValLinha.ValorIliq;
                         }
@@ -673,7 +673,7 @@ namespace MelneFen
                     }
                     else
                     {
-                        if (imposto.Incid_Iliqido == 0 && imposto.Incid_Desconto == 0)
+                        if (imposto.Incid_Iliquido == 0 && imposto.Incid_Desconto == 0)
                         {
                             if (imposto.Factor1 > 0 || imposto.Factor2 > 0 || imposto.Factor3 > 0)
                             {

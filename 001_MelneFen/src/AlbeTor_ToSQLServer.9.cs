@@ -548,7 +548,7 @@ namespace MelneFen
                     // resolve to the first matching column, MovProduto.ValorIva.
                     linImp.ValorIva = MainMod.drDecimal(DrGeral["ValorIvaImpostosMovPro"]);
                     linImp.ValorResulSujeitoIva = MainMod.drint(DrGeral["ValorResulSujeitoIVA"]);
-                    linImp.Incid_Iliqido = MainMod.drint(DrGeral["Incid_Iliquido"]);
+                    linImp.Incid_Iliquido = MainMod.drint(DrGeral["Incid_Iliquido"]);
                     linImp.Incid_Desconto = MainMod.drint(DrGeral["Incid_Desconto"]);
                     linImp.CalculaPrecoZero = MainMod.drint(DrGeral["CalculaPrecoZero"]);
                     linhaMovPro.ImpostosMovProduto.Add(linImp);
@@ -625,7 +625,7 @@ namespace MelneFen
             public decimal Factor1 = 0;
             public decimal Factor2 = 0;
             public decimal Factor3 = 0;
-            public int Incid_Iliqido = 0;
+            public int Incid_Iliquido = 0;
             public int Incid_Desconto = 0;
             public int ValorResulSujeitoIva = 0;
             public int CalculaPrecoZero = 0;

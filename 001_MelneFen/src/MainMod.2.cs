@@ -13,7 +13,7 @@ namespace MelneFen
         /// AnoIniQRCode or when the document row is not found. All reads run on the caller's
         /// connection and transaction, and the one SqlCommand is reused for every query.
         /// </summary>
-        public static string QRCode_Create_(SqlConnection conn, SqlTransaction trans, string TipoDoc, string NumeroDoc, string Ano,
+        public static string QRCode_Create(SqlConnection conn, SqlTransaction trans, string TipoDoc, string NumeroDoc, string Ano,
                                             string Modulo, int Considera_MB, int Considera_IBAN, string IBAN, string EstadoDoc,
                                             string TabelaBase, int GuiaTransp, string ContribuinteEmpresa, string AnoIniQRCode, string MB_Entidade, string MB_SubEntidade)
         {

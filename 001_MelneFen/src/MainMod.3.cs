@@ -26,7 +26,7 @@ namespace MelneFen
         /// <summary>
         /// Key of the passwords kept in the settings (EncryptData / DecryptData).
         /// </summary>
-        public static string P = "pt.jalridor.dalnefen.melnefen";
+        public static string ChavePasswords = "pt.jalridor.dalnefen.melnefen";
 
         #region Leitura de valores
 

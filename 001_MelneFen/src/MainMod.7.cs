@@ -21,7 +21,7 @@ namespace MelneFen
         /// <summary>
         /// The text that lista holds for chave; a key it doesn't hold gives the key itself.
         /// </summary>
-        public static string eselChave(string chave, Dictionary<string, string> lista)
+        public static string TextoDaChave(string chave, Dictionary<string, string> lista)
         {
             string texto;
             if (lista.TryGetValue(chave, out texto))

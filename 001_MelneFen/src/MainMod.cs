@@ -194,7 +194,7 @@ namespace MelneFen
             if (QRCodeExist.Equals("") || ForcaGera)
             {
                 swUpd = true;
-                QRC = QRCode_Create_(conn, trans, Tipo, Numero, Ano, Modulo, Considera_MB, Considera_IBAN, IBAN, Estado, TabelaDoc, GuiaTransp, EntidadeContrib, AnoIniQRCode, QRCodeEntidade, QRCodeSubEntidade);
+                QRC = QRCode_Create(conn, trans, Tipo, Numero, Ano, Modulo, Considera_MB, Considera_IBAN, IBAN, Estado, TabelaDoc, GuiaTransp, EntidadeContrib, AnoIniQRCode, QRCodeEntidade, QRCodeSubEntidade);
             }
             else
             {

@@ -438,7 +438,7 @@ namespace MelneFen
                         }
                         else
                         {
-                            UpdateLog(MainMod.eselChave(status, cEPagamentos.LISTA_IFTP_Resultado_GetPayments), 2000);
+                            UpdateLog(MainMod.TextoDaChave(status, cEPagamentos.LISTA_IFTP_Resultado_GetPayments), 2000);
                             m_retorno = 0;
                             break;
                         }

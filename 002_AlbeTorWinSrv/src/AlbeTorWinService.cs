@@ -279,7 +279,7 @@ namespace AlbeTorWinSrv
 
             foreach (UpdateSQLServer upd in updServers.Values)
             {
-                System.Data.SqlClient.SqlConnection cnnSQL = new System.Data.SqlClient.SqlConnection(MainMod.ConnStrManual(upd.Server, "master", upd.Login, MainMod.DecryptData(upd.Pwd, MainMod.P.ToString())));
+                System.Data.SqlClient.SqlConnection cnnSQL = new System.Data.SqlClient.SqlConnection(MainMod.ConnStrManual(upd.Server, "master", upd.Login, MainMod.DecryptData(upd.Pwd, MainMod.ChavePasswords)));
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
                 try
                 {
@@ -294,7 +294,7 @@ namespace AlbeTorWinSrv
                     {
                         string dbName = drDB["NomeDB"].ToString().ToLower();
                         
-                        System.Data.SqlClient.SqlConnection cnnSQLSingle = new System.Data.SqlClient.SqlConnection(MainMod.ConnStrManual(upd.Server, dbName, upd.Login, MainMod.DecryptData(upd.Pwd, MainMod.P.ToString())));
+                        System.Data.SqlClient.SqlConnection cnnSQLSingle = new System.Data.SqlClient.SqlConnection(MainMod.ConnStrManual(upd.Server, dbName, upd.Login, MainMod.DecryptData(upd.Pwd, MainMod.ChavePasswords)));
                         System.Data.SqlClient.SqlCommand cmdSingle = new System.Data.SqlClient.SqlCommand();
                         try
                         {

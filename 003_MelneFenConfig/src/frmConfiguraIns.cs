@@ -27,7 +27,7 @@ namespace MelneFenConfig
                 txtLogin.Text = Iv.SubItems[2].Text;
                 // The list keeps the password encrypted in sub-item 3, so it is decrypted here
                 // with the same key that butOk_Click uses to encrypt it again.
-                txtPassword.Text = MelneFen.MainMod.DecryptData(Iv.SubItems[3].Text, MelneFen.MainMod.P.ToString());
+                txtPassword.Text = MelneFen.MainMod.DecryptData(Iv.SubItems[3].Text, MelneFen.MainMod.ChavePasswords);
 
                 if (!updates)
                 {
@@ -60,7 +60,7 @@ namespace MelneFenConfig
             string Login = txtLogin.Text.Trim();
             // The password is encrypted before validation, so the checks below test the raw text
             // box instead of this value.
-            string Password = MelneFen.MainMod.EncryptData(txtPassword.Text, MelneFen.MainMod.P.ToString());
+            string Password = MelneFen.MainMod.EncryptData(txtPassword.Text, MelneFen.MainMod.ChavePasswords);
             string Vendedor = txtVendedor.Text.Trim();
 
             if (Server.Length == 0)
