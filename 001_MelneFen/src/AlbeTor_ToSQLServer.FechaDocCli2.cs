@@ -365,7 +365,7 @@ namespace MelneFen
                 sqlTipo.Append("Select Top 1 Tipo ");
                 sqlTipo.Append("from MovProduto With (NoLock) ");
                 sqlTipo.Append("Where Fechado='N' and CliFor='C' and Terceiro=@Cliente ");
-                // Except for the type matched at 283, only open lines marked S+ are considered.
+                // Except for the transport-guide type, only open lines marked S+ are considered.
                 if (!tipoGuiaTransporte) sqlTipo.Append("and AfectaCli='S+' ");
                 cmdTipo.CommandText = sqlTipo.ToString();
                 sqlDataReader = cmdTipo.ExecuteReader();
@@ -489,7 +489,7 @@ namespace MelneFen
                 cmdLinhas.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Cliente;
                 cmdLinhas.Parameters.Add("@ListaNumReg", SqlDbType.VarChar, 8000).Value = listaNumReg.ToString();
                 sqlDataReader = cmdLinhas.ExecuteReader();
-                // This decides which requested lines must be split. For the type matched at 283,
+                // This decides which requested lines must be split. For the transport-guide type,
                 // every found line is copied. Otherwise a line is copied only when the requested
                 // quantity differs from its open quantity. Requested numbers that are not open,
                 // not S+ or not this client's are never marked.
@@ -540,7 +540,7 @@ namespace MelneFen
                         {
                             if (nrQuant.duplica)
                             {
-                                // For the type matched at 283 the original line is left as it is.
+                                // For the transport-guide type the original line is left as it is.
                                 // The copy points back to it through IdentificaRelacionado
                                 // instead.
                                 if (!tipoGuiaTransporte)
@@ -672,7 +672,7 @@ namespace MelneFen
                 SqlCommand cmdVendedor = new SqlCommand();
                 cmdVendedor.Connection = con2;
                 // The seller is taken from any open line of CliFecha, which is the owner after the
-                // update at 572.
+                // update of Terceiro above.
                 cmdVendedor.CommandText = "Select Top 1 Vendedor from MovProduto With (NoLock) Where Fechado='N' and CliFor='C' and Terceiro=@Cliente";
                 cmdVendedor.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = CliFecha;
                 sqlDataReader = cmdVendedor.ExecuteReader();
@@ -800,8 +800,8 @@ namespace MelneFen
                     }
                     totaisIva[indice].Tabela = sqlDataReader["IvaTabela"].ToString();
                     totaisIva[indice].Taxa = MainMod.drDecimal(sqlDataReader["IvaTaxa"]);
-                    // A zero rate takes its exemption reason from the line. The check at 727
-                    // refuses a zero-rate group that has no reason.
+                    // A zero rate takes its exemption reason from the line. The check after the
+                    // loop refuses a zero-rate group that has no reason.
                     if (totaisIva[indice].Taxa == 0m) totaisIva[indice].MotivoIse = sqlDataReader["MotivoIseIva"].ToString();
                     totaisIva[indice].Incidencia = totaisIva[indice].Incidencia + MainMod.drDecimal(sqlDataReader["ValorIliq"]) + MainMod.drDecimal(sqlDataReader["OutrosImp_IncideIva"]);
                     totaisIva[indice].Desconto = totaisIva[indice].Desconto + MainMod.drDecimal(sqlDataReader["TotalDesconto"]);
@@ -977,7 +977,7 @@ namespace MelneFen
                 string numDocAT = MainMod.GetNumDocAT(saftClassifica, TipoMov, numeroDoc, dataDoc, anoIniValidaSeries);
                 MainMod.GeraHash(con, sqlTransaction, keyp, TipoMov, numeroDoc, dataDoc, dataHoraServidor, totalDocumento, valorIRS, "C", "", "", out hashGerado, out hashNr, out hashInfo, numDocAT);
                 // Types starting with S are due on the document date with no payment term. This
-                // overrides the empty date set at 820.
+                // overrides the empty date set above.
                 if (AfectaCli.StartsWith("S"))
                 {
                     dataVencimento = dataDoc;
@@ -1022,7 +1022,7 @@ namespace MelneFen
                 // Only rates 0 to 3 go in the positional slots. Rates 4 and 5 are passed near the
                 // end of the call.
                 MeteNoMovCli(con, sqlTransaction, CliFecha, CliFechaDesc, CliFechaMorada, CliFechaLocal, CliFechaCodPostal, CliFechaDefere, CliFechaContrib, dataDoc, TipoMov, numeroDoc, anoDoc, vendedor, condPag, dataVencimento, 0m, 0m, totalIliquido, totalIva, totalDocumento, valorPendente, valorEntregue, AfectaCli, modulo, CliPagaComo, totaisIva[0].Incidencia, totaisIva[1].Incidencia, totaisIva[2].Incidencia, totaisIva[3].Incidencia, totaisIva[0].Desconto, totaisIva[1].Desconto, totaisIva[2].Desconto, totaisIva[3].Desconto, totaisIva[0].Valor, totaisIva[1].Valor, totaisIva[2].Valor, totaisIva[3].Valor, totaisIva[0].Taxa, totaisIva[1].Taxa, totaisIva[2].Taxa, totaisIva[3].Taxa, totaisIva[0].Tabela, totaisIva[1].Tabela, totaisIva[2].Tabela, totaisIva[3].Tabela, "", Observacoes, cambiodef, 1m, Utilizador, dataHoraServidor, totalDesconto, LocalCarga, LocalDescarga, 0m, "", "", "", incidIRS, valorIRS, caixaUtil, 0m, 0m, 0m, 0m, "000", "", CliFechaPais, 0m, 0m, 0m, hashGerado, hashNr, hashInfo, empVersao, "", 0m, totaisIva[0].MotivoIse, totaisIva[1].MotivoIse, totaisIva[2].MotivoIse, totaisIva[3].MotivoIse, sujeitoPassivo, tipoRetencao, motivoRetencao, empCAE, ivaIseRegiao, AfectaCaixa, tipoMovClassifica, numDocAT, empFormulaCalcCambioB, keyp, empContribuinte, totaisIva[4].Incidencia, totaisIva[4].Desconto, totaisIva[4].Valor, totaisIva[4].Taxa, totaisIva[4].Tabela, 0m, totaisIva[4].MotivoIse, totaisIva[5].Incidencia, totaisIva[5].Desconto, totaisIva[5].Valor, totaisIva[5].Taxa, totaisIva[5].Tabela, 0m, totaisIva[5].MotivoIse, refMbWay);
-                // Temporary client discounts are cleared, except for the type matched at 283.
+                // The table's temporary description is cleared, except for the transport-guide type.
                 if (!tipoGuiaTransporte)
                 {
                     SqlCommand cmdDescCli = new SqlCommand();
