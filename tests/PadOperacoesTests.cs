@@ -107,6 +107,26 @@ namespace MelneFen.Tests
             Exec("Insert Into ImpostosMovProduto (Tipo, Produto, Identifica, CodigoImposto, ValorUnitario) Values ('FS', 'P1', @Id, 'T1', @V)", "@Id", Identifica(nr), "@V", valorUnitario);
         }
 
+        /// <summary>
+        /// The reservation window is compared as "HH:mm" text within today, so one that runs past
+        /// midnight lists nothing: near midnight the window is shortened to end today, and in the
+        /// last minutes the test waits for the next day.
+        /// </summary>
+        private void JanelaDentroDoDia()
+        {
+            DateTime agora = DateTime.Now;
+            if (agora.Hour == 23 && agora.Minute >= 56)
+            {
+                System.Threading.Thread.Sleep(agora.Date.AddDays(1).AddSeconds(5) - agora);
+                agora = DateTime.Now;
+            }
+            int minutos = (int)(agora.Date.AddDays(1) - agora).TotalMinutes - 1;
+            if (minutos < 60)
+            {
+                Exec("Update UtilConfGeral Set Reserva_CtrlHora=@M", "@M", minutos);
+            }
+        }
+
         private static decimal[] Numeros(string resposta, int quantos)
         {
             Assert.False(resposta.StartsWith("exp_"), resposta);
@@ -149,6 +169,7 @@ namespace MelneFen.Tests
         [Fact]
         public void GetListaEstadoCliMostraDescricaoOcupacaoReservasETaloes()
         {
+            JanelaDentroDoDia();
             DateTime agora = Convert.ToDateTime(Valor("Select getDate()"));
             Exec("Insert Into Rest_TempDescCli (Utilizador, Cliente, DescMesa) Values ('01', 'M01', 'Jantar')");
             // Table 01 is not in the list but ends its M01, and the reserved XM01 ends in M01; neither counts.
@@ -163,6 +184,7 @@ namespace MelneFen.Tests
         [Fact]
         public void GetListaCliDocsAbertosListaMesasComLinhasEReservas()
         {
+            JanelaDentroDoDia();
             DateTime hora = DateTime.Now.AddMinutes(1);
             Linha("M01", 10, 1);
             Exec("Insert Into Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) Values ('M05;', @Data, @Hora, 'Aniversario', '912', 4)",
